@@ -1,0 +1,10 @@
+namespace Seldelio.ZENDAVIK.GUS.Backend
+{
+    class USBDeviceClass
+    {
+    }
+
+    class USBDevice
+    {
+    }
+}
