@@ -121,7 +121,7 @@ namespace Seldelio.ZENDAVIK.J1939.Types
         {
             // The message stays invalid, with Data left null, unless the frame is CAN20Extended.
             IsValid = false;
-            if ((cf.FrameType) == Seldelio.ZENDAVIK.CAN.Types.CANFrameType.CAN20Extended)
+            if ((cf.FrameType) == Seldelio.ZENDAVIK.CAN.Types.CANFrameType.Extended)
             {
                 uint canId = cf.ExtendedIdentifier();
 
@@ -173,7 +173,7 @@ namespace Seldelio.ZENDAVIK.J1939.Types
                 newid |= (1u << 31); // Set NBT 
 
                 cf.Identifier = newid;
-                cf.FrameType = Seldelio.ZENDAVIK.CAN.Types.CANFrameType.CAN20Extended;
+                cf.FrameType = Seldelio.ZENDAVIK.CAN.Types.CANFrameType.Extended;
                 cf.DLC =(byte)DataLength;
                 cf.Data = Data.ToArray();
             }

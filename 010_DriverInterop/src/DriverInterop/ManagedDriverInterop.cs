@@ -700,7 +700,7 @@ namespace DriverInterop
                                                 //  If echoed enabled add to length
                                                 long nMinimumRP1210MessageLength = (long)(bEchoedEnabled ? 1 : 0)
                                                                                         + ((long)cf.DLC
-                                                                                            + (cf.FrameType == CANFrameType.EXTENDED ? 4 : 2))
+                                                                                            + (cf.FrameType == CANFrameType.Extended ? 4 : 2))
                                                                                         + 5;
 
 
@@ -733,7 +733,7 @@ namespace DriverInterop
 
 
                                                     //  Extended Frame
-                                                    if (cf.FrameType == CANFrameType.EXTENDED)
+                                                    if (cf.FrameType == CANFrameType.Extended)
                                                     {
                                                         //  ExtendedFrame
                                                         *(fpchAPIMessage + index) = (sbyte)1;

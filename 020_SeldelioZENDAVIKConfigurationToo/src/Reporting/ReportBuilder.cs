@@ -1570,7 +1570,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Reporting
 					CANFrame f = new CANFrame()
 					{
 						Identifier = router.Identifier,
-						FrameType = CANFrameType.ExtendedDataFrame
+						FrameType = CANFrameType.Extended
 					};
 					J1939Message m = new J1939Message(f);
 					h.AddAttribute("class", "cell j1939-fields");

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Seldelio.ZENDAVIK.Support
+{
+    /// <summary>
+    /// Keeps a list of the worker threads the service starts, so that those still running can be
+    /// listed when looking into a hang.
+    /// </summary>
+    public static class ThreadTracker
+    {
+        /// <summary>
+        /// One tracked thread.
+        /// </summary>
+        public class ThreadInfo
+        {
+            public int ManagedThreadId { get; set; }
+            public string HostingFunction { get; set; }
+            public DateTime Started { get; set; }
+            public DateTime? Stopped { get; set; }
+        }
+
+        private static readonly Dictionary<Guid, ThreadInfo> threads = new Dictionary<Guid, ThreadInfo>();
+
+        /// <summary>
+        /// Starts tracking a thread and returns the id to mark it stopped with.
+        /// </summary>
+        public static Guid AddThread(ThreadInfo info)
+        {
+            Guid id = Guid.NewGuid();
+            info.Started = DateTime.Now;
+            lock (threads)
+            {
+                threads.Add(id, info);
+            }
+            return id;
+        }
+
+        /// <summary>
+        /// Marks a tracked thread as stopped and stops tracking it.
+        /// </summary>
+        public static void MarkStopped(Guid id)
+        {
+            lock (threads)
+            {
+                ThreadInfo info;
+                if (threads.TryGetValue(id, out info))
+                {
+                    info.Stopped = DateTime.Now;
+                    threads.Remove(id);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The threads still running.
+        /// </summary>
+        public static List<ThreadInfo> GetRunningThreads()
+        {
+            lock (threads)
+            {
+                return threads.Values.ToList();
+            }
+        }
+    }
+}
