@@ -33,6 +33,11 @@ namespace Seldelio.ZENDAVIK.ModuleIdentification
 			// Name gets its values through its own UpdateFrom, instead of this object being handed
 			// the source's reference.
 			J1939Fields.Name.UpdateFrom(m.J1939Fields.Name);
+			IsModuleKnown = m.IsModuleKnown;
+			CanReprogram = m.CanReprogram;
+			MatchIndex = m.MatchIndex;
+			Title = m.Title;
+			Flags = m.Flags;
 		}
 
 		public J1939Data J1939Fields;
@@ -253,9 +258,8 @@ namespace Seldelio.ZENDAVIK.ModuleIdentification
 			public void ProcessSoftwareIdentification()
 			{
 				bool encodeEntire = false;
-				// Only the dictionary is cleared. The QuickMatch list accumulates each time this
-				// runs, unless the object was rebuilt through UpdateFrom.
 				SoftwareIdentification.Clear();
+				SoftwareIdentificationQuickMatch.Clear();
 				try
 				{
 					// Splitting on '*' after trimming trailing '*' gives one entry per component,
@@ -457,9 +461,8 @@ namespace Seldelio.ZENDAVIK.ModuleIdentification
 			// in practice these vary hugely maker by maker, don't trust them
 			public void ProcessComponentIdentification()
 			{
-				// As with software identification, ComponentIdentificationQuickMatch is not
-				// cleared here.
 				ComponentIdentification.Clear();
+				ComponentIdentificationQuickMatch.Clear();
 				try
 				{
 					// A valid string has exactly five '*'-separated parts, such as
