@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using Seldelio.ZENDAVIK.Tools.Licensing.CommonLicense;
+using static Seldelio.ZENDAVIK.Tools.Licensing.CommonLicense;
 using Seldelio.ZENDAVIK.WPF.Controls;
 using Seldelio.ZENDAVIK.Support;
 
@@ -163,7 +163,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                     {
                         // Indicate an error
                         PMsgBox.Show("The response was not a valid license and has hence not been installed.",
-                            "Invalid License", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                            "Invalid License", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                     }
                 }
                 else
@@ -171,14 +171,14 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                     // Indicate the error
                     PMsgBox.Show("The tool must be run in the security principal of an administrator in order to install a license. Please run " +
                         "the tool as an administrator and try again.", 
-                        "No Permission", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                        "No Permission", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 }
             }
             catch
             {
                 // Indicate the error
                 PMsgBox.Show("An unexpected error occurred when trying to install the license.", "License Error",
-                    PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                    PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
             }
         }
         #endregion

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Tools.Licensing;
-using Seldelio.ZENDAVIK.Tools.Licensing.CommonLicense;
+using static Seldelio.ZENDAVIK.Tools.Licensing.CommonLicense;
 using Seldelio.ZENDAVIK.WPF.Controls;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
@@ -87,19 +87,19 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     }
                     else
                     {
-                        PMsgBox.Show("The response was not a valid license and has hence not been installed.", "Invalid License", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                        PMsgBox.Show("The response was not a valid license and has hence not been installed.", "Invalid License", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                     }
                 }
                 else
                 {
-                    PMsgBox.Show("The tool must be run in the security principal of an administrator in order to install a license. Please run the tool as an administrator and try again.", "No Permission", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                    PMsgBox.Show("The tool must be run in the security principal of an administrator in order to install a license. Please run the tool as an administrator and try again.", "No Permission", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 }
             }
             catch
             {
                 // Every exception ends here, including one from LoadLicense or WriteLicenseKey.
                 // Nothing is rethrown.
-                PMsgBox.Show("An unexpected error occurred when trying to install the license.", "License Error", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                PMsgBox.Show("An unexpected error occurred when trying to install the license.", "License Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
             }
         }
         public EditLicenseWindowViewModel(ILicenceProviderInterface licence)
