@@ -46,7 +46,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI
             }
             else
             {
-                PMsgBox.Show("Another instance of the Seldelio Vehicle System Gateway Update Tool is already running. You may only run a single instance of the Update Tool.", "Initialisation Failure", PMsgBox.Icon.CriticalError, PMsgBox.Buttons.OK);
+                PMsgBox.Show("Another instance of the Seldelio Vehicle System Gateway Update Tool is already running. You may only run a single instance of the Update Tool.", "Initialisation Failure", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 // AutoRun.Result is not touched here, so Main still returns its current value.
                 Current.Shutdown(); // This instance of the tool is already running, or something has gone very wrong.
             }

@@ -47,7 +47,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI
             // bytes, which passes.
             if((available_phys + available_virt) < 209700000) // Roughly 200 Megabytes.
             {
-                PMsgBox.Show("There is insufficient system memory available to run the PVSG System Update tool. Please close some open applications and try again.", "Out of Memory", PMsgBox.Icon.CriticalError, PMsgBox.Buttons.OK);
+                PMsgBox.Show("There is insufficient system memory available to run the PVSG System Update tool. Please close some open applications and try again.", "Out of Memory", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 return (int)AutoRun.OperationResult.InsufficientMemory;
             }
             
@@ -93,7 +93,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI
                     switch(args[i])
                     {
                         default:
-                            PMsgBox.Show("An unknown argument \"" + args[i] + "\" was specified.", "Argument Failure", PMsgBox.Icon.CriticalError, PMsgBox.Buttons.OK);
+                            PMsgBox.Show("An unknown argument \"" + args[i] + "\" was specified.", "Argument Failure", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                             return false;
 
                         case "--pkg":
@@ -108,7 +108,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI
                             }
                             else
                             {
-                                PMsgBox.Show("The target package software argument was specified but no package file path was provided.", "Argument Failure", PMsgBox.Icon.CriticalError, PMsgBox.Buttons.OK);
+                                PMsgBox.Show("The target package software argument was specified but no package file path was provided.", "Argument Failure", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                                 return false;
                             }
                             break;
@@ -128,7 +128,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI
                             }
                             else
                             {
-                                PMsgBox.Show("The package password argument was specified but no password was provided.", "Argument Failure", PMsgBox.Icon.CriticalError, PMsgBox.Buttons.OK);
+                                PMsgBox.Show("The package password argument was specified but no password was provided.", "Argument Failure", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                                 return false;
                             }
                             break;

@@ -41,7 +41,9 @@ namespace Seldelio.ZENDAVIK.WPF.Controls
             Question,
             Information,
             Stop,
-            Warning
+            Warning,
+            FunctionError,
+            Truck
         }
         public enum SeverityType { Green, Amber, Red }
         public enum TextSize { VerySmall, Small, Normal, Large }
@@ -60,7 +62,7 @@ namespace Seldelio.ZENDAVIK.WPF.Controls
         private ICommand buttonCommand;
         
         public string Message { get { return message; } set { message = value; this.OnPropertyChanged("Message"); } }
-        public string MessageTitle { get { return messageTitle; } set { messageTitle = value; this.OnPropertyChanged("Title"); } }
+        public string MessageTitle { get { return messageTitle; } set { messageTitle = value; this.OnPropertyChanged("MessageTitle"); } }
         public Icon MessageIcon
         {
             get { return icon; }

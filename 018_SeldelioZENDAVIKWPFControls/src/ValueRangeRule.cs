@@ -54,8 +54,11 @@ namespace Seldelio.ZENDAVIK.WPF.Controls
             long valueLong = 0;
 
 
-            // Convert hex value to decimal value
-            if (valueString.Contains("0x"))
+            // Convert hex value to decimal value; a null or non-string value leaves isValid false
+            if (valueString == null)
+            {
+            }
+            else if (valueString.Contains("0x"))
             {
                 try
                 {

@@ -533,7 +533,7 @@ namespace Seldelio.ZENDAVIK.WPF.Controls
             set
             {
                 this.messageTitle = value;
-                this.OnPropertyChanged("Title");
+                this.OnPropertyChanged("MessageTitle");
             }
         }
 
@@ -647,9 +647,9 @@ namespace Seldelio.ZENDAVIK.WPF.Controls
             messageBox.LowerTextBoxValidation.Min = lowerExportRange;
             messageBox.LowerTextBoxValidation.Max = upperExportRange;
 
-            // The upper box is first filled with how many subfiles the full range holds, counting
-            // both ends: lower 3 and upper 10 give "8".
-            string upperExportRangeStr = ((upperExportRange - lowerExportRange) + 1).ToString();
+            // The upper box is filled with the upper subfile index, as the lower box is with the
+            // lower one.
+            string upperExportRangeStr = upperExportRange.ToString();
             messageBox.UpperTextBox.Text = upperExportRangeStr;
             messageBox.UpperTextBoxValidation.Min = lowerExportRange;
             messageBox.UpperTextBoxValidation.Max = upperExportRange;

@@ -309,7 +309,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility
                         PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.",
                             "Update Starting",
                             PMsgBox.Icon.Information,
-                            PMsgBox.Buttons.Ok);
+                            PMsgBox.Buttons.OK);
 
                         // The event is static, so every subscriber receives requests for every
                         // module and must use the module argument to tell them apart.

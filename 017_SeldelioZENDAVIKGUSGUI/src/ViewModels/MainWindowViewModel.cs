@@ -1002,7 +1002,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                         PMsgBox.Show("The hardware is not connected. Please connect the hardware to the PC via USB and try again.",
                                 "No Hardware",
                                 PMsgBox.Icon.Stop,
-                                PMsgBox.Buttons.General);
+                                PMsgBox.Buttons.OK);
                     }
                     else
                     {
@@ -1072,7 +1072,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                                 PMsgBox.Show("This update tool is only intended to be used with the Seldelio Vehicle System Gateway. Please connect a PVSG and try again.",
                                         "Wrong Device",
                                         PMsgBox.Icon.Stop,
-                                        PMsgBox.Buttons.General);
+                                        PMsgBox.Buttons.OK);
 
                                 success = false;
                             }
@@ -1120,7 +1120,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                                     PMsgBox.Show("The update operation cannot be started in this mode. Please try again.",
                                             "Invalid Mode",
                                             PMsgBox.Icon.Stop,
-                                            PMsgBox.Buttons.General);
+                                            PMsgBox.Buttons.OK);
                                 }
                                 else
                                 {
@@ -1134,7 +1134,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                                     PMsgBox.Show("Failed to connect to the PVSG driver. The driver must be running in order to continue. Please start the PVSG driver application and try again.",
                                             "No Drivers",
                                             PMsgBox.Icon.Stop,
-                                            PMsgBox.Buttons.General);
+                                            PMsgBox.Buttons.OK);
                                 }
                                 else
                                 {
@@ -1148,7 +1148,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                                     PMsgBox.Show("The specified package is not compatible with the conected target. Please verify that the package is intended for use with this model.",
                                             "Package Not Compatible",
                                             PMsgBox.Icon.Stop,
-                                            PMsgBox.Buttons.General);
+                                            PMsgBox.Buttons.OK);
                                 }
                                 else
                                 {
@@ -1162,7 +1162,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                                     PMsgBox.Show("The device was requested to enter update mode, but it did not respond.",
                                             "Communications Failure",
                                             PMsgBox.Icon.Stop,
-                                            PMsgBox.Buttons.General);
+                                            PMsgBox.Buttons.OK);
                                 }
                                 else
                                 {
@@ -1220,7 +1220,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                     PMsgBox.Show("There is no operation to stop.",
                             "No Operation",
                             PMsgBox.Icon.Stop,
-                            PMsgBox.Buttons.General);
+                            PMsgBox.Buttons.OK);
                     performCancel = false;
                     break;
                 case GUSManager.DeviceConnectionMode.Update:
@@ -1274,7 +1274,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                     PMsgBox.Show("The operation could not be cancelled in a timely fashion.",
                             "Cancellation Failed",
                             PMsgBox.Icon.Stop,
-                            PMsgBox.Buttons.General);
+                            PMsgBox.Buttons.OK);
                 }
             }
         }

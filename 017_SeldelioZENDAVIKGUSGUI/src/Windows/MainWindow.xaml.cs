@@ -89,7 +89,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.Windows
         {
             Dispatcher.Invoke(() =>
             {
-                PMsgBox.Show(msg, "Operation " + (success ? "success" : "failure"), success ? PMsgBox.Icon.Information : PMsgBox.Icon.CriticalError, PMsgBox.Buttons.OK);
+                PMsgBox.Show(msg, "Operation " + (success ? "success" : "failure"), success ? PMsgBox.Icon.Information : PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
             });
         }
 
@@ -155,7 +155,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.Windows
             {
                 Dispatcher.Invoke(() =>
                 {
-                    PMsgBox.Show(msg, "Package Open Failure", PMsgBox.Icon.CriticalError, PMsgBox.Buttons.OK);
+                    PMsgBox.Show(msg, "Package Open Failure", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 });
             }
             else // Automatic background

@@ -6,7 +6,7 @@ using System.Windows.Media;
 
 namespace Seldelio.ZENDAVIK.WPF.Controls.ViewModels
 {
-    public class PMessageBoxContentViewModel
+    public class PMessageBoxContentViewModel : INotifyPropertyChanged
     {
         public string Message { get; set; }
         public string Title { get; set; }

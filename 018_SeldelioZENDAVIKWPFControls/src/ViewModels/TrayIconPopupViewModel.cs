@@ -11,7 +11,7 @@ namespace Seldelio.ZENDAVIK.WPF.Controls.ViewModels {
     /// Exposes connection and bulletin bar state to the tray popup; link flags are writable, while
     /// bulletin bar mode and text are fixed at construction.
     /// </summary>
-    public class TrayIconPopupViewModel {
+    public class TrayIconPopupViewModel : INotifyPropertyChanged {
 
         /******************************************************
          * 

@@ -75,7 +75,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors
             if (lbxRoutingEntries.SelectedItems!= null && lbxRoutingEntries.SelectedItems.Count > 0)
             {
                
-                if (PMsgBox.Show("Are you sure you wish to delete the selected entries?", "Delete Entries", PMsgBox.Icon.QUESTION, PMsgBox.Buttons.YESNO) == PMsgBox.DialogResult.YES)
+                if (PMsgBox.Show("Are you sure you wish to delete the selected entries?", "Delete Entries", PMsgBox.Icon.Question, PMsgBox.Buttons.YesNo) == PMsgBox.DialogResult.Yes)
                 {
                     // SelectedItems is copied into a separate list so the removal does not change
                     // the collection while it is being read.

@@ -124,7 +124,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Windows
             // The flag is checked before the prompt, so a click that arrives while a send is in
             // progress shows no dialog and does nothing.
             if (!this.sendingConfiguration && PMsgBox.Show("Are you sure you want to send the configuration to the target?",
-                "Send Configuration", PMsgBox.Icon.Information, PMsgBox.Buttons.YESNO) == PMsgBox.DialogResult.Yes)
+                "Send Configuration", PMsgBox.Icon.Information, PMsgBox.Buttons.YesNo) == PMsgBox.DialogResult.Yes)
             {
                 this.ForceBindingUpdate();
                 this.sendingConfiguration = true;
@@ -153,7 +153,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Windows
             if (!vm.CanCloseSafely() && !AutoRun.RunAutomatically)
             {
                 if (PMsgBox.Show("Are you sure you wish to close the application? Any unsaved changes to the current configuration will be lost.",
-                  "Closing", PMsgBox.Icon.Question, PMsgBox.Buttons.YESNO) ==
+                  "Closing", PMsgBox.Icon.Question, PMsgBox.Buttons.YesNo) ==
                       PMsgBox.DialogResult.Yes)
                 {
                     // handle clean up of XAPI or vm stuff or whatever here before shutdown

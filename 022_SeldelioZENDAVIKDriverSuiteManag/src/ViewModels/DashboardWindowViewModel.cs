@@ -436,8 +436,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         {
             get
             {
-                // Hidden only in None mode, which the tick sets when no event is live.
-                return (bulletinBarMode == BulletinBarMode.None) ? false : true;
+                // Hidden only in OFF mode, which the tick sets when no event is live.
+                return (bulletinBarMode == BulletinBarMode.OFF) ? false : true;
             }
         }
 
@@ -460,11 +460,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                 // than throwing.
                 switch (bulletinBarMode)
                 {
-                    case BulletinBarMode.Ok:
+                    case BulletinBarMode.INFO:
                         return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioBlueInfo" }) as Brush; // SeldelioBlueInfo
-                    case BulletinBarMode.Warning:
+                    case BulletinBarMode.CAUTION:
                         return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioYellowCaution" }) as Brush; // SeldelioYellowCaution
-                    case BulletinBarMode.Error:
+                    case BulletinBarMode.ERROR:
                         return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioRedAlert" }) as Brush; // SeldelioRedAlert
                     default:
                         return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioDarkBlue" }) as Brush;  // SeldelioDarkBlue
@@ -478,11 +478,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             {
                 switch (bulletinBarMode)
                 {
-                    case BulletinBarMode.Ok:
+                    case BulletinBarMode.INFO:
                         return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioWhite" }) as Brush; // SeldelioWhite
-                    case BulletinBarMode.Warning:
+                    case BulletinBarMode.CAUTION:
                         return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioLightBlack" }) as Brush; // SeldelioLightBlack
-                    case BulletinBarMode.Error:
+                    case BulletinBarMode.ERROR:
                         return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioWhite" }) as Brush; // SeldelioWhite
                     default:
                         return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioWhite" }) as Brush; // SeldelioWhite
@@ -496,13 +496,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             {
                 switch (bulletinBarMode)
                 {
-                    case BulletinBarMode.Error:
+                    case BulletinBarMode.ERROR:
                         // A new VisualBrush is built on every read, while the Canvas comes from
                         // the shared dictionary.
                         return new VisualBrush() { Visual = (Canvas) customIcons["mui_event_error"] };
-                    case BulletinBarMode.Warning:
+                    case BulletinBarMode.CAUTION:
                         return new VisualBrush() { Visual = (Canvas)customIcons["mui_event_warning"] };
-                    case BulletinBarMode.Ok:
+                    case BulletinBarMode.INFO:
                         return new VisualBrush() { Visual = (Canvas)customIcons["mui_information_outline"] };
                     default:
                         return new VisualBrush() { Visual = (Canvas)customIcons["mui_event_unknown"] };
@@ -578,7 +578,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             bulletinBarEvents = new List<BulletinBarEvent>();
             activeErrors = new List<TargetErrorCode>(); // used for checking for errors
             errorCheck = false;
-            bulletinBarMode = BulletinBarMode.None;
+            bulletinBarMode = BulletinBarMode.OFF;
 
             dock = new DockControl();
             showDock = false;
@@ -735,7 +735,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                             IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
                             IsXapiConnectionSevered = xapiConnectionSevered,
                             DoubleClickHandler = TrayPopupRootDoubleClickHandler,
-                            BBMode = BulletinBarMode.Error,
+                            BBMode = BulletinBarMode.ERROR,
                             BBText = "PVSG exhibits errors, see Dashboard for more information."
                         });
 
@@ -757,7 +757,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     activeErrors.Remove(activeErrors[i]);
 
                     //close the balloon if there are no other errors and the mode is error from an existing error
-                    if (activeErrors.Count <= 0 && trayPopup.vm.BulletinBarMode == BulletinBarMode.Error)
+                    if (activeErrors.Count <= 0 && trayPopup.vm.BulletinBarMode == BulletinBarMode.ERROR)
                     {
                         // Only an error popup is closed, so a later warning or completion popup
                         // stays up when the last error clears.
@@ -780,7 +780,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     // Add Bulletin Bar Warning only if successfully updatingmode is entered
                     BulletinBarEvent ev = new BulletinBarEvent();
                     ev.Text = "The PVSG is updating components. Please do not power off the PVSG during this time";
-                    ev.Mode = BulletinBarMode.Warning;
+                    ev.Mode = BulletinBarMode.CAUTION;
                     ev.EvMode = BulletinBarEvent.EventMode.OperatingModeChange;
                     // The warning stays until the device reports NormalOperation, not for a fixed
                     // time.
@@ -798,7 +798,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                 IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
                                 IsXapiConnectionSevered = xapiConnectionSevered,
                                 DoubleClickHandler = TrayPopupRootDoubleClickHandler,
-                                BBMode = BulletinBarMode.Warning,
+                                BBMode = BulletinBarMode.CAUTION,
                                 BBText = "The PVSG is updating components. Please do not power off the PVSG during this time"
                             });
 
@@ -814,7 +814,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     // operation is marked failed. The event lasts until reprogramming state goes
                     // back to Idle.
                     ev.Text = "The last PVSG Update/Configuration has failed. Please perform the operation again.";
-                    ev.Mode = BulletinBarMode.Error;
+                    ev.Mode = BulletinBarMode.ERROR;
                     ev.EvMode = BulletinBarEvent.EventMode.ReprogrammingStateChange;
                     ev.ReprogrammingState = ReprogrammingOperationState.Idle;
                     bulletinBarEvents.Add(ev);
@@ -830,7 +830,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                 IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
                                 IsXapiConnectionSevered = xapiConnectionSevered,
                                 DoubleClickHandler = TrayPopupRootDoubleClickHandler,
-                                BBMode = BulletinBarMode.Error,
+                                BBMode = BulletinBarMode.ERROR,
                                 BBText = "The last PVSG Update/Configuration has failed. Please perform the operation again."
                             });
 
@@ -844,7 +844,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     // Add bulletin bar notice that the updating phase has been completed
                     BulletinBarEvent ev = new BulletinBarEvent();
                     ev.Text = "PVSG update has completed";
-                    ev.Mode = BulletinBarMode.Ok;
+                    ev.Mode = BulletinBarMode.INFO;
                     ev.EvMode = BulletinBarEvent.EventMode.Timed;
                     // The deadline is in stopwatch milliseconds. For example, an event created at
                     // 12000 ends on the first tick at or after 17000, about five one-second ticks
@@ -864,7 +864,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                 IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
                                 IsXapiConnectionSevered = xapiConnectionSevered,
                                 DoubleClickHandler = TrayPopupRootDoubleClickHandler,
-                                BBMode = BulletinBarMode.Ok,
+                                BBMode = BulletinBarMode.INFO,
                                 BBText = "PVSG update has completed"
                             });
 
@@ -937,7 +937,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                 // if nothing that hasn't expired, just show clock.
                 if (!didBreak)
                 {
-                    bulletinBarMode = BulletinBarMode.None;
+                    bulletinBarMode = BulletinBarMode.OFF;
                     UpdateBulletinBar();
                     
                 }
@@ -945,7 +945,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             else
             {
                 // if nothing that hasn't expired, just show clock.
-                bulletinBarMode = BulletinBarMode.None;
+                bulletinBarMode = BulletinBarMode.OFF;
                 UpdateBulletinBar();
 
             }
@@ -1635,7 +1635,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                         IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
                                         IsXapiConnectionSevered = xapiConnectionSevered,
                                         DoubleClickHandler = TrayPopupRootDoubleClickHandler,
-                                        BBMode = BulletinBarMode.Warning,
+                                        BBMode = BulletinBarMode.CAUTION,
                                         BBText = "The PVSG is updating components. Please do not power off the PVSG during this time"
                                     });
 
@@ -1652,7 +1652,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                             IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
                                             IsXapiConnectionSevered = xapiConnectionSevered,
                                             DoubleClickHandler = TrayPopupRootDoubleClickHandler,
-                                            BBMode = BulletinBarMode.None
+                                            BBMode = BulletinBarMode.OFF
                                         });
                                         ShowTrayBalloon(trayPopup, 2500);
 
@@ -1666,7 +1666,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                             IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
                                             IsXapiConnectionSevered = xapiConnectionSevered,
                                             DoubleClickHandler = TrayPopupRootDoubleClickHandler,
-                                            BBMode = BulletinBarMode.Error,
+                                            BBMode = BulletinBarMode.ERROR,
                                             BBText = "PVSG exhibits errors, see Dashboard for more information."
                                         });
 
@@ -1823,7 +1823,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         {
             
             if (PMsgBox.Show("Are you sure you want to shutdown the PVSG dashboard?", "Shutdown",
-                PMsgBox.Icon.QuestionMark, PMsgBox.Buttons.OkayCancel) == PMsgBox.DialogResult.Okay)
+                PMsgBox.Icon.Question, PMsgBox.Buttons.OKCancel) == PMsgBox.DialogResult.OK)
             {
                 vsgClient.Disconnect();
                 // The timer is stopped before Shutdown so that no further ticks query the client

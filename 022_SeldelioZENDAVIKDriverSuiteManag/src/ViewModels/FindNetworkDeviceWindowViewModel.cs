@@ -679,7 +679,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                             {
                                 //Connection attempt timeout
                                 selectedWirelessNetwork.Interface.WlanConnectionNotification -= OnWLANConnectionNotification;
-                                ShowUIMessage("Failed to join the selected network in a timely fashion. Check the settings and try again.", "Join Failed", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                                ShowUIMessage("Failed to join the selected network in a timely fashion. Check the settings and try again.", "Join Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                                 UpdateWirelessConnectionUI();
                             }
                             else
@@ -694,7 +694,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                 {
                                     case WlanConnectionResult.FailedBadPassphrase:
                                         {
-                                            ShowUIMessage("The request to join the selected network failed due to a bad passphrase. Check the passphrase and try again.", "Join Failed", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                                            ShowUIMessage("The request to join the selected network failed due to a bad passphrase. Check the passphrase and try again.", "Join Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                                         }
                                         break;
                                 }
@@ -940,7 +940,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                     {
                                         showConnectingLoadingOverlay = false;
                                         UpdateUIComponentVisibility();
-                                        PMsgBox.Show("The selected target could not be reached. This may be because the network is down or otherwise inoperable.", "Connection Failed", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                                        PMsgBox.Show("The selected target could not be reached. This may be because the network is down or otherwise inoperable.", "Connection Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                                     }
                                     else
                                     {
@@ -968,7 +968,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                 {
                                     showConnectingLoadingOverlay = false;
                                     UpdateUIComponentVisibility();
-                                    PMsgBox.Show("The selected target could not be reached. This may be because the network is down or otherwise inoperable.", "Connection Failed", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                                    PMsgBox.Show("The selected target could not be reached. This may be because the network is down or otherwise inoperable.", "Connection Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                                 }
                                 else
                                 {

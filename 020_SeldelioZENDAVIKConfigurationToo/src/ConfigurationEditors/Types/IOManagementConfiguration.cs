@@ -73,7 +73,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                             PMsgBox.Show("Please be aware that Digital Input: " + Source.ToString() + " is now being used as a source for both keeping the PVSG awake and for triggering CAN logs.",
                                         "Digital Input warning",
                                         PMsgBox.Icon.Warning,
-                                        PMsgBox.Buttons.OKOnly);
+                                        PMsgBox.Buttons.OK);
                         }
                     }
                 }

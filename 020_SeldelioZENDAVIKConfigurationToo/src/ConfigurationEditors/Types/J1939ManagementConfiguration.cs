@@ -77,7 +77,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                     {
                         PMsgBox.Show("J1939 Management must be enabled on the CAN ports that are receiving Fault Logging messages",
                             "ManagementEnabled: Fault Logging",
-                                    PMsgBox.Icon.Warning, PMsgBox.Buttons.OKOnly);
+                                    PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
                     }
                 }
                 catch

@@ -295,7 +295,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                         "The following row(s) do not contain a destination bus: \n\n     " + string.Join(", ", badSourceRows),
                         "No Destination Bus Error(s)",
                         PMsgBox.Icon.Warning,
-                        PMsgBox.Buttons.Ok);
+                        PMsgBox.Buttons.OK);
                 }
                 if (badDestinationRows.Any())
                 {
@@ -303,7 +303,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                         "The following row(s) contain a destination bus that matches the source bus: \n\n     " + string.Join(", ", badDestinationRows),
                         "Destination Matches Source Bus Error(s)",
                         PMsgBox.Icon.Warning,
-                        PMsgBox.Buttons.Ok);
+                        PMsgBox.Buttons.OK);
                 }
                 if (badDataCells.Any())
                 {
@@ -311,7 +311,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                         "The following cells(s) contain invalid data. Check that the type of data in each field is appropriate: \n\n     " + string.Join(", ", badDataCells),
                         "Invalid Data Error(s)",
                         PMsgBox.Icon.Warning,
-                        PMsgBox.Buttons.Ok);
+                        PMsgBox.Buttons.OK);
                 }
                 if (missingDataCells.Any())
                 {
@@ -319,7 +319,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                         "The following cells(s) have missing information: \n\n     " + string.Join(", ", missingDataCells),
                         "Missing Information Error(s)",
                         PMsgBox.Icon.Warning,
-                        PMsgBox.Buttons.Ok);
+                        PMsgBox.Buttons.OK);
                 }
                 // One message is shown for each column that had out-of-range cells, with that
                 // column's limits.
@@ -333,7 +333,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                             string.Format("The following cells(s) in the {3} tab have a {0} that is out of range ({1} to {2}):\n\n     ", key, ranges29BitFilters[key][0], ranges29BitFilters[key][1], ImportTabNameLookUp.ElementAt(1).Value) + string.Join(", ", rangeExceptionCells[key]),
                             "Out of Range Error(s)",
                             PMsgBox.Icon.Warning,
-                            PMsgBox.Buttons.Ok);
+                            PMsgBox.Buttons.OK);
                     }
                 }
 
@@ -357,12 +357,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                 }
                 else
                 {
-                    PMsgBox.Show("Worksheet was not imported due to one or more errors.", "29-Bit CAN Filter Import Failed", PMsgBox.Icon.Warning, PMsgBox.Buttons.Ok);
+                    PMsgBox.Show("Worksheet was not imported due to one or more errors.", "29-Bit CAN Filter Import Failed", PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
                 }
             }
             else //columns not present
             {
-                PMsgBox.Show("Not all required columns for 29-Bit CAN Filter worksheet were found.", "29-Bit CAN Filter Worksheet Columns Error", PMsgBox.Icon.Warning, PMsgBox.Buttons.Ok);
+                PMsgBox.Show("Not all required columns for 29-Bit CAN Filter worksheet were found.", "29-Bit CAN Filter Worksheet Columns Error", PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
             }
 
             //Cleanup

@@ -190,22 +190,22 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                 // boxes before the final result.
                 if(missingDestinationBusRowList.Any())
                 {
-                    PMsgBox.Show("The following row(s) do not contain a destination bus: \n\n     " + string.Join(", ", missingDestinationBusRowList), "No Destination Bus Error(s)", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                    PMsgBox.Show("The following row(s) do not contain a destination bus: \n\n     " + string.Join(", ", missingDestinationBusRowList), "No Destination Bus Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 }
 
                 if(matchingSourceDestinationRowsList.Any())
                 {
-                    PMsgBox.Show("The following row(s) contain a destination bus that matches the source bus: \n\n    " + string.Join(", ", matchingSourceDestinationRowsList), "Destination Matches Source Bus Error(s)", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                    PMsgBox.Show("The following row(s) contain a destination bus that matches the source bus: \n\n    " + string.Join(", ", matchingSourceDestinationRowsList), "Destination Matches Source Bus Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 }
 
                 if(invalidDataCellList.Any())
                 {
-                    PMsgBox.Show("The following cells(s) contain invalid data. Check that the type of data in each field is appropriate: \n\n     " + string.Join(", ", invalidDataCellList), "Invalid Data Error(s)", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                    PMsgBox.Show("The following cells(s) contain invalid data. Check that the type of data in each field is appropriate: \n\n     " + string.Join(", ", invalidDataCellList), "Invalid Data Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 }
 
                 if(missingDataCellList.Any())
                 {
-                    PMsgBox.Show("The following cells(s) have missing information: \n\n     " + string.Join(", ", missingDataCellList), "Missing Information Error(s)", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                    PMsgBox.Show("The following cells(s) have missing information: \n\n     " + string.Join(", ", missingDataCellList), "Missing Information Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 }
 
                 foreach(string fieldName in outOfRange11BitCellLists.Keys)
@@ -214,7 +214,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                     {
                         // The tab name always comes from the first entry of ImportTabNameLookUp,
                         // whatever the tabIndex was.
-                        PMsgBox.Show(String.Format("The following cells(s) in the {3} tab have a {0} that is out of range ({1} to {2}) and have not been added:\n\n     ", fieldName, ranges11BitFilters[fieldName][0], ranges11BitFilters[fieldName][1], ImportTabNameLookUp.ElementAt(0).Value) + string.Join(", ", outOfRange11BitCellLists[fieldName]), "Out of Range Error(s)", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                        PMsgBox.Show(String.Format("The following cells(s) in the {3} tab have a {0} that is out of range ({1} to {2}) and have not been added:\n\n     ", fieldName, ranges11BitFilters[fieldName][0], ranges11BitFilters[fieldName][1], ImportTabNameLookUp.ElementAt(0).Value) + string.Join(", ", outOfRange11BitCellLists[fieldName]), "Out of Range Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                     }
                 }
 
@@ -234,12 +234,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                 }
                 else
                 {
-                    PMsgBox.Show("Worksheet was not imported due to one or more errors.", "11-Bit CAN Filter Import Failed", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                    PMsgBox.Show("Worksheet was not imported due to one or more errors.", "11-Bit CAN Filter Import Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 }
             }
             else
             {
-                PMsgBox.Show("Not all required columns in 11-Bit CAN Filter worksheet were found.", "11-Bit CAN Filter Worksheet Columns Error", PMsgBox.Icon.Error, PMsgBox.Buttons.OK);
+                PMsgBox.Show("Not all required columns in 11-Bit CAN Filter worksheet were found.", "11-Bit CAN Filter Worksheet Columns Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
             }
             // Cleaning up by releaseing the unused COM object
             System.Runtime.InteropServices.Marshal.FinalReleaseComObject(xlRange);

@@ -429,7 +429,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
             catch (Exception e)
             {
                 // filename is still empty if the failure happened before a file was chosen.
-                PMsgBox.Show("There was an error when attempting to load faults from:\n" + "\t" + filename + "\n" + e.ToString(), "Loading Error", PMsgBox.Icon.Error, PMsgBox.Buttons.Default);
+                PMsgBox.Show("There was an error when attempting to load faults from:\n" + "\t" + filename + "\n" + e.ToString(), "Loading Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
             }
             finally
             {
@@ -487,7 +487,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                     // position, not matched by label.
                     if (xlWorksheet.Cells[1, c].Value != null && !Convert.ToString(xlWorksheet.Cells[1, c].Value).Trim().ToUpper().Contains(fileHeaderLabels[c - 1].ToUpper()))
                     {
-                        PMsgBox.Show(string.Format("Column {0} must be labelled {1} in the header row with the appropriate data", c, fileHeaderLabels[index]), "Incorrect Header Label", PMsgBox.Icon.Error, PMsgBox.Buttons.Default);
+                        PMsgBox.Show(string.Format("Column {0} must be labelled {1} in the header row with the appropriate data", c, fileHeaderLabels[index]), "Incorrect Header Label", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                         // Returning null is the caller's signal to skip adding faults.
                         returnArray = null;
 
@@ -511,7 +511,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
             {
                 // This message is shown for any failure in the block, including a file that opens
                 // but cannot be read.
-                PMsgBox.Show("An error occurred while loading the application, check that Microsoft Excel is installed on this computer", "Loading Error", PMsgBox.Icon.Error, PMsgBox.Buttons.Default);
+                PMsgBox.Show("An error occurred while loading the application, check that Microsoft Excel is installed on this computer", "Loading Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 returnArray = null;
             }
             finally
@@ -736,15 +736,15 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
             //Display the proper dialogs based on how the import ran
             if (badDataRows.Any())
             {
-                PMsgBox.Show("The following faults (referenced by row number in file) are formatted incorrectly. Check that the type of data in each field is appropriate:\n     " + string.Join(", ", badDataRows), "Format Error", PMsgBox.Icon.Error, PMsgBox.Buttons.Default);
+                PMsgBox.Show("The following faults (referenced by row number in file) are formatted incorrectly. Check that the type of data in each field is appropriate:\n     " + string.Join(", ", badDataRows), "Format Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
             }
             if (duplicateFaults.Any())
             {
-                PMsgBox.Show("The following faults (referenced by row number in file) already exists. They will not be added to the fault log list:\n     " + string.Join(", ", duplicateFaults), "Duplicate Warning", PMsgBox.Icon.Warning, PMsgBox.Buttons.Default);
+                PMsgBox.Show("The following faults (referenced by row number in file) already exists. They will not be added to the fault log list:\n     " + string.Join(", ", duplicateFaults), "Duplicate Warning", PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
             }
             if(faultsUsingCANLogTrigger.Any())
             {
-                PMsgBox.Show("The following CAN buses are used for CAN Log Triggering. Please enable CAN Logging on the specified CAN buses for CAN Log Triggering to work:\n     " + string.Join(", ", faultsUsingCANLogTrigger), "CAN Log Trigger Warning", PMsgBox.Icon.Warning, PMsgBox.Buttons.Default);
+                PMsgBox.Show("The following CAN buses are used for CAN Log Triggering. Please enable CAN Logging on the specified CAN buses for CAN Log Triggering to work:\n     " + string.Join(", ", faultsUsingCANLogTrigger), "CAN Log Trigger Warning", PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
             }
 
             //Check to see if we recorded any values that were out of range
@@ -764,7 +764,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                         dialogString = string.Format("The following faults (referenced by row number in file) have a {0} that is out of range ({1} to {2}):\n     ", id, ranges[id][0], ranges[id][1]) + string.Join(", ", outOfRangeValues[id]);
                     }
 
-                    PMsgBox.Show(dialogString, "Out of Range Error", PMsgBox.Icon.Error, PMsgBox.Buttons.Default);
+                    PMsgBox.Show(dialogString, "Out of Range Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                 }
             }
 

@@ -125,7 +125,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
                             }
                             else
                             {
-                                PMsgBox.Show("Cannot launch the Find Network Device window because another window is still running!", "Internal Error", PMsgBox.Icon.Error, PMsgBox.Buttons.OkCancel);
+                                PMsgBox.Show("Cannot launch the Find Network Device window because another window is still running!", "Internal Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OKCancel);
                             }
                         }
                         catch (Exception ex99)
@@ -272,7 +272,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
         void TerminateConnectedApplicationDo()
         {
             //User clicked the 'Terminate' button, let's warn them of the dangers of doing this first...
-            if (PMsgBox.Show("Are you sure you want to terminate this application?\n\nThis will actually stop the application's process!", "Application Shutdown", PMsgBox.Icon.Error, PMsgBox.Buttons.YesNo) == PMsgBox.DialogResult.Yes && selectedConnectedApplication != null)
+            if (PMsgBox.Show("Are you sure you want to terminate this application?\n\nThis will actually stop the application's process!", "Application Shutdown", PMsgBox.Icon.Stop, PMsgBox.Buttons.YesNo) == PMsgBox.DialogResult.Yes && selectedConnectedApplication != null)
             {
                 try
                 {
@@ -296,7 +296,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
                 }
                 catch
                 {
-                    PMsgBox.Show("Failed to terminate client process.", "Cannot Terminate", PMsgBox.Icon.Error, PMsgBox.Buttons.OkCancel);
+                    PMsgBox.Show("Failed to terminate client process.", "Cannot Terminate", PMsgBox.Icon.Stop, PMsgBox.Buttons.OKCancel);
                 }
             }
         }
@@ -309,7 +309,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
                 bool isWindowPresent = WindowHelper.BringWindowToFront(selectedConnectedApplication.CallingAssemblyProcessId);
                 if (!isWindowPresent)
                 {
-                    PMsgBox.Show("Failed to find main window for PID " + selectedConnectedApplication.CallingAssemblyProcessId, "Window Missing", PMsgBox.Icon.Error, PMsgBox.Buttons.OkCancel);
+                    PMsgBox.Show("Failed to find main window for PID " + selectedConnectedApplication.CallingAssemblyProcessId, "Window Missing", PMsgBox.Icon.Stop, PMsgBox.Buttons.OKCancel);
                 }
             }
         }

@@ -741,7 +741,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
         // With no eligible bus, the selection stays hidden and only a notice is shown.
         if (SystemReprogrammingAvailableCANBuses.Count == 0)
         {
-          PMsgBox.Show("There are no modules available for update.", "No Modules", PMsgBox.Icon.Info, PMsgBox.Buttons.OKCancel);
+          PMsgBox.Show("There are no modules available for update.", "No Modules", PMsgBox.Icon.Information, PMsgBox.Buttons.OKCancel);
         }
         else
         {
@@ -799,7 +799,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
 
         if (PMsgBox.Show("All eligible modules on CAN " + busNum + " will be updated:\n\n" + sb.ToString() + "\nDuring this time, modules will be unavailable for some period. You should ensure that the system is in a safe state prior to continuing. Are you sure you wish to continue?", "Update Modules", PMsgBox.Icon.Warning, PMsgBox.Buttons.YesNo) == PMsgBox.DialogResult.Yes)
         {
-          PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.", "Update Starting", PMsgBox.Icon.Info, PMsgBox.Buttons.OKCancel);
+          PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.", "Update Starting", PMsgBox.Icon.Information, PMsgBox.Buttons.OKCancel);
           reprogramList.ForEach(x =>
           {
             vsgClient?.RequestModuleReprogram((int)x.Address, x.BusId);
@@ -841,7 +841,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
 
       if (reprogramList.Count == 0)
       {
-        PMsgBox.Show("There are no modules available for update.", "No Modules", PMsgBox.Icon.Info, PMsgBox.Buttons.OKCancel);
+        PMsgBox.Show("There are no modules available for update.", "No Modules", PMsgBox.Icon.Information, PMsgBox.Buttons.OKCancel);
         return;
       }
 
@@ -853,7 +853,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
 
       if (PMsgBox.Show("All eligible modules will be updated:\n\n" + sb.ToString() + "\nDuring this time, modules will be unavailable for some period. You should ensure that the system is in a safe state prior to continuing. Are you sure you wish to continue?", "Update Modules", PMsgBox.Icon.Warning, PMsgBox.Buttons.YesNo) == PMsgBox.DialogResult.Yes)
       {
-        PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.", "Update Starting", PMsgBox.Icon.Info, PMsgBox.Buttons.OKCancel);
+        PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.", "Update Starting", PMsgBox.Icon.Information, PMsgBox.Buttons.OKCancel);
         reprogramList.ForEach(x =>
         {
           vsgClient?.RequestModuleReprogram((int)x.Address, x.BusId);
