@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Windows.Interop;
 
 using Seldelio.ZENDAVIK.DriverClient.Support;
 using Seldelio.ZENDAVIK.Support.Ini;
@@ -546,7 +545,7 @@ namespace Seldelio.ZENDAVIK.Common.Usb
         #endregion
 
         private IntPtr notificationHandle;
-        private HwndSource windowHandle;
+        private IntPtr windowHandle;
         private NotifyDeviceStateChange callback;
 
         private System.ComponentModel.IContainer components = null;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using XAPI = Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using RP1210Params = Seldelio.ZENDAVIK.DriverSuite.RP1210.Shared.RP1210Parameters;
 using J939Types = Seldelio.ZENDAVIK.J1939.Types;
 using Msg939Fn = Seldelio.ZENDAVIK.J1939.Types.J1939MessageFunctions;
@@ -15,10 +14,13 @@ using Queue = Seldelio.ZENDAVIK.Support.Collections;
 using Delegates = Seldelio.ZENDAVIK.Support.Delegates;
 
 using J708Types = Seldelio.ZENDAVIK.J1708.Types.J1708Types;
-using CAN = Seldelio.ZENDAVIK.CAN.Types;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
 {
+   // Inside the namespace, so they are not hidden by the namespaces Seldelio.ZENDAVIK.CAN and DriverSuite.XAPI
+   using XAPI = Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
+   using CAN = Seldelio.ZENDAVIK.CAN.Types;
+
    /// <summary>
    /// Lets several clients share one adapter. It fans received J1939, raw CAN and J1708 traffic out
    /// to each client through that client's own filters. Traffic a client sends is echoed back to
@@ -229,6 +231,20 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
       private void RepostJ1939MessageProvider(J939Types.J1939Message msg, Stack939.J1939MessageAttributes attr)
       {
          J1939MessageHandler(msg, attr.SourceBus, attr.ClientLink, true);
+      }
+
+      /// <summary>
+      /// Called when the target connects or disconnects. On connection the client-held
+      /// controller applications claim their addresses again, since the network has not heard
+      /// them from this target.
+      /// </summary>
+      public void NotifyTargetConnectionStateChanged(bool connected)
+      {
+         if (connected)
+         {
+            foreach (var ca in j1939Stack.ManagedSourceAddressesList())
+               j1939Stack.ForceStackAddressClaim(ca.CaID);
+         }
       }
       #endregion
 
@@ -472,7 +488,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
       /// Delivers J1708 traffic. Reposts skip the sender, whose id is taken from client. It blocks
       /// while processing is suspended and drops everything while J1708 is Disabled.
       /// </summary>
-      public void AcceptJ1708Message(J708Types.J1708Message msg, object client, bool isRepost = false)
+      public void AcceptJ1708Message(J708Types.J1708Message msg, object client = null, bool isRepost = false)
       {
          // Stamped before the wait, so GetStatus sees traffic even while processing is suspended.
          lastJ1708ReceiveTime = Std.PTime.GetMillis();
@@ -497,7 +513,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
       /// Echoes raw frames to CAN clients on the frame's bus. While J1939 is enabled it also feeds
       /// the J1939 stack, whose decoded messages come back through J1939MessageHandler.
       /// </summary>
-      public void AcceptCANMessage(CAN.CANFrame cf, object client)
+      public void AcceptCANMessage(CAN.CANFrame cf, object client = null)
       {
          lastCANReceiveTime = Std.PTime.GetMillis();
          processingSemaphore.WaitOne();
@@ -532,7 +548,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
       {
          Int16 retVal = -1;
 
-         if (ci.Legacy.Protocol != RP1210Params.ConnectionProtocol.Invalid)
+         if (ci.Legacy.Protocol != RP1210Params.ConnectionProtocol.None)
          {
             // Held closed until the client is in the list, so no message is dispatched against a
             // half-built client.
@@ -610,10 +626,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                {
                   case RP1210Params.ConnectionProtocol.J1939:
                   case RP1210Params.ConnectionProtocol.CAN:
-                     // Raw CAN stays subscribed while any CAN client remains.
-                     var otherProtocolCount = (from x in clients where x.ConnectionProtocol == RP1210Params.ConnectionProtocol.CAN select x).ToList().Count;
+                     // Raw CAN stays subscribed (and CAN enabled for the stack) while any client of
+                     // the other protocol remains.
+                     var otherProtocolCount = (from x in clients where x.ConnectionProtocol == (client.ConnectionProtocol == RP1210Params.ConnectionProtocol.CAN ? RP1210Params.ConnectionProtocol.J1939 : RP1210Params.ConnectionProtocol.CAN) select x).ToList().Count;
                      if (otherProtocolCount == 0)
                         UnsubscribeData(Std.Types.DataSubscriptionTypes.RawCAN, Std.Types.DataSubscriberIdentifier.XAPI);
+                     else if (client.ConnectionProtocol == RP1210Params.ConnectionProtocol.CAN)
+                        protocolSubscriptions[RP1210Params.ConnectionProtocol.CAN] = DataSubscriptionState.Enabled;
                      break;
                   case RP1210Params.ConnectionProtocol.J1708:
                      UnsubscribeData(Std.Types.DataSubscriptionTypes.RawJ1708, Std.Types.DataSubscriberIdentifier.XAPI);
@@ -811,7 +830,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
          var newGuid = Guid.NewGuid();
 
          lock (canMessageRepostQueue)
-            canMessageRepostQueue.Add(newGuid, new GenericRepostObject(GetConnectionTime()) { Msg = new CAN.CANFrame(msg), Bus = busId, Client = null });
+            canMessageRepostQueue.Add(newGuid, new GenericRepostObject(GetConnectionTime()) { Msg = new CAN.CANFrame(msg) { BusId = busId }, Bus = busId, Client = null });
 
          repostController.Set();
          
@@ -1029,8 +1048,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
       }
 
       /// <summary>
-      /// Removes the client's CA only when sourceAddress is the one it holds, and returns 0xE3
-      /// otherwise. The client's own claim fields are left as they are.
+      /// Removes the client's CA (unless another client shares it) only when sourceAddress is the
+      /// one it holds, and returns 0xE3 otherwise. The client's own claim fields are left as they are.
       /// </summary>
       public Int16 ReleaseJ1939Address(Int16 clientId, byte sourceAddress)
       {
@@ -1044,7 +1063,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
             {
                if (client.J1939Config.SourceAddress == sourceAddress)
                {
-                  j1939Stack.RemoveControllerApplication(client.J1939Config.ControllerApplicationId);
+                  // The CA is removed only when no other client shares it.
+                  if (!clients.Any(x => x != client && x.ConnectionProtocol == RP1210Params.ConnectionProtocol.J1939 && x.J1939Config.ControllerApplicationId == client.J1939Config.ControllerApplicationId))
+                     j1939Stack.RemoveControllerApplication(client.J1939Config.ControllerApplicationId);
                   retVal = 0;
                }
                else
@@ -1401,7 +1422,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
             this.xapiConnection = xapiConnection;
 
             // Queues exist only in this mode. PopMessage and DumpBuffers do nothing otherwise.
-            if (this.receiveMode == RP1210Params.ReceiveMode.BufferedReadyIndirect)
+            if (this.receiveMode == RP1210Params.ReceiveMode.Poll)
             {
                j1939Messages = new Queue.FixedSizeQueue<J939Types.J1939Message>();
                j1939Messages.MaxSize = queueSize;
@@ -1427,17 +1448,17 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                   // New clients receive nothing until filters are set to pass or a filter is
                   // added.
                   J1939Config.FilterMode = ProtocolFilterMode.DenyAll;
-                  J1939Config.FilterPassMode = RP1210Params.ProtocolFilterType.Pass;
+                  J1939Config.FilterPassMode = RP1210Params.ProtocolFilterType.Inclusive;
                   break;
                case RP1210Params.ConnectionProtocol.CAN:
                   CANConfig = new CANConfigParameters(this.xapiConnection);
                   CANConfig.FilterMode = ProtocolFilterMode.DenyAll;
-                  CANConfig.FilterPassMode = RP1210Params.ProtocolFilterType.Pass;
+                  CANConfig.FilterPassMode = RP1210Params.ProtocolFilterType.Inclusive;
                   break;
                case RP1210Params.ConnectionProtocol.J1708:
                   J1708Config = new J1708ConfigParameters(this.xapiConnection);
                   J1708Config.FilterMode = ProtocolFilterMode.DenyAll;
-                  J1708Config.FilterPassMode = RP1210Params.ProtocolFilterType.Pass;
+                  J1708Config.FilterPassMode = RP1210Params.ProtocolFilterType.Inclusive;
                   break;
                default:
                   break;
@@ -1453,7 +1474,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
          {
             object retVal = null;
 
-            if (receiveMode == RP1210Params.ReceiveMode.BufferedReadyIndirect)
+            if (receiveMode == RP1210Params.ReceiveMode.Poll)
             {
                switch (ConnectionProtocol)
                {
@@ -1476,7 +1497,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
 
          public void DumpBuffers()
          {
-            if (receiveMode == RP1210Params.ReceiveMode.BufferedReadyIndirect)
+            if (receiveMode == RP1210Params.ReceiveMode.Poll)
             {
                switch (ConnectionProtocol)
                {
@@ -1524,10 +1545,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
 
                            switch (receiveMode)
                            {
-                              case RP1210Params.ReceiveMode.BufferedReadyIndirect:
+                              case RP1210Params.ReceiveMode.Poll:
                                  j1939Messages.Enqueue(msg);
                                  break;
-                              case RP1210Params.ReceiveMode.Callback:
+                              case RP1210Params.ReceiveMode.Event:
                                  try
                                  {
                                     callbackObject.ReceiveJ1939Message(msg, ClientId);
@@ -1549,7 +1570,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                            {
                               switch (J1939Config.FilterPassMode)
                               {
-                                 case RP1210Params.ProtocolFilterType.Pass:
+                                 case RP1210Params.ProtocolFilterType.Inclusive:
                                     {
                                        // Delivers once on the first filter whose enabled fields
                                        // all match. A filter with no enabled fields matches every
@@ -1585,10 +1606,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
 
                                              switch (receiveMode)
                                              {
-                                                case RP1210Params.ReceiveMode.BufferedReadyIndirect:
+                                                case RP1210Params.ReceiveMode.Poll:
                                                    j1939Messages.Enqueue(msg);
                                                    break;
-                                                case RP1210Params.ReceiveMode.Callback:
+                                                case RP1210Params.ReceiveMode.Event:
                                                    try
                                                    {
                                                       callbackObject.ReceiveJ1939Message(msg, ClientId);
@@ -1610,11 +1631,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                                        }
                                     }
                                     break;
-                                 case RP1210Params.ProtocolFilterType.Discard:
+                                 case RP1210Params.ProtocolFilterType.Exclusive:
                                     {
-                                       // Delivers once as soon as any filter does not match all of
-                                       // its enabled fields. An empty filter list delivers
-                                       // nothing.
+                                       // Delivers only if no filter matches all of its enabled fields,
+                                       // as for CAN and J1708.
+                                       bool hasDenyFilter = false;
                                        foreach (var filter in J1939Config.Filters)
                                        {
                                           bool filterTest = true;
@@ -1640,33 +1661,38 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                                              }
                                           }
 
-                                          if (filterTest == false)
+                                          if (filterTest)
                                           {
-                                             xapiConnection.Legacy.J1939.MessagesReceived++;
-
-                                             switch (receiveMode)
-                                             {
-                                                case RP1210Params.ReceiveMode.BufferedReadyIndirect:
-                                                   j1939Messages.Enqueue(msg);
-                                                   break;
-                                                case RP1210Params.ReceiveMode.Callback:
-                                                   try
-                                                   {
-                                                      callbackObject.ReceiveJ1939Message(msg, ClientId);
-                                                   }
-                                                   catch (System.ServiceModel.CommunicationObjectAbortedException)
-                                                   {
-                           remoteClientDisconnected = true;
-                                                   }
-                                                   catch (Exception)
-                                                   {
-                           remoteClientDisconnected = true;
-                                                   }
-                                                   break;
-                                                default:
-                                                   break;
-                                             }
+                                             hasDenyFilter = true;
                                              break;
+                                          }
+                                       }
+
+                                       if (hasDenyFilter == false)
+                                       {
+                                          xapiConnection.Legacy.J1939.MessagesReceived++;
+
+                                          switch (receiveMode)
+                                          {
+                                             case RP1210Params.ReceiveMode.Poll:
+                                                j1939Messages.Enqueue(msg);
+                                                break;
+                                             case RP1210Params.ReceiveMode.Event:
+                                                try
+                                                {
+                                                   callbackObject.ReceiveJ1939Message(msg, ClientId);
+                                                }
+                                                catch (System.ServiceModel.CommunicationObjectAbortedException)
+                                                {
+                           remoteClientDisconnected = true;
+                                                }
+                                                catch (Exception)
+                                                {
+                           remoteClientDisconnected = true;
+                                                }
+                                                break;
+                                             default:
+                                                break;
                                           }
                                        }
                                     }
@@ -1680,19 +1706,19 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                case RP1210Params.ConnectionProtocol.CAN:
                   {
                      var frame = obj as CAN.CANFrame;
-                     xapiConnection.Legacy.CAN.MessagesReceived++;
 
                      switch (CANConfig.FilterMode)
                      {
                         case ProtocolFilterMode.DenyAll:
                            break;
                         case ProtocolFilterMode.AllowAll:
+                           xapiConnection.Legacy.CAN.MessagesReceived++;
                            switch (receiveMode)
                            {
-                              case RP1210Params.ReceiveMode.BufferedReadyIndirect:
+                              case RP1210Params.ReceiveMode.Poll:
                                  canMessages.Enqueue(frame);
                                  break;
-                              case RP1210Params.ReceiveMode.Callback:
+                              case RP1210Params.ReceiveMode.Event:
                                  try
                                  {
                                     callbackObject.ReceiveCANMessage(frame, ClientId);
@@ -1713,7 +1739,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                         case ProtocolFilterMode.FilterActive:
                            switch (CANConfig.FilterPassMode)
                            {
-                              case RP1210Params.ProtocolFilterType.Pass:
+                              case RP1210Params.ProtocolFilterType.Inclusive:
                                  bool hasPassFilter = false;
                                  // Delivers if any filter matches the frame.
                                  foreach (var filter in CANConfig.Filters)
@@ -1730,10 +1756,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                                     xapiConnection.Legacy.CAN.MessagesReceived++;
                                     switch (receiveMode)
                                     {
-                                       case RP1210Params.ReceiveMode.BufferedReadyIndirect:
+                                       case RP1210Params.ReceiveMode.Poll:
                                           canMessages.Enqueue(frame);
                                           break;
-                                       case RP1210Params.ReceiveMode.Callback:
+                                       case RP1210Params.ReceiveMode.Event:
                                           try
                                           {
                                              callbackObject.ReceiveCANMessage(frame, ClientId);
@@ -1752,7 +1778,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                                     }
                                  }
                                  break;
-                              case RP1210Params.ProtocolFilterType.Discard:
+                              case RP1210Params.ProtocolFilterType.Exclusive:
                                  bool hasDenyFilter = false;
                                  // Delivers only if no filter matches the frame.
                                  foreach (var filter in CANConfig.Filters)
@@ -1769,10 +1795,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                                     xapiConnection.Legacy.CAN.MessagesReceived++;
                                     switch (receiveMode)
                                     {
-                                       case RP1210Params.ReceiveMode.BufferedReadyIndirect:
+                                       case RP1210Params.ReceiveMode.Poll:
                                           canMessages.Enqueue(frame);
                                           break;
-                                       case RP1210Params.ReceiveMode.Callback:
+                                       case RP1210Params.ReceiveMode.Event:
                                           try
                                           {
                                              callbackObject.ReceiveCANMessage(frame, ClientId);
@@ -1805,19 +1831,19 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                   if (obj is J708Types.J1708Message)
                   {
                      var msg = obj as J708Types.J1708Message;
-                     xapiConnection.Legacy.J1708.MessagesReceived++;
 
                      switch (J1708Config.FilterMode)
                      {
                         case ProtocolFilterMode.DenyAll:
                            break;
                         case ProtocolFilterMode.AllowAll:
+                           xapiConnection.Legacy.J1708.MessagesReceived++;
                            switch (receiveMode)
                            {
-                              case RP1210Params.ReceiveMode.BufferedReadyIndirect:
+                              case RP1210Params.ReceiveMode.Poll:
                                  j1708Messages.Enqueue(msg);
                                  break;
-                              case RP1210Params.ReceiveMode.Callback:
+                              case RP1210Params.ReceiveMode.Event:
                                  try
                                  {
                                     callbackObject.ReceiveJ1708Message(msg, ClientId);
@@ -1838,7 +1864,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                         case ProtocolFilterMode.FilterActive:
                            switch (J1708Config.FilterPassMode)
                            {
-                              case RP1210Params.ProtocolFilterType.Pass:
+                              case RP1210Params.ProtocolFilterType.Inclusive:
                                  bool hasPassFilter = false;
                                  foreach (var filter in J1708Config.Filters)
                                  {
@@ -1854,10 +1880,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                                     xapiConnection.Legacy.J1708.MessagesReceived++;
                                     switch (receiveMode)
                                     {
-                                       case RP1210Params.ReceiveMode.BufferedReadyIndirect:
+                                       case RP1210Params.ReceiveMode.Poll:
                                           j1708Messages.Enqueue(msg);
                                           break;
-                                       case RP1210Params.ReceiveMode.Callback:
+                                       case RP1210Params.ReceiveMode.Event:
                                           try
                                           {
                                              callbackObject.ReceiveJ1708Message(msg, ClientId);
@@ -1876,7 +1902,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                                     }
                                  }
                                  break;
-                              case RP1210Params.ProtocolFilterType.Discard:
+                              case RP1210Params.ProtocolFilterType.Exclusive:
                                  bool hasDenyFilter = false;
                                  foreach (var filter in J1708Config.Filters)
                                  {
@@ -1892,10 +1918,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                                     xapiConnection.Legacy.J1708.MessagesReceived++;
                                     switch (receiveMode)
                                     {
-                                       case RP1210Params.ReceiveMode.BufferedReadyIndirect:
+                                       case RP1210Params.ReceiveMode.Poll:
                                           j1708Messages.Enqueue(msg);
                                           break;
-                                       case RP1210Params.ReceiveMode.Callback:
+                                       case RP1210Params.ReceiveMode.Event:
                                           try
                                           {
                                              callbackObject.ReceiveJ1708Message(msg, ClientId);
@@ -1938,17 +1964,17 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                case RP1210Params.ConnectionProtocol.J1939:
                   J1939Config.Filters.Clear();
                   J1939Config.FilterMode = ProtocolFilterMode.AllowAll;
-                  J1939Config.FilterPassMode = RP1210Params.ProtocolFilterType.Pass;
+                  J1939Config.FilterPassMode = RP1210Params.ProtocolFilterType.Inclusive;
                   break;
                case RP1210Params.ConnectionProtocol.CAN:
                   CANConfig.Filters.Clear();
                   CANConfig.FilterMode = ProtocolFilterMode.AllowAll;
-                  CANConfig.FilterPassMode = RP1210Params.ProtocolFilterType.Pass;
+                  CANConfig.FilterPassMode = RP1210Params.ProtocolFilterType.Inclusive;
                   break;
                case RP1210Params.ConnectionProtocol.J1708:
                   J1708Config.Filters.Clear();
                   J1708Config.FilterMode = ProtocolFilterMode.AllowAll;
-                  J1708Config.FilterPassMode = RP1210Params.ProtocolFilterType.Pass;
+                  J1708Config.FilterPassMode = RP1210Params.ProtocolFilterType.Inclusive;
                   break;
                default:
                   break;

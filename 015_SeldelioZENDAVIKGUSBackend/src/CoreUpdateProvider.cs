@@ -1,8 +1,8 @@
 using Seldelio.ZENDAVIK.Common.Usb;
 using Seldelio.ZENDAVIK.DriverSuite.CLDProtocol;
 using Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers;
-using Seldelio.ZENDAVIK.Software.Secure.TargetSoftwarePackage;
-using Seldelio.ZENDAVIK.Software.Secure.TargetSoftwarePackage.UpdateSequence;
+using static Seldelio.ZENDAVIK.Software.Secure.TargetSoftwarePackage;
+using static Seldelio.ZENDAVIK.Software.Secure.TargetSoftwarePackage.UpdateSequence;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Collections;
 using Seldelio.ZENDAVIK.Support.Delegates;
@@ -107,7 +107,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
 
                 rawPacketBuffer = new FixedSizeQueue<RawDataPacket>();
 
-                usbCore = new UsbCommonCoreManaged(this.usbDeviceGuid, USB_IO_TIMEOUT_ms, USB_RAW_XFER_SIZE, UsbCommonCoreManaged.WriteMode.Async);
+                usbCore = new UsbCommonCoreManaged(this.usbDeviceGuid, USB_IO_TIMEOUT_ms, USB_RAW_XFER_SIZE, UsbCommonCoreManaged.WriteMode.Cache);
 
                 int init = -1;
                 int ct = 0;
@@ -277,19 +277,17 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                     NotifyProgress(100);
                     sequenceAction = SequencerAction.Continue;
                     break;
-                case SystemCommand.PipeOperationState.InProgress:
-                    sequenceAction = SequencerAction.Continue;
-                    break;
                 // On error the pipe is closed and Retry is recorded, which makes
                 // PerformInstruction return false for this step.
-                case SystemCommand.PipeOperationState.Error:
+                case SystemCommand.PipeOperationState.StartFailAlreadyRunning:
+                case SystemCommand.PipeOperationState.FailedToStart:
+                case SystemCommand.PipeOperationState.FailedShortOperation:
                     SystemCommand.ClosePipeTransfer();
                     sequenceAction = SequencerAction.Retry;
                     break;
             }
 
-            // The event is set for every state, InProgress included, so a pipe step can stop
-            // waiting before the data has finished.
+            // The event is set for every state, so the pipe step stops waiting on any outcome.
             updateSequencerSemaphore.Set();
         }
 
@@ -297,11 +295,9 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
         {
             InternalEventLog.AddEntry("Execute command completed", InternalEventLog.InternalEventLogEntry.EntryArea.TargetFlashProgramUtility, InternalEventLog.InternalEventLogEntry.EntryType.InformationCommunication);
             NotifyProgress(100);
-            // The event is set before subOperationFailed is written. A waiting thread can
-            // therefore read the result of the previous check instead of this one.
-            updateSequencerSemaphore.Set();
-
             subOperationFailed = (!ignoreCommandReturnCode) && (returnCode != commandExpectedReturnCode);
+            // Set only after the result is recorded, so the waiting step reads this check's result.
+            updateSequencerSemaphore.Set();
         }
 
         void FileTransferStateChanged(Guid id, bool success, FileTransferStates state)

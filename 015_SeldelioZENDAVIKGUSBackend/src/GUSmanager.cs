@@ -993,7 +993,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                 if (targetSoftwarePackage.LoadConfiguration())
                 {
                     if (targetSoftwarePackage.PackageSecurity ==
-                        TargetSoftwarePackage.PackageSecurityTypes.Secured)
+                        TargetSoftwarePackage.PackageSecurityTypes.PasswordProtected)
                     {
                         var bad = false;
                         // The callback gets the validator so it can check passwords itself. bad
@@ -1059,7 +1059,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                 var info = new StringBuilder();
                 info.Append(targetSoftwarePackage.GetPackageId());
                 info.Append(" ");
-                info.Append(targetSoftwarePackage.GetVersionString());
+                info.Append(targetSoftwarePackage.GetPackageVersionString());
 
                 return info.ToString();
             }
@@ -1125,7 +1125,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                     switch (pid)
                     {
                         case BLANK_UNIT_USB_PID:
-                            if (state == UsbDeviceManager.UsbDeviceState.Added)
+                            if (state == UsbDeviceManager.UsbDeviceState.Connected)
                             {
                                 deviceConnectionMode = DeviceConnectionMode.BlankDevice;
                                 bootModeSemaphore.Set();
@@ -1140,7 +1140,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                     switch (pid)
                     {
                         case BOOTSTRAP_UNIT_USB_PID:
-                            if (state == UsbDeviceManager.UsbDeviceState.Added)
+                            if (state == UsbDeviceManager.UsbDeviceState.Connected)
                             {
                                 deviceConnectionMode = DeviceConnectionMode.Bootstrapped;
                                 updateModeSemaphore.Set();
@@ -1149,7 +1149,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                             break;
 
                         case RUNTIME_USB_PID:
-                            if (state == UsbDeviceManager.UsbDeviceState.Added)
+                            if (state == UsbDeviceManager.UsbDeviceState.Connected)
                             {
                                 // The runtime unit can attach before the driver sees it. The run
                                 // mode event is set only when both agree, so the worker never goes

@@ -53,9 +53,8 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
 
         public void UpdateParent(ref byte[] arr, int offset)
         {
-            // Only the combined length is tested, so the offset is not checked against the end of
-            // the array; the caller must pass an index with 32 bytes after it.
-            if (arr.Length + offset >= 8 * 4 /* NUM_ELEMENTS*sizeof(uint)*/)
+            // The table is written only when 32 bytes remain after offset.
+            if (arr.Length - offset >= 8 * 4 /* NUM_ELEMENTS*sizeof(uint)*/)
             {
                 // Overwrites the table in place in the caller's buffer, so edits to fields such as
                 // DcdAddress reach the bytes that get sent.

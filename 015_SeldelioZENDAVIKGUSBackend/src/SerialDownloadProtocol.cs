@@ -292,7 +292,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                                                 // Remembered for the no-argument JumpTo.
                                                 jumpAddress = ivt.SelfAddr;
                                             }
-                                            else if (err == -19)
+                                            else if (err == -70)
                                             {
                                                 err = -70; // NOT_CONNECTED
                                             }

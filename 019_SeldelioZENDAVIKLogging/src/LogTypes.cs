@@ -58,6 +58,23 @@ namespace Seldelio.ZENDAVIK.Logging
             public CANLogRequestDataType Type;
             public RequestData Data;
 
+            /// <summary>
+            /// The buses whose CAN log is asked for; the second and third are optional.
+            /// </summary>
+            public TargetCANBus targetBus1;
+            public TargetCANBus? targetBus2;
+            public TargetCANBus? targetBus3;
+
+            /// <summary>
+            /// The sample rate; 0 asks for every record.
+            /// </summary>
+            public byte sampleRate;
+
+            /// <summary>
+            /// True to ask for the records as they are logged.
+            /// </summary>
+            public bool realtime;
+
             #endregion
         }
 

@@ -10,7 +10,6 @@ using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Types;
 using Seldelio.ZENDAVIK.WPF.Controls;
 using System.Timers;
-using Seldelio.ZENDAVIK.Support.Features;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility
 {
@@ -381,8 +380,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility
                 d.J1939Fields.ProcessSoftwareIdentification();
 
                 // Any value other than True, including an undecided one, counts as false.
-                this.IsModuleKnown = d.IsModuleKnown == ModuleIdentificationData.ModuleIdBoolType.True;
-                this.CanReprogram = d.CanReprogram == ModuleIdentificationData.ModuleIdBoolType.True;
+                this.IsModuleKnown = d.IsModuleKnown == ModuleIdentificationData.ModuleIdBoolType.Yes;
+                this.CanReprogram = d.CanReprogram == ModuleIdentificationData.ModuleIdBoolType.Yes;
                 this.MatchIndex = d.MatchIndex;
                 this.ModuleTitle = d.Title;
 

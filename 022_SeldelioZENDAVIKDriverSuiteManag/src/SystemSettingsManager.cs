@@ -38,16 +38,16 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility
         public Dictionary<int, string> J1939TPBAMInterPacketSpaceLookup { get => j1939TPBAMInterPacketSpaceLookup; }
 
         /// <summary>
-        /// Makes ApplyCurrentSkin act at most once per instance. Later calls do nothing even if
-        /// Settings.Theme has changed.
+        /// The theme ApplyCurrentSkin last applied, or null before the first call. ApplyCurrentSkin
+        /// acts only when Settings.Theme differs from it.
         /// </summary>
-        bool themeApplied;
+        VisualTheme? themeApplied;
 
         public SystemSettingsManager(XAPIClient x)
         {
             this.showUpdateBar = false;
             this.zendavikClient = x;
-            themeApplied = false;
+            themeApplied = null;
         }
 
         /// <summary>
@@ -64,10 +64,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility
 
         public void ApplyCurrentSkin()
         {
-            if(themeApplied == false)
+            if(themeApplied != this.Settings.Theme)
             {
                 (System.Windows.Application.Current as App).ChangeTheme(this.Settings.Theme);
-                themeApplied = true;
+                themeApplied = this.Settings.Theme;
             }
         }
 

@@ -9,30 +9,27 @@ using Seldelio.ZENDAVIK.Config;
 using Seldelio.ZENDAVIK.Common.Usb;
 using Seldelio.ZENDAVIK.DriverSuite.CLDProtocol;
 using Seldelio.ZENDAVIK.CAN.Types;
-using Seldelio.ZENDAVIK.CAN.Database;
 using Seldelio.ZENDAVIK.J1939.Types;
 using Seldelio.ZENDAVIK.Support.Types;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Collections;
 using Seldelio.ZENDAVIK.Support.Delegates;
-using Seldelio.ZENDAVIK.Support.Utils;
+using static Seldelio.ZENDAVIK.Support.Utils;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Server;
 using Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers;
 using System.IO;
-using Seldelio.ZENDAVIK.Support.Compression;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
 using System.Security.Cryptography.X509Certificates;
-using Seldelio.ZENDAVIK.Support.Security;
+using static Seldelio.ZENDAVIK.Support.Security;
 using System.Diagnostics.Eventing.Reader;
 using Seldelio.ZENDAVIK.ModuleIdentification;
 using Seldelio.ZENDAVIK.J1708.Types;
-using Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers.Licensing;
 using static Seldelio.ZENDAVIK.DriverSuite.XAPI.Common.XAPICommon;
 using System.Text;
 using Seldelio.ZENDAVIK.TCPIP.Discovery;
-using Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
+using static Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
 using EventLog = Seldelio.ZENDAVIK.Logging.LogTypes.EventLog;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
@@ -504,7 +501,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                 targetConnected = false;
                 externalConnectionMode = TargetConnectionMode.Usb;
             }
-            secureMessageHandler.CloseSession(SecureMessaging.CloseSessionReason.RemoteDisconnect);
+            secureMessageHandler.CloseSession(SecureMessaging.CloseSessionReason.NetworkHostDisconnect);
             userManager.ClearInfo();
             targetInfo.Empty();
             isDLAEnabled = false;
@@ -939,7 +936,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
 
         private ConnectionModeChangeResult ChangeConnectionMode(TargetConnectionMode mode, NetworkClientProfile config)
         {
-            var result = ConnectionModeChangeResult.OperationFailed;
+            var result = ConnectionModeChangeResult.Failed;
             switch(mode)
             {
                 case TargetConnectionMode.Usb:
@@ -958,7 +955,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     if(externalConnectionMode == TargetConnectionMode.Usb && targetConnected)
                     {
                         //Reject the mode change request. We are connected.
-                        result = ConnectionModeChangeResult.OperationAutoRejected;
+                        result = ConnectionModeChangeResult.FailedUsbAlreadyConnected;
                     }
                     //We are in the correct state to allow mode change. Attempt to connect the network client.
                     else if(networkClient.Init(config.TargetIPAddress, config.TargetCommsPort))
@@ -978,12 +975,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     else
                     {
                         externalConnectionMode = TargetConnectionMode.Usb;
-                        result = ConnectionModeChangeResult.OperationFailed;
+                        result = ConnectionModeChangeResult.Failed;
                     }                    
                     break;
                 default:
                     externalConnectionMode = TargetConnectionMode.Usb;
-                    result = ConnectionModeChangeResult.ModeUnsupported;
+                    result = ConnectionModeChangeResult.FailedInvalidMode;
                     break;
             }
             return result;
@@ -1088,7 +1085,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                 // The out UID from StartTransferFromStream becomes the key linking the completion
                 // event back to the remote client's uid. A duplicate UID would throw on Add.
                 var thisTransferUid = Guid.Empty;
-                FileTransfer.StartTransferFromStream(data.Data, false, data.Path, out thisTransferUid, (int)SystemProgramming.FLASH_MOD_PAYLOAD_SIZE_BYTES);
+                FileTransfer.StartTransferFromStream(data.Data, false, Linux.GetFileName(data.Path), Linux.GetDirectoryName(data.Path), out thisTransferUid, (int)SystemProgramming.FLASH_MOD_PAYLOAD_SIZE_BYTES);
                 // The watcher entry is never removed here, so every completion event for this
                 // transfer id notifies the remote client.
                 fileTransferCompletionWatchers.Add(thisTransferUid, uid);
@@ -1134,7 +1131,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                 var cfg = new TargetConfiguration();
                 // Clients are notified only when the XML parses. On a failed parse, clients
                 // receive nothing.
-                if(cfg.FromXml(data) == BRIROTIXOperationOutcome.Success)
+                if(cfg.FromXml(data) == 0)
                 {
                     // Clients get the remote directory of the configuration as its root, so
                     // relative remote paths inside it can be resolved.
@@ -1276,7 +1273,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                                 featureSumamry = new SummaryData();
 
                                 /*Force a disconnected state in case the OS didn't trigger USB unplug PnP event.*/
-                                UsbDeviceNotificationHandler(UsbDeviceManager.UsbDeviceState.Disconnected, 0x14EC, 0x0656);
+                                UsbDeviceNotificationHandler(UsbDeviceManager.UsbDeviceState.NotConnected, 0x14EC, 0x0656);
 
                             }
                         }
@@ -1345,7 +1342,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
         private int InitUsb()
         {
             readBuffer = new byte[USB_RAW_XFER_SIZE];
-            usbCore = new UsbCommonCoreManaged(USBConfig.BRIROTIX_GUID, USB_IO_TIMEOUT_ms, USB_RAW_XFER_SIZE);
+            usbCore = new UsbCommonCoreManaged(USBConfig.BRIROTIX_GUID, USB_IO_TIMEOUT_ms, USB_RAW_XFER_SIZE, UsbCommonCoreManaged.WriteMode.Immediate);
 
             usbInitSemaphore = new ManualResetEvent(false);
 
@@ -1595,7 +1592,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     {
                         if (externalConnectionMode == TargetConnectionMode.Network)
                         {
-                            secureMessageHandler.CloseSession(SecureMessaging.CloseSessionReason.InterfaceReset);
+                            secureMessageHandler.CloseSession(SecureMessaging.CloseSessionReason.ModeSwitchToNetwork);
                             userManager.ClearInfo();
                             targetInfo.Empty();
                             networkClient.Shutdown();
@@ -1624,7 +1621,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                         }
                         else
                         {
-                            secureMessageHandler.CloseSession(SecureMessaging.CloseSessionReason.HardwareDisconnect);
+                            secureMessageHandler.CloseSession(SecureMessaging.CloseSessionReason.USBConnectionClosed);
                             userManager.ClearInfo();
                             targetInfo.Empty();
                             isDLAEnabled = false;
@@ -1697,7 +1694,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
         /// <param name="connected"></param>
         public void PushUsbNotification(UInt32 vid, UInt32 pid, bool connected)
         {
-            UsbDeviceNotificationHandler(connected ? UsbDeviceManager.UsbDeviceState.Connected : UsbDeviceManager.UsbDeviceState.Disconnected, vid, pid);
+            UsbDeviceNotificationHandler(connected ? UsbDeviceManager.UsbDeviceState.Connected : UsbDeviceManager.UsbDeviceState.NotConnected, vid, pid);
         }
 
         /// <summary>
@@ -1812,7 +1809,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     //Check for configuration update timeout expiry.
                     if (targetConfigUpdateInProgress && globalTime.ElapsedMilliseconds >= targetConfigUpdateLastStatusTime + TARGET_CONFIG_UPDATE_TIMEOUT_ms)
                     {
-                        NotifyConfigTransferState(ConfigurationTransferState.Abort, "Configuration update timed out", 100);
+                        NotifyConfigTransferState(ConfigurationTransferState.TimedOut, "Configuration update timed out", 100);
                         targetConfigUpdateInProgress = false;
                     }
 
@@ -1850,28 +1847,28 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     //Begin the transfer process.
                     targetConfigUpdateInProgress = true;
                     targetConfigUpdateLastStatusTime = globalTime.ElapsedMilliseconds;
-                    NotifyConfigTransferState(ConfigurationTransferState.Summary, "Flattening configuration", 10);
+                    NotifyConfigTransferState(ConfigurationTransferState.FlatteningConfiguration, "Flattening configuration", 10);
                     // targetConfigStream must be generated before the update request. The target's
-                    // StagingTransfer reply then streams it out from
+                    // ApprovedTransfer reply then streams it out from
                     // ConfigurationUpdateStatusListener.
                     config.GenerateTargetConfigurationFile(out targetConfigStream);
                     // On a template mismatch the in-progress flag stays set. The sweeper then
-                    // reports an Abort 8000 ms later and clears it.
+                    // reports TimedOut 8000 ms later and clears it.
                     if(config.TemplateVersionCorrect)
                         SystemConfiguration.RequestConfigurationUpdate(username);
                     else
                     {
-                        NotifyConfigTransferState(ConfigurationTransferState.ProtocolMismatch, "Invalid template version. " + config.TemplateVersionDetail, 100);
+                        NotifyConfigTransferState(ConfigurationTransferState.InvalidTemplateVersion, "Invalid template version. " + config.TemplateVersionDetail, 100);
                     }
                 }
                 else
                 {
-                    NotifyConfigTransferState(ConfigurationTransferState.TargetNotConnected, "Hardware not connected", 100);
+                    NotifyConfigTransferState(ConfigurationTransferState.HardwareNotConnected, "Hardware not connected", 100);
                 }
             }
             else
             {
-                NotifyConfigTransferState(ConfigurationTransferState.UpdateBlocked, "Update already in progress", 100);
+                NotifyConfigTransferState(ConfigurationTransferState.UpdateAlreadyInProgress, "Update already in progress", 100);
             }
         }
         /// <summary>
@@ -1903,7 +1900,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             //Invoke the configuration update state machine when the core-file transfer completes.
             if (id == configFileTransferId)
             {
-                NotifyConfigTransferState(ConfigurationTransferState.TargetTransferComplete, "File transferred to target", 40);
+                NotifyConfigTransferState(ConfigurationTransferState.FileTransferred, "File transferred to target", 40);
                 SystemConfiguration.SignalFileTransferCompleted();                
             }
             //Invoke the external listener(s).
@@ -1931,19 +1928,19 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
         {
             //Setup default locals.
             string stateDescr = "Unknown state";
-            // A state with no case keeps TransferFailure, "Unknown state" and 0 progress. It is
+            // A state with no case keeps Failed, "Unknown state" and 0 progress. It is
             // still forwarded to clients.
-            ConfigurationTransferState transferState = ConfigurationTransferState.TransferFailure;
+            ConfigurationTransferState transferState = ConfigurationTransferState.Failed;
             int progress = 0;
 
             //Move through state machine and notify accordingly.
             switch (state)
             {
                 #region Host configuration update request (starts the actual postprocessor and device-side-sync state).
-                case ConfigurationUpdateState.StagingTransfer:
-                    NotifyConfigTransferState(ConfigurationTransferState.TargetTransferStaging, remotePath, 20);
+                case ConfigurationUpdateState.ApprovedTransfer:
+                    NotifyConfigTransferState(ConfigurationTransferState.ConfigurationPath, remotePath, 20);
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.TargetTransferInProgress;
+                    transferState = ConfigurationTransferState.StartingFileTransfer;
                     progress = 20;
                     // The flattened stream produced in DelayedTargetConfigUpdate is sent here. The
                     // UID is stored in configFileTransferId so the completion event can be routed
@@ -1952,71 +1949,63 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     break;
                 #endregion
                 #region Target postprocessing status update (2).
-                case ConfigurationUpdateState.Postprocessing:
+                case ConfigurationUpdateState.Processing:
                     //phaseData will be the postprocessor (PHP) return value, if non-zero this indicates it failed.
 
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.Postprocessing;
+                    transferState = ConfigurationTransferState.ProcessingOnTarget;
                     progress = 60;
                     break;
-                case ConfigurationUpdateState.UpdaterBegin:
+                case ConfigurationUpdateState.GeneratingRoutingConfig:
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.DataRedistribution;
+                    transferState = ConfigurationTransferState.TransferringToRouter;
                     progress = 70;
                     break;
-                case ConfigurationUpdateState.UpdaterPressImg:
+                case ConfigurationUpdateState.GeneratingRoutingConfigAct:
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.DataRedistribution;
-                    // UpdaterPressImg maps the target's 0..100 phase into the 70..100 band. For
+                    transferState = ConfigurationTransferState.TransferringToRouter;
+                    // GeneratingRoutingConfigAct maps the target's 0..100 phase into the 70..100 band. For
                     // example, a phaseData of 50 gives 70 + 15 = 85.
                     progress = 70 + (int)((Convert.ToDouble(phaseData) / 100.0) * 30.0);
                     break;
-                case ConfigurationUpdateState.UpdaterSuccess:
+                case ConfigurationUpdateState.UpdatedNoBuild:
+                case ConfigurationUpdateState.UpdatedWithBuild:
+                case ConfigurationUpdateState.UpdatedWithBuildRequest:
+                case ConfigurationUpdateState.RebootPendingUpdated:
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.Success;
+                    transferState = ConfigurationTransferState.Complete;
                     progress = 100;
                     targetConfigUpdateInProgress = false;
                     break;
                 #endregion
                 #region Update Failures.
-                case ConfigurationUpdateState.UpdaterFailPK:
+                case ConfigurationUpdateState.UpdateInProgress:
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.DataRedistribution;
-                    progress = 100;
-                    break;
-                case ConfigurationUpdateState.FailFTPTimedOut:
-                    stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.Success;
+                    transferState = ConfigurationTransferState.UpdateAlreadyInProgress;
                     progress = 100;
                     targetConfigUpdateInProgress = false;
                     break;
-                case ConfigurationUpdateState.TimedOut:
+                case ConfigurationUpdateState.Rejected:
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.Success;
+                    transferState = ConfigurationTransferState.Failed;
                     progress = 100;
                     targetConfigUpdateInProgress = false;
                     break;
-                case ConfigurationUpdateState.UpdateFailBadKey:
+                case ConfigurationUpdateState.UpdateFailed:
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.TransferFailure;
-                    progress = 100;
-                    targetConfigUpdateInProgress = false;
-                    break;
-                case ConfigurationUpdateState.RemoteFailed:
-                    stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.TransferFailure;
+                    transferState = ConfigurationTransferState.Failed;
                     progress = 100;
                     targetConfigUpdateInProgress = false;
                     break;
                 #endregion
                 #region Informational.
-                case ConfigurationUpdateState.TargetConfiguring:
+                case ConfigurationUpdateState.Negotiating:
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
                     break;
                 #endregion
-                case ConfigurationUpdateState.UpdateFailVerify:
+                case ConfigurationUpdateState.InvalidTemplate:
                     stateDescr = SystemProgramming.ConfigTransferStateLookup[state];
-                    transferState = ConfigurationTransferState.ChecksumFailure;
+                    transferState = ConfigurationTransferState.Failed;
                     progress = 100;
                     targetConfigUpdateInProgress = false;
                     break;
@@ -2112,7 +2101,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             {
                 case DataSubscriptionTypes.Heartbeat:
                     break;
-                case DataSubscriptionTypes.CAN:
+                case DataSubscriptionTypes.RawCAN:
                     // The Start command goes out only when a new id is added. A repeat subscribe
                     // by the same id sends nothing. This list has no lock.
                     if (!dataSubscribersCAN.Contains(id))
@@ -2123,7 +2112,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                         //This is needed to handle CAN data that the core might have buffered whilst the agent was unconnected.
                         SendMessageToDevice(new CLDMessage()
                         {
-                            Command = (byte)CLDSign.CAN,
+                            Command = (byte)CLDRootCommands.Commands.CANMessaging,
                             Data = new List<byte>(),
                             ChildMessages = new List<CLDMessage>()
                             {
@@ -2150,7 +2139,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             {
                 case DataSubscriptionTypes.Heartbeat:
                     break;
-                case DataSubscriptionTypes.CAN:
+                case DataSubscriptionTypes.RawCAN:
                     if (dataSubscribersCAN.Contains(id))
                     {
                         dataSubscribersCAN.Remove(id);
@@ -2171,7 +2160,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                         targetInfo.SerialNumber = item.Value;
                         coreInfoTracker.State[CoreSystemInfoType.SerialNumber] = true;
                         break;
-                    case SystemInfoType.VersionInfo:
+                    case SystemInfoType.SystemVersion:
                         //Break into parts.
                         var verParts = item.Value.Split(',');
                         // Version info is used only when it has exactly two comma-separated parts:
@@ -2215,11 +2204,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                             targetInfo.IsConfigurationRuntimeModified = false;
                         }                        
                         break;
-                    case SystemInfoType.VariantPartNumber:
+                    case SystemInfoType.ConfigurationFinalVariant:
                         targetInfo.Variant = item.Value;
                         coreInfoTracker.State[CoreSystemInfoType.ProductIdData] = true;
                         break;
-                    case SystemInfoType.ElapsedOperatingSeconds:
+                    case SystemInfoType.ElapsedTargetOperatingTime:
                         // Elapsed seconds must parse as an unsigned integer. A bad value throws
                         // out of this handler and drops the rest of the batch.
                         var secs = Convert.ToUInt64(item.Value);
@@ -2292,7 +2281,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             //This is needed to handle CAN data that the core might have buffered whilst the agent was unconnected.
             SendMessageToDevice(new CLDMessage()
             {
-                Command = (byte)CLDSign.CAN,
+                Command = (byte)CLDRootCommands.Commands.CANMessaging,
                 Data = new List<byte>(),
                 ChildMessages = new List<CLDMessage>()
                             {
@@ -2311,9 +2300,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
         /// <param name="message"></param>
         private void HandleCLDMessage(CLDMessage message)
         {
-            switch ((CLDSign)message.Command)
+            switch ((CLDRootCommands.Commands)message.Command)
             {
-                case CLDSign.CAN:
+                case CLDRootCommands.Commands.CANMessaging:
                     // CAN decoding blocks here while SelectedCANBusChanged is swapping the bus
                     // filter. This stops the handler reading a half-built filter set. Because the
                     // event stays unset until Init sets it, CAN frames that arrive earlier would
@@ -2323,25 +2312,25 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     // including a set replaced by SelectedCANBusChanged.
                     CANMessaging.Handler(message.Data, ref topLevelCANBusFilter);
                     break;
-                case CLDSign.FileTransfer:
+                case CLDRootCommands.Commands.FileTransfer:
                     FileTransfer.Handler(message.Data);
                     break;
-                case CLDSign.SystemProgramming:
+                case CLDRootCommands.Commands.SystemProgramming:
                     SystemProgramming.Handler(message.Data);
                     break;
-                case CLDSign.SystemInteraction:
+                case CLDRootCommands.Commands.SystemInteraction:
                     SystemInteraction.Handler(message.Data);
                     break;
-                case CLDSign.SystemConfiguration:
+                case CLDRootCommands.Commands.SystemConfiguration:
                     SystemConfiguration.Handler(message.Data);
                     break;               
-                case CLDSign.Logging:
+                case CLDRootCommands.Commands.Logging:
                     Logging.Handler(message.Data);
                     break;
-                case CLDSign.J1708:
+                case CLDRootCommands.Commands.J1708Messaging:
                     J1708Messaging.Handler(message.Data);
                     break;
-                case CLDSign.Security:
+                case CLDRootCommands.Commands.SecureMessaging:
                     try
                     {
                         secureMessageHandler.HandleIncoming(message.Data);
@@ -2458,13 +2447,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     case SystemProgramming.ReprogrammingState.Starting:
                         changeMessage = "Starting...";
                         break;
-                    case SystemProgramming.ReprogrammingState.TransferInProgress:
+                    case SystemProgramming.ReprogrammingState.TransferPreloader:
                         changeMessage = "Transferring pre-loader";
                         break;
-                    case SystemProgramming.ReprogrammingState.EraseInProgress:
+                    case SystemProgramming.ReprogrammingState.EraseFlash:
                         changeMessage = "Erasing flash";
                         break;
-                    case SystemProgramming.ReprogrammingState.ModuleInProgress:
+                    case SystemProgramming.ReprogrammingState.TransferApp:
                         changeMessage = "Transferring application";
                         break;
                     case SystemProgramming.ReprogrammingState.Complete:
@@ -2474,12 +2463,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                         // seconds. For example, 2500 becomes 2.5.
                         remainSeconds = ((Convert.ToDouble(phaseData)) / 1000);
                         break;
-                    case SystemProgramming.ReprogrammingState.Fail:
+                    case SystemProgramming.ReprogrammingState.Failed:
                         changeMessage = "Failed!";
                         rops = ReprogrammingOperationState.Failed;
                         errorCode = (int)phaseData;
                         break;
-                    case SystemProgramming.ReprogrammingState.AuthenticationFailed:
+                    case SystemProgramming.ReprogrammingState.FailedBadAuth:
                         changeMessage = "Failed - Bad Authentication";
                         rops = ReprogrammingOperationState.Failed;
                         break;
@@ -2489,7 +2478,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             //Notify clients.
             if (targetConfigUpdateInProgress)
             {
-                ConfigurationUpdateStatusListener(ConfigurationUpdateState.UpdaterPressImg, string.Empty, percentageComplete);
+                ConfigurationUpdateStatusListener(ConfigurationUpdateState.GeneratingRoutingConfigAct, string.Empty, percentageComplete);
             }
             if (ReprogrammingStateChanged != null)
             {
@@ -2512,7 +2501,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
         /// <param name="fileSize"></param>
         public void TestCoproReprog(long fileSize)
         {
-            SystemProgramming.StartReprogramming(SystemProgramming.ReprogrammingTarget.Coprocessor, fileSize);
+            SystemProgramming.StartReprogramming(SystemProgramming.ReprogrammingTarget.Copro, fileSize);
         }
         #endregion
         #endregion
@@ -2592,7 +2581,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                             // One raw packet can hold several CLD messages, or none. Each message
                             // is dispatched in order on this thread, so every protocol handler
                             // runs on a single consumer thread.
-                            var messages = cldProcessor.CLDGetComponents(packet.RawData, packet.RawDataLen);
+                            var messages = cldProcessor.CLDGetComponents(packet.RawData, packet.RawDataLen, true, false, true);
                             //Only if we find something new do we execute the packet decoder.
                             foreach (var msg in messages)
                             {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using Seldelio.ZENDAVIK.DriverSuite.CLDProtocol;
 using System.Threading;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
 using Seldelio.ZENDAVIK.Support;
 
 
@@ -38,7 +38,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
         /// These three values describe the retrieval in progress; LogRetrieveStart sets the type
         /// and count and resets numLogsSent, and RequestLogsChunk advances numLogsSent.
         /// </summary>
-        private static CoreLogType expectedIncomingLogType = CoreLogType.LOG_TYPE_FAULT;
+        private static CoreLogType expectedIncomingLogType = CoreLogType.Fault;
         private static int expectedIncomingLogCount = 0;
         private static int numLogsSent = 0;
 
@@ -155,9 +155,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
             listToSend.Add((byte)type);
 
             //If requesting CAN log we need to append Target bus and sample rate as well.
-            if (type == CoreLogType.LOG_TYPE_CAN)
+            if (type == CoreLogType.CANByRealTime)
             {
-                byte targetBus = 0, sampleRate = 0;
+                int targetBus = 0;
                 //Some error checking
                 if (CANLogReqData == null)
                     return;
@@ -166,18 +166,18 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                 if (CANLogReqData.targetBus2 == null || CANLogReqData.targetBus3 == null)
                     return;
                 Utils.TargetCANBusToBusNum(CANLogReqData.targetBus1, out targetBus);
-                listToSend.Add(targetBus);
-                Utils.TargetCANBusToBusNum(CANLogReqData.targetBus2, out targetBus);
-                listToSend.Add(targetBus);
-                Utils.TargetCANBusToBusNum(CANLogReqData.targetBus3, out targetBus);
-                listToSend.Add(targetBus);
+                listToSend.Add((byte)targetBus);
+                Utils.TargetCANBusToBusNum(CANLogReqData.targetBus2.Value, out targetBus);
+                listToSend.Add((byte)targetBus);
+                Utils.TargetCANBusToBusNum(CANLogReqData.targetBus3.Value, out targetBus);
+                listToSend.Add((byte)targetBus);
 
                 listToSend.Add(CANLogReqData.sampleRate);
 
                 // The type test is always true inside this block, so the flag is 1 exactly when
                 // the sample rate is nonzero. For example, sampleRate 10 gives the bytes 10 then
                 // 1.
-                bool requestSample = (type == CoreLogType.LOG_TYPE_CAN && CANLogReqData.sampleRate != 0);
+                bool requestSample = (type == CoreLogType.CANByRealTime && CANLogReqData.sampleRate != 0);
                 listToSend.Add(requestSample ? (byte)1 : (byte)0);
 
                 bool realTime = CANLogReqData.realtime;
@@ -455,7 +455,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
         public static void NotifyCANLogSet()
         {
             if (EventLogReceived != null)
-                EventLogReceived(CoreLogType.LOG_TYPE_CAN, new EventLog());
+                EventLogReceived(CoreLogType.CANByRealTime, new EventLog());
         }
 
         public static string GetCANSummaryPath()
@@ -561,7 +561,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                     {
                                         // Event layout: V1 is 4+1+1+1+8+8+40+4+content bytes; V2
                                         // adds an 8-byte elapsed timestamp after the relative one.
-                                        case CoreLogType.LOG_TYPE_EVENT:
+                                        case CoreLogType.System:
                                             //Severity, Facility, Timestamp, RelativeTimestamp, ElapsedTimestamp, username,
                                             //Command Length, and command content
                                             newEvent.Severity = ((LogSeverity)frameData[pos++]);
@@ -592,7 +592,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                             break;
                                         // Fault layout: V1 is 4+1+4+1+10+2+8+8+1+1+4 = 44 bytes;
                                         // V2 adds 8 bytes for 52.
-                                        case CoreLogType.LOG_TYPE_FAULT:
+                                        case CoreLogType.Fault:
                                             //LogType, Spn, Fmi, Code, OccurranceCount, SystemTimestamp, RelativeTimestamp,
                                             //SourceBus, SourceAddress, EngineHours
                                             newEvent.Fault.SPN = frameData.GetRange(pos, 4).LittleArrayToPrimitive(typeof(uint));
@@ -666,6 +666,21 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                         receivedLogFilePath.Set();
                     }
                     break;
+                    case (ushort)ProtocolCommands.LogInfo:
+                    {
+                        // Log type, info type, then the log count and the first log number as
+                        // little-endian uint32s.
+                        if (cldCommand.Length >= 10 && LogInfoReceived != null)
+                        {
+                            LogInfoData data = new LogInfoData
+                            {
+                                LogCount = cldCommand.Data.GetRange(2, 4).LittleArrayToPrimitive(typeof(uint)),
+                                FirstLogNumber = cldCommand.Data.GetRange(6, 4).LittleArrayToPrimitive(typeof(uint))
+                            };
+                            LogInfoReceived((CoreLogType)cldCommand.Data[0], (LogInfoType)cldCommand.Data[1], data);
+                        }
+                        break;
+                    }
                     case (ushort)ProtocolCommands.GenerateCanLogSummaryResponse:
                     {
                         // Byte 0 is 0 for failure and 1 for success; an empty payload throws here.

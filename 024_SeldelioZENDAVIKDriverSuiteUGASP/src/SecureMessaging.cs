@@ -159,7 +159,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
 
         ECDiffieHellmanPublicKey peerKey;
         byte[] receivedPeerKey;
-        ECDiffieHellmanCng ecdh;
+        /// <summary>
+        /// Declared as the base class so that this type loads where the CNG implementation is
+        /// missing (Mono); the session then cannot start there.
+        /// </summary>
+        ECDiffieHellman ecdh;
         byte[] receivedPeerAuthTokenPlain;
         byte[] receivedPeerAuthTokenSigned;
 
@@ -193,9 +197,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                         Cleanup(CleanupReason.StartSession);
                         System.Threading.Thread.Sleep(100);
 
-                        this.ecdh = new System.Security.Cryptography.ECDiffieHellmanCng(256);
-                        this.ecdh.KeyDerivationFunction = System.Security.Cryptography.ECDiffieHellmanKeyDerivationFunction.Hash;
-                        this.ecdh.HashAlgorithm = System.Security.Cryptography.CngAlgorithm.Sha256;
+                        var cng = new System.Security.Cryptography.ECDiffieHellmanCng(256);
+                        cng.KeyDerivationFunction = System.Security.Cryptography.ECDiffieHellmanKeyDerivationFunction.Hash;
+                        cng.HashAlgorithm = System.Security.Cryptography.CngAlgorithm.Sha256;
+                        this.ecdh = cng;
 
                         if (firstSessionAfterHardwareConnect)
                         {

@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Seldelio.ZENDAVIK.DriverSuite.CLDProtocol;
 using Seldelio.ZENDAVIK.Support;
-using UGASCommon;
+using static Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers.UGASCommon;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
 {
@@ -380,9 +380,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
 
                 CLDMessage wrapper = new CLDMessage()
                 {
-                    Command = (ushort)CLDGeneralCommands.CHANNEL_DATA
+                    Command = (ushort)CLDRootCommands.Commands.SystemCommand
                 };
-                // Every protocol command travels as the child of a CHANNEL_DATA wrapper message.
+                // Every protocol command travels as the child of a SystemCommand root message.
                 wrapper.AddChild(changeDirCMD);
                 status = SendMessage(wrapper);
                 startTime = (long)globalTime.ElapsedMilliseconds;
@@ -410,7 +410,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
 
                 CLDMessage wrapper = new CLDMessage()
                 {
-                    Command = (ushort)CLDGeneralCommands.CHANNEL_DATA
+                    Command = (ushort)CLDRootCommands.Commands.SystemCommand
                 };
                 wrapper.AddChild(executeCommand);
                 status = SendMessage(wrapper);
@@ -459,7 +459,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
             };
             CLDMessage wrapper = new CLDMessage()
             {
-                Command = (ushort)CLDGeneralCommands.CHANNEL_DATA
+                Command = (ushort)CLDRootCommands.Commands.SystemCommand
             };
             wrapper.AddChild(m);
             return SendMessage(wrapper);
@@ -477,7 +477,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
             };
             CLDMessage wrapper = new CLDMessage()
             {
-                Command = (ushort)CLDGeneralCommands.CHANNEL_DATA               
+                Command = (ushort)CLDRootCommands.Commands.SystemCommand               
             };
             wrapper.AddChild(m);
             return SendMessage(wrapper);
@@ -521,7 +521,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
 
                     CLDMessage wrapper = new CLDMessage()
                     {
-                        Command = (ushort)CLDGeneralCommands.CHANNEL_DATA
+                        Command = (ushort)CLDRootCommands.Commands.SystemCommand
                     };
                     wrapper.AddChild(startPipe);
                     status = SendMessage(wrapper);
@@ -578,7 +578,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                 };
                                 CLDMessage wrapper = new CLDMessage()
                                 {
-                                    Command = (ushort)CLDGeneralCommands.CHANNEL_DATA
+                                    Command = (ushort)CLDRootCommands.Commands.SystemCommand
                                 };
                                 wrapper.AddChild(writePipeData);
                                 // The event is cleared before the send, so an ack for this frame
@@ -645,7 +645,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                             };
                             CLDMessage wrapper = new CLDMessage()
                             {
-                                Command = (ushort)CLDGeneralCommands.CHANNEL_DATA
+                                Command = (ushort)CLDRootCommands.Commands.SystemCommand
                             };
                             wrapper.AddChild(ACK);
                             SendMessage(wrapper);
@@ -720,7 +720,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                             };
                             CLDMessage wrapper = new CLDMessage()
                             {
-                                Command = (ushort)CLDGeneralCommands.CHANNEL_DATA
+                                Command = (ushort)CLDRootCommands.Commands.SystemCommand
                             };
                             wrapper.AddChild(ACK);
                             SendMessage(wrapper);

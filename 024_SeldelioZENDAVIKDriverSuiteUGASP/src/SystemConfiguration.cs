@@ -197,7 +197,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
             };
             outer = new CLDMessage()
             {
-                Command = (ushort)CLD1708MonitorProtocolCommands.UgasCommand,
+                Command = (ushort)CLDRootCommands.Commands.SystemConfiguration,
             };
             outer.AddChild(inner);
 
@@ -220,7 +220,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
 
             CLDMessage outer = new CLDMessage()
             {
-                Command = (ushort)CLD1708MonitorProtocolCommands.UgasCommand,
+                Command = (ushort)CLDRootCommands.Commands.SystemConfiguration,
             };
             outer.AddChild(inner);
 
@@ -243,7 +243,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
 
             CLDMessage outer = new CLDMessage()
             {
-                Command = (ushort)CLD1708MonitorProtocolCommands.UgasCommand,
+                Command = (ushort)CLDRootCommands.Commands.SystemConfiguration,
             };
             outer.AddChild(inner);
 
@@ -275,7 +275,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
             inner.Data.AddRange(ByteStuffing.PrimitiveToLittleArray(phaseData));
             outer = new CLDMessage()
             {
-                Command = (ushort)CLD1708MonitorProtocolCommands.UgasCommand
+                Command = (ushort)CLDRootCommands.Commands.SystemConfiguration
             };
             outer.AddChild(inner);
             return SendMessage(outer);
@@ -311,7 +311,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                             };
                             outer = new CLDMessage()
                             {
-                                Command = (ushort)CLD1708MonitorProtocolCommands.UgasCommand
+                                Command = (ushort)CLDRootCommands.Commands.SystemConfiguration
                             };
                             outer.AddChild(inner);
                             SendMessage(outer);
@@ -333,38 +333,38 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                     break;
 
                                 case UpdateOperationState.CompleteNoRouterUpdateNeeded:
-                                    status = ConfigurationUpdateState.CompleteNoRouterUpdateNeeded;
+                                    status = ConfigurationUpdateState.UpdatedNoBuild;
                                     break;
 
                                 case UpdateOperationState.CompleteRouterUpdateRequired:
-                                    status = ConfigurationUpdateState.CompleteRouterUpdateRequired;
+                                    status = ConfigurationUpdateState.UpdatedWithBuildRequest;
                                     break;
 
                                 case UpdateOperationState.CompleteRouterUpdated:
-                                    status = ConfigurationUpdateState.CompleteRouterUpdated;
+                                    status = ConfigurationUpdateState.UpdatedWithBuild;
                                     break;
 
                                 case UpdateOperationState.Failed:
-                                    status = ConfigurationUpdateState.Failed;
+                                    status = ConfigurationUpdateState.UpdateFailed;
                                     break;
 
                                 case UpdateOperationState.BuildingRoutingTable:
-                                    status = ConfigurationUpdateState.BuildingRoutingTable;
+                                    status = ConfigurationUpdateState.GeneratingRoutingConfig;
                                     break;
 
                                 case UpdateOperationState.TransferringToRouter:
-                                    status = ConfigurationUpdateState.TransferringToRouter;
+                                    status = ConfigurationUpdateState.GeneratingRoutingConfigAct;
                                     break;
 
                                 case UpdateOperationState.CompleteDeferred:
-                                    status = ConfigurationUpdateState.CompleteDeferred;
+                                    status = ConfigurationUpdateState.RebootPendingUpdated;
                                     break;
 
                                 case UpdateOperationState.FailedAlreadyInProgress:
-                                    status = ConfigurationUpdateState.FailedAlreadyInProgress;
+                                    status = ConfigurationUpdateState.UpdateInProgress;
                                     break;
                             }
-                            ConfigurationUpdateStatus?.Invoke(status, string.Empty, 0);
+                            ConfigurationUpdateStatus?.Invoke(status, string.Empty, arg);
                         }
                         break;
 
@@ -379,7 +379,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                             switch ((UpdateStartMode)message.Data[0])
                             {
                                 case UpdateStartMode.Starting:
-                                    status = ConfigurationUpdateState.TransferringFile;
+                                    status = ConfigurationUpdateState.ApprovedTransfer;
                                     if (message.Length > 1)
                                     {
                                         text = Encoding.ASCII.GetString(message.Data.GetRange(1, message.Data.Count - 1).ToArray()).TrimEnd('\0');
@@ -387,11 +387,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                     break;
 
                                 case UpdateStartMode.FailedAlreadyInProgress:
-                                    status = ConfigurationUpdateState.FailedAlreadyInProgress;
+                                    status = ConfigurationUpdateState.UpdateInProgress;
                                     break;
 
                                 default:
-                                    status = ConfigurationUpdateState.FailedUnknown;
+                                    status = ConfigurationUpdateState.Rejected;
                                     break;
                             }
                             ConfigurationUpdateStatus?.Invoke(status, text, 0);

@@ -680,9 +680,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                 }
                             }
                             // The data must split into exactly five NUL-terminated items. Bytes
-                            // after the last NUL are discarded. The items map in order to
-                            // bootloader, application, hardware variant, and protocol major and
-                            // minor.
+                            // after the last NUL are discarded. The items map in order to the
+                            // configuration file's name, label and timestamp, and its version
+                            // as major.minor.
                             if(dataItems.Count == 5)
                             {
                                 var hwMajorVersion = Encoding.ASCII.GetString(dataItems[0].ToArray());
@@ -692,10 +692,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                 var swMinorVersion = Encoding.ASCII.GetString(dataItems[4].ToArray());
                                 if (SystemInfoUpdatedFunction != null)
                                     SystemInfoUpdatedFunction(new Dictionary<SystemInfoType, string>()
-                                        { { SystemInfoType.BootloaderVersion, hwMajorVersion },
-                                            { SystemInfoType.ApplicationVersion, hwMinorVersion },
-                                            { SystemInfoType.HardwareVariant, hwVariant },
-                                            { SystemInfoType.ProtocolVersion, swMajorVersion + "." + swMinorVersion } });
+                                        { { SystemInfoType.ConfigurationFileName, hwMajorVersion },
+                                            { SystemInfoType.ConfigurationFileLabel, hwMinorVersion },
+                                            { SystemInfoType.ConfigurationFileTimestamp, hwVariant },
+                                            { SystemInfoType.ConfigurationFileVersion, swMajorVersion + "." + swMinorVersion } });
                             }
                         }
                         catch
@@ -924,10 +924,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                             // State bytes of 4 or above are reported as AbsentOrInvalid.
                             if (message.Data[0] < 4)
                                 st = (ProductLicenceState)message.Data[0];
-                            // The timestamp is the remaining 36 bytes as raw ASCII, with no
-                            // trimming.
-                            string timestamp = Encoding.ASCII.GetString(message.Data.GetRange(1, 36).ToArray());
-                            ProductLicenceStateReceived?.Invoke(st, timestamp);
+                            // The licence UID is the remaining 36 bytes (GUID text) as raw
+                            // ASCII, with no trimming.
+                            string uid = Encoding.ASCII.GetString(message.Data.GetRange(1, 36).ToArray());
+                            ProductLicenceStateReceived?.Invoke(st, uid);
                         }
                         break;
 

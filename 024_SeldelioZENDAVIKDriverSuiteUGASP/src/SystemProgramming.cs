@@ -16,6 +16,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers {
         public delegate void ReprogrammingStateDelegate(ReprogrammingState state, int percentageComplete, uint phaseData, bool timedOut);
         public static event ReprogrammingStateDelegate ReprogrammingUpdates;
 
+        /// <summary>
+        /// The largest payload of one data chunk to the target, so that a chunk with its headers
+        /// fits one 16 KiB USB transfer.
+        /// </summary>
+        public const uint FLASH_MOD_PAYLOAD_SIZE_BYTES = 16300;
+
         public enum ReprogrammingState {
             Starting = 0,
             TransferPreloader,

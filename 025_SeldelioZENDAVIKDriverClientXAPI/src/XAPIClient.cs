@@ -6,7 +6,8 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using Seldelio.ZENDAVIK.Support.Delegates;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
+using EventLog = Seldelio.ZENDAVIK.Logging.LogTypes.EventLog;
 using Seldelio.ZENDAVIK.Config;
 using System.Linq;
 using Seldelio.ZENDAVIK.Support.Types;
@@ -121,6 +122,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
 
             //Start the task manager.
             TaskManager();
+            Sweeper();
             // The channel is created here but not yet used. Connect() must be called to obtain
             // connectionId and start the keep-alive loop. File transfer calls send connectionId
             // and depend on that.
@@ -227,7 +229,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                         List<Guid> trash = new List<Guid>();
                         foreach (var xfer in this.partialFileTransfers)
                         {
-                            if (this.globalTime.ElapsedMilliseconds + 6000 > xfer.Value.LastActivity)
+                            if (this.globalTime.ElapsedMilliseconds > xfer.Value.LastActivity + 6000)
                             {
                                 //This transfer has expired.
                                 trash.Add(xfer.Key);
@@ -414,11 +416,11 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
             {
                 if (!this.partialFileTransfers.ContainsKey(uid))
                 {
-                    this.partialFileTransfers.Add(uid, new FileTransferData());
+                    this.partialFileTransfers.Add(uid, new FileTransferData() { LastActivity = this.globalTime.ElapsedMilliseconds });
                 }
                 else
                 {
-                    this.partialFileTransfers[uid] = new FileTransferData();
+                    this.partialFileTransfers[uid] = new FileTransferData() { LastActivity = this.globalTime.ElapsedMilliseconds };
                 }
             }
         }
@@ -456,6 +458,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                 if (this.partialFileTransfers.ContainsKey(uid))
                 {
                     this.partialFileTransfers[uid].Data.Write(data, 0, data.Length);
+                    this.partialFileTransfers[uid].LastActivity = this.globalTime.ElapsedMilliseconds;
                 }
             }
         }
@@ -622,7 +625,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
             catch { /* This is by design */}
 
             // On failure this reports USB. Callers cannot tell a failed call from a real USB mode.
-            return TargetConnectionMode.USB;
+            return TargetConnectionMode.Usb;
         }
 
         /// <summary>
@@ -655,7 +658,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
             }
             catch { /* This is by design */}
 
-            return ConnectionModeChangeResult.FailedUnspecified;
+            return ConnectionModeChangeResult.Failed;
         }
 
         public void ChangeConnectionModeBegin(TargetConnectionMode mode, NetworkClientProfile tcpipSettings)
@@ -707,11 +710,11 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                             if (!this.isFaulted)
                             {
                                 // Listeners see target disconnected, the config transfer ended as
-                                // ContactLost at 100 %, and hardware disconnected, in that order,
+                                // Failed at 100 %, and hardware disconnected, in that order,
                                 // before DriverConnectionSevered.
                                 NotifyTargetConnectionStateChanged(false, new TargetInfo());
                                 //NOTIFY ALL CONFIG TRANSFER STATES AS BEING CANCELLED.
-                                NotifyConfigTransferState(ConfigurationTransferState.ContactLost, "Connection to driver was lost.", 100);
+                                NotifyConfigTransferState(ConfigurationTransferState.Failed, "Connection to driver was lost.", 100);
                                 NotifyHardwareState(false);
                                 this.isFaulted = true;
                                 DriverConnectionSevered?.Invoke();
@@ -979,8 +982,8 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
             }
             catch { /* This is by design */}
 
-            // Uninitialized doubles as the failure value.
-            return DriverOperatingMode.Uninitialized;
+            // Unknown doubles as the failure value.
+            return DriverOperatingMode.Unknown;
         }
 
         public List<CANBusMetric> GetCANBusMetrics()

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using Seldelio.ZENDAVIK.Config;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
 using Seldelio.ZENDAVIK.Support.Types;
 using Seldelio.ZENDAVIK.TCPIP.Discovery;
-using XAPICommon=XAPI.compat.XAPICommon;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Common
 {

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using Seldelio.ZENDAVIK.Config;
 using Seldelio.ZENDAVIK.DriverSuite.CLDProtocol;
 using Seldelio.ZENDAVIK.FeatureLicensing.Common;
-using Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
 using Seldelio.ZENDAVIK.ModuleIdentification;
 using Seldelio.ZENDAVIK.Support.SystemSecurity;
 using Seldelio.ZENDAVIK.Support.Types;
 using Seldelio.ZENDAVIK.TCPIP.Discovery;
-using XAPICommon = XAPI.compat.XAPICommon;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Common
 {

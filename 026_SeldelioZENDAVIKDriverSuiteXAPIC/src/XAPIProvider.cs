@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using Seldelio.ZENDAVIK.CAN.Types;
-using Seldelio.ZENDAVIK.DriverSuite.XAPI.Msg.Server;
 using Seldelio.ZENDAVIK.FeatureLicensing.Common;
 using Seldelio.ZENDAVIK.DriverSuite.RP1210.Shared;
 using Seldelio.ZENDAVIK.J1939.Types;
 using Seldelio.ZENDAVIK.J1708.Types;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
 using Seldelio.ZENDAVIK.ModuleIdentification;
 using Seldelio.ZENDAVIK.Support.Delegates;
 using Seldelio.ZENDAVIK.Support.Types;

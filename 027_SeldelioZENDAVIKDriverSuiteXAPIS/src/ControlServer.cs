@@ -43,6 +43,27 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
         }
 
         // Connection Interface.
+        /// <summary>
+        /// Registers the caller, taking its callback channel for the target connection
+        /// notifications. Returns the id the caller disconnects with.
+        /// </summary>
+        public Guid Connect()
+        {
+            IXAPIServiceContractControlCallback callback = OperationContext.Current.GetCallbackChannel<IXAPIServiceContractControlCallback>();
+            Connection c = new Connection()
+            {
+                Id = Guid.NewGuid(),
+                NotifyHardwareConnectedStateChanged = callback.NotifyTargetConnectionStateChanged
+            };
+
+            lock (connectionTable)
+            {
+                connectionTable.Add(c.Id, c);
+            }
+
+            return c.Id;
+        }
+
         public void Disconnect(Guid id)
         {
             // Concurrent calls share this table, so removal takes the same lock as the

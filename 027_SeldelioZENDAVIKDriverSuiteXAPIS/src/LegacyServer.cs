@@ -89,7 +89,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
                 connectionInfoTable.Add(clientId, ci);
                 // Set after insertion, so the stored entry carries the key it is filed under.
                 connectionInfoTable[clientId].Legacy.ClientId = clientId;
-                connectionInfoTable[clientId].ConnectionType = XAPIConnectionType.RP1210;
+                connectionInfoTable[clientId].ConnectionType = XAPIConnectionType.Legacy;
             }
 
             // Subscribers always get a copy of the table, never the live collection.
@@ -141,6 +141,34 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
         public Boolean TestConnection()
         {
             return true;
+        }
+
+        /// <summary>
+        /// Registers the caller as an RP1210 client of the server, taking its callback channel for
+        /// the messages it receives. Returns the client id, or the server's error code.
+        /// </summary>
+        public Int16 RP1210ClientConnect(RP1210Parameters.ConnectionProtocol protocol, int queueSize, RP1210Parameters.ReceiveMode receiveMode, XAPIConnectionInfo xapiConnectionInfo)
+        {
+            IXAPIServiceContractLegacyCallback callback = OperationContext.Current.GetCallbackChannel<IXAPIServiceContractLegacyCallback>();
+            xapiConnectionInfo.Legacy.Protocol = protocol;
+            xapiConnectionInfo.SetSelectedCANBusChanged(SelectedCANBusChanged);
+
+            Int16 clientId = rp1210Server.AddClient(xapiConnectionInfo, queueSize, receiveMode, new RP1210Server.CallbackObject()
+            {
+                ReceiveCANMessage = callback.ReceiveCANMessage,
+                ReceiveJ1939Message = callback.ReceiveJ1939Message,
+                ReceiveJ1708Message = callback.ReceiveJ1708Message
+            });
+
+            if (clientId >= 0 && clientId < 128)
+            {
+                lock (connectionInfoTable)
+                {
+                    AddConnection(clientId, xapiConnectionInfo);
+                }
+            }
+
+            return clientId;
         }
 
         public Int16 RP1210ClientDisconnect(Int16 clientId)

@@ -8,19 +8,19 @@ using System.Diagnostics;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using Seldelio.ZENDAVIK.Config;
 using Seldelio.ZENDAVIK.Support.Types;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
 using Seldelio.ZENDAVIK.ModuleIdentification;
 using System.IO;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.TCPIP.Discovery;
 
 using Seldelio.ZENDAVIK.FeatureLicensing.Common;
-using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common.VariantFeature;
+using static Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
 using static Seldelio.ZENDAVIK.DriverSuite.XAPI.Common.XAPIDelegates;
-using static Seldelio.ZENDAVIK.Support.Delegates;
+using Seldelio.ZENDAVIK.Support.Delegates;
 using static Seldelio.ZENDAVIK.DriverSuite.XAPI.Common.XAPICommon;
-using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common.Serialized;
 using EventLog = Seldelio.ZENDAVIK.Logging.LogTypes.EventLog;
+using PendingModuleProgrammingOperationsReceivedDelegate = Seldelio.ZENDAVIK.Support.Delegates.PendingModuleProgrammingOperationsReceivedDelegate;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 	/// <summary>
@@ -95,6 +95,15 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 				queuedOutgoingFileTransfers = new Dictionary<Guid, FileTransferData>();
 				shutdown = false;
 				sweeperCancellationSource = new CancellationTokenSource();
+				Sweeper();
+			}
+
+			/// <summary>
+			/// Stops the sweeper of a client that has gone.
+			/// </summary>
+			public void Stop() {
+				shutdown = true;
+				sweeperCancellationSource.Cancel();
 			}
 
 			/// <summary>
@@ -107,7 +116,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 
 			/// <summary>
 			/// Background loop that checks the queued uploads every 2000 ms against the global
-			/// clock and drops the ones that match its age test, all under the queue lock.
+			/// clock and drops the ones idle for more than 6000 ms, all under the queue lock.
 			/// </summary>
 			private void Sweeper() {
 				Task.Factory.StartNew(new Action(() => {
@@ -118,7 +127,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 						long time = GetTime();
 						List<Guid> pop = new List<Guid>();
 						foreach (KeyValuePair<Guid, FileTransferData> kvp in queuedOutgoingFileTransfers) {
-							if (time + 6000 > kvp.Value.LastActivity) {
+							if (time > kvp.Value.LastActivity + 6000) {
 								pop.Add(kvp.Key);
 							}
 						}
@@ -132,7 +141,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 
 					Thread.Sleep(2000);
 				}
-			}), sweeperCancellationSource.Token);
+			}), sweeperCancellationSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
 			}
 
@@ -418,7 +427,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 					try {
 						// IsInterestedIn is called without a null check. If a client left it
 						// unset, the exception lands in the catch and that client is removed.
-						if (c.IsInterestedIn(XAPIInterestedIn.MODULE_DATA)) {
+						if (c.IsInterestedIn(XAPIInterestedIn.PendingModuleProgrammingOperations)) {
 							if (c.PendingModuleProgrammingOperationsReceived != null) {
 								c.PendingModuleProgrammingOperationsReceived(pending);
 							}
@@ -439,7 +448,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 				List<Guid> markedForRemove = new List<Guid>();
 				foreach (NativeConnection c in connectionTable.Values) {
 					try {
-						if (c.IsInterestedIn(XAPIInterestedIn.MODULE_DATA)) {
+						if (c.IsInterestedIn(XAPIInterestedIn.PendingModuleProgrammingOperations)) {
 							if (c.MissingSystemModuleSummaryDataReceived != null) {
 								c.MissingSystemModuleSummaryDataReceived(missing);
 							}
@@ -465,13 +474,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 					List<Guid> markedForRemove = new List<Guid>();
 					foreach (NativeConnection c in connectionTable.Values) {
 						try {
-							if (c.IsInterestedIn(XAPIInterestedIn.EVENTLOG)) {
+							if (c.IsInterestedIn(XAPIInterestedIn.Logs)) {
 
 								c.EventLogReceivedBegin(type);
 								
 								// CAN logs are sent as one chunk, so the client gets begin, one
 								// chunk and complete.
-								if(type == CoreLogType.CAN) {
+								if(type == CoreLogType.CANByRealTime) {
 									//send en bloc, do not send chunked
 									c.EventLogReceivedChunk(type, new EventLog() { Log = ev.Log, Remaining = ev.Remaining });
 								}
@@ -599,8 +608,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 		}
 
 		/// <summary>
-		/// The flag rejects overlapping mode changes with WAIT. It is reset only after the provider
-		/// call returns.
+		/// The flag rejects overlapping mode changes with FailedConnectionAlreadyChanging. It is
+		/// reset only after the provider call returns.
 		/// </summary>
 		public ConnectionModeChangeResult ChangeConnectionMode(TargetConnectionMode mode, NetworkClientProfile tcpipSettings) {
 			if (!connectionModeChanging) {
@@ -609,7 +618,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 				connectionModeChanging = false;
 				return result;
 			}
-			return ConnectionModeChangeResult.WAIT;
+			return ConnectionModeChangeResult.FailedConnectionAlreadyChanging;
 		}
 
 		/// <summary>
@@ -937,9 +946,54 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 		public void Disconnect(Guid id) {
 			lock (connectionTable) {
 				if (connectionTable.ContainsKey(id)) {
+					connectionTable[id].Stop();
 					connectionTable.Remove(id);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Registers the caller, taking its callback channel for every notification. Returns the
+		/// id the caller passes with its file transfers and when it disconnects.
+		/// </summary>
+		public Guid Connect() {
+			IXAPIServiceContractNativeCallback callback = OperationContext.Current.GetCallbackChannel<IXAPIServiceContractNativeCallback>();
+			NativeConnection c = new NativeConnection() {
+				Id = Guid.NewGuid(),
+				BasicConnectionStateCallback = callback.NotifyHardwareState,
+				NotifyConfigTransferStateCallback = callback.NotifyConfigTransferState,
+				NotifyTargetConfigurationReceived = callback.NotifyActiveConfigurationReceived,
+				NotifyXAPIConnectionInfoChanged = callback.NotifyXAPIConnectionsChanged,
+				NotifyHardwareConnectedStateChanged = callback.NotifyTargetConnectionStateChanged,
+				NotifyReprogrammingOperationStateChanged = callback.NotifyReprogrammingOperationStateChanged,
+				NotifyUSBConnectionInfoChanged = callback.NotifyUSBConnectionInfoChanged,
+				NotifyProductIdDataChanged = callback.NotifyProductIdDataChanged,
+				EventLogReceivedBegin = callback.EventLogsReceivedBeginProvider,
+				EventLogReceivedComplete = callback.EventLogsReceivedCompleteProvider,
+				EventLogReceivedChunk = callback.EventLogsReceivedChunkProvider,
+				LogInfoReceived = callback.LogInfoReceivedProvider,
+				ModuleIdentificationDataReceived = callback.ModuleIdentificationReceivedProvider,
+				IncomingFileReceived = callback.IncomingFileReceivedProvider,
+				IncomingFileReceivedBegin = callback.IncomingFileReceivedBeginProvider,
+				IncomingFileReceivedComplete = callback.IncomingFileReceivedCompleteProvider,
+				IncomingFileReceivedDataChunk = callback.IncomingFileReceivedDataChunkProvider,
+				FileTransferComplete = callback.FileTransferCompleteProvider,
+				ModuleOperationStateChanged = callback.ModuleOperationStateChangedProvider,
+				IsInterestedIn = callback.IsInterestedIn,
+				PendingModuleProgrammingOperationsReceived = callback.PendingModuleProgrammingOperationsReceivedProvider,
+				SecureSessionStateChanged = callback.SecureSessionStateChangedProvider,
+				UserLoginStateChanged = callback.UserLoginStateChangedProvider,
+				MissingSystemModuleSummaryDataReceived = callback.MissingModuleSummaryDataReceivedProvider,
+				ProductLicenceSummaryReceived = callback.ProductLicenceSummaryReceivedProvider,
+				ProductLicenceInstallationResultReceived = callback.ProductLicenceInstallationResultReceivedProvider,
+				FeatureStateSummaryChanged = callback.FeatureStateSummaryChangedProvider
+			};
+
+			lock (connectionTable) {
+				connectionTable.Add(c.Id, c);
+			}
+
+			return c.Id;
 		}
 
 		public bool IsHardwareConnected() {

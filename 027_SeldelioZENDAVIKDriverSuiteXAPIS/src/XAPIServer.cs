@@ -7,10 +7,8 @@ using Seldelio.ZENDAVIK.DriverSuite.RP1210.Server;
 using Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using Seldelio.ZENDAVIK.J1708.Types;
-using Seldelio.ZENDAVIK.Support.Interfaces;
 using Seldelio.ZENDAVIK.Support.Types;
 using System.Diagnostics;
-using Seldelio.ZENDAVIK.DriverSuite.ProvisionalTabSupport.Common;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
 {
@@ -174,8 +172,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
         {
             // lastConnectedState is static, so the edge check is shared by every XAPIServer
             // instance in the process. Only a real change of state reaches the RP1210 server, and
-            // only when DLA is enabled. The native clients are told on every call, repeats
-            // included.
+            // only when DLA is enabled. The native and control clients are told on every call,
+            // repeats included.
             if (lastConnectedState != connected)
             {
                 // The state is recorded even when DLA is disabled. If DLA is enabled later, a
@@ -185,6 +183,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
                     rp1210Server.NotifyTargetConnectionStateChanged(connected);
             }
             nativeServer.NotifyTargetConnectionStateChanged(connected, targetInfo);
+            controlServer.NotifyTargetConnectionStateChanged(connected, targetInfo);
         }
 
         /// <summary>
@@ -224,11 +223,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
         public void Shutdown()
         {
             // The RP1210 server stops first so that no bus traffic reaches legacy clients while
-            // the hosts close. The control host is never closed here; only its server is shut
-            // down.
+            // the hosts close.
             rp1210Server.Shutdown();
             nativeServiceHost.Close();
             legacyServiceHost.Close();
+            controlServiceHost.Close();
             nativeServer.Shutdown();
             controlServer.Shutdown();
         }
@@ -302,8 +301,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
                     }
                 }
                 // Only Legacy connections are actually terminated. A uniform list of another type
-                // other than None still returns true, even though nothing is done.
-                if (ret && current != XAPIConnectionType.None)
+                // still returns true, even though nothing is done.
+                if (ret)
                 {
                     if (current == XAPIConnectionType.Legacy)
                     {

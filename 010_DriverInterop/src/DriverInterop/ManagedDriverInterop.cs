@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using Seldelio.ZENDAVIK.CAN.Types;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using Seldelio.ZENDAVIK.DriverSuite.RP1210.Shared;
-using Seldelio.ZENDAVIK.J1708.Types.J1708Types;
+using static Seldelio.ZENDAVIK.J1708.Types.J1708Types;
 using Seldelio.ZENDAVIK.J1939.Types;        
 
 namespace DriverInterop
@@ -39,6 +39,8 @@ namespace DriverInterop
         private Stopwatch globalTimer;
 
         private bool connectionAborted;
+        private NetNamedPipeBinding binding;
+        private EndpointAddress endpoint;
 
         private Dictionary<short, string> errorCodeLookup;
 
@@ -112,6 +114,20 @@ namespace DriverInterop
         }//end func
 
 
+        /// <summary>
+        /// Emulates a reconnection after an abort: the aborted channel cannot be used again, so a
+        /// new one is made, and TestConnection pings the driver on it.
+        /// </summary>
+        private void ResetAbortedConnection()
+        {
+            if (connectionAborted)
+            {
+                xapiChannel = DuplexChannelFactory<IXAPIServiceContractLegacy>.CreateChannel(this, binding, endpoint);
+                interopConnected = false;
+                connectionAborted = false;
+            }
+        }//end func
+
         #endregion
         
         #region - Constructors -
@@ -136,11 +152,11 @@ namespace DriverInterop
             keepAliveThread = null;
 
             //  Binding instantiation for pipe connection
-            NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+            binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
             binding.TransferMode = TransferMode.Buffered;
 
             //  Endpoint instantiation
-            EndpointAddress endpoint = new EndpointAddress("net.pipe://localhost/seldelio/vsg/xapiserver/legacy");
+            endpoint = new EndpointAddress(XAPIAddress.RP1210);
 
             //  Channel instantiation for callbacks
             xapiChannel = DuplexChannelFactory<IXAPIServiceContractLegacy>.CreateChannel(this, binding, endpoint);
@@ -206,7 +222,7 @@ namespace DriverInterop
 
         /// <summary>
         /// Returns 0 when connected, 128 when the driver answers false or cannot be reached, and
-        /// 142 after an abort. Once interopConnected is true the driver is not pinged again here;
+        /// 142 after an abort, until RP1210ClientConnect reconnects. Once interopConnected is true the driver is not pinged again here;
         /// the keep-alive loop takes over that check.
         /// </summary>
         public short TestConnection()
@@ -341,16 +357,17 @@ namespace DriverInterop
         {
             //  Variables
             //----------------------------------------------------------------------
+            ResetAbortedConnection();
             short nReturn = TestConnection();
             RP1210Parameters.ConnectionProtocol protocol;
 
 
             //  Code
             //----------------------------------------------------------------------
-            if (this.keepAliveThread == null)
+            if ((this.keepAliveThread == null) || !this.keepAliveThread.IsAlive)
             {
-                // The keep-alive thread is started once per instance, on the first connect
-                // attempt, even if that attempt fails.
+                // The keep-alive thread is started on the first connect attempt, even if that
+                // attempt fails, and again after an abort ended it.
                 this.runKeepAlive = true;
                 ThreadStart callBack = this.KeepAlive;
                 keepAliveThread = new Thread(callBack);                
@@ -387,7 +404,7 @@ namespace DriverInterop
                                 protocol = RP1210Parameters.ConnectionProtocol.J1708;
                             else
                             {
-                                protocol = RP1210Parameters.ConnectionProtocol.UNKNOWN;
+                                protocol = RP1210Parameters.ConnectionProtocol.None;
                                 nReturn = 136;
                             }
 
@@ -451,17 +468,15 @@ namespace DriverInterop
                                     //  Attempt to establish a new connection and client instance
                                     nReturn = this.xapiChannel.RP1210ClientConnect(protocol,
                                                                                    lRcvBufferSize,
-                                                                                   RP1210Parameters.ReceiveMode.DIRECT,
+                                                                                   RP1210Parameters.ReceiveMode.Event,
                                                                                    connectionInfo);
 
                                     // The driver returns a client id below 128 on success. The id
                                     // must be recorded in both clientLookup and clientManager,
                                     // because reads require both.
-                                    if (nReturn < 128)
+                                    if ((nReturn >= 0) && (nReturn < 128))
                                     {
                                         clientLookup.ModifyMemberProtocol(nReturn, protocol);
-                                        //  Emulate a reconnection by clearing the connection aborted flag
-                                        connectionAborted = false;
                                         this.clientManager.AddClient(nReturn, protocol);
                                     }
                                 }//end if
@@ -513,7 +528,7 @@ namespace DriverInterop
                 obj = this.clientManager.GetClient(nClientID);
 
                 // Wakes any reader blocked on this client. Its WaitOne returns, and the Dequeue on
-                // the empty queue then throws and is reported as an aborted connection.
+                // the empty queue then gives null, so the read returns 0.
                 if (obj != null)
                 {
                     obj.CANReceiveQueueEvent.Set();
@@ -565,7 +580,7 @@ namespace DriverInterop
                         {
                             switch (clientLookup.GetProtocol(nClientID))
                             {
-                                case RP1210Parameters.ConnectionProtocol.UNKNOWN:
+                                case RP1210Parameters.ConnectionProtocol.None:
                                     {
                                         nReturn = -129;
 
@@ -821,12 +836,12 @@ namespace DriverInterop
                                                 {
                                                     bool bShortEchoedState = clientLookup.IsEchoEnabled(nClientID);
                                                     
-                                                    // In SHORT mode this code appends msg.Checksum to
+                                                    // In Raw mode this code appends msg.Checksum to
                                                     // the output itself. In any other mode frames
                                                     // failing TestChecksum are consumed and reported as
                                                     // 0 bytes read.
                                                     bool bRP1210DriverCalculatingChecksum 
-                                                        = (clientLookup.J1708MessageMode(nClientID) == RP1210Parameters.J1708Mode.SHORT);
+                                                        = (clientLookup.J1708MessageMode(nClientID) == RP1210Parameters.J1708Mode.Raw);
 
                                                     //  If the driver is not adding the checksum, skip messages with an invalid checksum
                                                     if (!bRP1210DriverCalculatingChecksum && !msg.TestChecksum())
@@ -922,13 +937,13 @@ namespace DriverInterop
                         
                     }//end if
                     else
-                        nReturn = -133;                    
+                        nReturn = -601;                    
                 }//end if
 
             }
             catch (Exception e)
             {
-                nReturn = ProcessRuntimeException(e);
+                nReturn = (short)(-ProcessRuntimeException(e));
             }//end catch
 
             return nReturn;

@@ -198,6 +198,8 @@ namespace Seldelio.ZENDAVIK.Secure {
                             }
                         }
                     }
+                    // Disposing the streams above closed ms, so the caller gets a readable copy.
+                    cipherStream = new MemoryStream(cipherStream.ToArray());
                 }
             }
         }

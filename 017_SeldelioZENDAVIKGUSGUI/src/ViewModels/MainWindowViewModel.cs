@@ -633,7 +633,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                 // state colour.
                 switch (deviceConnectionMode)
                 {
-                    case GUSManager.DeviceConnectionMode.Update:
+                    case GUSManager.DeviceConnectionMode.Bootstrapped:
                         return Application.Current.TryFindResource(new ComponentResourceKey { ResourceId = "SeldelioDarkBlue" }) as Brush;
                     default:
                         return Application.Current.TryFindResource(new ComponentResourceKey { ResourceId = "SeldelioWhite" }) as Brush;
@@ -649,9 +649,9 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                 // null, so a missing theme resource leaves the brush unset instead of throwing.
                 switch (deviceConnectionMode)
                 {
-                    case GUSManager.DeviceConnectionMode.Boot:
+                    case GUSManager.DeviceConnectionMode.BlankDevice:
                         return Application.Current.TryFindResource(new ComponentResourceKey { ResourceId = "SeldelioBlueInfo" }) as Brush;
-                    case GUSManager.DeviceConnectionMode.Update:
+                    case GUSManager.DeviceConnectionMode.Bootstrapped:
                         return Application.Current.TryFindResource(new ComponentResourceKey { ResourceId = "SeldelioYellowCaution" }) as Brush;
                     case GUSManager.DeviceConnectionMode.Connected:
                         return Application.Current.TryFindResource(new ComponentResourceKey { ResourceId = "SeldelioGreenOkay" }) as Brush;
@@ -698,9 +698,9 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                 // Friendly, short string to show connection mode.
                 switch (deviceConnectionMode)
                 {
-                    case GUSManager.DeviceConnectionMode.Boot:
+                    case GUSManager.DeviceConnectionMode.BlankDevice:
                         return "BOOT MODE";
-                    case GUSManager.DeviceConnectionMode.Update:
+                    case GUSManager.DeviceConnectionMode.Bootstrapped:
                         return "UPDATE";
                     case GUSManager.DeviceConnectionMode.Connected:
                         return "CONNECTED";
@@ -922,13 +922,13 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                             {
                                 SetLoadingOverlay(false);
                                 ShowPackageOpenFailure("Combined software and configuration files are not supported in this build.",
-                                        GUSManager.PackageOpenFailureReason.UnknownFailure);
+                                        GUSManager.PackageOpenFailureReason.GeneralFailure);
                                 return;
                             }
                             default:
                                 SetLoadingOverlay(false);
                                 ShowPackageOpenFailure("The file extension of the supplied package could not be understood.",
-                                        GUSManager.PackageOpenFailureReason.UnknownFailure);
+                                        GUSManager.PackageOpenFailureReason.GeneralFailure);
                                 return;
                         }
 
@@ -1033,8 +1033,8 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
 
                     break;
                 }
-                case GUSManager.DeviceConnectionMode.Update:
-                case GUSManager.DeviceConnectionMode.Boot:
+                case GUSManager.DeviceConnectionMode.Bootstrapped:
+                case GUSManager.DeviceConnectionMode.BlankDevice:
                     startOperation = true;
                     break;
             }
@@ -1050,7 +1050,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                 if (!pvsgValidated)
                 {
                     if (deviceConnectionMode == GUSManager.DeviceConnectionMode.Connected ||
-                        deviceConnectionMode == GUSManager.DeviceConnectionMode.Update)
+                        deviceConnectionMode == GUSManager.DeviceConnectionMode.Bootstrapped)
                     {
                         success = true;
                         pvsgValidated = true;
@@ -1092,7 +1092,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                     OnPropertyChanged("CancelButtonEnabled");
                     OnPropertyChanged("SelectButtonEnabled");
 
-                    GUSManager.OperationStartFailureType reason = GUSManager.OperationStartFailureType.Success;
+                    GUSManager.OperationStartFailureType reason = GUSManager.OperationStartFailureType.None;
                     string startDetail;
                     bool startFlag;
                     var s = gus.StartUpdateOperation(out reason,
@@ -1114,7 +1114,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                         // code when unattended. An unlisted reason shows nothing in manual mode.
                         switch (reason)
                         {
-                            case GUSManager.OperationStartFailureType.WrongDeviceMode:
+                            case GUSManager.OperationStartFailureType.BadMode:
                                 if (!AutoRun.RunAutomatically)
                                 {
                                     PMsgBox.Show("The update operation cannot be started in this mode. Please try again.",
@@ -1128,7 +1128,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                                     Shutdown();
                                 }
                                 break;
-                            case GUSManager.OperationStartFailureType.DriverFailure:
+                            case GUSManager.OperationStartFailureType.NoDrivers:
                                 if (!AutoRun.RunAutomatically)
                                 {
                                     PMsgBox.Show("Failed to connect to the PVSG driver. The driver must be running in order to continue. Please start the PVSG driver application and try again.",
@@ -1156,7 +1156,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                                     Shutdown();
                                 }
                                 break;
-                            case GUSManager.OperationStartFailureType.CommunicationsFailure:
+                            case GUSManager.OperationStartFailureType.CommsFailure:
                                 if (!AutoRun.RunAutomatically)
                                 {
                                     PMsgBox.Show("The device was requested to enter update mode, but it did not respond.",
@@ -1223,7 +1223,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                             PMsgBox.Buttons.OK);
                     performCancel = false;
                     break;
-                case GUSManager.DeviceConnectionMode.Update:
+                case GUSManager.DeviceConnectionMode.Bootstrapped:
                 {
                     // Operating running. Ask them for confirmation.
                     if (PMsgBox.Show("If you cancel the upgrade procedure now, the device may be left in an inconsistent state and may require a power cycle.\n\nDo you wish to continue?",
@@ -1237,7 +1237,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
 
                     break;
                 }
-                case GUSManager.DeviceConnectionMode.Boot:
+                case GUSManager.DeviceConnectionMode.BlankDevice:
                 {
                     // Operating running. Ask them for confirmation.
                     if (PMsgBox.Show("If you cancel the upgrade procedure now, the device will not function until the update procedure is run again which also may require a power cycle.\n\nDo you wish to continue?",

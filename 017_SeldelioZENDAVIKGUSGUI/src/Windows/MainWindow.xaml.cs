@@ -162,10 +162,10 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.Windows
             {
                 switch(reason)
                 {
-                    case GUSManager.PackageOpenFailureReason.PasswordRejected:
+                    case GUSManager.PackageOpenFailureReason.BadPassword:
                         AutoRun.Result = AutoRun.OperationResult.FailedWrongPassword;
                         break;
-                    case GUSManager.PackageOpenFailureReason.PasswordRequired:
+                    case GUSManager.PackageOpenFailureReason.NoPassword:
                         AutoRun.Result = AutoRun.OperationResult.PasswordRequired;
                         break;
                     default:

@@ -10,15 +10,13 @@ using System.Windows.Threading;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors
 {
-	using global::VSGConfigurationTool;
 	using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels;
-	using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CANRoutingTable;
+	using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CANRoutingTable;
 	using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CANRoutingTable.CANRoutingTableType;
 	using Seldelio.ZENDAVIK.Configuration.Tool.Data;
     using System.Windows.Controls.Primitives;
     using Seldelio.ZENDAVIK.Support.Delegates;
     using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types;
-    using VSGConfigurationTool.Controls.P2117CanRoutingTable;
     using Seldelio.ZENDAVIK.WPF.Controls;
 
     /// <summary>

@@ -4,12 +4,10 @@ using System.Windows.Data;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors
 {
-	using VSGConfigurationTool;
 	using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels;
     using Seldelio.ZENDAVIK.Configuration.Tool.Data;
     using Seldelio.ZENDAVIK.DriverClient.XAPI;
-    using PVSGConfigurationTool.Properties;
-    using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CustomApplicationManager.CustomApplication;
+    using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CustomApplicationManager;
 
 	/// <summary>
 	/// Interaction logic for CustomApplicationAdministrator.xaml

@@ -5,8 +5,8 @@ using System.Windows.Data;
 namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors
 {
 	using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels;
+    using Seldelio.ZENDAVIK.Configuration.Tool.Data;
     using Seldelio.ZENDAVIK.DriverClient.XAPI;
-    using VSGConfigurationTool;
 
     /// <summary>
     /// Interaction logic for FaultLoggingEditor.xaml

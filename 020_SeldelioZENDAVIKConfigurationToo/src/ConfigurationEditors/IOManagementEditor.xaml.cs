@@ -5,7 +5,7 @@ using System.Windows.Data;
 namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors
 {
     using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels;
-	using VSGConfigurationTool;
+    using Seldelio.ZENDAVIK.Configuration.Tool.Data;
 
 	/// <summary>
 	/// Interaction logic for IOManagementEditor.xaml

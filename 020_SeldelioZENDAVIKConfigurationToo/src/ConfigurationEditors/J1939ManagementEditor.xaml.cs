@@ -7,12 +7,11 @@ using System.Windows.Media;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors
 {
-	using VSGConfigurationTool;
 	using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types;
 	using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels;
     using Seldelio.ZENDAVIK.Configuration.Tool.Data;
 	using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels.J1939ManagementEditorViewModel;
-	using Types.J1939ManagementConfiguration;
+	using static Types.J1939ManagementConfiguration;
 
 	/// <summary>
 	/// Interaction logic for J1939ManagementEditor.xaml

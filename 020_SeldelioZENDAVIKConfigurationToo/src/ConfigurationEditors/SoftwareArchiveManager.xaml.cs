@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels;
-using Seldelio.ZENDAVIK.Configuration.Tool.Controls;
 using Seldelio.ZENDAVIK.Configuration.Tool.Data;
 using System.Windows;
 using System.Windows.Controls;

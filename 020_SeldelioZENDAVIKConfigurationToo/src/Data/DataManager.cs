@@ -1,18 +1,18 @@
 using Seldelio.ZENDAVIK.Config;
 using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors;
 using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types;
-using Seldelio.ZENDAVIK.Configuration.Tool.ModuleManagement;
 using Seldelio.ZENDAVIK.FeatureLicensing;
 using Seldelio.ZENDAVIK.J1939.Types;
-using Seldelio.ZENDAVIK.ModuleIdentification.ModuleIdentificationData;
+using static Seldelio.ZENDAVIK.ModuleIdentification.ModuleIdentificationData;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Delegates;
-using Seldelio.ZENDAVIK.Support.SignedFiles;
 using Seldelio.ZENDAVIK.Support.SystemSecurity;
 using Seldelio.ZENDAVIK.Support.Types;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
 {
@@ -36,6 +36,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
 
             public const int ConfigurationVersionMin = 19;
             public const int ConfigurationVersionMax = 24;
+
+            /// <summary>
+            /// The project file format version the file was saved as; a file outside
+            /// ConfigurationVersionMin..ConfigurationVersionMax is refused on load.
+            /// </summary>
+            public int ConfigurationVersion;
 
             public const string RemoteModuleSoftwareDirectory = "msw";
             public const string RemoteCustomApplicationObjectDirectory = "cao";
@@ -313,11 +319,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
             }
 
             /// <summary>
-            /// The OneBased SSID suffix is always changed to None here.
+            /// The PCBASerialNumber SSID suffix, which has no label to show, is always changed to None
+            /// here.
             /// </summary>
             public void RepairConfigurationInconsistencies()
             {
-                if (NetConfig.WirelessSSIDSuffix == NetworkConfiguration.WirelessSSIDSuffixType.OneBased)
+                if (NetConfig.WirelessSSIDSuffix == NetworkConfiguration.WirelessSSIDSuffixType.PCBASerialNumber)
                 {
                     NetConfig.WirelessSSIDSuffix = NetworkConfiguration.WirelessSSIDSuffixType.None;
                 }
@@ -384,6 +391,97 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
         {
             public bool ModelFound;
         }
+
+        #region Project files
+
+        /// <summary>
+        /// The outcome of LoadProjectFile.
+        /// </summary>
+        public enum ProjectFileLoadResult
+        {
+            Success,
+            UnsupportedVersion,
+            InvalidFile
+        }
+
+        /// <summary>
+        /// Writes DataStore to fileName as XML, stamped with ConfigurationVersionMax, and clears
+        /// the edited flag.
+        /// </summary>
+        public static void SaveProjectFile(string fileName)
+        {
+            DataStore.ConfigurationVersion = DataStorage.ConfigurationVersionMax;
+            XmlSerializer serializer = new XmlSerializer(typeof(DataStorage));
+            using (FileStream fs = File.Create(fileName))
+            {
+                serializer.Serialize(fs, DataStore);
+            }
+            ClearTrackedDataEdits();
+        }
+
+        /// <summary>
+        /// Reads a project file written by SaveProjectFile into DataStore and runs PostLoad. A file
+        /// that cannot be read, or whose version is outside ConfigurationVersionMin to
+        /// ConfigurationVersionMax, leaves DataStore as it was.
+        /// </summary>
+        public static ProjectFileLoadResult LoadProjectFile(string fileName, out PostLoadReturnData postLoadData)
+        {
+            postLoadData = null;
+            DataStorage loaded;
+            try
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(DataStorage));
+                using (FileStream fs = File.OpenRead(fileName))
+                {
+                    loaded = (DataStorage)serializer.Deserialize(fs);
+                }
+            }
+            catch
+            {
+                return ProjectFileLoadResult.InvalidFile;
+            }
+            if (loaded.ConfigurationVersion < DataStorage.ConfigurationVersionMin || loaded.ConfigurationVersion > DataStorage.ConfigurationVersionMax)
+            {
+                return ProjectFileLoadResult.UnsupportedVersion;
+            }
+            // The unlock level is not stored: a file with an edit password stays locked until a
+            // password is entered (UnlockWithPassword).
+            loaded.PasswordUnlockLevel = string.IsNullOrEmpty(loaded.EditPassword) ? UnlockLevel.Edit : UnlockLevel.None;
+            loaded.RepairConfigurationInconsistencies();
+            // XmlSerializer adds the stored permission rows to the deny-all rows each new table
+            // starts with; rebuilding from them keeps one row per permission, the stored level
+            // winning.
+            foreach (UserAccount user in loaded.UserManager.Users.Concat(new[] { loaded.UserManager.AnonymousUser }))
+            {
+                PermissionTable table = new PermissionTable();
+                table.UpdateFrom(user.Permissions);
+                user.Permissions = table;
+            }
+            DataStore = loaded;
+            postLoadData = PostLoad();
+            return ProjectFileLoadResult.Success;
+        }
+
+        /// <summary>
+        /// Unlocks DataStore for editing with the edit password or for viewing with the view
+        /// password. Returns false, leaving the level as it was, for any other password.
+        /// </summary>
+        public static bool UnlockWithPassword(string password)
+        {
+            if (!string.IsNullOrEmpty(DataStore.EditPassword) && password == DataStore.EditPassword)
+            {
+                DataStore.PasswordUnlockLevel = UnlockLevel.Edit;
+                return true;
+            }
+            if (!string.IsNullOrEmpty(DataStore.ViewPassword) && password == DataStore.ViewPassword)
+            {
+                DataStore.PasswordUnlockLevel = UnlockLevel.View;
+                return true;
+            }
+            return false;
+        }
+
+        #endregion
 
         /// <summary>
         /// This is run after a configuration is loaded. It reselects the variant from ModelUid and
@@ -1042,7 +1140,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 {
                     target.availableSleepModes.Add((int)sleepmode);
                 }
-                foreach (Common.VariantFeature.FeatureType featureType in Enum.GetValues(typeof(Common.VariantFeature.FeatureType)))
+                foreach (FeatureLicensing.Common.VariantFeature.FeatureType featureType in Enum.GetValues(typeof(FeatureLicensing.Common.VariantFeature.FeatureType)))
                 {
                     target.features.Add(new TargetConfiguration.ConfigurationTypes.VariantFeature() { feature = (int)featureType, state = (int)variant.QueryFeatureState(featureType) });
                 }
@@ -1503,8 +1601,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
             }
             t.targetConfig.loggingConfig.canLoggingConfig.canLogFullAction = (int)DataStore.LoggingConfig.CANLoggingConfig.LogFullAction;
             t.targetConfig.loggingConfig.canLoggingConfig.continuousCanLog = DataStore.LoggingConfig.CANLoggingConfig.continuousCanLog;
-            t.targetConfig.loggingConfig.canLoggingConfig.numPreTriggerMessages = (uint)DataStore.LoggingConfig.CANLoggingConfig.numPreTriggerMessages;
-            t.targetConfig.loggingConfig.canLoggingConfig.numPostTriggerSeconds = (uint)DataStore.LoggingConfig.CANLoggingConfig.numPostTriggerSeconds;
+            t.targetConfig.loggingConfig.canLoggingConfig.numPreTriggerMessages = DataStore.LoggingConfig.CANLoggingConfig.numPreTriggerMessages;
+            t.targetConfig.loggingConfig.canLoggingConfig.numPostTriggerSeconds = DataStore.LoggingConfig.CANLoggingConfig.numPostTriggerSeconds;
 
             t.targetConfig.customApplicationConfig = new TargetConfiguration.ConfigurationTypes.CustomApplicationManager();
             foreach (var customApp in DataStore.CustomAppManager.CustomApps)
@@ -1655,10 +1753,10 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                     {
                         result.Add(new ConfigurationConflict() { Type = ConfigurationConflict.ConflictType.Severe, Text = "Wireless is enabled but is not available on this variant." });
                     }
-                    // Only variants whose antenna choice is Internal are checked.
+                    // Only variants that offer the internal antenna alone are checked.
                     if (DataStore.NetConfig.WirelessEnabled)
                     {
-                        if (v.NetworkConfig.AvailableAntennaSelection == NetworkConfiguration.WirelessAntennaMode.Internal)
+                        if (v.NetworkConfig.AvailableAntennaSelection == Variant.NetworkConfiguration.AntennaSelection.InternalOnly)
                         {
                             if (DataStore.NetConfig.AntennaMode != NetworkConfiguration.WirelessAntennaMode.Internal)
                             {
@@ -1666,16 +1764,16 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                             }
                         }
                     }
-                    var alt = v.QueryFeatureState(Common.VariantFeature.FeatureType.NetworkManagement);
+                    var alt = v.QueryFeatureState(FeatureLicensing.Common.VariantFeature.FeatureType.WirelessCore);
                     if (DataStore.NetConfig.WirelessEnabled)
                     {
                         switch (alt)
                         {
                             case Variant.FeatureState.Disabled:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.NetworkManagement, true));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.WirelessCore, true));
                                 break;
                             case Variant.FeatureState.EnabledWithLicence:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.NetworkManagement, false));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.WirelessCore, false));
                                 break;
                             default:
                                 break;
@@ -1683,14 +1781,14 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                     }
                     if (DataStore.LoggingConfig.FaultLoggingConfig.Faults.Count > 0)
                     {
-                        alt = v.QueryFeatureState(Common.VariantFeature.FeatureType.FaultLogging);
+                        alt = v.QueryFeatureState(FeatureLicensing.Common.VariantFeature.FeatureType.FaultLogging);
                         switch (alt)
                         {
                             case Variant.FeatureState.Disabled:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.FaultLogging, true));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.FaultLogging, true));
                                 break;
                             case Variant.FeatureState.EnabledWithLicence:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.FaultLogging, false));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.FaultLogging, false));
                                 break;
                             default:
                                 break;
@@ -1698,14 +1796,14 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                     }
                     if (DataStore.CustomAppManager.CustomApps.Count > 0)
                     {
-                        alt = v.QueryFeatureState(Common.VariantFeature.FeatureType.CustomApplications);
+                        alt = v.QueryFeatureState(FeatureLicensing.Common.VariantFeature.FeatureType.CustomApplications);
                         switch (alt)
                         {
                             case Variant.FeatureState.Disabled:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.CustomApplications, true));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.CustomApplications, true));
                                 break;
                             case Variant.FeatureState.EnabledWithLicence:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.CustomApplications, false));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.CustomApplications, false));
                                 break;
                             default:
                                 break;
@@ -1713,14 +1811,14 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                     }
                     if (DataStore.LoggingConfig.CANLoggingConfig.PortProperties.Count(c => c.Enabled) > 0)
                     {
-                        alt = v.QueryFeatureState(Common.VariantFeature.FeatureType.CANLogging);
+                        alt = v.QueryFeatureState(FeatureLicensing.Common.VariantFeature.FeatureType.CANLogging);
                         switch (alt)
                         {
                             case Variant.FeatureState.Disabled:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.CANLogging, true));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.CANLogging, true));
                                 break;
                             case Variant.FeatureState.EnabledWithLicence:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.CANLogging, false));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.CANLogging, false));
                                 break;
                             default:
                                 break;
@@ -1728,14 +1826,14 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                     }
                     if (DataStore.ModuleManager.Modules.Count > 0)
                     {
-                        alt = v.QueryFeatureState(Common.VariantFeature.FeatureType.ModuleMonitoring);
+                        alt = v.QueryFeatureState(FeatureLicensing.Common.VariantFeature.FeatureType.ModuleManagement);
                         switch (alt)
                         {
                             case Variant.FeatureState.Disabled:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.ModuleMonitoring, true));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.ModuleManagement, true));
                                 break;
                             case Variant.FeatureState.EnabledWithLicence:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.ModuleMonitoring, false));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.ModuleManagement, false));
                                 break;
                             default:
                                 break;
@@ -1743,14 +1841,14 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                     }
                     if (DataStore.ModuleManager.Modules.Where(x => x.CanReprogram).Count() > 0)
                     {
-                        alt = v.QueryFeatureState(Common.VariantFeature.FeatureType.Reprogramming);
+                        alt = v.QueryFeatureState(FeatureLicensing.Common.VariantFeature.FeatureType.SystemModuleUpdate);
                         switch (alt)
                         {
                             case Variant.FeatureState.Disabled:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.Reprogramming, true));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.SystemModuleUpdate, true));
                                 break;
                             case Variant.FeatureState.EnabledWithLicence:
-                                result.Add(GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType.Reprogramming, false));
+                                result.Add(GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType.SystemModuleUpdate, false));
                                 break;
                             default:
                                 break;
@@ -1764,7 +1862,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
         /// <summary>
         /// A disabled feature is a Caution. A feature that needs a licence is only Info.
         /// </summary>
-        private static ConfigurationConflict GenerateFeatureLicenceConflict(Common.VariantFeature.FeatureType type, bool isDisabled)
+        private static ConfigurationConflict GenerateFeatureLicenceConflict(FeatureLicensing.Common.VariantFeature.FeatureType type, bool isDisabled)
         {
             ConfigurationConflict result = new ConfigurationConflict();
             if (isDisabled)

@@ -397,8 +397,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Reporting
 									var relation = router.BusRelationships[relationsIndex];
 									// The CSS class is chosen from the mode so pass and block
 									// relationships are coloured differently. Every mode other
-									// than PassFilter is styled as blocked.
-									h.AddAttribute("class", "cell " + (relation.Mode == ConfigurationEditors.Types.CANRoutingOptions.BusRoutingConfiguration.BridgeControl.PassFilter ? "pp-pass" : "pp-block"));
+									// than Pass is styled as blocked.
+									h.AddAttribute("class", "cell " + (relation.Mode == ConfigurationEditors.Types.CANRoutingOptions.BusRoutingConfiguration.FilterMode.Pass ? "pp-pass" : "pp-block"));
 									h.RenderBeginTag(HtmlTextWriterTag.Div);
 									h.Write(relation.Mode);
 									h.RenderEndTag();

@@ -189,8 +189,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
         {
             get { return elementSoftware; }
             set { elementSoftware = value;
-                // MD and DS allow a single instance; every other element allows ten.
-                if (value == SoftwareIdFields.MD || value == SoftwareIdFields.DS)
+                // Mode and Format allow a single instance; every other element allows ten.
+                if (value == SoftwareIdFields.Mode || value == SoftwareIdFields.Format)
                 {
                     maxInstances = 1;
                 }
@@ -244,7 +244,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
             // This goes through the property so the setter runs. It sets maxInstances to 10 and
             // performs the first validation. Because no value has been entered yet, a new Seldelio
             // software field opens with either the already-exists error or the empty-value error.
-            ElementSoftware = SoftwareIdFields.VPI; //Pick the first one by default
+            ElementSoftware = SoftwareIdFields.Application; //Pick the first one by default
         }
 
 

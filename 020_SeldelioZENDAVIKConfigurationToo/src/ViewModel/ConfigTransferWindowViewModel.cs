@@ -74,19 +74,19 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
         }
 
         /// <summary>
-        /// The RemoteConfigurationFolder state carries the target folder path in description, not
+        /// The ConfigurationPath state carries the target folder path in description, not
         /// status text. That path is kept for building the remote file paths and is never shown.
         /// </summary>
         private void ConfigTransferStateListener(XAPICommon.ConfigurationTransferState state, string description, int percentageComplete)
         {
-            // Set on TransferComplete, so late configuration events cannot overwrite the file
+            // Set on Complete, so late configuration events cannot overwrite the file
             // transfer progress that follows.
             if (ignoreFurtherStatusUpdates)
             {
                 return;
             }
 
-            if (state == XAPICommon.ConfigurationTransferState.RemoteConfigurationFolder)
+            if (state == XAPICommon.ConfigurationTransferState.ConfigurationPath)
             {
                 remoteConfigurationPath = description;
             }
@@ -105,19 +105,20 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                 default:
                     break;
 
-                case XAPICommon.ConfigurationTransferState.FatalErrorPathInvalid:
-                case XAPICommon.ConfigurationTransferState.FatalErrorPathNotFound:
-                case XAPICommon.ConfigurationTransferState.FatalErrorStagingFolderCreationFailure:
-                case XAPICommon.ConfigurationTransferState.FatalErrorStagingFolderDeletionFailure:
-                case XAPICommon.ConfigurationTransferState.FatalErrorStagingFolderNotDeleted:
-                case XAPICommon.ConfigurationTransferState.FatalErrorUnknown:
+                case XAPICommon.ConfigurationTransferState.Failed:
+                case XAPICommon.ConfigurationTransferState.Rejected:
+                case XAPICommon.ConfigurationTransferState.BadConfigSource:
+                case XAPICommon.ConfigurationTransferState.UpdateAlreadyInProgress:
+                case XAPICommon.ConfigurationTransferState.TimedOut:
+                case XAPICommon.ConfigurationTransferState.HardwareNotConnected:
+                case XAPICommon.ConfigurationTransferState.InvalidTemplateVersion:
                     // Detaching here stops later states from resetting transferFailed back to
                     // false.
                     vsgClient.ConfigTransferStateChanged -= ConfigTransferStateListener;
                     transferFailed = true;
                     break;
 
-                case XAPICommon.ConfigurationTransferState.TransferComplete:
+                case XAPICommon.ConfigurationTransferState.Complete:
                     {
                         completionMessage = description;
                         // Raised before OperationComplete starts, so any further configuration
@@ -147,7 +148,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
             Task.Factory.StartNew(() =>
             {
                 // Totals start at 1 so the divisor is never zero and a section never reaches its
-                // upper bound early. With 3 stored modules the divisor is 4, giving 56, 62 and 68%
+                // upper bound early. With 3 software items the divisor is 4, giving 56, 62 and 68%
                 // as each file starts. The displayed total subtracts the 1 again.
                 int     numberOfSoftwareModulesToTransfer   = 1; 
                 int     softwareModulesTransferred          = 0;
@@ -157,9 +158,9 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                 int     numberOfCustomAppsToTransfer        = 1 + DataManager.DataStore.CustomAppManager.CustomApps.Count;
                 int     customAppsTransferred               = 0;
 
-                foreach(var module in DataManager.DataStore.ModuleManager.Modules)
+                foreach(var item in DataManager.DataStore.ModuleManager.ModuleSoftware.Software)
                 {
-                    if(module.StoreModuleSoftware)
+                    if(item.HasSoftware == true)
                     {
                         numberOfSoftwareModulesToTransfer++;
                     }

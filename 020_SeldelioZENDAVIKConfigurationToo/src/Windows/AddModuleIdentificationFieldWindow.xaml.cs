@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.ModuleIdentity;
+using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.ModuleIdentity;
 using Seldelio.ZENDAVIK.Configuration.Tool.ViewModel;
 using Seldelio.ZENDAVIK.WPF.Controls;
 

@@ -1,11 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using Seldelio.ZENDAVIK.Config;
-using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.ModuleIdentity;
+using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.ModuleIdentity;
 using Seldelio.ZENDAVIK.Configuration.Tool.ViewModel;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;
-using Seldelio.ZENDAVIK.Support.Data.BuildInformation;
-using Seldelio.ZENDAVIK.Suppkg;
 using Seldelio.ZENDAVIK.WPF.Controls;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.Windows

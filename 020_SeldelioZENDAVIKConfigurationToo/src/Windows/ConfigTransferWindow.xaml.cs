@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using Seldelio.ZENDAVIK.Config;
 using Seldelio.ZENDAVIK.Configuration.Tool.ViewModel;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;
-using Seldelio.ZENDAVIK.Support.Data.BuildInformation;
-using Seldelio.ZENDAVIK.Suppkg;
 using Seldelio.ZENDAVIK.WPF.Controls;
 namespace Seldelio.ZENDAVIK.Configuration.Tool.Windows
 {

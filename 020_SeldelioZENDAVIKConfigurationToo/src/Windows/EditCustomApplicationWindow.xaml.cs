@@ -1,9 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using Seldelio.ZENDAVIK.Config;
-using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CustomApplicationManager;
+using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CustomApplicationManager;
 using Seldelio.ZENDAVIK.Configuration.Tool.ViewModel;
-using Seldelio.ZENDAVIK.Suppkg;
 using Seldelio.ZENDAVIK.WPF.Controls;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.Windows

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using Seldelio.ZENDAVIK.Config;
-using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.FaultLoggingConfiguration;
+using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.FaultLoggingConfiguration;
 using Seldelio.ZENDAVIK.Configuration.Tool.ViewModel;
-using Seldelio.ZENDAVIK.Suppkg;
 using Seldelio.ZENDAVIK.WPF.Controls;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.Windows

@@ -50,5 +50,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.Controls
         {
             TogglePopup();
         }
+
+        /// <summary>
+        /// Opens the popup holding the dock's items, or closes it when open.
+        /// </summary>
+        void TogglePopup()
+        {
+            DockPopup.IsOpen = !DockPopup.IsOpen;
+        }
     }
 }

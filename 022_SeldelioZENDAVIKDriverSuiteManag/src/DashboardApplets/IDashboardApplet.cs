@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 
 using Seldelio.ZENDAVIK.Support.Types;
-using Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
+using static Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets
 {

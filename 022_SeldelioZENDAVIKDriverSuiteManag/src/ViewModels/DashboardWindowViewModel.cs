@@ -15,11 +15,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;
+using Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.Controls;
 using Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets;
 using Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.Windows;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using Seldelio.ZENDAVIK.FeatureLicensing.Common;
-using Seldelio.ZENDAVIK.Logging.LogTypes;
+using static Seldelio.ZENDAVIK.Logging.LogTypes;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Delegates;
 using Seldelio.ZENDAVIK.Support.Types;
@@ -550,7 +551,6 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             // read its paths. The client registers no interests here; event handlers are attached
             // later in FinishInit.
             vsgClient = new XAPIClient();
-            vsgClient.RegisterInterest(XAPIInterestedIn.None);
 
             // Created before InitialiseApplets because SettingsApplet takes it.
             systemSettingsManager = new SystemSettingsManager(vsgClient);
@@ -569,7 +569,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             previousHardwareConnectedState = false;
             secureSessionEstablished = false;
             xapiConnected = false;
-            externalConnectionMode = TargetConnectionMode.USB;
+            externalConnectionMode = TargetConnectionMode.Usb;
             xapiConnectionSevered = false;
 
             networkClientConfig = null;
@@ -731,8 +731,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                         trayPopup = new TrayIconPopup(new TrayIconPopupOptions
                         {
                             IsHardwareConnected = hardwareConnected,
-                            IsUsbConnected = (externalConnectionMode == TargetConnectionMode.USB) ? true : false,
-                            IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
+                            IsUsbConnected = (externalConnectionMode == TargetConnectionMode.Usb) ? true : false,
+                            IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.Network) ? true : false,
                             IsXapiConnectionSevered = xapiConnectionSevered,
                             DoubleClickHandler = TrayPopupRootDoubleClickHandler,
                             BBMode = BulletinBarMode.ERROR,
@@ -755,6 +755,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                 {
                     //remove the error from our error list
                     activeErrors.Remove(activeErrors[i]);
+                    // The next error has moved into slot i, so it is checked next.
+                    i--;
 
                     //close the balloon if there are no other errors and the mode is error from an existing error
                     if (activeErrors.Count <= 0 && trayPopup.vm.BulletinBarMode == BulletinBarMode.ERROR)
@@ -772,19 +774,19 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             if (mode != targetOperatingMode)
             {
                 // Only a change of mode since the last tick gets here. The branches are tested in
-                // order: entering Reprogram first, then a failed last operation, then a return to
-                // NormalOperation from Reprogram. A failed update therefore posts the failure
+                // order: entering Programming first, then a failed last operation, then a return to
+                // Run from Programming. A failed update therefore posts the failure
                 // notice and never the completion notice.
-                if (mode == TargetOperatingMode.Reprogram)
+                if (mode == TargetOperatingMode.Programming)
                 {
                     // Add Bulletin Bar Warning only if successfully updatingmode is entered
                     BulletinBarEvent ev = new BulletinBarEvent();
                     ev.Text = "The PVSG is updating components. Please do not power off the PVSG during this time";
                     ev.Mode = BulletinBarMode.CAUTION;
                     ev.EvMode = BulletinBarEvent.EventMode.OperatingModeChange;
-                    // The warning stays until the device reports NormalOperation, not for a fixed
+                    // The warning stays until the device reports Run, not for a fixed
                     // time.
-                    ev.OperatingModeState = TargetOperatingMode.NormalOperation;
+                    ev.OperatingModeState = TargetOperatingMode.Run;
                     bulletinBarEvents.Add(ev);
 
                     Task.Factory.StartNew(() =>
@@ -794,8 +796,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                             trayPopup = new TrayIconPopup(new TrayIconPopupOptions
                             {
                                 IsHardwareConnected = hardwareConnected,
-                                IsUsbConnected = (externalConnectionMode == TargetConnectionMode.USB) ? true : false,
-                                IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
+                                IsUsbConnected = (externalConnectionMode == TargetConnectionMode.Usb) ? true : false,
+                                IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.Network) ? true : false,
                                 IsXapiConnectionSevered = xapiConnectionSevered,
                                 DoubleClickHandler = TrayPopupRootDoubleClickHandler,
                                 BBMode = BulletinBarMode.CAUTION,
@@ -806,11 +808,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                         }));
                     });
                 }
-                else if (reprogramState == ReprogrammingOperationState.ReprogramFailed)
+                else if (reprogramState == ReprogrammingOperationState.Failed)
                 {
                     // Add bulletin bar entry for reprogrammed fail only if corruption occurs.
                     BulletinBarEvent ev = new BulletinBarEvent();
-                    // Any mode change other than entering Reprogram posts this while the last
+                    // Any mode change other than entering Programming posts this while the last
                     // operation is marked failed. The event lasts until reprogramming state goes
                     // back to Idle.
                     ev.Text = "The last PVSG Update/Configuration has failed. Please perform the operation again.";
@@ -826,8 +828,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                             trayPopup = new TrayIconPopup(new TrayIconPopupOptions
                             {
                                 IsHardwareConnected = hardwareConnected,
-                                IsUsbConnected = (externalConnectionMode == TargetConnectionMode.USB) ? true : false,
-                                IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
+                                IsUsbConnected = (externalConnectionMode == TargetConnectionMode.Usb) ? true : false,
+                                IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.Network) ? true : false,
                                 IsXapiConnectionSevered = xapiConnectionSevered,
                                 DoubleClickHandler = TrayPopupRootDoubleClickHandler,
                                 BBMode = BulletinBarMode.ERROR,
@@ -839,7 +841,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     });
                 
                 }
-                else if (mode == TargetOperatingMode.NormalOperation && targetOperatingMode == TargetOperatingMode.Reprogram )
+                else if (mode == TargetOperatingMode.Run && targetOperatingMode == TargetOperatingMode.Programming )
                 {
                     // Add bulletin bar notice that the updating phase has been completed
                     BulletinBarEvent ev = new BulletinBarEvent();
@@ -860,8 +862,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                             trayPopup = new TrayIconPopup(new TrayIconPopupOptions
                             {
                                 IsHardwareConnected = hardwareConnected,
-                                IsUsbConnected = (externalConnectionMode == TargetConnectionMode.USB) ? true : false,
-                                IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
+                                IsUsbConnected = (externalConnectionMode == TargetConnectionMode.Usb) ? true : false,
+                                IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.Network) ? true : false,
                                 IsXapiConnectionSevered = xapiConnectionSevered,
                                 DoubleClickHandler = TrayPopupRootDoubleClickHandler,
                                 BBMode = BulletinBarMode.INFO,
@@ -894,7 +896,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     {
                         case BulletinBarEvent.EventMode.OperatingModeChange:
                             // Ends when the device reaches the mode stored on the event. For the
-                            // update warning that mode is NormalOperation.
+                            // update warning that mode is Run.
                             if(targetOperatingMode == bulletinBarEvents[i].OperatingModeState)
                             {
                                 remove = false;
@@ -911,9 +913,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                             break;
                         case BulletinBarEvent.EventMode.ReprogrammingStateChange:
                             // Ends when the reprogramming state returns to the stored value
-                            // (Idle), or when the device enters Reprogram again. A hardware
+                            // (Idle), or when the device enters Programming again. A hardware
                             // disconnect resets the state to Idle, so it also ends this event.
-                            if (reprogramState == bulletinBarEvents[i].ReprogrammingState || targetOperatingMode == TargetOperatingMode.Reprogram)
+                            if (reprogramState == bulletinBarEvents[i].ReprogrammingState || targetOperatingMode == TargetOperatingMode.Programming)
                             {
                                 remove = false;
                             }
@@ -932,6 +934,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     // Reached only for ended events, because a live event has already broken out
                     // above.
                     bulletinBarEvents.RemoveAt(i); 
+                    // The next event has moved into slot i, so it is checked next.
+                    i--;
                 }
 
                 // if nothing that hasn't expired, just show clock.
@@ -1221,9 +1225,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             {
                 switch (externalConnectionMode)
                 {
-                    case TargetConnectionMode.USB:
+                    case TargetConnectionMode.Usb:
                         return "USB";
-                    case TargetConnectionMode.TCPIP:
+                    case TargetConnectionMode.Network:
                         return "TCP/IP";
                     default:
                         return "Not connected";
@@ -1333,7 +1337,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                 // Queries the client on every read instead of using the cached
                 // externalConnectionMode. Hidden keeps the icon's layout slot, so the other tray
                 // icons do not shift.
-                if (vsgClient.GetExternalConnectionMode() != TargetConnectionMode.USB)
+                if (vsgClient.GetExternalConnectionMode() != TargetConnectionMode.Usb)
                 {
                     return Visibility.Hidden;
                 }
@@ -1347,7 +1351,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         {
             get
             {
-                if (vsgClient.GetExternalConnectionMode() != TargetConnectionMode.TCPIP)
+                if (vsgClient.GetExternalConnectionMode() != TargetConnectionMode.Network)
                 {
                     return Visibility.Hidden;
                 }
@@ -1590,7 +1594,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                 if (hardwareConnected)
                 {
                     // Select current target's connection type
-                    if (externalConnectionMode == TargetConnectionMode.USB)
+                    if (externalConnectionMode == TargetConnectionMode.Usb)
                     {
                         usbConnectionInfo = vsgClient.GetUSBConnectionInfo();
                     }
@@ -1625,14 +1629,14 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                 // The operating mode is queried again when the dispatcher runs. A
                                 // device already updating at connect gets the update warning
                                 // instead of the connection notice.
-                                if (vsgClient.GetTargetOperatingMode() == TargetOperatingMode.Reprogram && hardwareConnected == true)
+                                if (vsgClient.GetTargetOperatingMode() == TargetOperatingMode.Programming && hardwareConnected == true)
                                 {
                                     trayPopup = new TrayIconPopup(new TrayIconPopupOptions
                                     {
 
                                         IsHardwareConnected = hardwareConnected,
-                                        IsUsbConnected = (externalConnectionMode == TargetConnectionMode.USB) ? true : false,
-                                        IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
+                                        IsUsbConnected = (externalConnectionMode == TargetConnectionMode.Usb) ? true : false,
+                                        IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.Network) ? true : false,
                                         IsXapiConnectionSevered = xapiConnectionSevered,
                                         DoubleClickHandler = TrayPopupRootDoubleClickHandler,
                                         BBMode = BulletinBarMode.CAUTION,
@@ -1648,8 +1652,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                         trayPopup = new TrayIconPopup(new TrayIconPopupOptions
                                         {
                                             IsHardwareConnected = hardwareConnected,
-                                            IsUsbConnected = (externalConnectionMode == TargetConnectionMode.USB) ? true : false,
-                                            IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
+                                            IsUsbConnected = (externalConnectionMode == TargetConnectionMode.Usb) ? true : false,
+                                            IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.Network) ? true : false,
                                             IsXapiConnectionSevered = xapiConnectionSevered,
                                             DoubleClickHandler = TrayPopupRootDoubleClickHandler,
                                             BBMode = BulletinBarMode.OFF
@@ -1662,8 +1666,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                         trayPopup = new TrayIconPopup(new TrayIconPopupOptions
                                         {
                                             IsHardwareConnected = hardwareConnected,
-                                            IsUsbConnected = (externalConnectionMode == TargetConnectionMode.USB) ? true : false,
-                                            IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.TCPIP) ? true : false,
+                                            IsUsbConnected = (externalConnectionMode == TargetConnectionMode.Usb) ? true : false,
+                                            IsTcpIpConnected = (externalConnectionMode == TargetConnectionMode.Network) ? true : false,
                                             IsXapiConnectionSevered = xapiConnectionSevered,
                                             DoubleClickHandler = TrayPopupRootDoubleClickHandler,
                                             BBMode = BulletinBarMode.ERROR,

@@ -98,17 +98,6 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                 DefaultForegroundString = "#fff",
                 HoverForegroundString = "#14191e",
             },
-            new DockItem
-            {
-                Name = "Shutdown",
-                ClickAction = new DockItem.Action(),
-                IconSource = "mui_information_outline",
-                ButtonBackgroundString = "#14191e",
-                BorderBrushString = "#ffb91d",
-                HoverBackgroundString = "#ffb91d",
-                DefaultForegroundString = "#fff",
-                HoverForegroundString = "#14191e",
-            },
         };
 
         /// <summary>

@@ -4,12 +4,11 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;
-using Seldelio.ZENDAVIK.DriverClient.XAPI.ResponseData;
 using Seldelio.ZENDAVIK.FeatureLicensing.Common;
 
 namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
 {
-    public class FeatureSummaryWindowViewModel
+    public class FeatureSummaryWindowViewModel : INotifyPropertyChanged
     {
         public class Item
         {

@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification.Interop;
 using ManagedWifi.NativeWifi;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;
 using Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.Common;
@@ -658,9 +657,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                 {
                     // Wait for wlan connection event here with timeout
                     ToggleWirelessSettingsLoadingOverlay(true);
-                    // The result is reset before subscribing, because the handler only records a
-                    // result while it is Unknown.
+                    // The result and the event are reset before subscribing, because the handler
+                    // only records a result while it is Unknown, and a set event would end the wait
+                    // of this attempt at once.
                     wlanConnectionResult = WlanConnectionResult.Unknown;
+                    wirelessSettingsSemaphore.Reset();
                     // Subscribing before SetProfile and Connect ensures a notification that
                     // arrives quickly is not missed.
                     selectedWirelessNetwork.Interface.WlanConnectionNotification += OnWLANConnectionNotification;
@@ -874,10 +875,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                     var availableNetworks = wlanIface.GetAvailableNetworkList(0);
                     foreach (Wlan.WlanAvailableNetwork net in availableNetworks)
                     {
-                        // Only entries whose flags are all clear are listed. Of those, only
-                        // connectable ones with an auth algorithm that GetProfileString can build
-                        // a profile for are kept.
-                        if (net.flags == 0)
+                        // A network can be reported more than once (with and without a profile),
+                        // so each SSID is listed once, whatever its flags. Of those, only connectable ones
+                        // with an auth algorithm that GetProfileString can build a profile for are
+                        // kept.
+                        if (!availableWirelessNetworks.Exists(x => x.NetworkName == Encoding.ASCII.GetString(net.dot11Ssid.SSID, 0, (int)net.dot11Ssid.SSIDLength)))
                         {
                             if (net.networkConnectable && WlanData.IsNetworkSupported(net))
                             {
@@ -917,8 +919,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
 
         /// <summary>
         /// The driver check runs on the calling thread. The connection change runs on a pool task
-        /// so a slow target does not block the window. The window closes only when the mode change
-        /// returns Okay; on failure it stays open for another try.
+        /// so a slow target does not block the window, and its messages go through ShowUIMessage to
+        /// the window's thread. The window closes only when the mode change returns Success; on
+        /// failure it stays open for another try.
         /// </summary>
         internal void Connect()
         {
@@ -935,12 +938,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                     showConnectingLoadingOverlay = true;
                                     UpdateUIComponentVisibility();
 
-                                    var connectionResult = zendavikClient.ChangeConnectionMode(Support.Types.TargetConnectionMode.TcpIp, selectedDiscoveredClient);
-                                    if (connectionResult != XAPICommon.ConnectionModeChangeResult.Okay)
+                                    var connectionResult = zendavikClient.ChangeConnectionMode(Support.Types.TargetConnectionMode.Network, selectedDiscoveredClient);
+                                    if (connectionResult != XAPICommon.ConnectionModeChangeResult.Success)
                                     {
                                         showConnectingLoadingOverlay = false;
                                         UpdateUIComponentVisibility();
-                                        PMsgBox.Show("The selected target could not be reached. This may be because the network is down or otherwise inoperable.", "Connection Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
+                                        ShowUIMessage("The selected target could not be reached. This may be because the network is down or otherwise inoperable.", "Connection Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                                     }
                                     else
                                     {
@@ -951,7 +954,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                                 }
                                 else
                                 {
-                                    PMsgBox.Show("Please select a client to connect to.", "No Client Selected", PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
+                                    ShowUIMessage("Please select a client to connect to.", "No Client Selected", PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
                                 }
                             }
                             break;
@@ -963,12 +966,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
 
                                 // Manual mode uses whatever was last parsed, so an address that
                                 // never parsed connects to 0.0.0.0.
-                                var connectionResult = zendavikClient.ChangeConnectionMode(Support.Types.TargetConnectionMode.TcpIp, new NetworkClientProfile() { TargetCommsPort = manualPort, TargetIPAddress = manualIPAddress });
-                                if (connectionResult != XAPICommon.ConnectionModeChangeResult.Okay)
+                                var connectionResult = zendavikClient.ChangeConnectionMode(Support.Types.TargetConnectionMode.Network, new NetworkClientProfile() { TargetCommsPort = manualPort, TargetIPAddress = manualIPAddress });
+                                if (connectionResult != XAPICommon.ConnectionModeChangeResult.Success)
                                 {
                                     showConnectingLoadingOverlay = false;
                                     UpdateUIComponentVisibility();
-                                    PMsgBox.Show("The selected target could not be reached. This may be because the network is down or otherwise inoperable.", "Connection Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
+                                    ShowUIMessage("The selected target could not be reached. This may be because the network is down or otherwise inoperable.", "Connection Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
                                 }
                                 else
                                 {
@@ -980,7 +983,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                             break;
 
                         default:
-                            PMsgBox.Show("Please select a discovery mechanism.", "No Discovery Mechanism", PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
+                            ShowUIMessage("Please select a discovery mechanism.", "No Discovery Mechanism", PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
                             break;
                     }
                 });

@@ -139,7 +139,7 @@ namespace Seldelio.ZENDAVIK.Software.Secure {
             // ComputeHash reads from the current position to the end, so the caller sets the
             // position first.
             byte[] hash = hashAlgorithm.ComputeHash(stream);
-            return rsaEncryptor.SignHash(hash, (string)halg);
+            return rsaEncryptor.SignHash(hash, System.Security.Cryptography.CryptoConfig.MapNameToOID((string)halg));
         }
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace Seldelio.ZENDAVIK.Software.Secure {
         private static bool VerifyData(System.Security.Cryptography.RSACryptoServiceProvider rsaEncryptor, Stream stream, object halg, byte[] signature) {
             System.Security.Cryptography.HashAlgorithm hashAlgorithm = (System.Security.Cryptography.HashAlgorithm)System.Security.Cryptography.CryptoConfig.CreateFromName((string)halg);
             byte[] hash = hashAlgorithm.ComputeHash(stream);
-            return rsaEncryptor.VerifyHash(hash, (string)halg, signature);
+            return rsaEncryptor.VerifyHash(hash, System.Security.Cryptography.CryptoConfig.MapNameToOID((string)halg), signature);
         }
 
         /// <summary>

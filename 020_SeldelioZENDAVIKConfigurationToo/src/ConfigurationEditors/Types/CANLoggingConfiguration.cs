@@ -43,6 +43,24 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
 
             public int Id { get; set; }
 
+            // The prompts are kept out of the Enabled setter so the setter runs where WPF does
+            // not (the message box is only loaded when a prompt is shown).
+            private bool ConfirmFaultLogTriggers()
+            {
+                var result = PMsgBox.Show("CAN bus " + (Id + 1) + " has at least one CAN Log Trigger defined in the Fault Logging section. " +
+                    "If CAN Logging is disabled, the CAN Log Triggers will not be operational. \nDo you wish to continue?",
+                        "CAN Log Trigger Warning", PMsgBox.Icon.Warning, PMsgBox.Buttons.YesNo);
+                return result == PMsgBox.DialogResult.Yes;
+            }
+
+            private bool ConfirmDINTriggers()
+            {
+                var result = PMsgBox.Show("If CAN Logging is disabled, the CAN Log DIN Triggers will not be operational. " +
+                    "\nDo you wish to continue?",
+                    "CAN Log Trigger Warning", PMsgBox.Icon.Warning, PMsgBox.Buttons.YesNo);
+                return result == PMsgBox.DialogResult.Yes;
+            }
+
             public bool Enabled
             {
                 get => this.enabled;
@@ -58,11 +76,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                         // false, and the value is set without a prompt.
                         if (DataManager.DataStore?.LoggingConfig.FaultLoggingConfig.Faults.Count(f => f.CANLogTrigger && f.SourceBus == Id) > 0)
                         {
-                            var result = PMsgBox.Show("CAN bus " + (Id + 1) + " has at least one CAN Log Trigger defined in the Fault Logging section. " +
-                                "If CAN Logging is disabled, the CAN Log Triggers will not be operational. \nDo you wish to continue?",
-                                    "CAN Log Trigger Warning", PMsgBox.Icon.Warning, PMsgBox.Buttons.YesNo);
-
-                            if (result == PMsgBox.DialogResult.Yes)
+                            if (ConfirmFaultLogTriggers())
                             {
                                 this.enabled = value;
                             }
@@ -76,11 +90,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                             if (DataManager.DataStore?.IOManagementConfig.CANLogTriggerIOConfig.Count(t => t.Enabled) > 0)
                             {
                                 //  Yes/No dialog if DIN Log Trigger Enabled
-                                var result = PMsgBox.Show("If CAN Logging is disabled, the CAN Log DIN Triggers will not be operational. " +
-                                    "\nDo you wish to continue?",
-                                    "CAN Log Trigger Warning", PMsgBox.Icon.Warning, PMsgBox.Buttons.YesNo);
-
-                                if (result == PMsgBox.DialogResult.Yes)
+                                if (ConfirmDINTriggers())
                                 {
                                     this.enabled = value;
                                 }

@@ -1,4 +1,3 @@
-using Ionic.Zip;
 using Seldelio.ZENDAVIK.Configuration.Tool.Data;
 using Seldelio.ZENDAVIK.Configuration.Tool.Windows;
 using Seldelio.ZENDAVIK.Support;
@@ -38,6 +37,16 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             /// </summary>
             [XmlIgnore]
             public MemoryStream Data;
+            /// <summary>
+            /// Data as stored in the project file.
+            /// </summary>
+            [XmlElement("Data")]
+            public byte[] DataBinary
+            {
+                get { return Data != null ? Data.ToArray() : null; }
+                set { Data = value != null ? new MemoryStream(value) : new MemoryStream(); }
+            }
+
 
             #region Support Methods
             
@@ -375,8 +384,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             {
 
                 X509Chain ch = new X509Chain();
-                ch.ChainPolicy.ExtraStore.Add(new X509Certificate2(Convert.FromBase64String(Resources.DataStore.PvsgCustomAppCaCert)));
-                ch.ChainPolicy.ExtraStore.Add(new X509Certificate2(Convert.FromBase64String(Resources.DataStore.PvsgRootCaCert)));
+                ch.ChainPolicy.ExtraStore.Add(new X509Certificate2(Convert.FromBase64String(Support.Resources.DataStore.PvsgCustomAppCaCert)));
+                ch.ChainPolicy.ExtraStore.Add(new X509Certificate2(Convert.FromBase64String(Support.Resources.DataStore.PvsgRootCaCert)));
                 ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 ch.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid | X509VerificationFlags.IgnoreWrongUsage;
                 ch.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;

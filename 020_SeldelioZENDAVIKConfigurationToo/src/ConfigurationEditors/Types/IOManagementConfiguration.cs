@@ -45,6 +45,15 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
 
             public InputSource Source { get; set; }
 
+            // Kept out of the Enabled setter so the setter runs where WPF does not.
+            private void WarnInputUsedTwice()
+            {
+                PMsgBox.Show("Please be aware that Digital Input: " + Source.ToString() + " is now being used as a source for both keeping the PVSG awake and for triggering CAN logs.",
+                            "Digital Input warning",
+                            PMsgBox.Icon.Warning,
+                            PMsgBox.Buttons.OK);
+            }
+
             public bool Enabled
             {
                 get => enabled;
@@ -70,10 +79,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                         // entries still use the pin.
                         if (Z > 1)
                         {
-                            PMsgBox.Show("Please be aware that Digital Input: " + Source.ToString() + " is now being used as a source for both keeping the PVSG awake and for triggering CAN logs.",
-                                        "Digital Input warning",
-                                        PMsgBox.Icon.Warning,
-                                        PMsgBox.Buttons.OK);
+                            WarnInputUsedTwice();
                         }
                     }
                 }

@@ -75,15 +75,21 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                                 && ConfigDataMgr.DataStore.LoggingConfig.FaultLoggingConfig.Faults.Count > 0 &&
                         ConfigDataMgr.DataStore.LoggingConfig.FaultLoggingConfig.Faults.FirstOrDefault(f => f.SourceBus == CANBusId) != null)
                     {
-                        PMsgBox.Show("J1939 Management must be enabled on the CAN ports that are receiving Fault Logging messages",
-                            "ManagementEnabled: Fault Logging",
-                                    PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
+                        WarnFaultLoggingNeedsManagement();
                     }
                 }
                 catch
                 {
 
                 }
+            }
+
+            // Kept apart so ValidateFaultLogging runs where WPF does not.
+            private static void WarnFaultLoggingNeedsManagement()
+            {
+                PMsgBox.Show("J1939 Management must be enabled on the CAN ports that are receiving Fault Logging messages",
+                    "ManagementEnabled: Fault Logging",
+                            PMsgBox.Icon.Warning, PMsgBox.Buttons.OK);
             }
 
             public J1939Name Name { get; set; }

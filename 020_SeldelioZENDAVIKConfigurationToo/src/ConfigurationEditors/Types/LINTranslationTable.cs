@@ -25,10 +25,10 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             // Entries with the same Uid are the same entry, so an entry is never flagged as a
             // duplicate of itself.
             var d = TranslationTableEntries.Where(x => x.LINBus == e.LINBus && x.J1939Pgn == e.J1939Pgn && x.J1939CaBusId == e.J1939CaBusId && x.Uid != e.Uid).ToList();
-            // Any match already using PGN filter mode, or a candidate with no filter, clashes on
+            // Any match already using PGN filter mode, or a candidate in PGN mode, clashes on
             // bus, PGN and CA bus alone; otherwise the source address must match too.
             if (d.Any())
-                if (d.Any(x => x.SelectedFilterMode == LINConfiguration.FilterMode.J1939Pgn) || e.SelectedFilterMode == LINConfiguration.FilterMode.None)
+                if (d.Any(x => x.SelectedFilterMode == LINConfiguration.FilterMode.J1939Pgn) || e.SelectedFilterMode == LINConfiguration.FilterMode.J1939Pgn)
                 {
                     return true;   
                 }

@@ -226,7 +226,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
 
                 // For PDU1 messages the destination address is ORed into the low byte, so PGN
                 // 0xEA00 with destination 0x21 reads back as 0xEA21.
-                if (msg.Format == J1939.Types.J1939Message.MessageFormat.Pdu1)
+                if (msg.Format == J1939.Types.J1939Message.MessageFormat.PDU1)
                 {
                     pgn |= msg.DestinationAddress;
                 }
@@ -244,7 +244,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                 // PGN and, for PDU1, the destination change.
                 msg.PGN = (uint)value;
 
-                if (msg.Format == J1939.Types.J1939Message.MessageFormat.Pdu1)
+                if (msg.Format == J1939.Types.J1939Message.MessageFormat.PDU1)
                 {
                     // The low byte of the value becomes the destination address, matching the
                     // getter: 0xEA21 sets destination 0x21.
@@ -531,12 +531,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                 isInError = false;
             }
 
-            if (SelectedFilterMode > LINConfiguration.FilterMode.FilterModeCount)
+            if (SelectedFilterMode >= LINConfiguration.FilterMode.FilterModeCount)
             {
                 isInError = false;
             }
 
-            if (SelectedResponseOption > LINConfiguration.ResponseOption.ResponseOptionCount)
+            if (SelectedResponseOption >= LINConfiguration.ResponseOption.ResponseOptionCount)
             {
                 isInError = false;
             }

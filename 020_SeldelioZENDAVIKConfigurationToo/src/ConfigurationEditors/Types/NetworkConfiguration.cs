@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Xml.Serialization;
 
-using Seldelio.ZENDAVIK.Util;
 using Seldelio.ZENDAVIK.Configuration;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types

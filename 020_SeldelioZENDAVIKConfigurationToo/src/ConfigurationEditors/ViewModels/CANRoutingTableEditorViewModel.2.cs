@@ -349,8 +349,9 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                     // These steps run after the entries are added so the store and the view pick
                     // up the new filters. The old entries are kept, so re-importing the same sheet
                     // adds them again.
-                    DataManager.OnDataItemEdited();
+                    // PostLoad clears the edited flag, so the edit is reported after it.
                     DataManager.PostLoad();
+                    DataManager.OnDataItemEdited();
                     TestData();
                     OnPropertyChanged(nameof(LocalRoutingTable));
                     OnPropertyChanged(nameof(SelectedRoutingEntry));

@@ -11,9 +11,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
     using System.Windows.Input;
     using Types;
     using DataManager = Data.DataManager;
-    using Editors.CommandBindings;
     using System.Diagnostics;
-    using ConfigurationEditors.Types.CANRoutingTable;
+    using static ConfigurationEditors.Types.CANRoutingTable;
     using Support.Delegates;
     using DriverSuite.XAPI.Common;
     using WPF.Controls;

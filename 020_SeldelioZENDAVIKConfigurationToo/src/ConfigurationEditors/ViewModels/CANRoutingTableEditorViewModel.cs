@@ -226,8 +226,9 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                     }
                     // These steps run only after every entry has been added, so the change is
                     // reported and the view refreshed once per import.
-                    DataManager.OnDataItemEdited();
+                    // PostLoad clears the edited flag, so the edit is reported after it.
                     DataManager.PostLoad();
+                    DataManager.OnDataItemEdited();
                     TestData();
                     OnPropertyChanged("LocalRoutingTable");
                     OnPropertyChanged("SelectedRoutingEntry");

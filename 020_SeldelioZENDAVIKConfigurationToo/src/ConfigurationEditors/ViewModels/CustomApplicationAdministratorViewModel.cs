@@ -7,9 +7,9 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
 using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types;
-using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CustomApplicationManager;
+using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.CustomApplicationManager;
 using Seldelio.ZENDAVIK.Configuration.Tool.Data;
-using Seldelio.ZENDAVIK.Configuration.Tool.Data.DataManager;
+using static Seldelio.ZENDAVIK.Configuration.Tool.Data.DataManager;
 using Seldelio.ZENDAVIK.WPF.Controls;
 
 namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels

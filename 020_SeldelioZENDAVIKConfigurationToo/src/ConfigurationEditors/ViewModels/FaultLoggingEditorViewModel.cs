@@ -9,9 +9,11 @@ using System.Windows;
 using System.Windows.Input;
 using ExcelInterop = Microsoft.Office.Interop.Excel;
 
-using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.FaultLoggingConfiguration;
-using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.J1939ManagementConfiguration;
-using Seldelio.ZENDAVIK.Configuration.Tool.Data.DataManager;
+using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types;
+using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.FaultLoggingConfiguration;
+using static Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types.J1939ManagementConfiguration;
+using Seldelio.ZENDAVIK.Configuration.Tool.Data;
+using static Seldelio.ZENDAVIK.Configuration.Tool.Data.DataManager;
 using Seldelio.ZENDAVIK.Configuration.Tool.ViewModel;
 using Seldelio.ZENDAVIK.Configuration.Tool.Windows;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;

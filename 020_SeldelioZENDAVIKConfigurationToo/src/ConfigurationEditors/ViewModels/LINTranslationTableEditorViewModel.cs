@@ -1,6 +1,7 @@
 using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types;
 using Seldelio.ZENDAVIK.Configuration.Tool.Data;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
+using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Delegates;
 using Seldelio.ZENDAVIK.WPF.Controls;
 using System;
@@ -353,11 +354,6 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                 {
                     LINTranslationTableEntry newEntry = null;
                     var o = XmlSerialisation.XmlDeserialize<LINTranslationTable>(payload.Payload);
-                    // Marks the data edited only when the clipboard actually holds entries.
-                    if (o.TranslationTableEntries.Count > 0)
-                    {
-                        DataManager.OnDataItemEdited();
-                    }
                     foreach (LINTranslationTableEntry newTranslationEntry in o.TranslationTableEntries)
                     {
                         DataManager.DataStore.LINTranslationTable.TranslationTableEntries.Add(newTranslationEntry);
@@ -366,6 +362,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                     // Runs after every pasted entry is in the store and before validation, so
                     // TestData sees the table PostLoad leaves behind.
                     DataManager.PostLoad();
+                    // Marks the data edited only when the clipboard actually holds entries. This
+                    // comes after PostLoad, which clears the edited flag.
+                    if (o.TranslationTableEntries.Count > 0)
+                    {
+                        DataManager.OnDataItemEdited();
+                    }
                     TestData();
                     // The last pasted entry becomes the selection. If the payload held no entries
                     // this is null and the selection is cleared.

@@ -86,7 +86,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
             set
             {
                 // The channel is reset only when the band actually changes. Reselecting the
-                // current band keeps the chosen channel. Any band other than Band_b_g_n gets
+                // current band keeps the chosen channel. Any band other than Band2_4 gets
                 // channel 124.
                 if (Data.DataManager.DataStore.NetConfig.WirelessFrequency.Band != value) // If we actually change the band, we need to update the channel appropriately
                 {
@@ -95,7 +95,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                     switch (value)
                     {
                         // 2.4GHz
-                        case ConfigurationEditors.Types.NetworkConfiguration.BandChannelConfig.Bands.Band_b_g_n:
+                        case ConfigurationEditors.Types.NetworkConfiguration.BandChannelConfig.Bands.Band2_4:
                             Data.DataManager.DataStore.NetConfig.WirelessFrequency.Channel = 11;
                             break;
                         // 5GHz

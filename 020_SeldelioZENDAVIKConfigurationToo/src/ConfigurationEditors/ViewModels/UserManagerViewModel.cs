@@ -117,10 +117,10 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
             {
                 foreach (var p in a.Permissions.Permissions)
                 {
-                    if (p.Permission == Permission.ConfigurationReadAcess && p.Allowed)
+                    if (p.Permission == Permission.ReadConfiguration && p.Allowed)
                         rd = true;
 
-                    if (p.Permission == Permission.ConfigurationWriteAccess && p.Allowed)
+                    if (p.Permission == Permission.ModifyConfiguration && p.Allowed)
                         wr = true;
 
                     // The loops stop as soon as both permissions have been found.

@@ -12,7 +12,6 @@ using Seldelio.ZENDAVIK.DriverSuite.ManagementUtility;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Delegates;
-using Seldelio.ZENDAVIK.Support.SystemErrors;
 using Seldelio.ZENDAVIK.Support.SystemSecurity;
 using Seldelio.ZENDAVIK.Support.Types;
 using Seldelio.ZENDAVIK.TCPIP.Discovery;
@@ -61,14 +60,14 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
                                               Text = "Erase Fault Log",
                                               IconSource = "mui_db_erase",
                                               CommandCallback = this.EraseFaultLogs,
-                                              AssociatedPermission = Permission.EraseFaultLog
+                                              AssociatedPermission = Permission.EraseFaultLogs
                                           },
                                           new ManagementShortcut
                                           {
                                               Text = "Erase CAN Log",
                                               IconSource = "mui_db_erase",
                                               CommandCallback = this.EraseCANLogs,
-                                              AssociatedPermission = Permission.EraseCANLog
+                                              AssociatedPermission = Permission.EraseCanLogs
                                           },
 
                                       };

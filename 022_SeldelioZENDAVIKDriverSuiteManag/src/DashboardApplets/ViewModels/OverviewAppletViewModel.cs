@@ -12,10 +12,10 @@ using System.Threading;
 using System.Timers;
 using System.Windows.Input;
 using Seldelio.ZENDAVIK.DriverSuite.ManagementUtility;
+using Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.Common;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Delegates;
-using Seldelio.ZENDAVIK.Support.SystemErrors;
 using Seldelio.ZENDAVIK.Support.SystemSecurity;
 using Seldelio.ZENDAVIK.Support.Types;
 using Seldelio.ZENDAVIK.TCPIP.Discovery;
@@ -77,11 +77,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
             }
             set
             {
-                // Values other than Local and Network only raise the change notification.
+                // Values other than Usb and Network only raise the change notification.
                 switch(value)
                 {
-                    case TargetConnectionMode.Local:
-                        zendavikClient.ChangeConnectionModeBegin(TargetConnectionMode.Local, null);
+                    case TargetConnectionMode.Usb:
+                        zendavikClient.ChangeConnectionModeBegin(TargetConnectionMode.Usb, null);
                         break;
 
                     case TargetConnectionMode.Network:

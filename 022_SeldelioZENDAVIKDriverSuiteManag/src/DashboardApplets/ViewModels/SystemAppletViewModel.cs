@@ -15,8 +15,7 @@ using System.Windows.Media;
 using Seldelio.ZENDAVIK.DriverClient;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
-using Seldelio.ZENDAVIK.DriverSuite.XAPI.Exceptions;
-using Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
+using static Seldelio.ZENDAVIK.FeatureLicensing.Common.VariantFeature;
 using Seldelio.ZENDAVIK.ModuleIdentification;
 using Seldelio.ZENDAVIK.Support;
 using Seldelio.ZENDAVIK.Support.Delegates;
@@ -474,7 +473,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
       systemProgrammingStatusTimer.Elapsed += OnSystemProgrammingStatusTimerTick;
       systemProgrammingStatusTimer.Start();
 
-      vsgClient.RegisterInterest(XAPIInterestedIn.ModuleReprogramming);
+      vsgClient.RegisterInterest(XAPIInterestedIn.PendingModuleProgrammingOperations);
       vsgClient.PendingModuleProgrammingOperationsReceived += OnPendingModuleProgrammingOperationsReceived;
       systemReprogrammingCurrentOperations = new List<ModuleProgrammingState>();
       systemReprogrammingPendingOperations = new List<ModuleProgrammingState>();
@@ -501,8 +500,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
         List<ModuleProgrammingState> timedOut = new List<ModuleProgrammingState>();
         foreach (ModuleProgrammingState state in systemReprogrammingCurrentOperations)
         {
-          if (state.State == ModuleOperationState.Complete
-           || state.State == ModuleOperationState.Failed)
+          if (state.State == ModuleOperationState.ProgrammingCompleted
+           || state.State == ModuleOperationState.ProgrammingError)
           {
             // LastUpdated and ElapsedMilliseconds both come from the stopwatch started in
             // InitSystemProgrammingTracking, so both are milliseconds since tracking began. For
@@ -514,7 +513,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
               timedOut.Add(state);
               // The outcome is recorded in successList or failList so the map node keeps its
               // complete or failed colour after the entry leaves the current operations list.
-              if (state.State == ModuleOperationState.Complete)
+              if (state.State == ModuleOperationState.ProgrammingCompleted)
               {
                 if (!successList.Contains(state))
                 {
@@ -1331,13 +1330,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
       {
         get
         {
-          // None, InProgress and Complete show the okay colour. Failed, Unknown and any other
+          // None, Programming and ProgrammingCompleted show the okay colour. ProgrammingError, Unknown and any other
           // state show the alert colour.
           switch (State)
           {
             case ModuleOperationState.None:
-            case ModuleOperationState.InProgress:
-            case ModuleOperationState.Complete:
+            case ModuleOperationState.Programming:
+            case ModuleOperationState.ProgrammingCompleted:
               return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioGreenOkay" }) as SolidColorBrush;
             default:
               return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioRedAlert" }) as SolidColorBrush;
@@ -1712,13 +1711,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
       IsSystemMapEnabled = false;
       IsSystemModuleUpdateEnabled = false;
 
-      SummaryData.SummaryItem systemMapItem = summary.Items.FirstOrDefault(x => x.Feature == FeatureType.J1939SourceAndHealthCheck);
+      SummaryData.SummaryItem systemMapItem = summary.Items.FirstOrDefault(x => x.Feature == FeatureType.ModuleManagement);
       if (systemMapItem != null)
       {
         IsSystemMapEnabled = systemMapItem.Enabled;
       }
 
-      systemMapItem = summary.Items.FirstOrDefault(x => x.Feature == FeatureType.J1939ProgrammingTask);
+      systemMapItem = summary.Items.FirstOrDefault(x => x.Feature == FeatureType.SystemModuleUpdate);
       if (systemMapItem != null)
       {
         IsSystemModuleUpdateEnabled = systemMapItem.Enabled;

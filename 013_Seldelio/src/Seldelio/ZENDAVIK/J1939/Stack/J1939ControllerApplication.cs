@@ -305,9 +305,9 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
             // The claim is broadcast to the global address with the serialised Name as its
             // payload, so other nodes can compare names.
             J1939Message msg = new J1939Message();
-            msg.PGN = (uint)J1939PGN.AddressClaim;
+            msg.PGN = (uint)J1939ParameterGroup.ACL;
             msg.SourceAddress = SourceAddress; // Send the Address Claim on behalf of this CA.
-            msg.DestinationAddress = (byte)J1939Constants.GlobalAddress;
+            msg.DestinationAddress = J1939Message.J1939_BROADCAST_ADDRESS;
             msg.Priority = (byte)J1939Constants.DefaultAddressClaimPriority;
             msg.Data = Name.Serialise();
             SendMessageWrapper(msg);
@@ -363,12 +363,12 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
             {
                 // Session control and data frames go to the manager for reassembly. The result
                 // returns through this method as a message longer than 8 bytes.
-                case (uint)J1939PGN.TP_CM:
-                case (uint)J1939PGN.TP_DT:
+                case (uint)J1939ParameterGroup.TPCM:
+                case (uint)J1939ParameterGroup.TPDT:
                     if (longMessageHandlerEnabled)
                         lmoHandler.HandleIncoming(msg);
                     break;
-                case (uint)J1939PGN.AddressClaim:
+                case (uint)J1939ParameterGroup.ACL:
                     // Contention is checked only while this CA holds a claim and the incoming
                     // claim is for the same address.
                     if (addressClaimed && msg.SourceAddress == SourceAddress)

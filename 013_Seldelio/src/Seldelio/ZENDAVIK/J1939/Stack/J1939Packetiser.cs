@@ -125,7 +125,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         #endregion
 
         #region Private Instance Variables / Delegates
-        public bool Zombie { get; set; }
+        public bool Zombie { get { return zombie; } set { zombie = value; } }
         private J1939Stack.SendMessageDelegate stackSendMessage;
         private J1939Stack.SendMessagesDelegate StackSendMessages;
         private J1939ControllerApplication.PostReconstructedMessageDelegate reconstructedMessageHandler;
@@ -358,7 +358,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
 
             if (expected)
             {
-                packetsRequested = Math.Min(TP_CM_PACKETS_PER_SEGMENT_LIMIT, Math.Min(this.totalMessagePackets, this.maxPacketsPerSegment));
+                packetsRequested = (Byte)Math.Min(TP_CM_PACKETS_PER_SEGMENT_LIMIT, Math.Min(this.totalMessagePackets - nextPacket + 1, this.maxPacketsPerSegment));
                 nextPacketForCTS = (Byte)(nextPacket + packetsRequested);
             }
             else // Unexpected, right packet during reception, we send out last packet requested. Wrong, we hope next right one will appear and save us.
@@ -463,10 +463,10 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                     // Set the mode
                     switch (this.longMessage.LongMessageSendMode)
                     {
-                        case J1939Message.HowToSend.Broadcast:
+                        case J1939Message.HowToSend.BAM:
                             this.sessionMode = SessionRunMode.Broadcast;
                             break;
-                        case J1939Message.HowToSend.Destination:
+                        case J1939Message.HowToSend.TPCM:
                             this.sessionMode = this.longMessage.DestinationAddress == 0xFF ? SessionRunMode.Broadcast : SessionRunMode.P2P;
                             break;
                     }
@@ -535,7 +535,13 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
 
                 if ((nextPacket >= 1) && (nextPacket <= totalMessagePackets))      // If this is not true, then the CTS is wrong
                 {
-                    sendAuthorised = true;
+                    // A CTS for 0 packets holds the connection open until the next CTS (T4)
+                    sendAuthorised = maxPacketsPerSegment > 0;
+                    if (!sendAuthorised)
+                    {
+                        timerMode = PacketiserTimerMode.WaitForRTS;
+                        timer.Arm(TP_TIMEOUT_T4_ms);
+                    }
                 }
 
                 control.Set();

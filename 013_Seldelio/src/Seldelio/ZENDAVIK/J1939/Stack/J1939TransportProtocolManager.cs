@@ -130,6 +130,8 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                         sourceAddress, SourceAddress, stackSendMessage, 
                         StackSendMessages, HandleLongIncoming,
                         GetTargetBus, receiveLongBroadcastMessages, RepostMessageProvider);
+                    // A silent (dummy) receiver only listens: it has no address of its own to answer from
+                    packetiser.PreventTransmit = silentReceiveLongDirectedMessages;
                     reconstructionPacketisers.Add(packetiser);
                 }
 
@@ -278,7 +280,9 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         /// <summary>starts a maintanence thread for the service functions</summary>
         private void startServiceThread()
         {
-            Task.Factory.StartNew(SendQueueProcessor, serviceThreadCancellationSource.Token);
+            // Long running: the loop holds its thread for the manager's life, and each CA has one,
+            // so it must not take a thread pool thread.
+            Task.Factory.StartNew(SendQueueProcessor, serviceThreadCancellationSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         /// <summary>This function allows an application to post a message that is intended to be send through the TP 

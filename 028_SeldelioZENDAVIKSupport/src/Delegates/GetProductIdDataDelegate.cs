@@ -1,0 +1,9 @@
+using Seldelio.ZENDAVIK.Support.Types;
+
+namespace Seldelio.ZENDAVIK.Support.Delegates
+{
+    /// <summary>
+    /// Returns the last product identity record of the target.
+    /// </summary>
+    public delegate ProductIdData GetProductIdDataDelegate();
+}
