@@ -151,6 +151,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
         {
             IXAPIServiceContractLegacyCallback callback = OperationContext.Current.GetCallbackChannel<IXAPIServiceContractLegacyCallback>();
             xapiConnectionInfo.Legacy.Protocol = protocol;
+            // The client starts on the channel its protocol string named.
+            TargetCANBus initialBus;
+            if (Utils.BusNumToTargetCANBus(xapiConnectionInfo.Legacy.IntialChannel, out initialBus))
+            {
+                xapiConnectionInfo.SelectedCANBus = initialBus;
+            }
             xapiConnectionInfo.SetSelectedCANBusChanged(SelectedCANBusChanged);
 
             Int16 clientId = rp1210Server.AddClient(xapiConnectionInfo, queueSize, receiveMode, new RP1210Server.CallbackObject()
@@ -166,6 +172,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
                 {
                     AddConnection(clientId, xapiConnectionInfo);
                 }
+                SelectedCANBusChanged?.Invoke(xapiConnectionInfo);
             }
 
             return clientId;

@@ -850,6 +850,10 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                                 DataStore.ModuleManager.ConcurrencyPolicy = (ModuleIdentityTypes.ConcurrencyOptions)config.targetConfig.moduleManager.programmingConcurrencyPolicy;
                                 DataStore.ModuleManager.ModuleCheckHoldOffTime = (ModuleIdentityTypes.ModuleCheckHoldOffTimes)config.targetConfig.moduleManager.moduleCheckHoldOffTime;
                                 DataStore.ModuleManager.ModuleCheckMode = (ModuleIdentityTypes.ModuleCheckModes)config.targetConfig.moduleManager.moduleCheckMode;
+                                DataStore.ModuleManager.EnableSystemStatusMessage = config.targetConfig.moduleManager.enableSystemStatusMessage;
+                                DataStore.ModuleManager.SystemStatusMessagePGN = config.targetConfig.moduleManager.systemStatusMessagePGN;
+                                DataStore.ModuleManager.EnableSystemCommandMessage = config.targetConfig.moduleManager.enableSystemCommandMessage;
+                                DataStore.ModuleManager.SystemCommandMessagePGN = config.targetConfig.moduleManager.systemCommandMessagePGN;
                                 foreach (var module in config.targetConfig.moduleManager.modules)
                                 {
                                     var newModule = new ModuleIdentity();
@@ -1446,6 +1450,10 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
             t.targetConfig.moduleManager.programmingConcurrencyPolicy = (int)DataStore.ModuleManager.ConcurrencyPolicy;
             t.targetConfig.moduleManager.moduleCheckHoldOffTime = (int)DataStore.ModuleManager.ModuleCheckHoldOffTime;
             t.targetConfig.moduleManager.moduleCheckMode = (int)DataStore.ModuleManager.ModuleCheckMode;
+            t.targetConfig.moduleManager.enableSystemStatusMessage = DataStore.ModuleManager.EnableSystemStatusMessage;
+            t.targetConfig.moduleManager.systemStatusMessagePGN = DataStore.ModuleManager.SystemStatusMessagePGN;
+            t.targetConfig.moduleManager.enableSystemCommandMessage = DataStore.ModuleManager.EnableSystemCommandMessage;
+            t.targetConfig.moduleManager.systemCommandMessagePGN = DataStore.ModuleManager.SystemCommandMessagePGN;
             foreach (var module in DataStore.ModuleManager.Modules)
             {
                 // altIndex is each item's position in the per-identity lists. The import uses it

@@ -95,8 +95,10 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("Version", new VersionInfoEditor()));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("11-Bit CAN Routing", new CANRoutingTableEditor(CANRoutingTable.CANRoutingTableType.x11Bit)));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("29-Bit CAN Routing", new CANRoutingTableEditor(CANRoutingTable.CANRoutingTableType.x29Bit)));
+            editors.Add(new KeyValuePair<string, IConfigurationEditor>("LIN Translation", new LINTranslationTableEditor()));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("J1939 Management", new J1939ManagementEditor()));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("Fault Logging", new FaultLoggingEditor(vsgClient)));
+            editors.Add(new KeyValuePair<string, IConfigurationEditor>("CAN Logging", new CANLoggingEditor()));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("IO Management", new IOManagementEditor()));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("Wake-up Sources", new WakeupSourceEditor()));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("Network", new NetworkConfigurationEditor()));

@@ -490,6 +490,50 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
 
         #endregion
 
+        #region Commands
+
+        /// <summary>
+        /// Adds a software or component identification field to the selected identity.
+        /// </summary>
+        private void AddIdentificationFieldDo(ExtendedFields fields)
+        {
+            if (Data.DataManager.DataStore.ResultantUnlockLevel == Data.DataManager.UnlockLevel.Edit)
+            {
+                int count = fields.Fields.Count;
+                new Windows.AddModuleIdentificationFieldWindow(fields, SoftwareIdFormat).ShowDialog();
+                if (fields.Fields.Count != count)
+                {
+                    Data.DataManager.OnDataItemEdited();
+                    RaiseModuleEdited();
+                }
+            }
+        }
+
+        private void DeleteModuleDo()
+        {
+            if (Data.DataManager.DataStore.ResultantUnlockLevel == Data.DataManager.UnlockLevel.Edit)
+            {
+                if (WPF.Controls.PMsgBox.Show("Are you sure you wish to remove this module?", "Remove Module", WPF.Controls.PMsgBox.Icon.Question, WPF.Controls.PMsgBox.Buttons.YesNo) == WPF.Controls.PMsgBox.DialogResult.Yes)
+                {
+                    Data.DataManager.OnDataItemEdited();
+                    RaiseModuleDeleted();
+                }
+            }
+        }
+
+        private System.Windows.Input.ICommand addSoftwareIdField, addComponentIdField, deleteModule;
+
+        [XmlIgnore]
+        public System.Windows.Input.ICommand AddSoftwareIdField { get { return addSoftwareIdField ?? (addSoftwareIdField = new WPF.Controls.RelayCommand(param => AddIdentificationFieldDo(SoftwareIdCurrent), param => true)); } }
+
+        [XmlIgnore]
+        public System.Windows.Input.ICommand AddComponentIdField { get { return addComponentIdField ?? (addComponentIdField = new WPF.Controls.RelayCommand(param => AddIdentificationFieldDo(ComponentIdCurrent), param => true)); } }
+
+        [XmlIgnore]
+        public System.Windows.Input.ICommand DeleteModule { get { return deleteModule ?? (deleteModule = new WPF.Controls.RelayCommand(param => DeleteModuleDo(), param => true)); } }
+
+        #endregion
+
         public ModuleIdentity()
         {
             Uid = Guid.NewGuid();

@@ -142,6 +142,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             {
                 if (DataManager.DataStore.ResultantUnlockLevel == DataManager.UnlockLevel.Edit)
                 {
+                    Windows.EditModuleSoftwareWindow editWindow = new Windows.EditModuleSoftwareWindow(this);
+                    editWindow.ShowDialog();
+                    if (editWindow.IsEdited)
+                    {
+                        DataManager.OnDataItemEdited();
+                    }
                     ItemEdited?.Invoke(this);
                 }
             }

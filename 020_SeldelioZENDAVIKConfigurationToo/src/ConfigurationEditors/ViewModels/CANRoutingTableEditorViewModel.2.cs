@@ -367,7 +367,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
             }
 
             //Cleanup
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(range);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(range)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(range);
             // Only range is released here. The worksheet belongs to the caller.
             return result;
         }

@@ -243,7 +243,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                 PMsgBox.Show("Not all required columns in 11-Bit CAN Filter worksheet were found.", "11-Bit CAN Filter Worksheet Columns Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
             }
             // Cleaning up by releaseing the unused COM object
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(xlRange);
+            // Only Excel's own COM objects are released; the stand-in's are plain objects.
+            if (System.Runtime.InteropServices.Marshal.IsComObject(xlRange)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(xlRange);
 
             return returnValue;
         }

@@ -522,12 +522,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                 // application.
                 if (xlRange != null)
                 {
-                    Marshal.FinalReleaseComObject(xlRange);
+                    if (Marshal.IsComObject(xlRange)) Marshal.FinalReleaseComObject(xlRange);
                     xlRange = null;
                 }
                 if (xlWorksheet != null)
                 {
-                    Marshal.FinalReleaseComObject(xlWorksheet);
+                    if (Marshal.IsComObject(xlWorksheet)) Marshal.FinalReleaseComObject(xlWorksheet);
                     xlWorksheet = null;
                 }
                 if (xlWorkbook != null)
@@ -535,20 +535,20 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                     // Passing 0 closes the workbook without saving, so the imported file is never
                     // modified.
                     xlWorkbook.Close(0);
-                    Marshal.FinalReleaseComObject(xlWorkbook);
+                    if (Marshal.IsComObject(xlWorkbook)) Marshal.FinalReleaseComObject(xlWorkbook);
                     xlWorkbook = null;
                 }
                 if (xlWorkbooks != null)
                 {
                     xlWorkbooks.Close();
-                    Marshal.FinalReleaseComObject(xlWorkbooks);
+                    if (Marshal.IsComObject(xlWorkbooks)) Marshal.FinalReleaseComObject(xlWorkbooks);
                     xlWorkbooks = null;
                 }
                 if (xlApp != null)
                 {
                     xlApp.Application.Quit();
                     xlApp.Quit();
-                    Marshal.FinalReleaseComObject(xlApp);
+                    if (Marshal.IsComObject(xlApp)) Marshal.FinalReleaseComObject(xlApp);
                     xlApp = null;
                 }
 

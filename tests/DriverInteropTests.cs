@@ -1,0 +1,79 @@
+using System.Text;
+using DriverInterop;
+using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
+using Seldelio.ZENDAVIK.DriverSuite.XAPI.Server;
+using Xunit;
+
+namespace Seldelio.ZENDAVIK.Tests
+{
+    /// <summary>
+    /// The RP1210 DLL's managed half against the XAPI server in this process, over the legacy pipe.
+    /// </summary>
+    [Collection("XAPI pipes")]
+    public class DriverInteropTests
+    {
+        private static unsafe short Connect(ManagedDriverInterop interop, string protocol)
+        {
+            fixed (byte* p = Encoding.ASCII.GetBytes(protocol + "\0"))
+            {
+                return interop.RP1210ClientConnect(1, (sbyte*)p, 0, 100, 0);
+            }
+        }
+
+        private static unsafe string ErrorText(ManagedDriverInterop interop, short code)
+        {
+            sbyte* text = stackalloc sbyte[80];
+            Assert.Equal(0, interop.RP1210GetErrorMsg(code, text, 0));
+            return new string(text);
+        }
+
+        [Fact]
+        public unsafe void TwoClientsConnectReadVersionAndErrorTextsAndDisconnect()
+        {
+            var provider = new XAPIProvider
+            {
+                IsHardwareConnected = () => true,
+                SubscribeData = (type, id) => { },
+                UnsubscribeData = (type, id) => { },
+                SendCANFrame = (cf, bus, loopback) => { },
+                SendCANFrames = (cfs, bus) => { },
+                SendJ1708Message = msg => { },
+                GetConnectionTime = () => 0,
+                SelectedCANBusChanged = c => { }
+            };
+            var server = new XAPIServer(provider, new SystemSettings());
+            var interop = new ManagedDriverInterop();
+            try
+            {
+                short can = Connect(interop, "CAN");
+                short j1939 = Connect(interop, "J1939:Channel=2");
+                Assert.InRange(can, (short)0, (short)127);
+                Assert.InRange(j1939, (short)0, (short)127);
+                Assert.NotEqual(can, j1939);
+                Assert.Equal(136, Connect(interop, "ISO15765"));
+                Assert.Equal(2, server.GetLegacyConnectionInfo().Count);
+
+                sbyte dllMajor, dllMinor, apiMajor, apiMinor;
+                interop.RP1210ReadVersion(&dllMajor, &dllMinor, &apiMajor, &apiMinor);
+                Assert.Equal("0340", new string(new[] { (char)dllMajor, (char)dllMinor, (char)apiMajor, (char)apiMinor }));
+                Assert.StartsWith("The specified protocol is invalid", ErrorText(interop, 136));
+
+                sbyte* buffer = stackalloc sbyte[64];
+                Assert.Equal(0, interop.RP1210ReadMessage(can, buffer, 64, 0));
+                short nullBuffer = interop.RP1210ReadMessage(can, null, 64, 0);
+                Assert.Equal(-601, nullBuffer);
+                Assert.StartsWith("NULL pointer supplied", ErrorText(interop, nullBuffer));
+
+                Assert.Equal(0, interop.RP1210ClientDisconnect(can));
+                Assert.Equal(0, interop.RP1210ClientDisconnect(j1939));
+                Assert.Empty(server.GetLegacyConnectionInfo());
+                Assert.Equal(-129, interop.RP1210ReadMessage(can, buffer, 64, 0));
+            }
+            finally
+            {
+                interop.Dispose();
+                server.Shutdown();
+            }
+        }
+    }
+}
