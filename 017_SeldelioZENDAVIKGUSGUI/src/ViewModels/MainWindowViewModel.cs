@@ -156,7 +156,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                     res &= !string.IsNullOrEmpty(DriverBinDir) &&
                            !string.IsNullOrWhiteSpace(DriverBinDir);
 
-                    res &= !string.IsNullOrEmpty(DriverBinDir) &&
+                    res &= !string.IsNullOrEmpty(CommonBinDir) &&
                            !string.IsNullOrWhiteSpace(CommonBinDir);
 
                     return res;

@@ -98,10 +98,10 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.Windows
         /// </summary>
         private string ObtainPackagePassword(VerifyPasswordDelegate verify, out bool present)
         {
-            // present is always reported as true. The caller gets whatever text the box held when
-            // the dialog closed, verified or not.
+            // present is false when the dialog closed without a verified password, so a
+            // cancelled dialog is not reported as a bad password.
             string password = string.Empty;
-            present = true;
+            bool verified = false;
 
             // Invoke blocks the calling thread until the modal dialog closes.
             Dispatcher.Invoke(() =>
@@ -109,7 +109,9 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.Windows
                 EnterPasswordWindow dialog = new EnterPasswordWindow("The package requires a password...", verify);
                 dialog.ShowDialog();
                 password = dialog.GetPassword();
+                verified = dialog.IsAuthenticated();
             });
+            present = verified;
 
             return password;
         }
