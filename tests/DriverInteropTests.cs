@@ -1,17 +1,25 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using DriverInterop;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
-using Seldelio.ZENDAVIK.DriverSuite.XAPI.Server;
 using Xunit;
 
 namespace Seldelio.ZENDAVIK.Tests
 {
     /// <summary>
-    /// The RP1210 DLL's managed half against the XAPI server in this process, over the legacy pipe.
+    /// The RP1210 DLL's managed half against the service's XAPI server, over the legacy pipe.
     /// </summary>
-    [Collection("XAPI pipes")]
+    [Collection("Service")]
     public class DriverInteropTests
     {
+        private readonly ServiceFixture fixture;
+
+        public DriverInteropTests(ServiceFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
         private static unsafe short Connect(ManagedDriverInterop interop, string protocol)
         {
             fixed (byte* p = Encoding.ASCII.GetBytes(protocol + "\0"))
@@ -30,18 +38,9 @@ namespace Seldelio.ZENDAVIK.Tests
         [Fact]
         public unsafe void TwoClientsConnectReadVersionAndErrorTextsAndDisconnect()
         {
-            var provider = new XAPIProvider
-            {
-                IsHardwareConnected = () => true,
-                SubscribeData = (type, id) => { },
-                UnsubscribeData = (type, id) => { },
-                SendCANFrame = (cf, bus, loopback) => { },
-                SendCANFrames = (cfs, bus) => { },
-                SendJ1708Message = msg => { },
-                GetConnectionTime = () => 0,
-                SelectedCANBusChanged = c => { }
-            };
-            var server = new XAPIServer(provider, new SystemSettings());
+            List<XAPIConnectionInfo> connections = null;
+            XAPIDelegates.XAPIConnectionInfoChangedDelegate changed = c => connections = c;
+            fixture.Service.XAPIConnectionsChanged += changed;
             var interop = new ManagedDriverInterop();
             try
             {
@@ -51,7 +50,7 @@ namespace Seldelio.ZENDAVIK.Tests
                 Assert.InRange(j1939, (short)0, (short)127);
                 Assert.NotEqual(can, j1939);
                 Assert.Equal(136, Connect(interop, "ISO15765"));
-                Assert.Equal(2, server.GetLegacyConnectionInfo().Count);
+                Assert.Equal(2, connections.Count(c => c.ConnectionType == XAPIConnectionType.Legacy));
 
                 sbyte dllMajor, dllMinor, apiMajor, apiMinor;
                 interop.RP1210ReadVersion(&dllMajor, &dllMinor, &apiMajor, &apiMinor);
@@ -66,13 +65,13 @@ namespace Seldelio.ZENDAVIK.Tests
 
                 Assert.Equal(0, interop.RP1210ClientDisconnect(can));
                 Assert.Equal(0, interop.RP1210ClientDisconnect(j1939));
-                Assert.Empty(server.GetLegacyConnectionInfo());
+                Assert.DoesNotContain(connections, c => c.ConnectionType == XAPIConnectionType.Legacy);
                 Assert.Equal(-129, interop.RP1210ReadMessage(can, buffer, 64, 0));
             }
             finally
             {
+                fixture.Service.XAPIConnectionsChanged -= changed;
                 interop.Dispose();
-                server.Shutdown();
             }
         }
     }

@@ -125,6 +125,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Shared
             FlushTxRxBuffers = 15,
             GetProtocolSpeed = 16,
             GetWirelessState = 17,
+            /// <summary>
+            /// Gives back the address ProtectJ1939Address claimed (the legacy contract's
+            /// RP1210ReleaseJ1939Address).
+            /// </summary>
+            ReleaseJ1939Address = 18,
         }
 
         /// <summary>

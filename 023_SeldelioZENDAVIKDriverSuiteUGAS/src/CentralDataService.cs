@@ -944,7 +944,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     {
                         networkClient.Shutdown();
                     }
-                    externalConnectionMode = TargetConnectionMode.Usb;
+                    // The mode stays as it is until the USB state push below, which leaves the
+                    // network mode and interrogates the USB device.
                     //Bounce the USB connection state, helps user interfaces catch up if they have missed the last USB connect event
                     PushUsbNotification(USBConfig.BRIROTIX_VENDOR_ID, USBConfig.BRIROTIX_PRODUCT_ID, UsbDeviceManager.FindDevice(USBConfig.BRIROTIX_VENDOR_ID, USBConfig.BRIROTIX_PRODUCT_ID) == UsbDeviceManager.UsbDeviceState.Connected);
                     result = ConnectionModeChangeResult.Success;
@@ -1153,7 +1154,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                 Logging.SetCANSummaryBytes(buf);
             }
             //Check for incoming CAN log zips.
-            else if(path.Contains(Logging.GetCANLogInfoPath()) && path.Contains(".log"))
+            // Until a CAN log summary has been requested the log path is null, and Contains(null) throws.
+            else if(Logging.GetCANLogInfoPath() != null && path.Contains(Logging.GetCANLogInfoPath()) && path.Contains(".log"))
             {
                 //Write out log, notify of availability.
                 var outPath = Logging.GetTempCANLogPath();
@@ -1474,9 +1476,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                         }
                         else if(externalConnectionMode == TargetConnectionMode.Usb)
                         {
-                            // When the core reports itself disconnected in USB mode, only the flag
-                            // is dropped. No teardown or client notification happens from here.
-                            targetConnected = false;
+                            // The core reports itself disconnected in USB mode: tear down and tell
+                            // the clients, as an unplug notification would.
+                            UpdateUsbConnectionState(UsbDeviceManager.UsbDeviceState.NotConnected);
                         }
                         else
                         {
@@ -1676,6 +1678,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                         targetConnectionNotifiedState = targetConnected;
                         //Notify XAPI connections that connection state has changed.
                         xapiServer.NotifyTargetConnectionStateChanged(targetConnected, targetConnected ? targetInfo : null);
+                        xapiServer.NotifyHardwareState(targetConnected, usbConnectionInfo);
                         if (HardwareConnectionStateChanged != null)
                         {
                             HardwareConnectionStateChanged(targetConnected, targetConnected ? targetInfo : null);
@@ -1852,13 +1855,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     // ApprovedTransfer reply then streams it out from
                     // ConfigurationUpdateStatusListener.
                     config.GenerateTargetConfigurationFile(out targetConfigStream);
-                    // On a template mismatch the in-progress flag stays set. The sweeper then
-                    // reports TimedOut 8000 ms later and clears it.
                     if(config.TemplateVersionCorrect)
                         SystemConfiguration.RequestConfigurationUpdate(username);
                     else
                     {
                         NotifyConfigTransferState(ConfigurationTransferState.InvalidTemplateVersion, "Invalid template version. " + config.TemplateVersionDetail, 100);
+                        targetConfigUpdateInProgress = false;
                     }
                 }
                 else

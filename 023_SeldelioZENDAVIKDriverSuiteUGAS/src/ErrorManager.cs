@@ -9,10 +9,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
     internal class ErrorManager
     {
         /// <summary>
-        /// Left null by the constructor, so callers must assign the list before reading or adding
-        /// to it.
+        /// The target's active errors, as last pushed by the target.
         /// </summary>
-        internal List<TargetErrorCode> TargetErrors;
+        internal List<TargetErrorCode> TargetErrors = new List<TargetErrorCode>();
 
         // Constructor 1.
         public ErrorManager()

@@ -151,7 +151,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                                 }
                                 else
                                 {
-                                    receiveState = ReceiveState.Reset;
+                                    // Receive returns 0 when the peer closes.
+                                    throw new SocketException((int)SocketError.ConnectionReset);
                                 }
                                 break;
 
@@ -177,10 +178,8 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                                 }
                                 else
                                 {
-                                    // Receive returns 0 when the peer closes, so this state resets
-                                    // and the loop keeps polling until Shutdown sets
-                                    // shutdownRequested.
-                                    receiveState = ReceiveState.Reset;
+                                    // Receive returns 0 when the peer closes.
+                                    throw new SocketException((int)SocketError.ConnectionReset);
                                 }
                                 break;
                         }
@@ -188,10 +187,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                 }
                 catch
                 {
-                    // Any socket error, including the one Shutdown itself causes by closing the
-                    // socket, ends up here and raises RemoteHostDisconnected.
-                    Shutdown();
-                    NotifyRemoteHostDisconnect();
+                    // A socket error or a peer that closes raises RemoteHostDisconnected; the error
+                    // Shutdown itself causes by closing the socket does not.
+                    if (!shutdownRequested)
+                    {
+                        Shutdown();
+                        NotifyRemoteHostDisconnect();
+                    }
                 }
 
                 ThreadTracker.MarkStopped(threadId);

@@ -28,6 +28,11 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
         private readonly List<Connection> connections = new List<Connection>();
         private readonly object stateLock = new object();
 
+        /// <summary>
+        /// Prints every message received when set.
+        /// </summary>
+        public bool Trace;
+
         public Device(DeviceSettings settings)
         {
             this.settings = settings;
@@ -116,6 +121,10 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
             List<CLDMessage> children = new CLDProcessor().CLDGetComponents(frame.Data ?? new List<byte>(), false, false, true);
             foreach (CLDMessage m in children)
             {
+                if (Trace)
+                {
+                    Console.WriteLine("device: <- category " + frame.Command + " command 0x" + m.Command.ToString("X2") + " (" + m.Data.Count + " bytes)" + (frame.Command == SystemInteractionCategory && m.Command == 0 && m.Data.Count == 2 ? " request 0x" + m.Data[0].ToString("X2") : ""));
+                }
                 switch (frame.Command)
                 {
                     case SystemInteractionCategory: HandleSystemInteraction(c, m); break;

@@ -20,6 +20,13 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
         {
             if (m.Command == SendCANMessage && m.Data.Count == 16)
             {
+                // A node on a real bus does not receive its own frames. An echoed J1939 address
+                // claim (extended frame, PGN 0xEE00) would reach the claiming node as a contending
+                // claim with its own NAME, so claims are not returned.
+                if (m.Data[4] == 0x01 && m.Data[2] == 0xEE)
+                {
+                    return;
+                }
                 var frame = new List<byte>(m.Data);
                 frame[6] = (byte)(dataLinkAdapter ? 0x01 : 0x00);
                 c.Send(CANMessagingCategory, ReceiveCANMessage, frame);

@@ -22,7 +22,7 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
     {
         /// <summary>
         /// Arguments: --settings FILE (required), --port N, --store DIR, --dla on|off (each overrides
-        /// the settings file). Standard input takes "dla on", "dla off", "errors" (push the error
+        /// the settings file), --trace (print every message received). Standard input takes "dla on", "dla off", "errors" (push the error
         /// list again) and "quit".
         /// </summary>
         public static int Main(string[] args)
@@ -31,8 +31,20 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
             string port = null;
             string store = null;
             string dla = null;
-            for (int i = 0; i + 1 < args.Length; i += 2)
+            bool trace = false;
+            for (int i = 0; i < args.Length; i += 2)
             {
+                if (args[i] == "--trace")
+                {
+                    trace = true;
+                    i--;
+                    continue;
+                }
+                if (i + 1 >= args.Length)
+                {
+                    Console.Error.WriteLine("missing value for " + args[i]);
+                    return 2;
+                }
                 switch (args[i])
                 {
                     case "--settings": settingsPath = args[i + 1]; break;
@@ -46,7 +58,7 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
             }
             if (settingsPath == null)
             {
-                Console.Error.WriteLine("usage: ZendavikDeviceStandIn.exe --settings FILE [--port N] [--store DIR] [--dla on|off]");
+                Console.Error.WriteLine("usage: ZendavikDeviceStandIn.exe --settings FILE [--port N] [--store DIR] [--dla on|off] [--trace]");
                 return 2;
             }
 
@@ -55,7 +67,7 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
             if (store != null) settings.StoreDirectory = store;
             if (dla != null) settings.DataLinkAdapter = dla == "on";
 
-            var device = new Device(settings);
+            var device = new Device(settings) { Trace = trace };
             var listener = new TcpListener(IPAddress.Loopback, settings.Port);
             listener.Start();
             Console.WriteLine("device: serial " + settings.SerialNumber + " listening on 127.0.0.1:" + settings.Port + ", store " + settings.StoreDirectory);

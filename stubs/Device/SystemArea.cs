@@ -67,6 +67,12 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
                         c.Send(SystemInteractionCategory, 0x1E, settings.Errors.SelectMany(e => e));
                     }
                     c.Send(SystemInteractionCategory, 0x18, new[] { (byte)operatingMode });
+                    if (settings.PendingOperations.Count > 0)
+                    {
+                        // Module programming another host has pending is reported unasked while
+                        // it lasts.
+                        AnswerRequest(c, 0x47);
+                    }
                     break;
                 case 0x03:
                     if (m.Data.Count == 8)

@@ -952,6 +952,262 @@ namespace DriverInterop
         
         
         /// <summary>
+        /// Sends one message, laid out as RP1210ReadMessage lays out a received one without its
+        /// timestamp and echo bytes. J1939: PGN (3 bytes, LSB first), how to send (bit 7 BAM, bits
+        /// 0-2 priority), source and destination address, data. CAN: extended flag byte, identifier
+        /// (4 or 2 bytes, MSB first), data. J1708: priority, MID, data, and in Raw mode the
+        /// checksum as the last byte. Returns 0 or an error code.
+        /// </summary>
+        public unsafe short RP1210SendMessage(short nClientID
+                                                , sbyte* fpchClientMessage
+                                                , short nMessageSize
+                                                , short nNotifyStatusOnTx
+                                                , short nBlockOnSend)
+        {
+            //  Variables
+            //----------------------------------------------------------------------
+            short nReturn = TestConnection();
+            byte* msg = (byte*)fpchClientMessage;
+
+
+            //  Code
+            //----------------------------------------------------------------------
+            try
+            {
+                if (nReturn == 0)
+                {
+                    if (msg != null)
+                    {
+                        switch (clientLookup.GetProtocol(nClientID))
+                        {
+                            case RP1210Parameters.ConnectionProtocol.J1939:
+                                {
+                                    if (nMessageSize >= 6)
+                                    {
+                                        //  PGN first: a PDU2 PGN resets the destination
+                                        J1939Message j1939 = new J1939Message();
+                                        j1939.PGN = (uint)(msg[0] | (msg[1] << 8) | (msg[2] << 16));
+                                        j1939.Priority = (byte)(msg[3] & 0x07);
+                                        j1939.LongMessageSendMode = ((msg[3] & 0x80) != 0) ? J1939Message.HowToSend.BAM : J1939Message.HowToSend.TPCM;
+                                        j1939.SourceAddress = msg[4];
+                                        j1939.DestinationAddress = msg[5];
+                                        for (int i = 6; i < nMessageSize; i++)
+                                            j1939.Data.Add(msg[i]);
+
+                                        nReturn = this.xapiChannel.RP1210SendJ1939Message(nClientID, j1939);
+                                    }
+                                    else
+                                        nReturn = 133;
+
+                                    break;
+                                }//end case
+
+                            case RP1210Parameters.ConnectionProtocol.CAN:
+                                {
+                                    int idLength = (msg[0] == 1) ? 4 : 2;
+
+                                    if (nMessageSize >= 1 + idLength)
+                                    {
+                                        CANFrame cf = new CANFrame();
+                                        cf.FrameType = (msg[0] == 1) ? CANFrameType.Extended : CANFrameType.Standard;
+                                        for (int i = 1; i <= idLength; i++)
+                                            cf.Identifier = (cf.Identifier << 8) | msg[i];
+                                        cf.DLC = (byte)(nMessageSize - 1 - idLength);
+                                        for (int i = 0; (i < cf.DLC) && (i < CANFrame.CAN_FRAME_DATA_MAX_SIZE); i++)
+                                            cf.Data[i] = msg[1 + idLength + i];
+
+                                        nReturn = this.xapiChannel.RP1210SendCANMessage(nClientID, cf);
+                                    }
+                                    else
+                                        nReturn = 133;
+
+                                    break;
+                                }//end case
+
+                            case RP1210Parameters.ConnectionProtocol.J1708:
+                                {
+                                    //  In Raw mode the application gives the checksum, else it is calculated here
+                                    bool bRaw = (clientLookup.J1708MessageMode(nClientID) == RP1210Parameters.J1708Mode.Raw);
+                                    int dataEnd = nMessageSize - (bRaw ? 1 : 0);
+
+                                    if (dataEnd >= 2)
+                                    {
+                                        J1708Message j1708 = new J1708Message();
+                                        j1708.Priority = msg[0];
+                                        j1708.MessageIdentifier = msg[1];
+                                        for (int i = 2; i < dataEnd; i++)
+                                            j1708.Data.Add(msg[i]);
+                                        j1708.Checksum = bRaw ? msg[dataEnd] : j1708.CalculateChecksum();
+
+                                        nReturn = this.xapiChannel.RP1210SendJ1708Message(nClientID, j1708);
+                                    }
+                                    else
+                                        nReturn = 133;
+
+                                    break;
+                                }//end case
+
+                            default:
+                                nReturn = 129;
+                                break;
+                        }//end switch
+                    }//end if
+                    else
+                        nReturn = 601;
+                }//end if
+            }
+            catch (Exception e)
+            {
+                nReturn = ProcessRuntimeException(e);
+            }//end catch
+
+            return nReturn;
+
+        }//end func
+
+
+        /// <summary>
+        /// Runs one of RP1210Parameters.Commands, given by its integer value, with its parameters
+        /// in fpchClientCommand: filter states take none; J1939 filtering takes the filter flags
+        /// (0x01 PGN, 0x02 priority, 0x04 source, 0x08 destination), PGN (3 bytes, LSB first),
+        /// priority, source and destination; CAN filtering the extended flag byte, then mask and
+        /// header (4 bytes each, MSB first); J1708 filtering one MID per byte; the J1708 mode,
+        /// echo, message receive and filter type commands one byte; protecting an address takes
+        /// the address and the 8-byte NAME, releasing it the address. Returns 0 or an error code.
+        /// </summary>
+        public unsafe short RP1210SendCommand(short nCommandNumber
+                                                , short nClientID
+                                                , sbyte* fpchClientCommand
+                                                , short nMessageSize)
+        {
+            //  Variables
+            //----------------------------------------------------------------------
+            short nReturn = TestConnection();
+            byte* cmd = (byte*)fpchClientCommand;
+
+
+            //  Code
+            //----------------------------------------------------------------------
+            try
+            {
+                if (nReturn == 0)
+                {
+                    switch ((RP1210Parameters.Commands)nCommandNumber)
+                    {
+                        case RP1210Parameters.Commands.SetAllFiltersToPass:
+                            nReturn = this.xapiChannel.RP1210SetAllFiltersToPass(nClientID);
+                            break;
+
+                        case RP1210Parameters.Commands.SetAllFiltersToDiscard:
+                            nReturn = this.xapiChannel.RP1210SetAllFiltersToDiscard(nClientID);
+                            break;
+
+                        case RP1210Parameters.Commands.SetJ1939Filtering:
+                            if ((cmd != null) && (nMessageSize >= 7))
+                            {
+                                RP1210Parameters.J1939Filter filter = new RP1210Parameters.J1939Filter();
+                                filter.FilterPGN = (cmd[0] & 0x01) != 0;
+                                filter.FilterPriority = (cmd[0] & 0x02) != 0;
+                                filter.FilterSourceAddress = (cmd[0] & 0x04) != 0;
+                                filter.FilterDestinationAddress = (cmd[0] & 0x08) != 0;
+                                filter.PGN = (uint)(cmd[1] | (cmd[2] << 8) | (cmd[3] << 16));
+                                filter.Priority = cmd[4];
+                                filter.SourceAddress = cmd[5];
+                                filter.DestinationAddress = cmd[6];
+
+                                nReturn = this.xapiChannel.RP1210AddJ1939Filter(nClientID, filter);
+                            }
+                            else
+                                nReturn = 144;
+                            break;
+
+                        case RP1210Parameters.Commands.SetCANFiltering:
+                            if ((cmd != null) && (nMessageSize >= 9))
+                            {
+                                uint mask = (uint)((cmd[1] << 24) | (cmd[2] << 16) | (cmd[3] << 8) | cmd[4]);
+                                uint header = (uint)((cmd[5] << 24) | (cmd[6] << 16) | (cmd[7] << 8) | cmd[8]);
+
+                                nReturn = this.xapiChannel.RP1210AddCANFilter(nClientID, (cmd[0] == 1) ? CANFrameType.Extended : CANFrameType.Standard, mask, header);
+                            }
+                            else
+                                nReturn = 144;
+                            break;
+
+                        case RP1210Parameters.Commands.SetJ1708Filtering:
+                            nReturn = (short)(((cmd != null) && (nMessageSize >= 1)) ? 0 : 144);
+                            for (int i = 0; (nReturn == 0) && (i < nMessageSize); i++)
+                                nReturn = this.xapiChannel.RP1210AddJ1708Filter(nClientID, cmd[i]);
+                            break;
+
+                        case RP1210Parameters.Commands.SetJ1798Mode:
+                            if ((cmd != null) && (nMessageSize >= 1))
+                                clientLookup.SetJ1708MessageMode(nClientID, (RP1210Parameters.J1708Mode)cmd[0]);
+                            else
+                                nReturn = 144;
+                            break;
+
+                        case RP1210Parameters.Commands.ConfigureEcho:
+                            if ((cmd != null) && (nMessageSize >= 1))
+                            {
+                                clientLookup.SetIsEchoEnabled(nClientID, cmd[0] != 0);
+                                nReturn = this.xapiChannel.RP1210SetEchoState(nClientID, cmd[0] != 0);
+                            }
+                            else
+                                nReturn = 144;
+                            break;
+
+                        case RP1210Parameters.Commands.SetMessageReceive:
+                            if ((cmd != null) && (nMessageSize >= 1))
+                                nReturn = this.xapiChannel.RP1210SetMessageReceive(nClientID, cmd[0] != 0);
+                            else
+                                nReturn = 144;
+                            break;
+
+                        case RP1210Parameters.Commands.SetJ1708FilterType:
+                        case RP1210Parameters.Commands.SetCANFilterType:
+                            if ((cmd != null) && (nMessageSize >= 1))
+                                nReturn = this.xapiChannel.RP1210SetFilterType(nClientID, (RP1210Parameters.ProtocolFilterType)cmd[0]);
+                            else
+                                nReturn = 144;
+                            break;
+
+                        case RP1210Parameters.Commands.ProtectJ1939Address:
+                            if ((cmd != null) && (nMessageSize >= 9))
+                            {
+                                List<byte> name = new List<byte>();
+                                for (int i = 1; i < 9; i++)
+                                    name.Add(cmd[i]);
+
+                                nReturn = this.xapiChannel.RP1210ProtectJ1939Address(nClientID, cmd[0], new J1939Name(name));
+                            }
+                            else
+                                nReturn = 144;
+                            break;
+
+                        case RP1210Parameters.Commands.ReleaseJ1939Address:
+                            if ((cmd != null) && (nMessageSize >= 1))
+                                nReturn = this.xapiChannel.RP1210ReleaseJ1939Address(nClientID, cmd[0]);
+                            else
+                                nReturn = 144;
+                            break;
+
+                        default:
+                            nReturn = 143;
+                            break;
+                    }//end switch
+                }//end if
+            }
+            catch (Exception e)
+            {
+                nReturn = ProcessRuntimeException(e);
+            }//end catch
+
+            return nReturn;
+
+        }//end func
+        
+        
+        /// <summary>
         /// Each output receives a single character code, with no terminating zero, and only when
         /// all four pointers are non-null.
         /// </summary>

@@ -63,13 +63,15 @@ namespace Seldelio.ZENDAVIK.Support.Types
         }
 
         /// <summary>
-        /// LicenceStateText followed by the licence's identifier when one is known.
+        /// LicenceStateText followed by the licence's identifier when one is known (the target
+        /// pads the identifier field with NULs).
         /// </summary>
         public string LicenceStateTextFull
         {
             get
             {
-                return string.IsNullOrEmpty(LicenceUid) ? LicenceStateText : LicenceStateText + " (" + LicenceUid.Trim() + ")";
+                string uid = (LicenceUid ?? string.Empty).Trim('\0', ' ');
+                return uid.Length == 0 ? LicenceStateText : LicenceStateText + " (" + uid + ")";
             }
         }
 
