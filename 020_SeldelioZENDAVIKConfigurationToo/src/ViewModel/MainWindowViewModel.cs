@@ -6,6 +6,7 @@ using Seldelio.ZENDAVIK.Configuration.Tool.Data;
 using Seldelio.ZENDAVIK.Configuration.Tool.Reporting;
 using Seldelio.ZENDAVIK.Configuration.Tool.Windows;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;
+using Seldelio.ZENDAVIK.Suppkg;
 using Seldelio.ZENDAVIK.Support.Delegates;
 using Seldelio.ZENDAVIK.WPF.Controls;
 using System;
@@ -409,8 +410,11 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
         }
 
         /// <summary>
-        /// A combined package (.pvsgx) must be signed with the package signing key, which this
-        /// build does not hold, so the choice is taken and the build refused.
+        /// Builds a combined package (.pvsgx) from the chosen software package and this
+        /// configuration through Suppkg's CombinedPackageBuilder, which opens the software package
+        /// and signs the result with the key store's keys; a refusal (a missing key, a package
+        /// that cannot be verified) is shown with its reason. (Changed: this used to refuse every
+        /// build with a fixed message.)
         /// </summary>
         public void BuildCombinedTargetPackage()
         {
@@ -420,8 +424,34 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
             bool forceOverwrite;
             if (window.GetData(out package, out forceOverwrite, out combinedPath) && !string.IsNullOrEmpty(combinedPath))
             {
-                showFatalError("A combined package cannot be built: the package signing key is not part of this build.", "Build Combined Package");
+                TargetConfiguration config;
+                try
+                {
+                    config = DataManager.BuildTargetConfiguration(currentFileName);
+                }
+                catch (Exception e)
+                {
+                    showFatalError("The configuration could not be built: " + e.Message, "Build Combined Package");
+                    return;
+                }
+                string reason;
+                if (CombinedPackageBuilder.BuildCombinedPackage(package, forceOverwrite, combinedPath, config, ObtainPackagePassword, out reason))
+                {
+                    PMsgBox.Show("The combined package was written to " + combinedPath + ".", "Build Combined Package", PMsgBox.Icon.Information, PMsgBox.Buttons.OK);
+                }
+                else
+                {
+                    showFatalError("A combined package cannot be built: " + reason, "Build Combined Package");
+                }
             }
+        }
+
+        private string ObtainPackagePassword(VerifyPasswordDelegate verify, out bool present)
+        {
+            string password = null;
+            new EnterPasswordWindow("Package Password", p => { password = p; return verify(p); }).ShowDialog();
+            present = password != null;
+            return password;
         }
 
         /// <summary>

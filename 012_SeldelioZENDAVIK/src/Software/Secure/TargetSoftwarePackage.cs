@@ -298,6 +298,18 @@ namespace Seldelio.ZENDAVIK.Software.Secure {
         }
 
         /// <summary>
+        /// The names of the package's files, without its .configuration, .password and .version
+        /// entries; empty when no package is open.
+        /// </summary>
+        public List<string> GetPackageFileNames() {
+            if (archive == null) {
+                return new List<string>();
+            }
+            return archive.Entries.Select(x => x.FullName)
+                .Where(x => x != CONFIGURATION_ENTRY && x != PASSWORD_ENTRY && x != VERSION_ENTRY).ToList();
+        }
+
+        /// <summary>
         /// Returns the package stream to its start so the package can be read again.
         /// </summary>
         public void RewindPackageStream() {
