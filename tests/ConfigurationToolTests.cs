@@ -64,6 +64,8 @@ namespace Seldelio.ZENDAVIK.Tests
             Assert.True(DataManager.DataStore.ModuleManager.EnableSystemStatusMessage);
             Assert.Equal(0xFF12u, DataManager.DataStore.ModuleManager.SystemStatusMessagePGN);
             Assert.Equal(DataManager.DataStore.StorageManager.StorageConfiguration.OccupancyData.Count, t.targetConfig.storageConfig.userLimits.Count);
+            var written = t.targetConfig.variantManager.variants.Single(v => v.uid == Variant1051001.ToString());
+            Assert.Equal((int)Variant.FeatureState.Enabled, written.features.Single(f => f.feature == (int)FeatureLicensing.Common.VariantFeature.FeatureType.AI1_1_Configuration).state);
         }
 
         [Fact]
