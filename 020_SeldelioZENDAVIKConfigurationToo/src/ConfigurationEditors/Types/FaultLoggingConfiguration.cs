@@ -132,7 +132,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                     if (!CANLoggingEnabled)
                     {
                         CANLogTrigger = false;
-                        OnPropertyChanged("DM1LogTrigger");
+                        OnPropertyChanged(nameof(CANLogTrigger));
                     }
                 }
             }
