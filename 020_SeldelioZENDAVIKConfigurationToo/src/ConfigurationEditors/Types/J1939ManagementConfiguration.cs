@@ -37,7 +37,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                         OnPropertyChanged("ManagementEnabled");
                     }
 
-                    OnPropertyChanged("J1939Enabled");
+                    OnPropertyChanged(nameof(IsJ1939Enabled));
                     OnPropertyChanged("EnableManagementControls");
 
                     // The check runs only when switching off; enabling never warns.
