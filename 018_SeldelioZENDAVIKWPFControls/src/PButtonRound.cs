@@ -82,6 +82,13 @@ namespace Seldelio.ZENDAVIK.WPF.Controls
             set => SetValue(ShowIconVisibilityProperty, value);
         }
 
+        static PButtonRound()
+        {
+            // Makes WPF look up the style keyed by PButtonRound in Themes/Generic.xaml, whose
+            // template draws ButtonText and the icon, instead of reusing the Button style.
+            FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(PButtonRound), new FrameworkPropertyMetadata(typeof(PButtonRound)));
+        }
+
         public PButtonRound() : base()
         {
             // false equals the registered default, so ShowIconChanged does not fire here. Without

@@ -139,22 +139,22 @@ namespace Seldelio.ZENDAVIK.WPF.Controls
             {
                 return severity;
             }
-            // Needs a running WPF Application because Application.Current is null otherwise. If a
-            // key is missing or is not a SolidColorBrush, BlockColour becomes null rather than
-            // throwing.
+            // Application.Current is null before an Application exists (AppWrapper's command-line
+            // errors); BlockColour then stays null, as it does when a key is missing or is not a
+            // SolidColorBrush.
             set
             {
                 severity = value;
                 switch (severity)
                 {
                     case SeverityType.Green:
-                        this.BlockColour = Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioGreenOkay" }) as SolidColorBrush;
+                        this.BlockColour = Application.Current?.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioGreenOkay" }) as SolidColorBrush;
                         break;
                     case SeverityType.Amber:
-                        this.BlockColour = Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioYellowCaution" }) as SolidColorBrush;
+                        this.BlockColour = Application.Current?.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioYellowCaution" }) as SolidColorBrush;
                         break;
                     case SeverityType.Red:
-                        this.BlockColour = Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioRedAlert" }) as SolidColorBrush;
+                        this.BlockColour = Application.Current?.TryFindResource(new ComponentResourceKey() { ResourceId = "SeldelioRedAlert" }) as SolidColorBrush;
                         break;
                 }
                 this.OnPropertyChanged("BlockColour");

@@ -21,6 +21,9 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.Windows
         public event LoadingCompleteDelegate LoadingComplete;
 
         private MainWindowViewModel vm;
+        // Set once the view model has asked the application to shut down, so the closing that
+        // follows does not ask the user again.
+        private bool shutdownRequested;
 
         public MainWindow()
         {
@@ -50,7 +53,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.Windows
         private void WindowClosing(object sender, CancelEventArgs e)
         {
             // In automatic mode, closing is not confirmed and vm.AppShutdown is not called here.
-            if(!AutoRun.RunAutomatically)
+            if(!AutoRun.RunAutomatically && !shutdownRequested)
             {
                 switch(PMsgBox.Show("Are you sure you want to close the Seldelio Vehicle System Gateway Update Suite?", "Application Close", PMsgBox.Icon.Question, PMsgBox.Buttons.YesNo))
                 {
@@ -141,6 +144,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.Windows
             try
             {
                 Dispatcher.Invoke(() => {
+                    shutdownRequested = true;
                     Application.Current.Shutdown(exitCode);
                 });
             }

@@ -1,4 +1,4 @@
 using System.Windows;
 
-// Generic.xaml in this assembly holds the default styles of its controls (PTabItem).
+// Generic.xaml in this assembly holds the default styles of its controls (PTabItem, PButtonRound).
 [assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
