@@ -24,5 +24,18 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Windows
         {
             get { return vm.IsEdited; }
         }
+
+        /// <summary>
+        /// The password requirements are shown while the password field has focus.
+        /// </summary>
+        private void OnPasswordGotFocus(object sender, RoutedEventArgs e)
+        {
+            vm.PasswordFocusChanged(true);
+        }
+
+        private void OnPasswordLostFocus(object sender, RoutedEventArgs e)
+        {
+            vm.PasswordFocusChanged(false);
+        }
     }
 }
