@@ -358,7 +358,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                 showFatalError("The configuration could not be built: " + e.Message, "Send Configuration");
                 return;
             }
-            new ConfigTransferWindow(vsgClient, config).ShowDialog();
+            ConfigTransferWindow transferWindow = new ConfigTransferWindow(vsgClient, config);
+            transferWindow.ShowDialog();
+            if (!(transferWindow.DataContext as ConfigTransferWindowViewModel).TransferResult)
+            {
+                AutoRun.Result = AutoRun.OperationResult.GeneralFailure;
+            }
         }
 
         /// <summary>
