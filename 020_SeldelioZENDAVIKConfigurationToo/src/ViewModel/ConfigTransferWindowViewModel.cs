@@ -116,6 +116,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                     // false.
                     vsgClient.ConfigTransferStateChanged -= ConfigTransferStateListener;
                     transferFailed = true;
+                    // An automatic run ends here with the failure, as a completed one closes the
+                    // window itself.
+                    if (AutoRun.RunAutomatically)
+                    {
+                        CloseWindow();
+                    }
                     break;
 
                 case XAPICommon.ConfigurationTransferState.Complete:
@@ -295,6 +301,14 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                     }
                 }
 
+            }).ContinueWith(t =>
+            {
+                // An automatic run ends with a failed transfer too, as a completed one closes the
+                // window itself.
+                if (transferFailed && AutoRun.RunAutomatically)
+                {
+                    CloseWindow();
+                }
             });
         }
 
