@@ -79,7 +79,11 @@ namespace Seldelio.ZENDAVIK.Tests
             File.WriteAllText(config, CONFIGURATION);
 
             var package = new TargetSoftwarePackage { PackageVersion = "2.4.1" };
-            package.SetPassword("open sesame");
+            // The maker's tooling protects packages; here the hash goes straight into the package.
+            package.PackageSecurity = TargetSoftwarePackage.PackageSecurityTypes.PasswordProtected;
+            using (var sha = SHA256.Create())
+                typeof(TargetSoftwarePackage).GetField("passwordHash", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .SetValue(package, Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes("open sesame"))));
             PackageFile = Path.Combine(Dir, "core.pkg");
             ArchivePackager.MakePackage(package, Files.Keys.Select(n => Path.Combine(Dir, n)).ToList(), config,
                 TargetSoftwarePackage.SECURE_SYMMETRIC_KEY_FILE, TargetSoftwarePackage.PROTECTING_KEY_FILE, PackageFile, Signer.ToXmlString(true));

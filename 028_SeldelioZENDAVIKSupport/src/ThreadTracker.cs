@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Seldelio.ZENDAVIK.Support
 {
     /// <summary>
-    /// Keeps a list of the worker threads the service starts, so that those still running can be
-    /// listed when looking into a hang.
+    /// Keeps a list of the worker threads the service starts while they run.
     /// </summary>
     public static class ThreadTracker
     {
@@ -50,17 +48,6 @@ namespace Seldelio.ZENDAVIK.Support
                     info.Stopped = DateTime.Now;
                     threads.Remove(id);
                 }
-            }
-        }
-
-        /// <summary>
-        /// The threads still running.
-        /// </summary>
-        public static List<ThreadInfo> GetRunningThreads()
-        {
-            lock (threads)
-            {
-                return threads.Values.ToList();
             }
         }
     }

@@ -115,12 +115,6 @@ namespace Seldelio.ZENDAVIK.Stubs.Device
     /// </summary>
     public class Connection
     {
-        /// <summary>
-        /// The service drops a prefixed message longer than this (NetworkClient XFER_BUFFER_SIZE and
-        /// the USB transfer size), so every reply is built to fit.
-        /// </summary>
-        public const int MaxMessageSize = 16384;
-
         private readonly Socket socket;
         private readonly Device device;
         private readonly object sendLock = new object();

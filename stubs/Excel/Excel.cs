@@ -136,8 +136,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public Worksheet this[int index] { get { return sheets[index - 1]; } }
-
-        public int Count { get { return sheets.Count; } }
     }
 
     /// <summary>

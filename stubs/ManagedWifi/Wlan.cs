@@ -108,8 +108,6 @@ namespace ManagedWifi.NativeWifi
 
         public struct WlanConnectionNotificationData
         {
-            public WlanConnectionMode wlanConnectionMode;
-            public string profileName;
         }
     }
 }

@@ -78,7 +78,7 @@ namespace ManagedWifi.NativeWifi
                         notificationSource = Wlan.WlanNotificationSource.ACM,
                         notificationCode = (int)(found ? Wlan.WlanNotificationCodeAcm.ConnectionComplete : Wlan.WlanNotificationCodeAcm.ConnectionAttemptFail)
                     },
-                    new Wlan.WlanConnectionNotificationData { wlanConnectionMode = mode, profileName = profile });
+                    new Wlan.WlanConnectionNotificationData());
             }
         }
     }

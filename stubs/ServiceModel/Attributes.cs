@@ -9,9 +9,7 @@ namespace System.ServiceModel
     /// </summary>
     public enum SessionMode
     {
-        Allowed,
-        Required,
-        NotAllowed
+        Required
     }
 
     /// <summary>
@@ -19,8 +17,6 @@ namespace System.ServiceModel
     /// </summary>
     public enum InstanceContextMode
     {
-        PerSession,
-        PerCall,
         Single
     }
 
@@ -47,12 +43,11 @@ namespace System.ServiceModel
     }
 
     /// <summary>
-    /// Marks a contract method as an operation. A one-way operation does not wait for a reply.
+    /// Marks a contract method as an operation; every operation waits for its reply.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class OperationContractAttribute : Attribute
     {
-        public bool IsOneWay { get; set; }
     }
 
     /// <summary>

@@ -9,8 +9,7 @@ namespace System.ServiceModel
     /// </summary>
     public enum NetNamedPipeSecurityMode
     {
-        None,
-        Transport
+        None
     }
 
     /// <summary>
@@ -18,16 +17,12 @@ namespace System.ServiceModel
     /// </summary>
     public enum TransferMode
     {
-        Buffered,
-        Streamed,
-        StreamedRequest,
-        StreamedResponse
+        Buffered
     }
 
     /// <summary>
     /// Named-pipe binding; the pipe has no security, whatever the mode. MaxReceivedMessageSize caps
-    /// each incoming message; SendTimeout bounds a request/reply call and OpenTimeout the connect; a
-    /// session that receives nothing for ReceiveTimeout is dropped.
+    /// each incoming message; a session that receives nothing for ReceiveTimeout is dropped.
     /// </summary>
     public class NetNamedPipeBinding
     {
@@ -37,8 +32,6 @@ namespace System.ServiceModel
             MaxReceivedMessageSize = 65536;
             MaxBufferSize = 65536;
             MaxBufferPoolSize = 524288;
-            OpenTimeout = TimeSpan.FromMinutes(1);
-            SendTimeout = TimeSpan.FromMinutes(1);
             ReceiveTimeout = TimeSpan.FromMinutes(10);
         }
 
@@ -46,8 +39,6 @@ namespace System.ServiceModel
         public long MaxReceivedMessageSize { get; set; }
         public int MaxBufferSize { get; set; }
         public long MaxBufferPoolSize { get; set; }
-        public TimeSpan OpenTimeout { get; set; }
-        public TimeSpan SendTimeout { get; set; }
         public TimeSpan ReceiveTimeout { get; set; }
     }
 

@@ -23,7 +23,6 @@ namespace System.ServiceModel
         #region Message kinds
 
         private const byte KindRequest = 1;
-        private const byte KindOneWay = 2;
         private const byte KindReply = 3;
         private const byte KindFault = 4;
         private const byte KindClose = 5;
@@ -34,6 +33,11 @@ namespace System.ServiceModel
         /// WCF finds a missing pipe at once; the stand-in waits at most this long for one.
         /// </summary>
         private const int MaxConnectWait_ms = 2000;
+
+        /// <summary>
+        /// How long a call waits for its reply, as WCF's default send timeout.
+        /// </summary>
+        private static readonly TimeSpan CallTimeout = TimeSpan.FromMinutes(1);
 
         #region Fields
 
@@ -123,7 +127,7 @@ namespace System.ServiceModel
                 NamedPipeClientStream client = new NamedPipeClientStream(".", EndpointAddress.PipeNameOf(address), PipeDirection.InOut);
                 try
                 {
-                    client.Connect((int)Math.Min(binding.OpenTimeout.TotalMilliseconds, MaxConnectWait_ms));
+                    client.Connect(MaxConnectWait_ms);
                 }
                 catch (Exception e)
                 {
@@ -203,8 +207,8 @@ namespace System.ServiceModel
         #region Outgoing calls
 
         /// <summary>
-        /// Sends a call of the peer's contract. A one-way call returns once written; a request waits
-        /// for the reply for up to the binding's SendTimeout, then fills the out/ref slots of args.
+        /// Sends a call of the peer's contract, waits for the reply for up to CallTimeout, then fills
+        /// the out/ref slots of args.
         /// </summary>
         internal object Call(MethodInfo method, object[] args)
         {
@@ -215,20 +219,14 @@ namespace System.ServiceModel
             ThrowIfUnusable();
 
             ParameterInfo[] ps = method.GetParameters();
-            OperationContractAttribute oc = method.GetCustomAttribute<OperationContractAttribute>();
-            bool oneWay = oc != null && oc.IsOneWay;
             int id = Interlocked.Increment(ref nextCallId);
-            PendingCall pending = null;
-            if (!oneWay)
-            {
-                pending = new PendingCall();
-                pendingCalls[id] = pending;
-            }
+            PendingCall pending = new PendingCall();
+            pendingCalls[id] = pending;
 
             byte[] request;
             try
             {
-                request = Frame(oneWay ? KindOneWay : KindRequest, id, w =>
+                request = Frame(KindRequest, id, w =>
                 {
                     w.Write(method.Name);
                     for (int i = 0; i < ps.Length; i++)
@@ -255,16 +253,11 @@ namespace System.ServiceModel
                 Fault();
                 throw new CommunicationException("The pipe was closed: " + e.Message, e);
             }
-            if (oneWay)
-            {
-                return null;
-            }
-
-            if (!pending.Done.Wait(binding.SendTimeout))
+            if (!pending.Done.Wait(CallTimeout))
             {
                 pendingCalls.TryRemove(id, out pending);
                 Fault();
-                throw new TimeoutException("The call " + method.Name + " did not get a reply within " + binding.SendTimeout + ".");
+                throw new TimeoutException("The call " + method.Name + " did not get a reply within " + CallTimeout + ".");
             }
             BinaryReader r = pending.Reply;
             if (r == null)
@@ -336,7 +329,7 @@ namespace System.ServiceModel
                         }
                         continue;
                     }
-                    Action serve = () => Serve(kind == KindOneWay, id, r);
+                    Action serve = () => Serve(id, r);
                     if (concurrentDispatch)
                     {
                         // A thread of its own: calls that wait on callbacks would starve the pool.
@@ -368,10 +361,10 @@ namespace System.ServiceModel
         }
 
         /// <summary>
-        /// Runs one incoming call on the local instance and, unless it is one-way, answers it with the
-        /// results or with the exception's text as a fault.
+        /// Runs one incoming call on the local instance and answers it with the results or with the
+        /// exception's text as a fault.
         /// </summary>
-        private void Serve(bool oneWay, int id, BinaryReader r)
+        private void Serve(int id, BinaryReader r)
         {
             MethodInfo method = null;
             object result = null;
@@ -407,10 +400,6 @@ namespace System.ServiceModel
                 OperationContext.Current = previous;
             }
 
-            if (oneWay)
-            {
-                return;
-            }
             byte[] reply = null;
             if (error == null)
             {

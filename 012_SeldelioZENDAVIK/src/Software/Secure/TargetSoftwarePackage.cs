@@ -386,14 +386,6 @@ namespace Seldelio.ZENDAVIK.Software.Secure {
 
         #region Password
 
-        /// <summary>
-        /// Sets the password a package made from this object is protected with.
-        /// </summary>
-        public void SetPassword(string password) {
-            passwordHash = HashPassword(password);
-            PackageSecurity = PackageSecurityTypes.PasswordProtected;
-        }
-
         public string GetPasswordHash() {
             return passwordHash;
         }
