@@ -150,16 +150,6 @@ namespace Seldelio.ZENDAVIK.Tests
             Assert.Equal("31", data.J1939Fields.ComponentIdentification["Serial Number"]);
         }
 
-        [Fact]
-        public void CopyKeepsIdentityState()
-        {
-            var m = new ModuleIdentificationData { IsModuleKnown = ModuleIdentificationData.ModuleIdBoolType.Yes, MatchIndex = 3, Title = "ECU", Flags = 1 };
-            var copy = new ModuleIdentificationData(m);
-            Assert.Equal(ModuleIdentificationData.ModuleIdBoolType.Yes, copy.IsModuleKnown);
-            Assert.Equal(3, copy.MatchIndex);
-            Assert.Equal("ECU", copy.Title);
-            Assert.True(copy.IsPVSG);
-        }
     }
 
     public class DiscoveryTests

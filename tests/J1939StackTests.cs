@@ -210,19 +210,7 @@ namespace Seldelio.ZENDAVIK.Tests
             Assert.True(WaitFor(() => bus.Reposts.Count == 1));
             var cm = bus.Messages(m => m.PGN == 0xEC00).Select(m => m.Data[0]).ToList();
             Assert.Equal(new byte[] { 16, 17, 17, 19 }, cm);  // RTS, CTS, CTS, EOMA
-        }
-
-        [Fact]
-        public void CtsAsksOnlyForThePacketsThatRemain()
-        {
-            var a = bus.AddNode();
-            var b = bus.AddNode();
-            int caA = a.AddControllerApplication(0x80, Name(500), TargetCANBus.BusA);
-            b.AddControllerApplication(0x21, Name(600), TargetCANBus.BusA);
-
-            a.SendMessage(caA, Message(0xEF00, 0x80, 0x21, 120), new J1939MessageAttributes());
-
-            Assert.True(WaitFor(() => bus.Messages(m => m.PGN == 0xEC00 && m.Data[0] == 19).Count == 1));
+            // Each CTS asks only for the packets that remain.
             var cts = bus.Messages(m => m.PGN == 0xEC00 && m.Data[0] == 17);
             Assert.Equal(new[] { 16, 2 }, cts.Select(m => (int)m.Data[1]));
             Assert.Equal(new[] { 1, 17 }, cts.Select(m => (int)m.Data[2]));

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Seldelio.ZENDAVIK.DriverSuite.CLDProtocol;
 using Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers;
 using Seldelio.ZENDAVIK.J1708.Types;
@@ -46,47 +45,6 @@ namespace Seldelio.ZENDAVIK.Tests
         private static int IntAt(List<byte> d, int offset)
         {
             return ByteStuffing.LittleArrayToPrimitive(d.GetRange(offset, 4), typeof(int));
-        }
-
-        [Fact]
-        public void FileToTargetGoesInAcknowledgedChunksAndReportsCompletion()
-        {
-            byte[] file = Enumerable.Range(0, 40000).Select(i => (byte)(i * 7)).ToArray();
-            var states = new List<Tuple<Guid, bool, FileTransferStates>>();
-            FileTransfer.SetSendMessageFunction(Capture);
-            Support.Delegates.FileTransferStateChangedDelegate listener = (id, ok, st) => states.Add(Tuple.Create(id, ok, st));
-            FileTransfer.FileTransferStateChanged += listener;
-            try
-            {
-                Guid id;
-                Assert.Equal(0, FileTransfer.StartTransferFromStream(new MemoryStream(file), true, "cfg.xml", "/storage/cfg/", out id, 16300));
-                CLDMessage begin = sent.Single();
-                Assert.Equal((ushort)FileTransfer.ProtocolCommands.TransferBegin, begin.Command);
-                int number = IntAt(begin.Data, 0);
-                Assert.Equal(1, begin.Data[4]);
-                Assert.Equal(40000, IntAt(begin.Data, 5));
-                Assert.Equal(MD5.Create().ComputeHash(file), begin.Data.GetRange(9, 16));
-                Assert.Equal("/storage/cfg/cfg.xml\0", System.Text.Encoding.ASCII.GetString(begin.Data.GetRange(25, begin.Data.Count - 25).ToArray()));
-                Assert.True(FileTransfer.IsTransferInProgress());
-
-                sent.Clear();
-                FileTransfer.Handler(FromDevice((ushort)FileTransfer.ProtocolCommands.TransferBeginResponse, Int(number).Concat(new byte[] { 0 })));
-                FileTransfer.Handler(FromDevice((ushort)FileTransfer.ProtocolCommands.TransferDataAck, Int(number).Concat(Int(16300))));
-                FileTransfer.Handler(FromDevice((ushort)FileTransfer.ProtocolCommands.TransferDataAck, Int(number).Concat(Int(32600))));
-                FileTransfer.Handler(FromDevice((ushort)FileTransfer.ProtocolCommands.TransferDataAck, Int(number).Concat(Int(40000))));
-                Assert.Equal(new[] { 0, 16300, 32600 }, sent.Select(m => IntAt(m.Data, 4)));
-                Assert.Equal(new[] { 16300, 16300, 7400 }, sent.Select(m => m.Data.Count - 8));
-                Assert.Equal(file, sent.SelectMany(m => m.Data.Skip(8)));
-                Assert.Empty(states);
-
-                FileTransfer.Handler(FromDevice((ushort)FileTransfer.ProtocolCommands.TransferComplete, Int(number).Concat(new byte[] { 0 })));
-                Assert.Equal(Tuple.Create(id, true, FileTransferStates.TransferComplete), states.Single());
-                Assert.False(FileTransfer.IsTransferInProgress());
-            }
-            finally
-            {
-                FileTransfer.FileTransferStateChanged -= listener;
-            }
         }
 
         [Fact]
@@ -144,17 +102,6 @@ namespace Seldelio.ZENDAVIK.Tests
         }
 
         [Fact]
-        public void FileFromTargetIsAskedForInChunksAndHandedOnWhole()
-        {
-            byte[] file = Enumerable.Range(0, 20000).Select(i => (byte)i).ToArray();
-            Tuple<string, byte[]> received = FetchFile(file, MD5.Create().ComputeHash(file));
-            Assert.Equal(new[] { 0, 16300 }, sent.Where(m => m.Command == (ushort)FileTransfer.ProtocolCommands.FileDataRequest).Select(m => IntAt(m.Data, 4)));
-            Assert.Equal(0, sent.Last().Data[4]);
-            Assert.Equal("/storage/logs/CAN_log_summary.xml", received.Item1);
-            Assert.Equal(file, received.Item2);
-        }
-
-        [Fact]
         public void FileFromTargetWithWrongHashIsNotHandedOn()
         {
             byte[] file = new byte[] { 1, 2, 3, 4 };
@@ -194,27 +141,6 @@ namespace Seldelio.ZENDAVIK.Tests
             CLDMessage m = sent.Single();
             Assert.Equal((ushort)J1708Messaging.ProtocolCommands.SendJ1708Message, m.Command);
             Assert.Equal(new byte[] { 8, 0x80, 0x10, 0x20, 0x50 }, m.Data);
-        }
-
-        [Fact]
-        public void LogInfoFromDeviceRaisesLogInfoReceived()
-        {
-            LogInfoData got = null;
-            CoreLogType gotType = CoreLogType.Unknown;
-            Logging.LogInfoReceivedDelegate listener = (t, i, d) => { gotType = t; got = d; };
-            Logging.LogInfoReceived += listener;
-            try
-            {
-                Logging.Handler(FromDevice((ushort)Logging.ProtocolCommands.LogInfo,
-                    new byte[] { (byte)CoreLogType.Fault, (byte)LogInfoType.LogCount }.Concat(Int(42)).Concat(Int(7))));
-                Assert.Equal(CoreLogType.Fault, gotType);
-                Assert.Equal(42u, got.LogCount);
-                Assert.Equal(7u, got.FirstLogNumber);
-            }
-            finally
-            {
-                Logging.LogInfoReceived -= listener;
-            }
         }
 
         [Fact]

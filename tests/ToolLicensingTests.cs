@@ -53,6 +53,12 @@ namespace Seldelio.ZENDAVIK.Tests
 
             Assert.True(string.IsNullOrEmpty(LicenseProvider.License.LicenseKey));
             Assert.Empty(LicenseProvider.License.GetFeatureList());
+            CommonLicense.LicenseSummary summary = LicenseProvider.License.GetSummary();
+            Assert.False(summary.IsLicensed);
+            Assert.Equal("No licence key is installed.", summary.Reason);
+            Assert.Empty(summary.Features);
+            Assert.Equal(default(CommonLicense.Feature.PrivilegeLevel), LicenseProvider.License.CheckFeature(LicenseHandler.Features.ViewConfig));
+            Assert.Equal(default(CommonLicense.Feature.PrivilegeLevel), LicenseProvider.License.CheckFeature(LicenseHandler.Features.EditConfig));
         }
 
         [Fact]
@@ -89,30 +95,6 @@ namespace Seldelio.ZENDAVIK.Tests
             Assert.Equal("The licence key is not a licence.", handler.GetSummary().Reason);
 
             Assert.Null(StoredKey());
-        }
-
-        [Fact]
-        public void SummaryShowsNothingLicensed()
-        {
-            RemoveStoredKey();
-            var handler = new LicenseHandler();
-            handler.LoadLicense(null);
-
-            CommonLicense.LicenseSummary summary = handler.GetSummary();
-            Assert.False(summary.IsLicensed);
-            Assert.Equal("No licence key is installed.", summary.Reason);
-            Assert.Empty(summary.Features);
-        }
-
-        [Fact]
-        public void CheckFeatureGivesDefaultPrivilegeWhenUnlicensed()
-        {
-            RemoveStoredKey();
-            var handler = new LicenseHandler();
-            handler.LoadLicense(null);
-
-            Assert.Equal(default(CommonLicense.Feature.PrivilegeLevel), handler.CheckFeature(LicenseHandler.Features.ViewConfig));
-            Assert.Equal(default(CommonLicense.Feature.PrivilegeLevel), handler.CheckFeature(LicenseHandler.Features.EditConfig));
         }
     }
 }

@@ -63,8 +63,6 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
             }
         }
 
-        public bool HasConflicts { get { return Conflicts.Count > 0; } }
-
         public VariantManagerUIViewModel()
         {
             VariantChanged += () => OnPropertyChanged(string.Empty);

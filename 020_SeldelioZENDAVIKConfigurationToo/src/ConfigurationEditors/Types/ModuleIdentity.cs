@@ -347,9 +347,6 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
         }
 
         [XmlIgnore]
-        public int SelectedIdentity { get { return selectedIdentity; } }
-
-        [XmlIgnore]
         public string TitleCurrent
         {
             get { return Title.Count > selectedIdentity ? Title[selectedIdentity].Value : string.Empty; }
