@@ -42,6 +42,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
         private readonly ShowFatalErrorDelegate showFatalError;
         private readonly GenericProxyFunctionDelegate appShutdown;
         private XAPIClient vsgClient;
+        private bool driverConnected;
         private string currentFileName = string.Empty;
         private readonly List<KeyValuePair<string, IConfigurationEditor>> editors = new List<KeyValuePair<string, IConfigurationEditor>>();
 
@@ -61,9 +62,23 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
             }
         }
 
+        /// <summary>
+        /// False also when the driver service cannot be reached: XAPIClient.IsTargetConnected lets
+        /// the channel's exception through.
+        /// </summary>
         public bool IsTargetConnected
         {
-            get { return vsgClient != null && vsgClient.IsTargetConnected(); }
+            get
+            {
+                try
+                {
+                    return vsgClient != null && vsgClient.IsTargetConnected();
+                }
+                catch
+                {
+                    return false;
+                }
+            }
         }
 
         /// <summary>
@@ -111,7 +126,18 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("Custom Applications", new CustomApplicationAdministrator(vsgClient, CustomApplicationManager.CustomApplication.CoreType.CustomApplication)));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("Programming Plugins", new CustomApplicationAdministrator(vsgClient, CustomApplicationManager.CustomApplication.CoreType.ProgrammingPlugin)));
             editors.Add(new KeyValuePair<string, IConfigurationEditor>("Storage", new StorageAdministrator()));
+            HandEditorsConnectionState();
             OnPropertyChanged("Editors");
+        }
+
+        /// <summary>
+        /// The service sends no connection notification when a client registers, so the editors
+        /// are told the current state after they are made and after each connect.
+        /// </summary>
+        private void HandEditorsConnectionState()
+        {
+            bool connected = IsTargetConnected;
+            editors.ForEach(x => x.Value.TargetConnectionStateChanged(connected));
         }
 
         private void UpdateEditors()
@@ -309,7 +335,9 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
         #region Device
 
         /// <summary>
-        /// Connects to the driver service; with report, a failure is shown.
+        /// Connects to the driver service once; with report, a failure is shown. After the first
+        /// connect the client reconnects by itself, and a second Connect would register this
+        /// client twice.
         /// </summary>
         public void ConnectToDriver(bool report)
         {
@@ -323,11 +351,16 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                 };
                 vsgClient.TargetConfigurationReceived += OnTargetConfigurationReceived;
             }
-            if (vsgClient.Connect() != 0 && report)
+            if (!driverConnected)
             {
-                showFatalError("Could not connect to the driver service.", "Connect");
+                driverConnected = vsgClient.Connect() == 0;
+                if (!driverConnected && report)
+                {
+                    showFatalError("Could not connect to the driver service.", "Connect");
+                }
             }
             OnPropertyChanged("IsTargetConnected");
+            HandEditorsConnectionState();
         }
 
         /// <summary>
@@ -468,6 +501,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
             if (DataManager.DataStore.ResultantUnlockLevel != DataManager.UnlockLevel.Edit)
             {
                 new EnterPasswordWindow("Unlock Configuration", DataManager.UnlockWithPassword).ShowDialog();
+                UpdateEditors();
                 OnPropertyChanged(string.Empty);
                 return;
             }

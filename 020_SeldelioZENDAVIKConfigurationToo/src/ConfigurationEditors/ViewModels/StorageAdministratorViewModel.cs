@@ -66,6 +66,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                 {
                     storageElements.Add(m);
                 }
+                OnPropertyChanged("IsEditEnabled");
             }));
         }
 
