@@ -261,63 +261,60 @@ namespace Seldelio.ZENDAVIK.Common.Usb
                     // shutdown flag is also only checked here, so stopping can take up to 200 ms
                     // plus the current drain.
                     this.callbackQueued.WaitOne(QUEUE_CALLBACK_WAIT_CHECK_TIME_ms);
-                    // The queue lock stays held for the whole drain, including the 5 s sleep and
-                    // the driver-install wait below. HandleMessageCallback, which runs on the
-                    // window thread, blocks until the drain ends.
+                    // The queue lock is held only while the pending entries are taken, so
+                    // HandleMessageCallback on the window thread is not blocked by the drain.
+                    List<QueuedCallback> pending;
                     lock (this.queuedCallbacks)
                     {
-                        while (this.queuedCallbacks.Count > 0)
+                        pending = new List<QueuedCallback>(this.queuedCallbacks);
+                        this.queuedCallbacks.Clear();
+                    }
+                    // Entries are taken oldest first, so arrivals and removals reach subscribers
+                    // in the order Windows reported them.
+                    foreach (QueuedCallback callback in pending)
+                    {
+                        // The subscription list is copied under its lock and notified outside it.
+                        List<DeviceSubscription> current;
+                        lock (this.subscriptions)
                         {
-                            QueuedCallback callback = this.queuedCallbacks[0];
-                            // The lock order is queuedCallbacks, then subscriptions. Any code that
-                            // takes both locks has to use the same order, or it can deadlock with
-                            // this worker.
-                            lock (this.subscriptions)
+                            current = new List<DeviceSubscription>(this.subscriptions);
+                        }
+                        foreach (DeviceSubscription s in current)
+                        {
+                            // Every subscription with a matching VID and PID is called.
+                            // Duplicates are possible because adding does not check for an
+                            // existing entry.
+                            if (s.Vid == callback.Vid && s.Pid == callback.Pid)
                             {
-                                foreach (DeviceSubscription s in subscriptions)
+                                // Have a state change  
+                                // A USB device adds to the PnP manager UI^_^ node tree is slow. Although Windows notifies the application 
+                                // of driverless USB device connection (e. g. WinUSB device) in less than 1 second, the application for 
+                                // the USB device often starts to use the device after the notification. The enumeration or connection 
+                                // of USB device also fails.
+                                // From Micro Soft site:
+                                // https://www.microsoft.com/en-us/download/details.aspx?id=46011
+                                // Usage of the CPL APIs will guarantee that the USB device is fully enumerated. Getting the 
+                                // notification for USB device arrive and starting read-write operation upon it immediately 
+                                // does not guarantee that the device is fully enumerated.
+                                // 
+                                // The application should call the CpImplementation wait function "CMP_WaitNoPendingInstallEvents" 
+                                // to ensure that the USB device is fully enumerated to the host stack. The device can then be 
+                                // opened reliably with the help of device interface GUID notification to start using it for transfers. 
+                                if (s.WaitForDriverInstall && callback.State == UsbDeviceState.Connected)
                                 {
-                                    // Every subscription with a matching VID and PID is called.
-                                    // Duplicates are possible because adding does not check for an
-                                    // existing entry.
-                                    if (s.Vid == callback.Vid && s.Pid == callback.Pid)
-                                    {
-                                        // Have a state change  
-                                        // A USB device adds to the PnP manager UI^_^ node tree is slow. Although Windows notifies the application 
-                                        // of driverless USB device connection (e. g. WinUSB device) in less than 1 second, the application for 
-                                        // the USB device often starts to use the device after the notification. The enumeration or connection 
-                                        // of USB device also fails.
-                                        // From Micro Soft site:
-                                        // https://www.microsoft.com/en-us/download/details.aspx?id=46011
-                                        // Usage of the CPL APIs will guarantee that the USB device is fully enumerated. Getting the 
-                                        // notification for USB device arrive and starting read-write operation upon it immediately 
-                                        // does not guarantee that the device is fully enumerated.
-                                        // 
-                                        // The application should call the CpImplementation wait function "CMP_WaitNoPendingInstallEvents" 
-                                        // to ensure that the USB device is fully enumerated to the host stack. The device can then be 
-                                        // opened reliably with the help of device interface GUID notification to start using it for transfers. 
-                                        if (s.WaitForDriverInstall && callback.State == UsbDeviceState.Connected)
-                                        {
-                                            // Add 5 second delay to allow the device to be available.
-                                            System.Threading.Thread.Sleep(5000);
-                                            // The result of the wait is not checked. Connected is
-                                            // reported after the wait returns, whether the
-                                            // installs finished, timed out or the call failed.
-                                            this.messageHandler.WaitForPendingDriverInstallations(s.WaitForDriverInstallTime);
-                                        }
-                                        s.CurrentState = callback.State;
-                                        // The subscriber's callback runs on this worker thread
-                                        // while the subscription list is being enumerated. A
-                                        // callback that adds or removes a subscription changes the
-                                        // list mid-foreach, and the enumerator then throws
-                                        // InvalidOperationException.
-                                        s.DoCallback();
-                                    }
+                                    // Add 5 second delay to allow the device to be available.
+                                    System.Threading.Thread.Sleep(5000);
+                                    // The result of the wait is not checked. Connected is
+                                    // reported after the wait returns, whether the
+                                    // installs finished, timed out or the call failed.
+                                    this.messageHandler.WaitForPendingDriverInstallations(s.WaitForDriverInstallTime);
                                 }
+                                s.CurrentState = callback.State;
+                                // The subscriber's callback runs on this worker thread. The list
+                                // being enumerated is a copy, so a callback may add or remove
+                                // subscriptions.
+                                s.DoCallback();
                             }
-                            // The entry is removed only after every matching subscription has been
-                            // handled. Entries are taken oldest first, so arrivals and removals
-                            // reach subscribers in the order Windows reported them.
-                            this.queuedCallbacks.RemoveAt(0);
                         }
                     }
                 }
@@ -959,10 +956,10 @@ namespace Seldelio.ZENDAVIK.Common.Usb
                         // and the data is then copied to the caller.
                         result = NativeMethods.ReadData(this.handle, pCurrentMsg, this.xferPayloadSize, ref dataLen, this.ioTimeout);
                     }
+                    // Bytes beyond the caller's buffer length are dropped.
+                    dataLen = Math.Min(buffer.Length, dataLen);
+                    Buffer.BlockCopy(this.readBuffer, 0, buffer, 0, dataLen);
                 }
-                // Bytes beyond the caller's buffer length are dropped.
-                dataLen = Math.Min(buffer.Length, dataLen);
-                Buffer.BlockCopy(this.readBuffer, 0, buffer, 0, dataLen);
             }
             // Returns the byte count on success, otherwise the library status, or -1 if not
             // initialised.
@@ -1034,10 +1031,10 @@ namespace Seldelio.ZENDAVIK.Common.Usb
                     switch (this.writeMode)
                     {
                         case WriteMode.Immediate:
-                            Buffer.BlockCopy(buffer, 0, this.writeBuffer, 0, buffer.Length);
-                            fixed (byte* pCurrentMsg = this.writeBuffer)
+                            lock (this.writeLock)
                             {
-                                lock (this.writeLock)
+                                Buffer.BlockCopy(buffer, 0, this.writeBuffer, 0, buffer.Length);
+                                fixed (byte* pCurrentMsg = this.writeBuffer)
                                 {
                                     result = NativeMethods.WriteData(this.handle, pCurrentMsg, buffer.Length);
                                 }
