@@ -25,6 +25,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.CLDProtocol
         private const int MINIMUM_PROTOCOL_LEN_REQ = CLD_PROTOCOL_COMMAND_SIZE + CLD_PROTOCOL_LENGTH_SIZE;
 
         private CLDHandlerStage handlerStage;
+        private CLDMessage pendingMsg;
 
         public CLDProcessor()
         {
@@ -43,7 +44,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.CLDProtocol
         public List<CLDMessage> CLDGetComponents(byte[] rawData, int len, bool isTopLevel, bool stripUsedBytes, bool resetHandlerStageOnExit)
         {
             List<CLDMessage> retVal = new List<CLDMessage>();
-            CLDMessage currentMsg = null;
+            CLDMessage currentMsg = pendingMsg;
             int rawDataSize = len;
             int posParse = 0;
             bool bailOut = false;
@@ -138,6 +139,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.CLDProtocol
             // After running out of bytes, the stage goes back to TopLevel. The next call must
             // therefore begin at the start of a message, not part-way through one.
             if (resetHandlerStageOnExit | bailOut) handlerStage = CLDHandlerStage.TopLevel;
+            pendingMsg = currentMsg;
 
             return retVal;
         }
