@@ -135,6 +135,7 @@ namespace Seldelio.ZENDAVIK.TCPIP.Discovery
             // Sends keep going while either count is positive. Once retries run out, each round
             // with nothing found uses up one noResponseRetries, and any find zeroes it. With
             // retries 2, noResponseRetries 1 and no replies, there are three sends.
+            IAsyncResult result = null;
             while (currentRetries > 0 || noResponseRetries > 0)
             {
               udp.Send(discoveryRequest.ToArray(), discoveryRequest.Count, new IPEndPoint(IPAddress.Broadcast, discoveryPort));
@@ -143,13 +144,17 @@ namespace Seldelio.ZENDAVIK.TCPIP.Discovery
               stopwatch.Start();
               while (stopwatch.ElapsedMilliseconds < timeout)
               {
-                IAsyncResult result = udp.BeginReceive(null, null);
+                if (result == null)
+                {
+                  result = udp.BeginReceive(null, null);
+                }
                 result.AsyncWaitHandle.WaitOne(INTER_READ_WAIT_TIME_ms);
                 if (result.IsCompleted)
                 {
                   // EndReceive overwrites this with the sender's endpoint.
                   IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
                   found.AddRange(HandleReceive(udp.EndReceive(result, ref remoteEP).ToList(), remoteEP));
+                  result = null;
                 }
               }
               stopwatch.Stop();
