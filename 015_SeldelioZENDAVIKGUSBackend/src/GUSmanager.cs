@@ -143,8 +143,11 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                                 // With retry true, the stored configuration stream and
                                 // noTargetConfirmation value are reused. retriesAvailable is not
                                 // reset, so each attempt uses up one of the three.
-                                StartUpdateOperation(out failure, null, null,
-                                    false, out failureDetail, out dummy, IsTargetHardwareAutoResetCapable, true);
+                                if (!StartUpdateOperation(out failure, null, null,
+                                    false, out failureDetail, out dummy, IsTargetHardwareAutoResetCapable, true))
+                                {
+                                    AnnounceOperationFailureProxy(failureMessage + "\n\nThe retry could not be started: " + failure);
+                                }
                             }
                             else
                             {
@@ -407,6 +410,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                         cup.RequestServerBootMode();
                         waitForBootMode = true;
                         cup.Shutdown();
+                        cup = null;
                     }
                     else
                     {
@@ -452,6 +456,12 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                         return;
                     }
                     
+                    if (bootstrapper != null)
+                    {
+                        bootstrapper.Close();
+                        bootstrapper = null;
+                    }
+
                     bootstrapper = new TargetBootstrapper();
 
                     // The bootstrapper always opens the blank unit's USB identity, whichever mode
@@ -471,6 +481,12 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                     // The download protocol talks through the bootstrapper's report read and write
                     // methods, so the bootstrapper must stay open until the protocol is dropped.
                     sdp.Init(bootstrapper.ReadReport, bootstrapper.WriteReport);
+
+                    if (cup != null)
+                    {
+                        cup.Shutdown();
+                        cup = null;
+                    }
 
                     cup = new CoreUpdateProvider();
 
@@ -506,7 +522,14 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                                     // images, which are passed as streams. The long size is cast
                                     // to int, so it must fit in an int.
                                     var bootloaderBytes = new byte[fileSize];
-                                    bootloader.Read(bootloaderBytes, 0, (int) fileSize);
+                                    var bytesRead = 0;
+                                    while (bytesRead < fileSize)
+                                    {
+                                        var n = bootloader.Read(bootloaderBytes, bytesRead, (int) fileSize - bytesRead);
+                                        if (n <= 0)
+                                            break;
+                                        bytesRead += n;
+                                    }
                                     var downloadResult = sdp.InitialBootstrap(bootloaderBytes);
                                     if (downloadResult == 0)
                                     {
@@ -809,6 +832,12 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                                 // start. A false result is treated as retryable.
                                 if (!cup.PerformInstruction(e, FileFromPackage, variableResolver, this.conditionalProperties))
                                 {
+                                    if (operationCancelRequested)
+                                    {
+                                        cancellationSemaphore.Set();
+                                        return;
+                                    }
+
                                     AnnounceOperationFailure(true, "The operation experienced a catastrophic failure.");
                                     retrySemaphore.Set();
                                     return;
@@ -1034,12 +1063,14 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
                 }
                 else
                 {
+                    packageOkay = false;
                     showFailure("Failed to open the package. The error was: " + Convert.ToInt32(ErrorCodes.ErrorMissingFiles),
                         PackageOpenFailureReason.GeneralFailure);
                 }
             }
             else
             {
+                packageOkay = false;
                 showFailure("Failed to open the package. The error was: " + Convert.ToInt32(ErrorCodes.ErrorMissingKeys),
                     PackageOpenFailureReason.GeneralFailure);
             }
