@@ -896,8 +896,11 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
         {
             // Take a filename, and attempt to load it.
             sourceFile = fileName;
+            packageValid = false;
 
             OnPropertyChanged("SourceFile");
+            OnPropertyChanged("StartButtonEnabled");
+            OnPropertyChanged("PackageInfo");
             SetLoadingOverlay(true);
 
             Task UITask = Task.Factory.StartNew(
@@ -944,8 +947,8 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
                         // Check if the package we got back is good.
                         if (gus.TargetPackageOkay())
                         {
-                            // This is the only place packageValid becomes true. A failed load does
-                            // not clear it.
+                            // This is the only place packageValid becomes true. A failed load
+                            // leaves it false.
                             packageValid = true;
                             OnPropertyChanged("StartButtonEnabled");
                             OnPropertyChanged("PackageInfo");
