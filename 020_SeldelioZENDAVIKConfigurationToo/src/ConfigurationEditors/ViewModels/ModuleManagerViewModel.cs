@@ -321,7 +321,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
         {
             liveDataTimer.Stop();
 
-            UpdateStatusBar(StatusBarState.ModuleDataReceived);
+            UpdateStatusBar(StatusBarState.ModuleDataTimeout);
         }
 
         public Visibility ShowConfigurationProperties
