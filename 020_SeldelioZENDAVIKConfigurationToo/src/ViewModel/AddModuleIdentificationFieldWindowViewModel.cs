@@ -193,6 +193,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                 if (value == SoftwareIdFields.Mode || value == SoftwareIdFields.Format)
                 {
                     maxInstances = 1;
+                    instance = 0;
+                    OnPropertyChanged("Instance");
                 }
                 else
                 {
