@@ -117,6 +117,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
 
         private void AddDo(object param)
         {
+            if (!CheckEntry())
+                return;
             ModuleIdentity newIdentity = new ModuleIdentity(){Address = address, BusId = bus};
             // The primary identity is created before the module is handed to the manager, so the
             // module never enters it without one.
