@@ -66,10 +66,13 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
         /// </summary>
         private void FileTransferCompleteListener(Guid id, bool success)
         {
-            if(id == waitingFileTransferId)
+            lock(waitForFileTransfer)
             {
-                fileTransferSuccessful = success;
-                waitForFileTransfer.Set();
+                if(id == waitingFileTransferId)
+                {
+                    fileTransferSuccessful = success;
+                    waitForFileTransfer.Set();
+                }
             }
         }
 
@@ -182,19 +185,22 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                         transferPercentageComplete  = 50 + (int)((((double)(softwareModulesTransferred + 1)) / ((double)numberOfSoftwareModulesToTransfer)) * 25d);
                         UpdateUI();
 
-                        waitingFileTransferId       = vsgClient.TransferRemoteFile(new FileTransferData
+                        waitForFileTransfer.Reset();
+                        lock(waitForFileTransfer)
                         {
-                            Data = item.Data,
-                            Path = BuildRemotePath(remoteConfigurationPath, item, true)
-                        });
+                            waitingFileTransferId       = vsgClient.TransferRemoteFile(new FileTransferData
+                            {
+                                Data = item.Data,
+                                Path = BuildRemotePath(remoteConfigurationPath, item, true)
+                            });
+                        }
 
                         // Timeout is 0.012 ms per byte plus 4000 ms. For example, 1,000,000 bytes
                         // gives 12000 + 4000 = 16000 ms. The sum is truncated to int.
                         double maxMsTransferApprox  = 0.012d * item.Data.Length;
 
-                        waitForFileTransfer.Reset();
-                        // A timeout aborts the whole transfer. The reboot prompt is never reached.
-                        if(waitForFileTransfer.WaitOne((int)(maxMsTransferApprox + 4000.0d)) == true)
+                        // A timeout or a reported failure aborts the whole transfer. The reboot prompt is never reached.
+                        if(waitForFileTransfer.WaitOne((int)(maxMsTransferApprox + 4000.0d)) == true && fileTransferSuccessful)
                         {
                             softwareModulesTransferred++;
                             continue;
@@ -233,16 +239,19 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ViewModel
                         transferPercentageComplete  = 75 + (int)((((double)(customAppsTransferred + 1)) / ((double)numberOfCustomAppsToTransfer)) * 25d);
                         UpdateUI();
 
-                        waitingFileTransferId       = vsgClient.TransferRemoteFile(new FileTransferData
+                        waitForFileTransfer.Reset();
+                        lock(waitForFileTransfer)
                         {
-                            Data = item.Data,
-                            Path = CustomApplicationManager.BuildRemotePath(remoteConfigurationPath, item, true)
-                        });
+                            waitingFileTransferId       = vsgClient.TransferRemoteFile(new FileTransferData
+                            {
+                                Data = item.Data,
+                                Path = CustomApplicationManager.BuildRemotePath(remoteConfigurationPath, item, true)
+                            });
+                        }
 
                         double maxMsTransferApprox  = 0.012d * item.Data.Length;
 
-                        waitForFileTransfer.Reset();
-                        if (waitForFileTransfer.WaitOne((int)(maxMsTransferApprox + 4000.0d)) == true)
+                        if (waitForFileTransfer.WaitOne((int)(maxMsTransferApprox + 4000.0d)) == true && fileTransferSuccessful)
                         {
                             customAppsTransferred++;
                             continue;
