@@ -92,7 +92,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
         /// </summary>
         void OnUserLoginStateChanged(XAPIUserLoginInfo userInfo)
         {
-            if (userInfo != null && userInfo.IsUserLoggedIn)
+            if (targetConnected && userInfo != null && userInfo.IsUserLoggedIn)
                 UpdateManagementShortcutAvailability();
             else
                 ClearAllShortcuts();
