@@ -23,6 +23,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         {
             zendavikClient = xapi;
             clientInfo = i;
+            lastKnownInfo = i;
             // System.Timers.Timer repeats by default, so refreshes run every interval after Start.
             // The first refresh comes one interval after construction; until then ClientInfo is
             // the snapshot passed in.
@@ -39,6 +40,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         private const int STATS_UPDATE_INTERVAL_ms = 1000;
 
         private XAPIConnectionInfo clientInfo;
+        private XAPIConnectionInfo lastKnownInfo;
         private XAPIClient zendavikClient;
         private Timer statsUpdateTimer;
 
@@ -66,8 +68,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
                 // The full list is fetched on every tick, and this client's entry is picked out by
                 // Uid. If no entry has this Uid, clientInfo becomes null, and the Visibility
                 // getters then report Collapsed.
-                clientInfo = zendavikClient.GetXAPIConnectionInfo().Where(x => x.Uid == clientInfo.Uid).FirstOrDefault();
-                clientInfo.SetSelectedCANBusChanged(zendavikClient.ClientSelectedCANBusChanged);
+                clientInfo = zendavikClient.GetXAPIConnectionInfo().Where(x => x.Uid == lastKnownInfo.Uid).FirstOrDefault();
+                if (clientInfo != null)
+                {
+                    clientInfo.SetSelectedCANBusChanged(zendavikClient.ClientSelectedCANBusChanged);
+                    lastKnownInfo = clientInfo;
+                }
                 OnPropertyChanged("ClientInfo");
             }
             catch { }
