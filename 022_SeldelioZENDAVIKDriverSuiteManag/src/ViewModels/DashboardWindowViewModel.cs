@@ -748,7 +748,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             
 
             //remove errors if they are cleared
-            for (int i = 0; i < activeErrors.Count; i++)
+            for (int i = 0; tempErrors != null && i < activeErrors.Count; i++)
             {
                 // An error is dropped once no current error shares its Root and Severity.
                 if (!tempErrors.Exists(x => (x.Root == activeErrors[i].Root && x.Severity == activeErrors[i].Severity)))
@@ -1055,11 +1055,20 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
 
         private void RestartDriverService()
         {
-            Process p = new Process();
-            // The runas verb needs shell execute, which Process.Start uses by default on .NET
-            // Framework, and it brings up the elevation prompt.
-            p.StartInfo = new ProcessStartInfo(XAPISystemInfo.ServiceRestartScript) { Verb = "runas" };
-            p.Start();
+            using (Process p = new Process())
+            {
+                // The runas verb needs shell execute, which Process.Start uses by default on .NET
+                // Framework, and it brings up the elevation prompt.
+                p.StartInfo = new ProcessStartInfo(XAPISystemInfo.ServiceRestartScript) { Verb = "runas" };
+                try
+                {
+                    p.Start();
+                }
+                catch (Win32Exception)
+                {
+                    // The elevation prompt was declined; nothing is restarted.
+                }
+            }
         }
 
         private void InitialiseApplets()
