@@ -7,6 +7,7 @@ using DriverInterop;
 using Seldelio.ZENDAVIK.DriverClient.XAPI;
 using Seldelio.ZENDAVIK.DriverSuite.XAPI.Common;
 using Seldelio.ZENDAVIK.Support.Delegates;
+using Seldelio.ZENDAVIK.Support.SystemSecurity;
 using Seldelio.ZENDAVIK.Support.Types;
 using Seldelio.ZENDAVIK.TCPIP.Discovery;
 using Xunit;
@@ -218,8 +219,8 @@ namespace Seldelio.ZENDAVIK.Tests
         }
 
         /// <summary>
-        /// When the device goes away, a connected client is told; when it is back, a client's switch
-        /// to USB finds it again.
+        /// When the device goes away, a connected client is told and the user's permissions are
+        /// gone; when it is back, a client's switch to USB finds it again.
         /// </summary>
         [Fact]
         public void ClientsAreToldWhenTheDeviceGoesAway()
@@ -233,9 +234,11 @@ namespace Seldelio.ZENDAVIK.Tests
             client.HardwareConnectionStateChanged += onHardware;
             try
             {
+                Assert.True(ServiceFixture.WaitFor(() => client.UserQueryPermission(Permission.ReadConfiguration)));
                 fixture.KillDevice();
                 Assert.True(targetGone.Wait(15000));
                 Assert.True(hardwareGone.Wait(15000));
+                Assert.False(client.UserQueryPermission(Permission.ReadConfiguration));
             }
             finally
             {

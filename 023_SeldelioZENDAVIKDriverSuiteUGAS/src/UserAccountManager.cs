@@ -51,6 +51,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             loggedInUserInfo.UserId = 0;
             loggedInUserInfo.Username = string.Empty;
             loggedInUserInfo.DisplayName = string.Empty;
+            permissionTable = new EffectivePermissionTable();
             UpdateUserLoginState();
         }   // end, Method
 
