@@ -237,7 +237,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                     case (ushort)ProtocolCommands.ReceiveCANMessage:
                     {
                         // The check covers only CANMessageReceived. If frames are built,
-                        // CANMessagesReceived is still raised later without a null check.
+                        // CANMessagesReceived is raised later only when it has a subscriber.
                         if(CANMessageReceived != null && m.Data != null && m.Data.Count >= 8)
                         {
                             /* Should receive 8 bits for the bus mask */
@@ -291,13 +291,17 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
             }
             
             /* Send out message notification */
-            if(frames.Count > 1)
+            var multiHandler = CANMessagesReceived;
+            if(frames.Count > 1 && multiHandler != null)
             {
-                CANMessagesReceived(frames);
+                multiHandler(frames);
             }
-            else if(frames.Count == 1)
+            else
             {
-                CANMessageReceived(frames[0]);
+                foreach(CANFrame f in frames)
+                {
+                    CANMessageReceived?.Invoke(f);
+                }
             }
         }
         /// <summary>
