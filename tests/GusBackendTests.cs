@@ -144,6 +144,9 @@ namespace Seldelio.ZENDAVIK.Tests
         public readonly List<string> Commands = new List<string>();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly List<byte> Piped = new List<byte>();
+        public int LoseFrame;
+        private int nextFrame = 1;
+        private bool lost;
         /// <summary>Return code for a command; null leaves the command unanswered.</summary>
         public Func<string, int?> ReturnCode = c => 0;
         public readonly int Port;
@@ -218,8 +221,23 @@ namespace Seldelio.ZENDAVIK.Tests
                     Send(17, 5, Int(7));
                     break;
                 case 6: // pipe data: id, frame number, payload
-                    Piped.AddRange(m.Data.Skip(8));
-                    Send(17, 12, m.Data.Take(8));
+                    // Frames are taken in order only; LoseFrame is dropped the first time. At
+                    // every 50th frame, where the host waits, a lost frame is asked for again
+                    // before the acknowledgement.
+                    int frame = BitConverter.ToInt32(m.Data.ToArray(), 4);
+                    if (frame == LoseFrame && !lost)
+                        lost = true;
+                    else if (frame == nextFrame)
+                    {
+                        Piped.AddRange(m.Data.Skip(8));
+                        nextFrame++;
+                    }
+                    if (frame % 50 == 0)
+                    {
+                        if (frame >= nextFrame)
+                            Send(17, 11, Int(7).Concat(Int(nextFrame)));
+                        Send(17, 12, m.Data.Take(8));
+                    }
                     break;
                 case 9: // watch for completion
                     Send(17, 8, Int(7));
@@ -304,7 +322,9 @@ namespace Seldelio.ZENDAVIK.Tests
                     cup.SetTargetConnected(true);
 
                     byte[] config = Encoding.ASCII.GetBytes("<config>" + new string('x', 3000) + "</config>");
-                    byte[] rootfs = Enumerable.Range(0, 40000).Select(i => (byte)(i * 13)).ToArray();
+                    // 52 frames of the 16300-byte lump; frame 48 is lost once and sent again.
+                    byte[] rootfs = Enumerable.Range(0, 51 * 16300 + 1000).Select(i => (byte)(i * 13)).ToArray();
+                    target.LoseFrame = 48;
                     var variables = new Dictionary<string, object> { { "$configFile", new MemoryStream(config) } };
                     var conditions = new List<string> { "KeepData" };
                     CoreUpdateProvider.AcquireFileFromPackageDelegate files = name => name == "rootfs.img" ? new MemoryStream(rootfs) : null;

@@ -202,7 +202,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                     fileHandle = File.Open(localFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     file = new BinaryReader(fileHandle);
                     // A constructor either throws or returns an object, so in practice only the
-                    // catch below covers open failures, and it leaves error empty.
+                    // catch below covers open failures, and it sets error.
                     if (file != null)
                     {
                         FileInfo fi = new FileInfo(localFileName);
@@ -217,7 +217,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                     }
 
                 }
-                catch { }
+                catch
+                {
+                    error = "Failed to open the specified file " + localFileName;
+                }
 
                 localXferId = Guid.NewGuid();
                 return retVal;
@@ -241,15 +244,16 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                     // The long cast keeps frameNumber * StreamLumpSize from overflowing before the
                     // range check. Negative frames or offsets past the data end are ignored and
                     // change no state.
-                    if (frameNumber < 0 || ((long)frameNumber * StreamLumpSize) > dataLen)
+                    if (frameNumber < 1 || ((long)(frameNumber - 1) * StreamLumpSize) > dataLen)
                     {
                         return;
                     }
-                    // Frame numbers start at 0 here: frame 3 with a 1024-byte lump seeks to byte
-                    // 3072. A frame equal to dataLen / StreamLumpSize is still accepted and points
+                    // Frame numbers start at 1 here: frame 3 with a 1024-byte lump seeks to byte
+                    // 2048. A frame whose offset equals dataLen is still accepted and points
                     // at the end of the data.
-                    int pos = frameNumber * StreamLumpSize;
+                    int pos = (frameNumber - 1) * StreamLumpSize;
                     FrameNumber = frameNumber;
+                    transmittedLength = pos;
                     switch (transferType)
                     {
                         case PipeOperationType.LocalFile:
@@ -263,10 +267,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                             //just forward it to the frame number desired
                             stream.Seek(0,SeekOrigin.Begin);
                             FrameNumber = 1;
+                            transmittedLength = 0;
                             // GetData raises FrameNumber by one on each call. Starting from 1,
-                            // this loop runs frameNumber times, so rewinding to frame 3 reads
-                            // three lumps and leaves FrameNumber at 4.
-                            while (FrameNumber <= frameNumber)
+                            // this loop runs frameNumber - 1 times, so rewinding to frame 3 reads
+                            // two lumps and leaves FrameNumber at 3.
+                            while (FrameNumber < frameNumber)
                             {
                                 GetData();
                             }
@@ -500,7 +505,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                     // stream path builds a fresh one, so a lump size set after InitHandler only
                     // reaches stream transfers.
                     case PipeOperationType.LocalFile:
-                        pipeTransfer.Init(fileName, out error);
+                        if (pipeTransfer.Init(fileName, out error) != 0)
+                        {
+                            return status;
+                        }
                         break;
                     case PipeOperationType.Stream:
                         pipeTransfer = new PipeTransfer(ref globalTime);
@@ -727,8 +735,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                             if (PipeOperationStateChanged != null)
                             {
                                 // The source is closed here only when someone is subscribed to the
-                                // event.
-                                pipeTransfer.Complete();
+                                // event and no sender task is still reading it.
+                                if (!transferServiceWorking)
+                                {
+                                    pipeTransfer.Complete();
+                                }
                                 PipeOperationStateChanged(opState);
                             }
                         }
