@@ -145,10 +145,13 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                     if (taskQueue.Count > 0 || runningTasks.Count > 0)
                     {
                         //Spin-up tasks.
-                        while (taskQueue.Count > 0)
+                        lock (taskQueue)
                         {
-                            var task = taskQueue.Dequeue();
-                            runningTasks.Add(task());
+                            while (taskQueue.Count > 0)
+                            {
+                                var task = taskQueue.Dequeue();
+                                runningTasks.Add(task());
+                            }
                         }
 
                         // The null filter keeps a delegate that returned no Task from reaching
@@ -177,17 +180,20 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
         /// </summary>
         private void QueueTask(Action task)
         {
-            this.taskQueue.Enqueue(async () => 
+            lock (this.taskQueue)
             {
-                await Task.Run(() =>
+                this.taskQueue.Enqueue(async () => 
                 {
-                    try
+                    await Task.Run(() =>
                     {
-                        task();
-                    }
-                    catch { /* Definitely must not die */ }
+                        try
+                        {
+                            task();
+                        }
+                        catch { /* Definitely must not die */ }
+                    });
                 });
-            });
+            }
 
             // Wakes the manager at once instead of waiting out the 500 ms rest.
             this.taskManagerController.Set();
@@ -724,13 +730,16 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                             try
                             {
                                 // A faulted WCF channel cannot be reused, so a new one is built
-                                // only in that state. The new binding keeps the
-                                // NetNamedPipeBinding default sizes rather than the 409600-byte
-                                // limits set in the constructor.
+                                // only in that state. The new binding uses the same 409600-byte
+                                // limits and receive timeout set in the constructor.
                                 if((channel as ICommunicationObject).State == CommunicationState.Faulted)
                                 {
                                     NetNamedPipeBinding serverBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
                                     serverBinding.TransferMode = TransferMode.Buffered;
+                                    serverBinding.MaxReceivedMessageSize = 409600;
+                                    serverBinding.MaxBufferSize = 409600;
+                                    serverBinding.MaxBufferPoolSize = 409600;
+                                    serverBinding.ReceiveTimeout = TimeSpan.FromSeconds(10);
                                     EndpointAddress serverEndpoint = new EndpointAddress("net.pipe://localhost/seldelio/zendavik/xapiserver/native");
 
                                     channel = DuplexChannelFactory<IXAPIServiceContractNative>.CreateChannel(this, serverBinding, serverEndpoint);
@@ -815,7 +824,8 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
 
         /// <summary>
         /// The server is told first, and then the shutdown flag and token stop the background
-        /// loops. If any step throws, the channel is aborted instead of closed.
+        /// loops. If any step throws, the loops are still stopped and the channel is aborted
+        /// instead of closed.
         /// </summary>
         public void Disconnect()
         {
@@ -828,6 +838,8 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
             }
             catch 
             {
+                this.shutdownRequested = true;
+                this.shutdownCancellationSource.Cancel();
                 ((IClientChannel)channel).Abort();
             }
         }
