@@ -127,7 +127,14 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                                 // Connect again.
                                 if ((channel as ICommunicationObject).State == CommunicationState.Faulted)
                                 {
-                                    NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { TransferMode = TransferMode.Buffered };
+                                    NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+                                    {
+                                        TransferMode = TransferMode.Buffered,
+                                        MaxReceivedMessageSize = 409600,
+                                        MaxBufferSize = 409600,
+                                        MaxBufferPoolSize = 409600,
+                                        ReceiveTimeout = TimeSpan.FromSeconds(10)
+                                    };
 
                                     EndpointAddress endpoint = new EndpointAddress("net.pipe://localhost/seldelio/zendavik/xapiserver/control");
 
@@ -183,12 +190,12 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
         {
             try
             {
-                channel.Disconnect(connectionId);
-
-                // Shutdown is flagged only after the server disconnect succeeds; on any exception
+                // Shutdown is flagged before the server disconnect; on any exception
                 // the channel is aborted rather than closed.
                 shutdownRequested = true;
                 shutdownCancellationSource.Cancel();
+
+                channel.Disconnect(connectionId);
 
                 (channel as IClientChannel).Close();
             }
