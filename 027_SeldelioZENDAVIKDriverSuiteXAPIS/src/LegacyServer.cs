@@ -129,12 +129,17 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server
         private void RemoveConnection(Int16 clientId)
         {
             // Notifies only when an entry was actually removed.
-            if (connectionInfoTable.ContainsKey(clientId))
+            List<XAPIConnectionInfo> snapshot = null;
+            lock (connectionInfoTable)
             {
-                connectionInfoTable.Remove(clientId);
-                if (ConnectionInfoChanged != null)
-                { ConnectionInfoChanged(new List<XAPIConnectionInfo>(connectionInfoTable.Values.ToList())); }
+                if (connectionInfoTable.ContainsKey(clientId))
+                {
+                    connectionInfoTable.Remove(clientId);
+                    snapshot = new List<XAPIConnectionInfo>(connectionInfoTable.Values.ToList());
+                }
             }
+            if (snapshot != null && ConnectionInfoChanged != null)
+            { ConnectionInfoChanged(snapshot); }
         }
 
         #region RP1210 Interface
