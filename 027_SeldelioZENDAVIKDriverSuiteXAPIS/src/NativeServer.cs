@@ -609,14 +609,16 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 
 		/// <summary>
 		/// The flag rejects overlapping mode changes with FailedConnectionAlreadyChanging. It is
-		/// reset only after the provider call returns.
+		/// reset once the provider call returns or throws.
 		/// </summary>
 		public ConnectionModeChangeResult ChangeConnectionMode(TargetConnectionMode mode, NetworkClientProfile tcpipSettings) {
 			if (!connectionModeChanging) {
 				connectionModeChanging = true;
-				ConnectionModeChangeResult result = provider.ChangeConnectionMode.Invoke(mode, tcpipSettings);
-				connectionModeChanging = false;
-				return result;
+				try {
+					return provider.ChangeConnectionMode.Invoke(mode, tcpipSettings);
+				} finally {
+					connectionModeChanging = false;
+				}
 			}
 			return ConnectionModeChangeResult.FailedConnectionAlreadyChanging;
 		}
@@ -629,8 +631,11 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 			if (!connectionModeChanging) {
 				connectionModeChanging = true;
 				Task.Factory.StartNew(new Action(() => {
-					provider.ChangeConnectionMode.Invoke(mode, tcpipSettings);
-					connectionModeChanging = false;
+					try {
+						provider.ChangeConnectionMode.Invoke(mode, tcpipSettings);
+					} finally {
+						connectionModeChanging = false;
+					}
 				}));
 			}
 		}
