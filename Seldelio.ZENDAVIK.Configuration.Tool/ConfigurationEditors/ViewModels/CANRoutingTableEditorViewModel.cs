@@ -1,252 +1,375 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel;
-using System.Linq;
-using Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types;
-using Seldelio.ZENDAVIK.Configuration.Tool.Data;
-using Seldelio.ZENDAVIK.WPF.Controls;
-using Excel = Microsoft.Office.Interop.Excel;
 namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
 {
-    public partial class CANRoutingTableEditorViewModel : INotifyPropertyChanged
+    using System;
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
+    using System.Linq;
+    using System.Windows.Input;
+    using Microsoft.Win32;
+    using Types;
+    using DataManager = Data.DataManager;
+    using static ConfigurationEditors.Types.CANRoutingTable;
+    using Support;
+    using Support.Delegates;
+    using DriverSuite.XAPI.Common;
+    using Excel = Microsoft.Office.Interop.Excel;
+
+    /// <summary>
+    /// The routing table editor's state, construction, validation, copy/paste and import. One
+    /// instance edits either the 11-bit or the 29-bit table of DataManager.DataStore.
+    /// </summary>
+    public partial class CANRoutingTableEditorViewModel
     {
-        private bool AddFiltersFrom11BitTable(Excel.Worksheet worksheet, ImportTabIndex tabIndex)
+        #region Fields
+        private readonly CANRoutingTableType routingTableType;
+        private SelectItemDelegate SelectTableItem;
+        private GenericProxyFunctionDelegate ScrollSelectedEntryIntoView;
+        private CANRoutingTableEntry selectedRoutingEntry;
+        private List<string> duplicateRoutingEntries = new List<string>();
+        private List<string> invalidRoutingEntries = new List<string>();
+
+        private ICommand copyCommand;
+        private ICommand pasteCommand;
+        private ICommand deleteCommand;
+        private ICommand deleteCurrentCommand;
+        private ICommand clearRoutes;
+        private ICommand importFilters;
+        private ICommand openExample;
+        #endregion
+
+        #region Delegates
+        public GenericProxyFunctionDelegate CopyTableEntries;
+        public GenericProxyFunctionDelegate PasteTableEntries;
+        public GenericProxyFunctionDelegate RemoveSelectedEntriesProvider;
+        #endregion
+
+        #region Import tables
+        /// <summary>
+        /// The 11-bit tab's columns: message id, source bus, the five destination buses and the
+        /// comment. The 29-bit tab shares the destination and comment columns (indices 2 to 7).
+        /// </summary>
+        private static readonly string[] ImportColumnNames11Bit = { "Message ID", "Source Bus", "CAN 1", "CAN 2", "CAN 3", "CAN 4", "CAN 5", "Comment" };
+
+        /// <summary>
+        /// The 29-bit tab's own columns: message id, J1939 priority, PGN, source address and
+        /// source bus.
+        /// </summary>
+        private static readonly string[] ImportColumnNames29Bit = { "Message ID", "Priority", "PGN", "Source Address", "Source Bus" };
+
+        /// <summary>
+        /// Inclusive [min, max] of each range-checked 11-bit column.
+        /// </summary>
+        private static readonly Dictionary<string, int[]> ranges11BitFilters = new Dictionary<string, int[]>
         {
-            // The result becomes true only once every header is found, and any row error turns it
-            // false for good. Entries reach the data store only when it is still true after the
-            // last row, so one bad row rejects the whole sheet.
-            bool returnValue = false;
-            // Identifies worksheet range
-            Excel.Range xlRange = worksheet.UsedRange;
-            int xlRowCount = xlRange.Rows.Count;
-            int xlColCount = xlRange.Columns.Count;
-            int firstHeaderColumn = 1;
+            { ImportColumnNames11Bit[0], new[] { 0, 0x7FF } },
+            { ImportColumnNames11Bit[1], new[] { 1, Data.DataManager.DataStorage.PhysicalCANBusCountMax } }
+        };
 
-            string[] importColumnNames = ImportColumnNames(tabIndex);
-            Dictionary<string, int> columnIndexes = new Dictionary<string, int>();
-            // Valid entries are held here first and are committed together after all rows are
-            // checked.
-            List<Types.CANRoutingTableEntry> councurrent11BitList = new List<Types.CANRoutingTableEntry>();
-            List<Cell> invalidDataCellList = new List<Cell>();
-            List<int> matchingSourceDestinationRowsList = new List<int>();
-            List<int> missingDestinationBusRowList = new List<int>();
-            List<Cell> missingDataCellList = new List<Cell>();
-            // There is one list per import column, so each out-of-range field gets its own message
-            // with its own limits.
-            Dictionary<string, List<Cell>> outOfRange11BitCellLists = new Dictionary<string, List<Cell>>();
-            foreach(string columnHeader in importColumnNames)
+        /// <summary>
+        /// Inclusive [min, max] of each range-checked 29-bit column.
+        /// </summary>
+        private static readonly Dictionary<string, int[]> ranges29BitFilters = new Dictionary<string, int[]>
+        {
+            { ImportColumnNames29Bit[0], new[] { 0, 0x1FFFFFFF } },
+            { ImportColumnNames29Bit[1], new[] { 0, 7 } },
+            { ImportColumnNames29Bit[2], new[] { 0, 0x3FFFF } },
+            { ImportColumnNames29Bit[3], new[] { 0, 0xFF } },
+            { ImportColumnNames29Bit[4], new[] { 1, Data.DataManager.DataStorage.PhysicalCANBusCountMax } }
+        };
+
+        /// <summary>
+        /// The workbook's tabs, 11-bit first.
+        /// </summary>
+        private static readonly Dictionary<ImportTabIndex, string> ImportTabNameLookUp = new Dictionary<ImportTabIndex, string>
+        {
+            { ImportTabIndex.x11BitTab, "11-Bit CAN Filters" },
+            { ImportTabIndex.x29BitTab, "29-Bit CAN Filters" }
+        };
+
+        /// <summary>
+        /// Every column a tab must have.
+        /// </summary>
+        private string[] ImportColumnNames(ImportTabIndex tabIndex)
+        {
+            if (tabIndex == ImportTabIndex.x11BitTab)
             {
-                outOfRange11BitCellLists.Add(columnHeader, new List<Cell>());
+                return ImportColumnNames11Bit;
+            }
+            return ImportColumnNames29Bit.Concat(ImportColumnNames11Bit.Skip(2)).ToArray();
+        }
+        #endregion
+
+        #region Construction
+        public CANRoutingTableEditorViewModel(CANRoutingTableType type, SelectItemDelegate selectTableItem, GenericProxyFunctionDelegate copyEntries, GenericProxyFunctionDelegate pasteEntries, GenericProxyFunctionDelegate scrollSelectedIntoView, GenericProxyFunctionDelegate removeSelectedEntries)
+        {
+            routingTableType = type;
+            SelectTableItem = selectTableItem;
+            CopyTableEntries = copyEntries;
+            PasteTableEntries = pasteEntries;
+            ScrollSelectedEntryIntoView = scrollSelectedIntoView;
+            RemoveSelectedEntriesProvider = removeSelectedEntries;
+
+            CANRoutingTableEntry.RoutingEntryDeleted += OnRoutingEntryDeleted;
+            CANRoutingTableEntry.RoutingEntryEdited += OnRoutingEntryEdited;
+            CANRoutingTable.KeyDataChanged += HandleRoutingTableKeyDataChanged;
+
+            XAPISystemInfo.Init();
+        }
+        #endregion
+
+        #region Properties
+        public bool IsEditEnabled => DataManager.DataStore.ResultantUnlockLevel == DataManager.UnlockLevel.Edit;
+
+        /// <summary>
+        /// Always true. Raising a change for it makes bound selection visuals re-evaluate.
+        /// </summary>
+        public object SelectionBorderMaster => true;
+
+        private CANRoutingTable Table
+        {
+            get { return routingTableType == CANRoutingTableType.x11Bit ? DataManager.DataStore.CANRoutingTable11Bit : DataManager.DataStore.CANRoutingTable29Bit; }
+        }
+
+        public ObservableCollection<CANRoutingTableEntry> LocalRoutingTable
+        {
+            get { return new ObservableCollection<CANRoutingTableEntry>(Table.RoutingTableEntries); }
+        }
+
+        public CANRoutingTableEntry SelectedRoutingEntry
+        {
+            get { return selectedRoutingEntry; }
+            set
+            {
+                selectedRoutingEntry = value;
+                foreach (CANRoutingTableEntry entry in Table.RoutingTableEntries)
+                {
+                    entry.SelectedInView = false;
+                }
+                if (selectedRoutingEntry != null)
+                {
+                    selectedRoutingEntry.SelectedInView = true;
+                }
+            }
+        }
+
+        public List<string> DuplicateRoutingEntries { get { return duplicateRoutingEntries; } }
+
+        public List<string> InvalidRoutingEntries { get { return invalidRoutingEntries; } }
+        #endregion
+
+        #region Selection
+        public void ClearAllVisualSelections()
+        {
+            foreach (CANRoutingTableEntry entry in Table.RoutingTableEntries)
+            {
+                entry.IsVisuallySelected = false;
+            }
+        }
+
+        public void ForceVisualSelectionRebuild()
+        {
+            OnPropertyChanged("SelectionBorderMaster");
+        }
+        #endregion
+
+        #region Entry events
+        private void OnRoutingEntryDeleted(CANRoutingTableEntry entry)
+        {
+            // The delete event is static and fires for any entry, so act only on this table's.
+            if (entry != null && Table.RoutingTableEntries.Contains(entry))
+            {
+                RemoveRoutingEntries(new List<CANRoutingTableEntry> { entry });
+            }
+        }
+
+        private void OnRoutingEntryEdited(CANRoutingTableEntry entry)
+        {
+            if (entry != null && Table.RoutingTableEntries.Contains(entry))
+            {
+                DataManager.OnDataItemEdited();
+                HandleRoutingTableKeyDataChanged();
+            }
+        }
+
+        private void HandleRoutingTableKeyDataChanged()
+        {
+            // Skipped while the configuration is being updated, so validation does not run against
+            // a half-loaded table.
+            if (!DataManager.ConfigurationUpdating)
+            {
+                TestData();
+                OnPropertyChanged("LocalRoutingTable");
+            }
+        }
+        #endregion
+
+        #region Validation
+        /// <summary>
+        /// Marks every entry that is invalid, has no destination or repeats another entry's
+        /// source bus and message id, and lists them.
+        /// </summary>
+        private void TestData()
+        {
+            var entries = Table.RoutingTableEntries;
+            foreach (var entry in entries)
+            {
+                entry.IsInError = false;
             }
 
-            // Find the first column in the header row that has a value
-            for(int colIndex = 1; colIndex <= xlColCount; colIndex++)
+            var invalid = new HashSet<string>();
+            foreach (var entry in entries)
             {
-                if(!(worksheet.Cells[1, colIndex].Value == null))
+                if (!entry.CheckRoutingEntry())
                 {
-                    firstHeaderColumn = colIndex;
-                    break;
+                    entry.IsInError = true;
+                    invalid.Add("Invalid message with Id 0x" + entry.MessageId.ToString("X"));
+                }
+                if (!entry.DoesRouteExist())
+                {
+                    entry.IsInError = true;
+                    invalid.Add("Id 0x" + entry.MessageId.ToString("X") + " on " + entry.SourceBusDisplayString + " has no destination");
                 }
             }
 
-            int countColHeadersFound = 0;
-            for(int importColNameIndex = 0; importColNameIndex < importColumnNames.Length; importColNameIndex++)
+            var duplicates = new HashSet<string>();
+            foreach (var group in entries.GroupBy(x => new { x.SourceBus, x.MessageId }).Where(g => g.Count() > 1))
             {
-                // The scan covers xlColCount columns starting at the first non-empty header. This
-                // allows for a UsedRange that does not begin in column A.
-                for(int colIndex = firstHeaderColumn; colIndex < xlColCount + firstHeaderColumn; colIndex++)
+                foreach (var entry in group)
                 {
-                    if(!(worksheet.Cells[1, colIndex].Value == null))
-                    {
-                        // Header matching ignores case and surrounding spaces. The first match
-                        // wins, and each expected name is searched for only once, so Add cannot
-                        // see a duplicate key.
-                        if(importColumnNames[importColNameIndex].ToUpper().Equals(Convert.ToString(worksheet.Cells[1, colIndex].Value).Trim().ToUpper()))
-                        {
-                            columnIndexes.Add(importColumnNames[importColNameIndex], colIndex);
-                            countColHeadersFound++;
-                            break;
-                        }
-                    }
+                    entry.IsInError = true;
                 }
+                duplicates.Add("Id 0x" + group.Key.MessageId.ToString("X") + " on CAN " + (group.Key.SourceBus + 1));
             }
 
-            // If all columns are found then proceed to import values
-            if(countColHeadersFound == importColumnNames.Length)
+            invalidRoutingEntries = new List<string>(invalid);
+            duplicateRoutingEntries = new List<string>(duplicates);
+            OnPropertyChanged("InvalidRoutingEntries");
+            OnPropertyChanged("DuplicateRoutingEntries");
+        }
+
+        public bool IsConfigurationValid()
+        {
+            TestData();
+            return invalidRoutingEntries.Count == 0 && duplicateRoutingEntries.Count == 0;
+        }
+        #endregion
+
+        #region Add, copy and paste
+        public object AddRoutingEntry()
+        {
+            var newEntry = new CANRoutingTableEntry(Data.DataManager.DataStorage.PhysicalCANBusCountMax)
             {
-                int currnetColumnIndex = 0;
-                returnValue = true;
-                // Loop through every row excluding header row (1)
-                for(int rowIndex = 2; rowIndex <= xlRowCount; rowIndex++)
+                FilterType = routingTableType,
+                CheckForDuplicate = Table.CheckForDuplicate
+            };
+            Table.RoutingTableEntries.Add(newEntry);
+            TestData();
+
+            SelectedRoutingEntry = newEntry;
+            OnPropertyChanged("LocalRoutingTable");
+            OnPropertyChanged("SelectedRoutingEntry");
+
+            DataManager.OnDataItemEdited();
+            return newEntry;
+        }
+
+        public void CopySelectedEntriesToClipboard(List<CANRoutingTableEntry> entries)
+        {
+            try
+            {
+                var table = new CANRoutingTable { RoutingTableEntries = entries };
+                var c = new ClipboardCarrier { Payload = XmlSerialisation.XmlSerialize(table) };
+                ExtensionMethods.ClipboardSetData(c, typeof(ClipboardCarrier));
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Adds the copied entries to this table, each as a new entry; returns the last one, or
+        /// null when the clipboard holds none.
+        /// </summary>
+        public object PasteRoutingEntries()
+        {
+            try
+            {
+                ClipboardCarrier payload;
+                if (ExtensionMethods.ClipboardGetData(out payload, typeof(ClipboardCarrier)))
                 {
-                    try
+                    CANRoutingTableEntry newEntry = null;
+                    var o = XmlSerialisation.XmlDeserialize<CANRoutingTable>(payload.Payload);
+                    foreach (CANRoutingTableEntry pasted in o.RoutingTableEntries)
                     {
-                        bool AddRouteToList = false;
-                        bool[] routingArray = new bool[5];
-                        // currnetColumnIndex is updated before each read so the catch block can
-                        // report the cell that threw. The destination and comment reads below do
-                        // not update it, so a failure there is reported against the Bus column.
-                        currnetColumnIndex = columnIndexes[ImportColumnNames11Bit[0]]; //MessageId
-                        int MessageId = ParseNumberOrString(Convert.ToString(worksheet.Cells[rowIndex, currnetColumnIndex].Value));
-                        // IsValueInRange gets the row and column so it can record an out-of-range
-                        // cell in outOfRange11BitCellLists itself.
-                        if(IsValueInRange(ImportColumnNames11Bit[0], MessageId, ranges11BitFilters[ImportColumnNames11Bit[0]][0], ranges11BitFilters[ImportColumnNames11Bit[0]][1], outOfRange11BitCellLists, rowIndex, currnetColumnIndex))
-                        {
-                            currnetColumnIndex = columnIndexes[ImportColumnNames11Bit[1]];//Bus
-                            int routeBus = ParseNumberOrString(Convert.ToString(worksheet.Cells[rowIndex, currnetColumnIndex].Value));
-                            if(IsValueInRange(ImportColumnNames11Bit[1], routeBus, ranges11BitFilters[ImportColumnNames11Bit[1]][0], ranges11BitFilters[ImportColumnNames11Bit[1]][1], outOfRange11BitCellLists, rowIndex, currnetColumnIndex))
-                            {
-                                AddRouteToList = true;
-
-                                bool atLeastOneRoutingArrayChecked = false;
-                                for(int busIndex = 0; busIndex < 5; busIndex++)
-                                {
-                                    // A destination counts as enabled only when the cell text
-                                    // equals "Yes" ignoring case; any other text or an empty cell
-                                    // leaves that bus disabled. Columns 2 to 6 of
-                                    // ImportColumnNames11Bit map to buses 0 to 4.
-                                    routingArray[busIndex] = String.Compare(Convert.ToString(worksheet.Cells[rowIndex, columnIndexes[ImportColumnNames11Bit[busIndex + 2]]].Value), "Yes", true) == 0;
-                                    if(routingArray[busIndex])
-                                    {
-                                        atLeastOneRoutingArrayChecked = true;
-                                        // The sheet numbers the source bus from 1 while
-                                        // routingArray is zero-based, so source bus 3 collides
-                                        // with busIndex 2. A row may be reported here and still go
-                                        // on to check the remaining buses.
-                                        if(busIndex == (routeBus - 1))
-                                        {
-                                            AddRouteToList = false;
-                                            matchingSourceDestinationRowsList.Add(rowIndex);
-                                            returnValue = false;
-                                        }
-                                    }
-                                }
-
-                                string commentString = Convert.ToString(worksheet.Cells[rowIndex, columnIndexes[ImportColumnNames11Bit[7]]].Value); // Comment
-
-                                // A row with no destination bus is rejected even if its message ID
-                                // and source bus are valid.
-                                if(!atLeastOneRoutingArrayChecked)
-                                {
-                                    missingDestinationBusRowList.Add(rowIndex);
-                                    AddRouteToList = false;
-                                    returnValue = false;
-                                }
-
-                                if(AddRouteToList)
-                                {
-                                    Types.CANRoutingTableEntry anEntry = new Types.CANRoutingTableEntry(5);
-                                    anEntry.FilterType = CANRoutingTable.CANRoutingTableType.x11Bit;
-                                    // The range check above keeps MessageId within its configured
-                                    // bounds before this cast to uint.
-                                    anEntry.MessageId = (uint)MessageId;
-                                    // Stored zero-based to match the Routes indexes.
-                                    anEntry.SourceBus = routeBus - 1;
-                                    anEntry.Comment = commentString;
-
-                                    // Routes.Count comes from the constructor argument 5, which
-                                    // matches the length of routingArray.
-                                    for(int busIndex = 0; busIndex < anEntry.Routes.Count; busIndex++)
-                                    {
-                                        if(routingArray[busIndex])
-                                        {
-                                            anEntry.Routes[busIndex].IsEnabled = true;
-                                        }
-                                    }
-
-                                    councurrent11BitList.Add(anEntry);
-                                }
-                            }
-                            else
-                            {
-                                returnValue = false;
-                            }
-                        }
-                        else
-                        {
-                            returnValue = false;
-                        }
+                        pasted.Uid = Guid.NewGuid();
+                        Table.RoutingTableEntries.Add(pasted);
+                        newEntry = pasted;
                     }
-                    catch(Exception ex)
-                    {
-                        returnValue = false;
-                        // FormatException marks a cell whose content could not be parsed.
-                        // ArgumentOutOfRangeException and OverflowException are listed as missing
-                        // data. Any other exception still fails the import but is not listed in
-                        // any message.
-                        if(ex is FormatException)
-                        {
-                            invalidDataCellList.Add(new Cell(currnetColumnIndex, rowIndex));
-                        }
-                        else if((ex is ArgumentOutOfRangeException) ||
-                                (ex is OverflowException))
-                        {
-                            missingDataCellList.Add(new Cell(currnetColumnIndex, rowIndex));
-                        }
-                    }
-                }
-
-                // Every error category gets its own message box, so one import can show several
-                // boxes before the final result.
-                if(missingDestinationBusRowList.Any())
-                {
-                    PMsgBox.Show("The following row(s) do not contain a destination bus: \n\n     " + string.Join(", ", missingDestinationBusRowList), "No Destination Bus Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
-                }
-
-                if(matchingSourceDestinationRowsList.Any())
-                {
-                    PMsgBox.Show("The following row(s) contain a destination bus that matches the source bus: \n\n    " + string.Join(", ", matchingSourceDestinationRowsList), "Destination Matches Source Bus Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
-                }
-
-                if(invalidDataCellList.Any())
-                {
-                    PMsgBox.Show("The following cells(s) contain invalid data. Check that the type of data in each field is appropriate: \n\n     " + string.Join(", ", invalidDataCellList), "Invalid Data Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
-                }
-
-                if(missingDataCellList.Any())
-                {
-                    PMsgBox.Show("The following cells(s) have missing information: \n\n     " + string.Join(", ", missingDataCellList), "Missing Information Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
-                }
-
-                foreach(string fieldName in outOfRange11BitCellLists.Keys)
-                {
-                    if(outOfRange11BitCellLists[fieldName].Any())
-                    {
-                        // The tab name always comes from the first entry of ImportTabNameLookUp,
-                        // whatever the tabIndex was.
-                        PMsgBox.Show(String.Format("The following cells(s) in the {3} tab have a {0} that is out of range ({1} to {2}) and have not been added:\n\n     ", fieldName, ranges11BitFilters[fieldName][0], ranges11BitFilters[fieldName][1], ImportTabNameLookUp.ElementAt(0).Value) + string.Join(", ", outOfRange11BitCellLists[fieldName]), "Out of Range Error(s)", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
-                    }
-                }
-
-                if(returnValue)
-                {
-                    foreach(Types.CANRoutingTableEntry routeEntry in councurrent11BitList)
-                    {
-                        Data.DataManager.DataStore.CANRoutingTable11Bit.RoutingTableEntries.Add(routeEntry);
-                    }
-                    // These steps run only after every entry has been added, so the change is
-                    // reported and the view refreshed once per import.
-                    // PostLoad clears the edited flag, so the edit is reported after it.
+                    // PostLoad sets the filter type, duplicate check and route delegates of the
+                    // pasted entries, and clears the edited flag, so the edit is reported after it.
                     DataManager.PostLoad();
-                    DataManager.OnDataItemEdited();
+                    if (o.RoutingTableEntries.Count > 0)
+                    {
+                        DataManager.OnDataItemEdited();
+                    }
                     TestData();
+                    SelectedRoutingEntry = newEntry;
                     OnPropertyChanged("LocalRoutingTable");
                     OnPropertyChanged("SelectedRoutingEntry");
+                    return newEntry;
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return null;
+        }
+        #endregion
+
+        #region Import
+        /// <summary>
+        /// Imports this table's tab (the first for 11-bit, the second for 29-bit) of an .xlsx
+        /// workbook.
+        /// </summary>
+        private void ImportRoutingEntriesDo()
+        {
+            if (!IsEditEnabled)
+            {
+                return;
+            }
+            OpenFileDialog dialog = new OpenFileDialog() { Filter = "Excel workbooks|*.xlsx" };
+            if (dialog.ShowDialog() != true)
+            {
+                return;
+            }
+            Excel.Application xlApp = new Excel.Application();
+            Excel.Workbook xlWorkbook = null;
+            try
+            {
+                xlWorkbook = xlApp.Workbooks.Open(dialog.FileName);
+                if (routingTableType == CANRoutingTableType.x11Bit)
+                {
+                    AddFiltersFrom11BitTable(xlWorkbook.Sheets[(int)ImportTabIndex.x11BitTab], ImportTabIndex.x11BitTab);
                 }
                 else
                 {
-                    PMsgBox.Show("Worksheet was not imported due to one or more errors.", "11-Bit CAN Filter Import Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
+                    AddFiltersFrom29BitTable(xlWorkbook.Sheets[(int)ImportTabIndex.x29BitTab], ImportTabIndex.x29BitTab);
                 }
             }
-            else
+            catch (Exception)
             {
-                PMsgBox.Show("Not all required columns in 11-Bit CAN Filter worksheet were found.", "11-Bit CAN Filter Worksheet Columns Error", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
+                WPF.Controls.PMsgBox.Show("The workbook could not be read. Check that it is an .xlsx file with the " + ImportTabNameLookUp[ImportTabIndex.x11BitTab] + " and " + ImportTabNameLookUp[ImportTabIndex.x29BitTab] + " tabs.", "Import Failed", WPF.Controls.PMsgBox.Icon.Stop, WPF.Controls.PMsgBox.Buttons.OK);
             }
-            // Cleaning up by releaseing the unused COM object
-            // Only Excel's own COM objects are released; the stand-in's are plain objects.
-            if (System.Runtime.InteropServices.Marshal.IsComObject(xlRange)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(xlRange);
-
-            return returnValue;
+            finally
+            {
+                if (xlWorkbook != null)
+                {
+                    xlWorkbook.Close(0);
+                }
+                xlApp.Workbooks.Close();
+                xlApp.Quit();
+            }
         }
+        #endregion
     }
 }
