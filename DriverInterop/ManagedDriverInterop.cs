@@ -28,7 +28,7 @@ namespace DriverInterop
         /// With a 100 ms sleep and a trigger count of 100, the driver is pinged about every 10
         /// seconds.
         /// </summary>
-        private int KEEP_ALLIVE_LOOP_TIME_ms = 100;
+        private int KEEP_ALIVE_LOOP_TIME_ms = 100;
         private int KEEP_ALIVE_TRIGGER_COUNT = 100;
 
         private bool interopConnected;
@@ -108,7 +108,7 @@ namespace DriverInterop
                     keepAliveTriggerCount++;
 
 
-                Thread.Sleep(KEEP_ALLIVE_LOOP_TIME_ms);
+                Thread.Sleep(KEEP_ALIVE_LOOP_TIME_ms);
             }
             
         }//end func

@@ -509,12 +509,12 @@ namespace Seldelio.ZENDAVIK.Common.Usb
             /// <summary>
             /// DLL function to register device notifications
             /// </summary>
-            /// <param name="receipient">Window handle.</param>
+            /// <param name="recipient">Window handle.</param>
             /// <param name="notificationFilter">Notification filter structure.</param>
             /// <param name="flags">Flags to apply.</param>
             /// <returns>Result of the registration.</returns>
             [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-            internal static extern IntPtr RegisterDeviceNotification(IntPtr receipient, IntPtr notificationFilter, int flags);
+            internal static extern IntPtr RegisterDeviceNotification(IntPtr recipient, IntPtr notificationFilter, int flags);
 
             [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
             internal static extern bool UnregisterDeviceNotification(IntPtr handle);

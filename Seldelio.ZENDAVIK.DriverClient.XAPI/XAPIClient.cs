@@ -232,17 +232,17 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                 {
                     lock (this.partialFileTransfers)
                     {
-                        List<Guid> trash = new List<Guid>();
+                        List<Guid> expiredTransfers = new List<Guid>();
                         foreach (var xfer in this.partialFileTransfers)
                         {
                             if (this.globalTime.ElapsedMilliseconds > xfer.Value.LastActivity + 6000)
                             {
                                 //This transfer has expired.
-                                trash.Add(xfer.Key);
+                                expiredTransfers.Add(xfer.Key);
                             }
                         }
 
-                        foreach (var t in trash)
+                        foreach (var t in expiredTransfers)
                         {
                             this.partialFileTransfers.Remove(t);
                         }
@@ -696,7 +696,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
         /// isFaulted stops them repeating on every later failure. It then tries to reconnect on
         /// each pass.
         /// </summary>
-        private void KeepAplive()
+        private void KeepAlive()
         {
             if (!this.keepAliveRunning)
             {
@@ -777,7 +777,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
             {
                 this.connectionId = channel.Connect();
                 ret = 0;
-                KeepAplive();
+                KeepAlive();
             }
             catch { /* This is by design */}
 

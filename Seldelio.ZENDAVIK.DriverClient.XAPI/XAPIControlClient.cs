@@ -82,7 +82,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
 
         #region Client-side xAPI Methods
 
-        private void KeepAplive()
+        private void KeepAlive()
         {
             // Only one monitor loop is ever started, even if Connect is called again after a
             // successful connect.
@@ -177,7 +177,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
 
                 result = 0;
 
-                KeepAplive();
+                KeepAlive();
             }
             catch
             {

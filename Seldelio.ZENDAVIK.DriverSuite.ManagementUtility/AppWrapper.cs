@@ -81,7 +81,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility
 
         private static object LookupRegValueData(string value)
         {
-            object mgmtRport = null;
+            object valueData = null;
 
             try
             {
@@ -95,7 +95,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility
                         {
                             // If the PVSG key is absent, OpenSubKey returns null and the
                             // dereference throws; the empty catch turns that into a null result.
-                            mgmtRport = pvsgRootKey.GetValue(value);
+                            valueData = pvsgRootKey.GetValue(value);
                         }
                     }
                 }
@@ -105,14 +105,14 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility
                     {
                         using (RegistryKey pvsgRootKey = localKey.OpenSubKey(@"SOFTWARE\Seldelio\ECD\PVSG", false))
                         {
-                            mgmtRport = pvsgRootKey.GetValue(value);
+                            valueData = pvsgRootKey.GetValue(value);
                         }
                     }
                 }
             }
             catch { }
 
-            return mgmtRport;
+            return valueData;
         }
 
         /// <summary>

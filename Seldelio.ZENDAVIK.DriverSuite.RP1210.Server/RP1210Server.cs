@@ -85,7 +85,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
       private CancellationTokenSource zombieSweeperCancellationSource;
       private CancellationTokenSource reposterThreadCancellationSource;
 
-      private Delegates.SubscribeDataDelegate SubsribeData;
+      private Delegates.SubscribeDataDelegate SubscribeData;
       private Delegates.UnsubscribeDataDelegate UnsubscribeData;
 
       /// <summary>
@@ -119,7 +119,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
          SendJ1708MessageInternal = sendJ1708Message;
          IsHardwareConnected = isHardwareConnected;
 
-         SubsribeData = subscribeData;
+         SubscribeData = subscribeData;
          UnsubscribeData = unsubscribeData;
 
          clients = new List<RP1210Client>();
@@ -566,10 +566,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.RP1210.Server
                   // subscription.
                   case RP1210Params.ConnectionProtocol.J1939:
                   case RP1210Params.ConnectionProtocol.CAN:
-                     SubsribeData(Std.Types.DataSubscriptionTypes.RawCAN, Std.Types.DataSubscriberIdentifier.XAPI);
+                     SubscribeData(Std.Types.DataSubscriptionTypes.RawCAN, Std.Types.DataSubscriberIdentifier.XAPI);
                      break;
                   case RP1210Params.ConnectionProtocol.J1708:
-                     SubsribeData(Std.Types.DataSubscriptionTypes.RawJ1708, Std.Types.DataSubscriberIdentifier.XAPI);
+                     SubscribeData(Std.Types.DataSubscriptionTypes.RawJ1708, Std.Types.DataSubscriberIdentifier.XAPI);
                      break;
                   default:
                      break;

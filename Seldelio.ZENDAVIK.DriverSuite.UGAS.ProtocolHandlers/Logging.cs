@@ -535,7 +535,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                 List<byte> frameData = cldCommand.Data.GetRange(12, cldCommand.Data.Count - 12);
                                 int pos = 0;
                                 int numberOfEventsInFrame = 0;
-                                bool nope = false;
+                                bool unknownEventType = false;
 
                                 //Send log if max number of events in frame is zero
                                 if (cldCommand.Length == 12)
@@ -630,12 +630,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                         default:
                                             // An unknown type leaves the layout unknown, so the
                                             // rest of the frame cannot be parsed and is dropped.
-                                            nope = true;
+                                            unknownEventType = true;
                                             break;
                                     }
                                     //end frame parsing code
 
-                                    if (nope || pos >= frameData.Count || numberOfEventsInFrame >= numOfEventsRaw) break;
+                                    if (unknownEventType || pos >= frameData.Count || numberOfEventsInFrame >= numOfEventsRaw) break;
                                 }
                             }
                             //if last event has been retrieved....

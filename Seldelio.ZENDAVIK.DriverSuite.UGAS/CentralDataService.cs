@@ -331,7 +331,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
         private SecureMessaging secureMessageHandler;
         private UserAccountManager userManager;
         private Stopwatch connectionTimer;
-        private SummaryData featureSumamry;
+        private SummaryData featureSummary;
         private bool isDLAEnabled;
         #endregion
         #region Constructor.
@@ -345,7 +345,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             systemSettingsManager.ReadSettings();
             systemSettings = systemSettingsManager.GetSettings();
             moduleIdentificationCache = new Dictionary<Tuple<TargetCANBus, byte>, ModuleIdentificationData>();
-            featureSumamry = new SummaryData();
+            featureSummary = new SummaryData();
             isDLAEnabled = false;
 
             cldProcessor = new CLDProcessor();
@@ -505,7 +505,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             userManager.ClearInfo();
             targetInfo.Empty();
             isDLAEnabled = false;
-            featureSumamry = new SummaryData();
+            featureSummary = new SummaryData();
             try
             {
                 errorManager.TargetErrors.Clear();
@@ -723,12 +723,12 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
 
         private SummaryData GetCachedFeatureSummary()
         {
-            return new SummaryData(featureSumamry);
+            return new SummaryData(featureSummary);
         }
 
         private void OnFeatureStateSummaryChanged(SummaryData summary)
         {
-            featureSumamry = new SummaryData(summary);
+            featureSummary = new SummaryData(summary);
             coreInfoTracker.State[CoreSystemInfoType.FeatureStates] = true;
             xapiProvider.InvokeFeatureStateSummaryChanged(summary);
         }
@@ -1272,7 +1272,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
 
                                 targetInfo.Empty();
                                 isDLAEnabled = false;
-                                featureSumamry = new SummaryData();
+                                featureSummary = new SummaryData();
 
                                 /*Force a disconnected state in case the OS didn't trigger USB unplug PnP event.*/
                                 UsbDeviceNotificationHandler(UsbDeviceManager.UsbDeviceState.NotConnected, 0x14EC, 0x0656);
@@ -1627,7 +1627,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                             userManager.ClearInfo();
                             targetInfo.Empty();
                             isDLAEnabled = false;
-                            featureSumamry = new SummaryData();
+                            featureSummary = new SummaryData();
                             keepAliveActive = false;
                             // The cached product data is cleared on disconnect, so
                             // GetProductIdDataCached cannot return the previous device's data to
@@ -2433,14 +2433,14 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
         {
             var remainSeconds = 0.0;
             var errorCode = 0;
-            ReprogrammingOperationState rops = ReprogrammingOperationState.InProgress;
+            ReprogrammingOperationState operationState = ReprogrammingOperationState.InProgress;
             string changeMessage = "Unknown operation";
             // A timeout overrides the state and always reports Failed, with no error code and no
             // remaining time.
             if (timedOut)
             {
                 changeMessage = "Operation timed out.";
-                rops = ReprogrammingOperationState.Failed;
+                operationState = ReprogrammingOperationState.Failed;
             }
             else
             {
@@ -2460,19 +2460,19 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                         break;
                     case SystemProgramming.ReprogrammingState.Complete:
                         changeMessage = "Complete!";
-                        rops = ReprogrammingOperationState.Successful;
+                        operationState = ReprogrammingOperationState.Successful;
                         // On completion, phaseData is read as milliseconds and reported as
                         // seconds. For example, 2500 becomes 2.5.
                         remainSeconds = ((Convert.ToDouble(phaseData)) / 1000);
                         break;
                     case SystemProgramming.ReprogrammingState.Failed:
                         changeMessage = "Failed!";
-                        rops = ReprogrammingOperationState.Failed;
+                        operationState = ReprogrammingOperationState.Failed;
                         errorCode = (int)phaseData;
                         break;
                     case SystemProgramming.ReprogrammingState.FailedBadAuth:
                         changeMessage = "Failed - Bad Authentication";
-                        rops = ReprogrammingOperationState.Failed;
+                        operationState = ReprogrammingOperationState.Failed;
                         break;
                 }
             }
@@ -2484,9 +2484,9 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             }
             if (ReprogrammingStateChanged != null)
             {
-                ReprogrammingStateChanged(rops, changeMessage, percentageComplete, remainSeconds, errorCode);
+                ReprogrammingStateChanged(operationState, changeMessage, percentageComplete, remainSeconds, errorCode);
             }
-            xapiServer.NotifyReprogrammingOperationStateChanged(rops, changeMessage, percentageComplete, remainSeconds, errorCode);
+            xapiServer.NotifyReprogrammingOperationStateChanged(operationState, changeMessage, percentageComplete, remainSeconds, errorCode);
         }
         /// <summary>
         /// Used for testing the router reprog flow (legacy path before CAN becomes available).

@@ -177,10 +177,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 			public FileTransferData CompleteOutgoingFileTransfer(Guid queuedTransferId) {
 				lock (queuedOutgoingFileTransfers) {
 					if (queuedOutgoingFileTransfers.ContainsKey(queuedTransferId)) {
-						//move to tmp and purge from rem list
-						FileTransferData tmp = queuedOutgoingFileTransfers[queuedTransferId];
+						//take it out of the queued list
+						FileTransferData transfer = queuedOutgoingFileTransfers[queuedTransferId];
 						queuedOutgoingFileTransfers.Remove(queuedTransferId);
-						return tmp;
+						return transfer;
 					}
 				}
 
@@ -1075,16 +1075,16 @@ namespace Seldelio.ZENDAVIK.DriverSuite.XAPI.Server {
 		/// transfer was not found.
 		/// </summary>
 		public Guid TransferRemoteFileComplete(Guid clientUid, Guid queuedTransferId) {
-			FileTransferData tmp = null;
+			FileTransferData transfer = null;
 			lock (connectionTable) {
 				if (connectionTable.ContainsKey(clientUid)) {
-					tmp = connectionTable[clientUid].CompleteOutgoingFileTransfer(queuedTransferId);
+					transfer = connectionTable[clientUid].CompleteOutgoingFileTransfer(queuedTransferId);
 				}
 
 			}
 
-			if (tmp != null) {
-				return provider.TransferFileToTargetFromRemote.Invoke(tmp, clientUid);
+			if (transfer != null) {
+				return provider.TransferFileToTargetFromRemote.Invoke(transfer, clientUid);
 			}
 
 			return Guid.Empty;

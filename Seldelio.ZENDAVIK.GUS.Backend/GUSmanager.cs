@@ -70,7 +70,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
 
         public delegate void AnnounceOperationFailureDelegate(string failureMessage);
 
-        public delegate void AnnounceOperationSuccesseDelegate();
+        public delegate void AnnounceOperationSuccessDelegate();
 
         public delegate void AnnouncePackageOpenFailureDelegate(string failureMessage, 
             PackageOpenFailureReason reason);
@@ -179,7 +179,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
         /// before Connect so the first link change is not missed.
         /// </summary>
         public void Init(AnnounceOperationFailureDelegate announceOperationFailure, 
-            UpdateOperationStatusDelegate updateOperationStatus, AnnounceOperationSuccesseDelegate announceOperationSuccess, 
+            UpdateOperationStatusDelegate updateOperationStatus, AnnounceOperationSuccessDelegate announceOperationSuccess, 
             GenericProxyFunctionDelegate requestManualReset)
         {
             targetSoftwarePackage = new TargetSoftwarePackage();
@@ -1257,7 +1257,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
         private CancellationTokenSource operationCancellationSource;
         private bool operationCancelRequested;
 
-        private AnnounceOperationSuccesseDelegate AnnounceOperationSuccess;
+        private AnnounceOperationSuccessDelegate AnnounceOperationSuccess;
         private GenericProxyFunctionDelegate RequestManualReset;
 
         private string packageFileName;

@@ -23,12 +23,12 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
             /// Open the USB connecting based on the Vendor and Product ID.
             /// </summary>
             /// <param name="vendorId">USB Device Vendor ID.</param>
-            /// <param name="pproductId">USB Device Product ID.</param>
+            /// <param name="productId">USB Device Product ID.</param>
             /// <param name="ioTimeoutMs">The read/write timeout.</param>
             /// <param name="handle">USB connection handle.</param>
             /// <returns>0 on success or 1 on failure.</returns>
             [DllImport("libtargetbootstrap.dll", CallingConvention = CallingConvention.StdCall)]
-            public static extern int InitialiseTarget(uint vendorId, uint pproductId, ref IntPtr handle, int ioTimeoutMs);
+            public static extern int InitialiseTarget(uint vendorId, uint productId, ref IntPtr handle, int ioTimeoutMs);
 
             /// <summary>
             /// Write a report to the USB connection.

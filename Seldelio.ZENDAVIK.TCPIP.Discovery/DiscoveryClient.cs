@@ -205,8 +205,8 @@ namespace Seldelio.ZENDAVIK.TCPIP.Discovery
           {
             case ClusternetDiscoveryCategory:
               {
-                var disocveryComponents = cldProcessor.CLDGetComponents(msg.Data, false, false, true);
-                foreach (CLDMessage index in disocveryComponents)
+                var discoveryComponents = cldProcessor.CLDGetComponents(msg.Data, false, false, true);
+                foreach (CLDMessage index in discoveryComponents)
                 {
                   command = index.Command;
                   switch (command)

@@ -1129,7 +1129,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                     availableWakeupSources = new SerialisableList<int>(),
                     availableSleepModes = new SerialisableList<int>(),
                     features = new System.Collections.Generic.List<TargetConfiguration.ConfigurationTypes.VariantFeature>(),
-                    wirelessAvailable = variant.NetworkConfig.WirlessAvailable,
+                    wirelessAvailable = variant.NetworkConfig.WirelessAvailable,
                     wirelessExternalAntennaAvailable = variant.NetworkConfig.IsAntennaAvailable(NetworkConfiguration.WirelessAntennaMode.External)
                 };
                 foreach (var subVariant in variant.SubModels)
@@ -1757,7 +1757,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                             result.Add(new ConfigurationConflict() { Type = ConfigurationConflict.ConflictType.Severe, Text = "One or more enabled wakeup sources are not available on this variant. The configuration on this variant has 0 configured wakeup sources. The system will be permanently awake." });
                         }
                     }
-                    if (!v.NetworkConfig.WirlessAvailable && DataStore.NetConfig.WirelessEnabled)
+                    if (!v.NetworkConfig.WirelessAvailable && DataStore.NetConfig.WirelessEnabled)
                     {
                         result.Add(new ConfigurationConflict() { Type = ConfigurationConflict.ConflictType.Severe, Text = "Wireless is enabled but is not available on this variant." });
                     }

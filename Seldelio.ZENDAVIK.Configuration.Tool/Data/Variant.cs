@@ -80,7 +80,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
             /// </summary>
             internal AntennaSelection AvailableAntennaSelection = AntennaSelection.InternalOnly;
 
-            internal bool WirlessAvailable = false;
+            internal bool WirelessAvailable = false;
 
             /// <summary>
             /// Internal is offered under either selection; Auto and External need All. Any mode not

@@ -141,7 +141,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.InternalOnly,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -215,7 +215,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.InternalOnly,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -290,7 +290,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.All,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -367,7 +367,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.InternalOnly,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -444,7 +444,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.InternalOnly,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -521,7 +521,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.All,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -598,7 +598,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.All,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -675,7 +675,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.InternalOnly,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -752,7 +752,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.InternalOnly,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
             new Variant()
@@ -829,7 +829,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Data
                 NetworkConfig = new Variant.NetworkConfiguration
                 {
                     AvailableAntennaSelection = Variant.NetworkConfiguration.AntennaSelection.InternalOnly,
-                    WirlessAvailable = true
+                    WirelessAvailable = true
                 }
             },
         };

@@ -652,7 +652,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.Reporting
 						WriteGenericSetting(h, "When matching a module, match", ConfigurationEditors.Types.ModuleIdentityTypes.ModuleCheckModesLookup[DataManager.DataStore.ModuleManager.ModuleCheckMode]);
 						WriteGenericSetting(h, "When an unknown module is detected", ConfigurationEditors.Types.ModuleIdentityTypes.UnknownModuleActionsLookup[DataManager.DataStore.ModuleManager.UnknownModuleAction]);
 						WriteGenericSetting(h, "Before checking for modules, wait for", ConfigurationEditors.Types.ModuleIdentityTypes.ModuleCheckHoldOffTimesLookup[DataManager.DataStore.ModuleManager.ModuleCheckHoldOffTime]);
-						WriteGenericSetting(h, "Programming concurrency policy", ConfigurationEditors.Types.ModuleIdentityTypes.ConcurrenyOptionsLookup[DataManager.DataStore.ModuleManager.ConcurrencyPolicy]);
+						WriteGenericSetting(h, "Programming concurrency policy", ConfigurationEditors.Types.ModuleIdentityTypes.ConcurrencyOptionsLookup[DataManager.DataStore.ModuleManager.ConcurrencyPolicy]);
 						// This closes the settings table only. The segment stays open for the
 						// module tables that follow and is closed after the plugin table.
 						h.RenderEndTag();

@@ -597,7 +597,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             // driver.
             periodicUpdateTimer = new Timer();
             periodicUpdateTimer.Interval = 1000.0;
-            periodicUpdateTimer.Elapsed += new ElapsedEventHandler(PerioducUpdateTimerTick);
+            periodicUpdateTimer.Elapsed += new ElapsedEventHandler(PeriodicUpdateTimerTick);
             periodicUpdateTimer.Start();
 
             GatherLicenseInfo();
@@ -686,7 +686,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         /// there rather than on the UI thread. Popups are therefore built inside Dispatcher.Invoke,
         /// since WPF elements must be created on the dispatcher thread.
         /// </summary>
-        private void PerioducUpdateTimerTick(object sender, EventArgs e)
+        private void PeriodicUpdateTimerTick(object sender, EventArgs e)
         {
             TargetOperatingMode mode = vsgClient.GetTargetOperatingMode();
             List<TargetErrorCode> tempErrors = vsgClient.GetActiveTargetErrors();
@@ -1204,7 +1204,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         }
 
         // Engineering Menu related
-        public Visibility EngineeringMenuVisiblity
+        public Visibility EngineeringMenuVisibility
         {
             get
             {

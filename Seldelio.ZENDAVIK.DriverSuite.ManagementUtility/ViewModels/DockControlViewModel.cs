@@ -67,7 +67,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
             public string DefaultForegroundString { set { DefaultForeground = (SolidColorBrush)new BrushConverter().ConvertFromString(value); } }
         }
         
-        private bool isVisibile;
+        private bool isVisible;
         /// <summary>
         /// There is no setter. This value changes only through ToggleVisibility, which raises the
         /// notification for it by name.
@@ -76,7 +76,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         {
             get 
             {
-                if (!isVisibile)
+                if (!isVisible)
                     return Visibility.Collapsed;
                 return Visibility.Visible; 
             }
@@ -106,7 +106,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         public DockControlViewModel()
         {
             // The dock starts hidden, so ParentVisibility is Collapsed until the first toggle.
-            isVisibile = false;
+            isVisible = false;
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
         /// </summary>
         public void ToggleVisibility()
         {
-            isVisibile = !isVisibile;
+            isVisible = !isVisible;
             // The name is passed explicitly. Otherwise CallerMemberName would supply
             // "ToggleVisibility", which no binding watches.
             OnPropertyChanged("ParentVisibility");

@@ -197,7 +197,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
             // setting it, so that case falls through to the 10 s timeout branch.
             autorunSemaphore.Reset();
 
-            ProccessSourceFileSelection(AutoRun.TargetSoftwarePackage);
+            ProcessSourceFileSelection(AutoRun.TargetSoftwarePackage);
 
             // Wait for processing.
             if (autorunSemaphore.WaitOne(10000))
@@ -305,7 +305,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
             {
                 if (!string.IsNullOrEmpty(sourceFile))
                 {
-                    ProccessSourceFileSelection(sourceFile);
+                    ProcessSourceFileSelection(sourceFile);
                 }
             }
         }
@@ -892,7 +892,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
         /// PropertyChanged notifications, but the window-side delegates must cope with being called
         /// from a worker.
         /// </summary>
-        private void ProccessSourceFileSelection(string fileName)
+        private void ProcessSourceFileSelection(string fileName)
         {
             // Take a filename, and attempt to load it.
             sourceFile = fileName;
@@ -972,7 +972,7 @@ namespace Seldelio.ZENDAVIK.GUS.GUI.ViewModels
             // Get the selected file name and load it if the result is good.
             if (result == true)
             {
-                ProccessSourceFileSelection(dlg.FileName);
+                ProcessSourceFileSelection(dlg.FileName);
             }
         }
 

@@ -94,7 +94,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         /// <summary>
         /// Handles long messages.
         /// </summary>
-        private J1939TransportProtocolManager lmoHandler;
+        private J1939TransportProtocolManager transportProtocolManager;
         /// <summary>
         /// Each CA scans the bus to determine whether it is communicating
         /// on a single bus or on two diffrerent buses.  It will connect
@@ -148,7 +148,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
             this.StackSendMessages = sendMessages;
             // The manager is handed the source address as it stands now; changing SourceAddress
             // later does not update the copy it was given.
-            this.lmoHandler = new J1939TransportProtocolManager(this.SourceAddress, SendMessageWrapper, SendMessagesWrapper, HandleIncoming, GetBus, receiveLongBroadcastMessages, RepostMessageProvider);
+            this.transportProtocolManager = new J1939TransportProtocolManager(this.SourceAddress, SendMessageWrapper, SendMessagesWrapper, HandleIncoming, GetBus, receiveLongBroadcastMessages, RepostMessageProvider);
 
             // The claim goes out inside the constructor, so the send delegates and Name must
             // already be usable at this point.
@@ -184,7 +184,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
             StackSendMessages = sendMessages;
             // SourceAddress is still its default of zero here, and that is the address handed to
             // the manager.
-            this.lmoHandler = new J1939TransportProtocolManager(this.SourceAddress, SendMessageWrapper, SendMessagesWrapper, HandleIncoming, GetBus, receiveLongBroadcastMessages, RepostMessageProvider);
+            this.transportProtocolManager = new J1939TransportProtocolManager(this.SourceAddress, SendMessageWrapper, SendMessagesWrapper, HandleIncoming, GetBus, receiveLongBroadcastMessages, RepostMessageProvider);
             // No claim is sent, so both claim flags start false.
             this.initialAddressClaimComplete = false;
             this.addressClaimed = false;
@@ -192,14 +192,14 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
 
         internal void SetBAMInterPacketSpace(int space)
         {
-            if (lmoHandler != null)
-                lmoHandler.SetBAMInterPacketSpace(space);
+            if (transportProtocolManager != null)
+                transportProtocolManager.SetBAMInterPacketSpace(space);
         }
 
         public void Shutdown()
         {
-            if (lmoHandler != null)
-                lmoHandler.Shutdown();
+            if (transportProtocolManager != null)
+                transportProtocolManager.Shutdown();
         }
 
         /// <summary>
@@ -252,8 +252,8 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                 silentReceiveLongDirectedMessages = value;
                 // The value is stored here and also passed to the manager, so both copies stay the
                 // same.
-                if (lmoHandler != null)
-                    lmoHandler.SilentReceiveLongDirectedMessages = value;
+                if (transportProtocolManager != null)
+                    transportProtocolManager.SilentReceiveLongDirectedMessages = value;
             }
         }
 
@@ -335,7 +335,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                     // The sender is overwritten with this CA's address so that transport session
                     // frames match the claimed address.
                     m.SourceAddress = SourceAddress;
-                    lmoHandler.HandleOutgoing(m, attr);
+                    transportProtocolManager.HandleOutgoing(m, attr);
                 }
             }
         }
@@ -366,7 +366,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                 case (uint)J1939ParameterGroup.TPCM:
                 case (uint)J1939ParameterGroup.TPDT:
                     if (longMessageHandlerEnabled)
-                        lmoHandler.HandleIncoming(msg);
+                        transportProtocolManager.HandleIncoming(msg);
                     break;
                 case (uint)J1939ParameterGroup.ACL:
                     // Contention is checked only while this CA holds a claim and the incoming

@@ -234,14 +234,14 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
             // remove any packetisers which are marked as zombies.
             var zombiePackets = new List<J1939Packetiser>();
             // This reads and changes the list without taking the lock that FindPacketiser uses.
-            foreach (J1939Packetiser packt in reconstructionPacketisers.Where(packt => packt.Zombie))
+            foreach (J1939Packetiser packetiser in reconstructionPacketisers.Where(p => p.Zombie))
             {
-                zombiePackets.Add(packt);
+                zombiePackets.Add(packetiser);
             }
 
-            foreach (J1939Packetiser packt in zombiePackets)
+            foreach (J1939Packetiser packetiser in zombiePackets)
             {
-                reconstructionPacketisers.Remove(packt);
+                reconstructionPacketisers.Remove(packetiser);
             }
         }
 

@@ -275,7 +275,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
         /// Creates one route per physical bus, with ids 0 to n-1 and headers "1" to "n", all
         /// disabled. The route for the source bus is kept and hidden by Selectable.
         /// </summary>
-        public CANRoutingTableEntry(int physcialBusCount)
+        public CANRoutingTableEntry(int physicalBusCount)
         {
             Uid = Guid.NewGuid();
             IsInError = false;
@@ -283,7 +283,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             // KeyDataChanged is still raised here because suppression is off.
             SourceBus = 0;
             Routes = new List<DestinationRoute>();
-            for (int i = 0; i < physcialBusCount; i++)
+            for (int i = 0; i < physicalBusCount; i++)
             {
                 // Initializers run in order, so Enabled = false is set before AlertLocalChanged is
                 // attached and does not call OnDestinationRoutesChanged. The route's static
@@ -392,8 +392,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
         private void EditRoutingEntryDo()
         {
             // The dialog is modal, so this returns only after the window closes.
-            Windows.EditMessageFilterEntryWindow cew = new Windows.EditMessageFilterEntryWindow(this, FilterType);
-            cew.ShowDialog();
+            Windows.EditMessageFilterEntryWindow editWindow = new Windows.EditMessageFilterEntryWindow(this, FilterType);
+            editWindow.ShowDialog();
         }
         #endregion
 

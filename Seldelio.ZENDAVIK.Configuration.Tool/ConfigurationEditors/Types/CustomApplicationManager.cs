@@ -429,10 +429,10 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                             //load the certificate
 
                             byte[] cert_raw = new byte[filesize];
-                            byte[] signauture = new byte[256];
+                            byte[] signature = new byte[256];
 
                             fs.Read(cert_raw, 0, filesize);
-                            fs.Read(signauture, 0, signauture.Length);
+                            fs.Read(signature, 0, signature.Length);
 
                             X509Certificate2 cert = new X509Certificate2(cert_raw);
 
@@ -456,7 +456,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
 
                                     HashAlgorithm hash = (HashAlgorithm)CryptoConfig.CreateFromName("SHA1");
                                     RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)cert.PublicKey.Key;
-                                    if (rsa.VerifyData(hash.ComputeHash(m), "SHA1", signauture))
+                                    if (rsa.VerifyData(hash.ComputeHash(m), "SHA1", signature))
                                     {
                                         m.Seek(0, SeekOrigin.Begin);
 

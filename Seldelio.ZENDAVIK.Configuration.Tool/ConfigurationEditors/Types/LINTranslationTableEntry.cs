@@ -359,7 +359,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             }
         }
 
-        public LINTranslationTableEntry(int physcialBusCount)
+        public LINTranslationTableEntry(int physicalBusCount)
         {
             this.Uid = Guid.NewGuid();
             IsInError = false;
@@ -581,8 +581,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
         private void EditTranslationEntryDo()
         {
             // Modal: blocks until the edit window closes.
-            EditLINTranslationEntryWindow eltew = new EditLINTranslationEntryWindow(this);
-            eltew.ShowDialog();
+            EditLINTranslationEntryWindow editWindow = new EditLINTranslationEntryWindow(this);
+            editWindow.ShowDialog();
         }
 
         [XmlIgnore]

@@ -68,7 +68,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             { UnknownModuleActions.ShowFault, "Show a Fault" }
         };
 
-        public static readonly Dictionary<ConcurrencyOptions, string> ConcurrenyOptionsLookup = new Dictionary<ConcurrencyOptions, string>
+        public static readonly Dictionary<ConcurrencyOptions, string> ConcurrencyOptionsLookup = new Dictionary<ConcurrencyOptions, string>
         {
             { ConcurrencyOptions.OneAtATime, "One at a time" },
             { ConcurrencyOptions.OneAtATimePerBus, "One at a time, per CAN bus" }

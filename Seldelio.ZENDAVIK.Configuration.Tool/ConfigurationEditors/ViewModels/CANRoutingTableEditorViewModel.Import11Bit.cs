@@ -26,7 +26,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
             Dictionary<string, int> columnIndexes = new Dictionary<string, int>();
             // Valid entries are held here first and are committed together after all rows are
             // checked.
-            List<Types.CANRoutingTableEntry> councurrent11BitList = new List<Types.CANRoutingTableEntry>();
+            List<Types.CANRoutingTableEntry> concurrent11BitList = new List<Types.CANRoutingTableEntry>();
             List<Cell> invalidDataCellList = new List<Cell>();
             List<int> matchingSourceDestinationRowsList = new List<int>();
             List<int> missingDestinationBusRowList = new List<int>();
@@ -74,7 +74,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
             // If all columns are found then proceed to import values
             if(countColHeadersFound == importColumnNames.Length)
             {
-                int currnetColumnIndex = 0;
+                int currentColumnIndex = 0;
                 returnValue = true;
                 // Loop through every row excluding header row (1)
                 for(int rowIndex = 2; rowIndex <= xlRowCount; rowIndex++)
@@ -83,18 +83,18 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                     {
                         bool AddRouteToList = false;
                         bool[] routingArray = new bool[5];
-                        // currnetColumnIndex is updated before each read so the catch block can
+                        // currentColumnIndex is updated before each read so the catch block can
                         // report the cell that threw. The destination and comment reads below do
                         // not update it, so a failure there is reported against the Bus column.
-                        currnetColumnIndex = columnIndexes[ImportColumnNames11Bit[0]]; //MessageId
-                        int MessageId = ParseNumberOrString(Convert.ToString(worksheet.Cells[rowIndex, currnetColumnIndex].Value));
+                        currentColumnIndex = columnIndexes[ImportColumnNames11Bit[0]]; //MessageId
+                        int MessageId = ParseNumberOrString(Convert.ToString(worksheet.Cells[rowIndex, currentColumnIndex].Value));
                         // IsValueInRange gets the row and column so it can record an out-of-range
                         // cell in outOfRange11BitCellLists itself.
-                        if(IsValueInRange(ImportColumnNames11Bit[0], MessageId, ranges11BitFilters[ImportColumnNames11Bit[0]][0], ranges11BitFilters[ImportColumnNames11Bit[0]][1], outOfRange11BitCellLists, rowIndex, currnetColumnIndex))
+                        if(IsValueInRange(ImportColumnNames11Bit[0], MessageId, ranges11BitFilters[ImportColumnNames11Bit[0]][0], ranges11BitFilters[ImportColumnNames11Bit[0]][1], outOfRange11BitCellLists, rowIndex, currentColumnIndex))
                         {
-                            currnetColumnIndex = columnIndexes[ImportColumnNames11Bit[1]];//Bus
-                            int routeBus = ParseNumberOrString(Convert.ToString(worksheet.Cells[rowIndex, currnetColumnIndex].Value));
-                            if(IsValueInRange(ImportColumnNames11Bit[1], routeBus, ranges11BitFilters[ImportColumnNames11Bit[1]][0], ranges11BitFilters[ImportColumnNames11Bit[1]][1], outOfRange11BitCellLists, rowIndex, currnetColumnIndex))
+                            currentColumnIndex = columnIndexes[ImportColumnNames11Bit[1]];//Bus
+                            int routeBus = ParseNumberOrString(Convert.ToString(worksheet.Cells[rowIndex, currentColumnIndex].Value));
+                            if(IsValueInRange(ImportColumnNames11Bit[1], routeBus, ranges11BitFilters[ImportColumnNames11Bit[1]][0], ranges11BitFilters[ImportColumnNames11Bit[1]][1], outOfRange11BitCellLists, rowIndex, currentColumnIndex))
                             {
                                 AddRouteToList = true;
 
@@ -154,7 +154,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                                         }
                                     }
 
-                                    councurrent11BitList.Add(anEntry);
+                                    concurrent11BitList.Add(anEntry);
                                 }
                             }
                             else
@@ -176,12 +176,12 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                         // any message.
                         if(ex is FormatException)
                         {
-                            invalidDataCellList.Add(new Cell(currnetColumnIndex, rowIndex));
+                            invalidDataCellList.Add(new Cell(currentColumnIndex, rowIndex));
                         }
                         else if((ex is ArgumentOutOfRangeException) ||
                                 (ex is OverflowException))
                         {
-                            missingDataCellList.Add(new Cell(currnetColumnIndex, rowIndex));
+                            missingDataCellList.Add(new Cell(currentColumnIndex, rowIndex));
                         }
                     }
                 }
@@ -220,7 +220,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
 
                 if(returnValue)
                 {
-                    foreach(Types.CANRoutingTableEntry routeEntry in councurrent11BitList)
+                    foreach(Types.CANRoutingTableEntry routeEntry in concurrent11BitList)
                     {
                         Data.DataManager.DataStore.CANRoutingTable11Bit.RoutingTableEntries.Add(routeEntry);
                     }

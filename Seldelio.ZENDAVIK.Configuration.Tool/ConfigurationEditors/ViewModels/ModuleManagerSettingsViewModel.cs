@@ -132,7 +132,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
 
         public Dictionary<ModuleIdentityTypes.ConcurrencyOptions, string> ConcurrencyOptions
         {
-            get { return ModuleIdentityTypes.ConcurrenyOptionsLookup; }
+            get { return ModuleIdentityTypes.ConcurrencyOptionsLookup; }
         }
 
         public Dictionary<ModuleIdentityTypes.ModuleCheckHoldOffTimes, string> ModuleCheckHoldOffTimes

@@ -163,7 +163,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                 // variant has wireless available.
                 if ((Data.DataManager.VariantManager.SelectedVariant != null))
                 {
-                    if (!Data.DataManager.VariantManager.SelectedVariant.NetworkConfig.WirlessAvailable)
+                    if (!Data.DataManager.VariantManager.SelectedVariant.NetworkConfig.WirelessAvailable)
                         return System.Windows.Visibility.Collapsed;
 
                     return System.Windows.Visibility.Visible;

@@ -243,20 +243,20 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
                 {
                     // Connections that share a PID go into one entry. The first connection seen
                     // for that PID supplies the assembly name shown.
-                    ConnectedApplication aaa = ConnectedApplications.FirstOrDefault(a => a.CallingAssemblyProcessId == client.CallingAssemblyProcessId);
+                    ConnectedApplication application = ConnectedApplications.FirstOrDefault(a => a.CallingAssemblyProcessId == client.CallingAssemblyProcessId);
 
-                    if(aaa == null)
+                    if(application == null)
                     {
-                        aaa = new ConnectedApplication
+                        application = new ConnectedApplication
                             {
                                 CallingAssemblyProcessId = client.CallingAssemblyProcessId,
                                 CallingAssemblyName = client.CallingAssemblyName,
                             };
 
-                        ConnectedApplications.Add(aaa);
+                        ConnectedApplications.Add(application);
                     }
 
-                    aaa.Clients.Add(client);
+                    application.Clients.Add(client);
                     // Counts every connection, so the total can exceed the number of applications.
                     totalXAPIClientCount++;
                 }

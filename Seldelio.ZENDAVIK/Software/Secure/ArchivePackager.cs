@@ -34,9 +34,9 @@ namespace Seldelio.ZENDAVIK.Software.Secure {
         /// <param name="secureSymmetricKeyFile"></param>
         /// <param name="protectingPublicKeyFile"></param>
         /// <param name="outputFile"></param>
-        /// <param name="siginingKey"></param>
+        /// <param name="signingKey"></param>
         /// <returns></returns>
-        public static bool MakePackage(TargetSoftwarePackage package, List<string> sourceFiles, string configFile, string secureSymmetricKeyFile, string   protectingPublicKeyFile, string outputFile, string siginingKey){
+        public static bool MakePackage(TargetSoftwarePackage package, List<string> sourceFiles, string configFile, string secureSymmetricKeyFile, string   protectingPublicKeyFile, string outputFile, string signingKey){
 
             using (var ms = new MemoryStream()) {
                 // first build the zip archive; 
@@ -104,7 +104,7 @@ namespace Seldelio.ZENDAVIK.Software.Secure {
                     SymmetricCipher.EncryptToStream(ms,DeriveSymmetricKey(secureSymmetricKeyFile,protectingPublicKeyFile),fs);
                     // sign the output file
                     System.Security.Cryptography.RSACryptoServiceProvider cryptoServiceProvider = new RSACryptoServiceProvider();
-                    cryptoServiceProvider.FromXmlString(siginingKey);
+                    cryptoServiceProvider.FromXmlString(signingKey);
                     // After encrypting, the position is at the end of the file, so it must return
                     // to 128. The hash then covers exactly the IV and the ciphertext, which is the
                     // same range VerifySignatureFile hashes.
