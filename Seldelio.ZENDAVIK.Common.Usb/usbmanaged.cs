@@ -39,18 +39,18 @@ namespace Seldelio.ZENDAVIK.Common.Usb
 
             // Device
             public string DeviceID; // Win32_PnPEntity: DeviceID.  Win32_PnPSignedDriver: DeviceID.
-            public string Name; // Win32_PnpEntity: Name.  Win32_PnPSignedDriver:  N/A.
+            public string Name; // Win32_PnPEntity: Name.  Win32_PnPSignedDriver:  N/A.
             public string PNPDeviceID; // Win32_PnPEntity: PNPDeviceID.  Win32_PnPSignedDriver: DeviceID.
-            public string Manufacturer; // Win32_PnpEntity: Manufacturer.  Win32_PnPSignedDriver:  N/A.
-            public string Description; // Win32_PnpEntity: Description.  Win32_PnPSignedDriver:  Description.
-            public string Caption; // Win32_PnpEntity: Caption.  Win32_PnPSignedDriver:  N/A.
+            public string Manufacturer; // Win32_PnPEntity: Manufacturer.  Win32_PnPSignedDriver:  N/A.
+            public string Description; // Win32_PnPEntity: Description.  Win32_PnPSignedDriver:  Description.
+            public string Caption; // Win32_PnPEntity: Caption.  Win32_PnPSignedDriver:  N/A.
 
             // Driver
-            public string ClassGUID; // Win32_PnpEntity: ClassGUID.  Win32_PnPSignedDriver:  DeviceClass.
-            public string DriverVersion; // Win32_PnpEntity: N/A.  Win32_PnPSignedDriver:  DriverVersion.
-            public System.DateTime DriverDate; // Win32_PnpEntity: N/A.  Win32_PnPSignedDriver:  DriverDate from DriverVer in INF file.
-            public string DriverProvider; // Win32_PnpEntity: N/A.  Win32_PnPSignedDriver:  DriverProviderName.
-            public string Location; // Win32_PnpEntity: N/A.  Win32_PnPSignedDriver: Location.
+            public string ClassGUID; // Win32_PnPEntity: ClassGUID.  Win32_PnPSignedDriver:  DeviceClass.
+            public string DriverVersion; // Win32_PnPEntity: N/A.  Win32_PnPSignedDriver:  DriverVersion.
+            public System.DateTime DriverDate; // Win32_PnPEntity: N/A.  Win32_PnPSignedDriver:  DriverDate from DriverVer in INF file.
+            public string DriverProvider; // Win32_PnPEntity: N/A.  Win32_PnPSignedDriver:  DriverProviderName.
+            public string Location; // Win32_PnPEntity: N/A.  Win32_PnPSignedDriver: Location.
             public string SigningAuthority; // Win32_PnPEntity: N/A.  Win32_PnPSignedDriver:  Signer.
             #endregion
 
@@ -287,17 +287,17 @@ namespace Seldelio.ZENDAVIK.Common.Usb
                             if (s.Vid == callback.Vid && s.Pid == callback.Pid)
                             {
                                 // Have a state change  
-                                // A USB device adds to the PnP manager UI^_^ node tree is slow. Although Windows notifies the application 
+                                // A USB device adds to the PnP manager device node tree is slow. Although Windows notifies the application 
                                 // of driverless USB device connection (e. g. WinUSB device) in less than 1 second, the application for 
                                 // the USB device often starts to use the device after the notification. The enumeration or connection 
                                 // of USB device also fails.
-                                // From Micro Soft site:
+                                // From the Microsoft site:
                                 // https://www.microsoft.com/en-us/download/details.aspx?id=46011
-                                // Usage of the CPL APIs will guarantee that the USB device is fully enumerated. Getting the 
+                                // Usage of the CfgMgr32 APIs will guarantee that the USB device is fully enumerated. Getting the 
                                 // notification for USB device arrive and starting read-write operation upon it immediately 
                                 // does not guarantee that the device is fully enumerated.
                                 // 
-                                // The application should call the CpImplementation wait function "CMP_WaitNoPendingInstallEvents" 
+                                // The application should call the CfgMgr32 wait function "CMP_WaitNoPendingInstallEvents" 
                                 // to ensure that the USB device is fully enumerated to the host stack. The device can then be 
                                 // opened reliably with the help of device interface GUID notification to start using it for transfers. 
                                 if (s.WaitForDriverInstall && callback.State == UsbDeviceState.Connected)
@@ -395,7 +395,7 @@ namespace Seldelio.ZENDAVIK.Common.Usb
             string filter = string.Format("USB\\VID_{0:X4}&PID_{1:X4}", vid, pid);
             DeviceInfo info = new DeviceInfo();
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnpEntity");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
             foreach (ManagementObject queryObj in searcher.Get())
             {
                 // Convert.ToString turns a null property into an empty string, so devices without
@@ -647,17 +647,17 @@ namespace Seldelio.ZENDAVIK.Common.Usb
         }
 
         /// <summary>
-        /// A USB device adds to the PnP manager UI^_^ node tree is slow. Although Windows notifies the application 
+        /// A USB device adds to the PnP manager device node tree is slow. Although Windows notifies the application 
         /// of driverless USB device connection (e. g. WinUSB device) in less than 1 second, the application for 
         /// the USB device often starts to use the device after the notification. The enumeration or connection 
         /// of USB device also fails.
-        /// From Micro Soft site:
+        /// From the Microsoft site:
         /// https://www.microsoft.com/en-us/download/details.aspx?id=46011
-        /// Usage of the CPL APIs will guarantee that the USB device is fully enumerated. Getting the 
+        /// Usage of the CfgMgr32 APIs will guarantee that the USB device is fully enumerated. Getting the 
         /// notification for USB device arrive and starting read-write operation upon it immediately 
         /// does not guarantee that the device is fully enumerated.
         /// 
-        /// The application should call the CpImplementation wait function "CMP_WaitNoPendingInstallEvents" 
+        /// The application should call the CfgMgr32 wait function "CMP_WaitNoPendingInstallEvents" 
         /// to ensure that the USB device is fully enumerated to the host stack. The device can then be 
         /// opened reliably with the help of device interface GUID notification to start using it for transfers. 
 
@@ -740,7 +740,7 @@ namespace Seldelio.ZENDAVIK.Common.Usb
             /// <param name="handle">Device handle</param>
             /// <param name="ioTimeout">Requested data transfer timeout.</param>
             /// <param name="xferPayloadSize">Size of the data transfer payload for each transfer.</param>
-            /// <returns>LibUsbCommon status code.</returns>
+            /// <returns>libucc status code.</returns>
             [DllImport("libucc.dll", CallingConvention = CallingConvention.StdCall)]
             internal static extern int Initialise(ref Guid deviceGuid, ref IntPtr handle, int ioTimeout, int xferPayloadSize);
 
@@ -750,7 +750,7 @@ namespace Seldelio.ZENDAVIK.Common.Usb
             /// <param name="handle">Device handle.</param>
             /// <param name="buffer">Read buffer</param>
             /// <param name="bufferLen">Data buffer length.</param>
-            /// <returns>LibUsbCommon status code.</returns>
+            /// <returns>libucc status code.</returns>
             [DllImport("libucc.dll", CallingConvention = CallingConvention.StdCall)]
             internal static extern unsafe int ReadData(IntPtr handle, byte* buffer, int bufferLen, ref int dataLen, int timeout);
 
@@ -760,7 +760,7 @@ namespace Seldelio.ZENDAVIK.Common.Usb
             /// <param name="handle">Device handle.</param>
             /// <param name="buffer">Write buffer.</param>
             /// <param name="dataLen">Data size to write.</param>
-            /// <returns>LibUsbCommon status code.</returns>
+            /// <returns>libucc status code.</returns>
             [DllImport("libucc.dll", CallingConvention = CallingConvention.StdCall)]
             internal static extern unsafe int WriteData(IntPtr handle, byte* buffer, int dataLen);
 
@@ -768,7 +768,7 @@ namespace Seldelio.ZENDAVIK.Common.Usb
             /// Shutdown the Usb Common Core library.
             /// </summary>
             /// <param name="handle">Device handle.</param>
-            /// <returns>LibUsbCommon status code.</returns>
+            /// <returns>libucc status code.</returns>
             [DllImport("libucc.dll", CallingConvention = CallingConvention.StdCall)]
             internal static extern int Shutdown(IntPtr handle);
 

@@ -114,7 +114,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
             GetConnectionTime = d;
         }
         /// <summary>
-        /// Store the SndMessageFunction
+        /// Store the SendMessageFunction
         /// </summary>
         /// <param name="s">The SendMessageFunction.</param>
         public static void SetSendMessageFunction(UGASCommon.SendMessageToDeviceDelegate s)

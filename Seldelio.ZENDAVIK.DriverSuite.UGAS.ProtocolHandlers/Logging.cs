@@ -593,7 +593,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                                         // Fault layout: V1 is 4+1+4+1+10+2+8+8+1+1+4 = 44 bytes;
                                         // V2 adds 8 bytes for 52.
                                         case CoreLogType.Fault:
-                                            //LogType, Spn, Fmi, Code, OccurranceCount, SystemTimestamp, RelativeTimestamp,
+                                            //LogType, Spn, Fmi, Code, OccurrenceCount, SystemTimestamp, RelativeTimestamp,
                                             //SourceBus, SourceAddress, EngineHours
                                             newEvent.Fault.SPN = frameData.GetRange(pos, 4).LittleArrayToPrimitive(typeof(uint));
                                             pos += 4;

@@ -161,8 +161,8 @@ namespace Seldelio.ZENDAVIK.Tests
         }
 
         /// <summary>
-        /// The configuration path (item 6), then the file, parsed into a TargetConfiguration; the
-        /// format number (item 8).
+        /// The configuration path (ActiveConfigurationFilePath), then the file, parsed into a
+        /// TargetConfiguration; the format number (ConfigFormatNumber).
         /// </summary>
         [Fact]
         public void TargetConfigurationAndFormatAreRead()

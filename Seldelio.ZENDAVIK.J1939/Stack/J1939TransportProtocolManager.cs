@@ -158,7 +158,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         /// This function is an event handler invoked synchronously from processMessages() function.
         /// This receive TP message handler function should not be concerned with responding to a request for
         /// PGN ack because the J1939Stack is responding to that message. It's logically far simpler for us to let the
-	    /// J1939 Stack respond to the Request for PDG since it knows all we.
+	    /// J1939 Stack respond to the Request for PGN since it knows all we.
         ///
         /// Special note about J1939-21 6.10.2.2b: Sending the EOMA message indicates that the receiver of the long message understands it.
         /// Only send the PGN 60,160 or receive a PGN 60,160 with CM = 0xFF. If there are missing packets then the CTS will take

@@ -23,7 +23,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             public AccessLevel Level { get; set; }
 
             /// <summary>
-            /// Helper to convert the Access Level into a bool (False when AccessLevle = Deny, True otherwise) - ignored by serializer
+            /// Helper to convert the Access Level into a bool (False when AccessLevel = Deny, True otherwise) - ignored by serializer
             /// </summary>
             [XmlIgnore]
             public bool Allowed

@@ -147,7 +147,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.ViewModels
                         val += app.Data.Length;
                         // 5242880 is added once per custom application that has data, on top of
                         // its byte length; two custom applications of 1000 bytes each total 2000 +
-                        // 2 × 5242880 = 10487760. Programming plugins count only their bytes.
+                        // 2 × 5242880 = 10485760. Programming plugins count only their bytes.
                         if (mode == CustomApplication.CoreType.CustomApplication) val += 5242880;
                     }
                 }
