@@ -883,7 +883,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                         if (message.Length >= 106)
                         {
                             int userId = (int)ByteStuffing.LittleArrayToPrimitive(message.Data.GetRange(0, 4).ToArray(), typeof(int));
-                            string username = StringExtensions.PrintableASCIIString(Encoding.ASCII.GetString(message.Data.GetRange(4, 50).ToArray()), true);
+                            string username = StringExtensions.PrintableASCIIString(Encoding.ASCII.GetString(message.Data.GetRange(4, USER_USERNAME_MAX_LEN).ToArray()), true);
                             string displayName = StringExtensions.PrintableASCIIString(Encoding.ASCII.GetString(message.Data.GetRange(55, 50).ToArray()), true);
                             var permissions = new EffectivePermissionTable();
                             // When exactly 106 bytes arrive, the event carries an empty permission

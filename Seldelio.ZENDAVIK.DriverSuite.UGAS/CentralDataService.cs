@@ -832,7 +832,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             {
                 // The lookup is wrapped in a nullable pair, so FirstOrDefault returns null on a
                 // miss instead of a default pair with a null key.
-                var existingEntry = moduleIdentificationCache.Select(x => { return x; }).Where(x => x.Key.Item1 == id.J1939Fields.BusId && x.Key.Item2 == id.J1939Fields.Address).Select<KeyValuePair<Tuple<TargetCANBus, byte>, ModuleIdentificationData>, KeyValuePair<Tuple<TargetCANBus, byte>, ModuleIdentificationData>?>(x => { return x; }).FirstOrDefault();
+                var existingEntry = moduleIdentificationCache.Where(x => x.Key.Item1 == id.J1939Fields.BusId && x.Key.Item2 == id.J1939Fields.Address).Select<KeyValuePair<Tuple<TargetCANBus, byte>, ModuleIdentificationData>, KeyValuePair<Tuple<TargetCANBus, byte>, ModuleIdentificationData>?>(x => { return x; }).FirstOrDefault();
                 if (!existingEntry.HasValue)
                 {
                     //New entry.
@@ -1275,7 +1275,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                                 featureSummary = new SummaryData();
 
                                 /*Force a disconnected state in case the OS didn't trigger USB unplug PnP event.*/
-                                UsbDeviceNotificationHandler(UsbDeviceManager.UsbDeviceState.NotConnected, 0x14EC, 0x0656);
+                                UsbDeviceNotificationHandler(UsbDeviceManager.UsbDeviceState.NotConnected, USBConfig.BRIROTIX_VENDOR_ID, USBConfig.BRIROTIX_PRODUCT_ID);
 
                             }
                         }

@@ -895,7 +895,7 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
         {
             if (perc < 100)
             {
-                instructionPercentageComplete = (double) (perc / 100.0) * instructionMaxPercentage;
+                instructionPercentageComplete = perc / 100.0 * instructionMaxPercentage;
             }
             else
             {

@@ -483,8 +483,8 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                     this.reposted = false;
 
                     // Calculate number of packets required, the number above may not be evenly divisible by 7
-                    this.totalMessagePackets = (byte)(this.totalMessageSize / 7);
-                    if ((byte)(this.totalMessageSize % 7) > 0)
+                    this.totalMessagePackets = (byte)(this.totalMessageSize / TP_DT_DATA_BYTES_PER_PACKET);
+                    if (this.totalMessageSize % TP_DT_DATA_BYTES_PER_PACKET > 0)
                     {
                         this.totalMessagePackets++;
                     }
@@ -529,7 +529,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                 if (nextPacket != msg.Data[2])
                 {
                     nextPacket = msg.Data[2];
-                    bytesSent = (nextPacket - 1) * 7;
+                    bytesSent = (nextPacket - 1) * TP_DT_DATA_BYTES_PER_PACKET;
                 }
                 packetAuthEnd = (byte)(nextPacket + maxPacketsPerSegment - 1);
 
@@ -622,7 +622,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                                 dataRetriesRemaining = TP_MAX_DATA_RETRIES;
 
                                 int remainingBytes = Math.Max(0, totalMessageSize - bytesReceived);
-                                Byte DataToAdd = (Byte)Math.Min(Math.Min(7, msg.Data.Count - 1), remainingBytes);
+                                Byte DataToAdd = (Byte)Math.Min(Math.Min(TP_DT_DATA_BYTES_PER_PACKET, msg.Data.Count - 1), remainingBytes);
                                 this.longMessage.Data.AddRange(msg.Data.GetRange(1, DataToAdd));
                                 bytesReceived += DataToAdd;
                                 nextPacket++;
@@ -685,7 +685,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         /// </summary>
         private J1939Message SendDataPacket(byte packetNumber, List<byte> packetData, byte packetLen, bool virtualSend)
         {
-            if ((packetLen <= 7))
+            if (packetLen <= TP_DT_DATA_BYTES_PER_PACKET)
             {
                 J1939Message msg = new J1939Message()
                 {

@@ -582,7 +582,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                         bool? setting = Data.DataManager.DataStore.CANRouterOptions.CheckRoute(this.GetSourceBus(), this.Id);
                         if (setting != null)
                         {
-                            if ((bool)setting == true)
+                            if (setting == true)
                             {
                                 return Application.Current.TryFindResource(new ComponentResourceKey() { ResourceId = "RouteDestPassColour" }) as Brush;
                             }
@@ -613,7 +613,7 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
                         bool? setting = Data.DataManager.DataStore.CANRouterOptions.CheckRoute(this.GetSourceBus(), this.Id);
                         if (setting != null)
                         {
-                            if ((bool)setting == true)
+                            if (setting == true)
                             {
                                 // Bus numbers are shown one-based.
                                 return "Message will be PASSED from CAN " + (this.GetSourceBus() + 1) + " to CAN " + (this.Id + 1);
