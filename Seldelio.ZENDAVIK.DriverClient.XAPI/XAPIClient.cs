@@ -43,6 +43,8 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
         // Members
 
         private IXAPIServiceContractNative channel;
+        private NetNamedPipeBinding binding;
+        private EndpointAddress endpoint;
         private Guid connectionId;
         private bool shutdownRequested;
         private bool isFaulted;
@@ -110,7 +112,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
 
             // No transport security on the pipe. Buffered messages are capped at 409600 bytes; any
             // larger message fails on receive.
-            NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+            binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
             binding.TransferMode = TransferMode.Buffered;
             binding.MaxReceivedMessageSize = 409600;
             binding.MaxBufferSize = 409600;
@@ -118,7 +120,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
             // A receive that stays idle longer than 10 seconds times out; the keep-alive ping
             // every second keeps the link busy.
             binding.ReceiveTimeout = TimeSpan.FromSeconds(10);
-            EndpointAddress endpoint = new EndpointAddress("net.pipe://localhost/seldelio/zendavik/xapiserver/native");
+            endpoint = new EndpointAddress("net.pipe://localhost/seldelio/zendavik/xapiserver/native");
 
             //Start the task manager.
             TaskManager();
@@ -730,19 +732,11 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                             try
                             {
                                 // A faulted WCF channel cannot be reused, so a new one is built
-                                // only in that state. The new binding uses the same 409600-byte
-                                // limits and receive timeout set in the constructor.
+                                // only in that state, on the binding and endpoint made in the
+                                // constructor, so its 409600-byte limits and receive timeout hold.
                                 if((channel as ICommunicationObject).State == CommunicationState.Faulted)
                                 {
-                                    NetNamedPipeBinding serverBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
-                                    serverBinding.TransferMode = TransferMode.Buffered;
-                                    serverBinding.MaxReceivedMessageSize = 409600;
-                                    serverBinding.MaxBufferSize = 409600;
-                                    serverBinding.MaxBufferPoolSize = 409600;
-                                    serverBinding.ReceiveTimeout = TimeSpan.FromSeconds(10);
-                                    EndpointAddress serverEndpoint = new EndpointAddress("net.pipe://localhost/seldelio/zendavik/xapiserver/native");
-
-                                    channel = DuplexChannelFactory<IXAPIServiceContractNative>.CreateChannel(this, serverBinding, serverEndpoint);
+                                    channel = DuplexChannelFactory<IXAPIServiceContractNative>.CreateChannel(this, binding, endpoint);
                                 }
 
                                 // Reconnecting issues a new connectionId. Later file transfers use

@@ -26,6 +26,8 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
         private const int CONNECTION_RETRY_PERIOD_ms = 5000;
 
         private IXAPIServiceContractControl channel;
+        private NetNamedPipeBinding binding;
+        private EndpointAddress endpoint;
 
         private Guid connectionId;
 
@@ -65,7 +67,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
 
             // Message, buffer and pool limits are 409600 bytes (400 KiB); larger replies fail the
             // call.
-            NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+            binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
             {
                 TransferMode = TransferMode.Buffered,
                 MaxReceivedMessageSize = 409600,
@@ -74,7 +76,7 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                 ReceiveTimeout = TimeSpan.FromSeconds(10)
             };
 
-            EndpointAddress endpoint = new EndpointAddress("net.pipe://localhost/seldelio/zendavik/xapiserver/control");
+            endpoint = new EndpointAddress("net.pipe://localhost/seldelio/zendavik/xapiserver/control");
 
             channel = DuplexChannelFactory<IXAPIServiceContractControl>.CreateChannel(this, binding, endpoint);
         }
@@ -124,20 +126,10 @@ namespace Seldelio.ZENDAVIK.DriverClient.XAPI
                             {
                                 // A faulted WCF channel cannot be reopened, so a fresh channel is
                                 // created; a merely closed or unopened one is reused by calling
-                                // Connect again.
+                                // Connect again. The new channel uses the constructor's binding
+                                // and endpoint, so the 409600-byte limits hold after a reconnect.
                                 if ((channel as ICommunicationObject).State == CommunicationState.Faulted)
                                 {
-                                    NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
-                                    {
-                                        TransferMode = TransferMode.Buffered,
-                                        MaxReceivedMessageSize = 409600,
-                                        MaxBufferSize = 409600,
-                                        MaxBufferPoolSize = 409600,
-                                        ReceiveTimeout = TimeSpan.FromSeconds(10)
-                                    };
-
-                                    EndpointAddress endpoint = new EndpointAddress("net.pipe://localhost/seldelio/zendavik/xapiserver/control");
-
                                     channel = DuplexChannelFactory<IXAPIServiceContractControl>.CreateChannel(this, binding, endpoint);
                                 }
 
