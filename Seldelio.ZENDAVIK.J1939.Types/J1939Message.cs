@@ -133,7 +133,7 @@ namespace Seldelio.ZENDAVIK.J1939.Types
                 // setter clears the low byte, so 0xEA21 is stored as 0xEA00.
                 this.PGN = (canId & 0x03FFFF00) >> 8;
                 this.SourceAddress = (byte)(canId & 0xFF);
-                if (Format == MessageFormat.PDU2)
+                if (Format == MessageFormat.PDU1)
                 {
                     this.DestinationAddress = (byte)((canId >> 8) & 0xFF);
                 }
@@ -197,7 +197,7 @@ namespace Seldelio.ZENDAVIK.J1939.Types
                 if (( (pgn >> 8) & 0xFF) <= 0xEF) // Format = Destination Specific (PDU 1)
                 {
                     pgn &= 0x3FF00;     // Mask out DestAddr//PGN is always a multiple of 256, so just clear the low 8 bits. PGN no longer contains the 8-bit destination address
-                    Format = MessageFormat.PDU2;
+                    Format = MessageFormat.PDU1;
                 }
                 else     // Else Format = Broadcast (PDU 2)
                 {
@@ -207,7 +207,7 @@ namespace Seldelio.ZENDAVIK.J1939.Types
                     {
                          DestinationAddress = J1939_BROADCAST_ADDRESS;
                     }
-                    Format = MessageFormat.PDU1;
+                    Format = MessageFormat.PDU2;
                 }
             }
         }
@@ -225,7 +225,7 @@ namespace Seldelio.ZENDAVIK.J1939.Types
         /// </summary>
         public bool IsBroadcastType
         {
-            get { return Format == MessageFormat.PDU1; }
+            get { return Format == MessageFormat.PDU2; }
         }
         /// <summary>
         /// Returns the Message Destination Address (concerning PDU1 messages) only

@@ -200,6 +200,12 @@ namespace Seldelio.ZENDAVIK.Tests
             Assert.True(table.CheckForDuplicate(sameSa));
             Assert.False(table.CheckForDuplicate(otherSa));
             Assert.True(table.CheckForDuplicate(pgnOnly));
+
+            // A broadcast PGN reads back as set, so another broadcast PGN is no duplicate; a
+            // destination-specific PGN keeps its destination byte.
+            Assert.Equal(0xFEF1, a.J1939Pgn);
+            Assert.False(table.CheckForDuplicate(new LINTranslationTableEntry(4) { J1939Pgn = 0xFEF2, SelectedFilterMode = LINConfiguration.FilterMode.J1939Pgn }));
+            Assert.Equal(0xEA21, new LINTranslationTableEntry(4) { J1939Pgn = 0xEA21 }.J1939Pgn);
         }
     }
 }

@@ -460,8 +460,8 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             {
                 J1939.Types.J1939Message msg = new J1939.Types.J1939Message(new CAN.Types.CANFrame() { Identifier = this.MessageId, FrameType = CAN.Types.CANFrameType.Extended });
                 uint output = msg.PGN;
-                // For PDU2 the destination address byte is ORed into the low byte of the result.
-                if (msg.Format == J1939.Types.J1939Message.MessageFormat.PDU2)
+                // For PDU1 the destination address byte is ORed into the low byte of the result.
+                if (msg.Format == J1939.Types.J1939Message.MessageFormat.PDU1)
                 {
                     output |= msg.DestinationAddress;
                 }
@@ -472,9 +472,9 @@ namespace Seldelio.ZENDAVIK.Configuration.Tool.ConfigurationEditors.Types
             {
                 J1939.Types.J1939Message msg = new J1939.Types.J1939Message(new CAN.Types.CANFrame() { Identifier = this.MessageId, FrameType = CAN.Types.CANFrameType.Extended });
                 msg.PGN = (uint)value;
-                // The PDU2 check runs after PGN is assigned. For PDU2 the low byte of the value
+                // The PDU1 check runs after PGN is assigned. For PDU1 the low byte of the value
                 // becomes the destination address.
-                if (msg.Format == J1939.Types.J1939Message.MessageFormat.PDU2)
+                if (msg.Format == J1939.Types.J1939Message.MessageFormat.PDU1)
                 {
                     msg.DestinationAddress = (byte)(value & 0xff);
                 }
