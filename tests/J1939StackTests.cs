@@ -261,6 +261,10 @@ namespace Seldelio.ZENDAVIK.Tests
             Assert.True(WaitFor(() => bus.Messages(m => m.PGN == 0xEB00).Count == 2));
             Thread.Sleep(100);
             Assert.Equal(new byte[] { 1, 2 }, bus.Messages(m => m.PGN == 0xEB00).Select(m => m.Data[0]));
+
+            // No CTS follows the segment, so after T3 the session ends and the next message's RTS goes out.
+            a.SendMessage(caA, Message(0xEF00, 0x80, 0x22, 20), new J1939MessageAttributes());
+            Assert.True(WaitFor(() => bus.Messages(m => m.PGN == 0xEC00 && m.Data[0] == 16).Count == 2));
         }
     }
 }

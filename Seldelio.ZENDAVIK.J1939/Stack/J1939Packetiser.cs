@@ -82,7 +82,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
             Data,           // Waiting for Data
             CTS,            // Waiting for CTS
             EOMA,
-            WaitForRTS,     // After sending RTS, time to wait for CTS
+            WaitForRTS,     // After sending RTS or a segment, time to wait for CTS
         }
 
         #endregion
@@ -119,6 +119,7 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         public Byte LocalAddress { get; set; }
         private J1939Message longMessage;
         private LockHolder lockHolder;
+        private readonly object sessionLock = new object();    // Held while lockHolder names the holder
         private ManualResetEvent control;
         private int bamInterPacketSpace;
 
@@ -224,66 +225,69 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         /// </summary>
         private void TimerHandler()
         {
-            lockHolder = LockHolder.TimerHandler;
-            if (longMessage != null)
+            lock (sessionLock)
             {
-                switch (timerMode)
+                lockHolder = LockHolder.TimerHandler;
+                if (longMessage != null)
                 {
-                    case PacketiserTimerMode.CTS:
-                        if (this.sessionMode == SessionRunMode.P2P)
-                        {
-                            if (ctsRetriesRemaining > 0)
+                    switch (timerMode)
+                    {
+                        case PacketiserTimerMode.CTS:
+                            if (this.sessionMode == SessionRunMode.P2P)
                             {
-                                SendCTS(false);                 // Restate next packet expectation
-                                ctsRetriesRemaining--;
-                                timerMode = PacketiserTimerMode.CTS;
-                                timer.Arm(TP_TIMEOUT_T2_ms);
-                                waitingForNextPacketAfterCTS = true;
+                                if (ctsRetriesRemaining > 0)
+                                {
+                                    SendCTS(false);                 // Restate next packet expectation
+                                    ctsRetriesRemaining--;
+                                    timerMode = PacketiserTimerMode.CTS;
+                                    timer.Arm(TP_TIMEOUT_T2_ms);
+                                    waitingForNextPacketAfterCTS = true;
+                                }
+                                else
+                                {
+                                    QueueForDeletion();  // Session will be deleted on next Service
+                                    this.SendAbort(AbortReason.MaxRetries);
+                                }
                             }
                             else
                             {
-                                QueueForDeletion();  // Session will be deleted on next Service
-                                this.SendAbort(AbortReason.MaxRetries);
+                                QueueForDeletion();
                             }
-                        }
-                        else
-                        {
-                            QueueForDeletion();
-                        }
-                        break;
-                    case PacketiserTimerMode.Data:
-                        if ((this.sessionMode == SessionRunMode.P2P) && (this.sessionInProgress))
-                        {
-                            if (dataRetriesRemaining > 0)
+                            break;
+                        case PacketiserTimerMode.Data:
+                            if ((this.sessionMode == SessionRunMode.P2P) && (this.sessionInProgress))
                             {
-                                SendCTS(false);
-                                timerMode = PacketiserTimerMode.CTS;
-                                timer.Arm(TP_TIMEOUT_T2_ms);
-                                waitingForNextPacketAfterCTS = true;
-                                dataRetriesRemaining--;
+                                if (dataRetriesRemaining > 0)
+                                {
+                                    SendCTS(false);
+                                    timerMode = PacketiserTimerMode.CTS;
+                                    timer.Arm(TP_TIMEOUT_T2_ms);
+                                    waitingForNextPacketAfterCTS = true;
+                                    dataRetriesRemaining--;
+                                }
+                                else
+                                {
+                                    QueueForDeletion();  // Session will be deleted on next Service
+                                    SendAbort(AbortReason.Timeout);
+                                }
+
                             }
                             else
                             {
-                                QueueForDeletion();  // Session will be deleted on next Service
-                                SendAbort(AbortReason.Timeout);
+                                QueueForDeletion();
                             }
 
-                        }
-                        else
-                        {
-                            QueueForDeletion();
-                        }
-
-                        break;
-                    case PacketiserTimerMode.EOMA:
-                        this.ParkHandler();
-                        break;
-                    case PacketiserTimerMode.WaitForRTS:
-                        this.ParkHandler();
-                        break;
+                            break;
+                        case PacketiserTimerMode.EOMA:
+                            this.ParkHandler();
+                            break;
+                        case PacketiserTimerMode.WaitForRTS:
+                            this.ParkHandler();
+                            break;
+                    }
                 }
+                lockHolder = LockHolder.None;
             }
-            lockHolder = LockHolder.None;
         }
 
         private void QueueForDeletion()
@@ -430,17 +434,20 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                     this.reposted = false;
 
                     // Surrender the longMessage as soon as possible.
-                    this.lockHolder = LockHolder.StartNewSessionRx;
-                    // Reset message
-                    this.longMessage = new J1939Message()
+                    lock (sessionLock)
                     {
-                        PGN = pgn,
-                        DestinationAddress = msg.DestinationAddress,
-                        SourceAddress = msg.SourceAddress,
-                        Data = new List<byte>(totalMessageSize),
-                        Priority = msg.Priority
-                    };
-                    this.lockHolder = LockHolder.None;
+                        this.lockHolder = LockHolder.StartNewSessionRx;
+                        // Reset message
+                        this.longMessage = new J1939Message()
+                        {
+                            PGN = pgn,
+                            DestinationAddress = msg.DestinationAddress,
+                            SourceAddress = msg.SourceAddress,
+                            Data = new List<byte>(totalMessageSize),
+                            Priority = msg.Priority
+                        };
+                        this.lockHolder = LockHolder.None;
+                    }
 
                     this.nextPacket = 1;
 
@@ -456,53 +463,56 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                     this.sessionInProgress = true;
                     break;
                 case PacketiserOpMode.Transmit:
-                    this.lockHolder = LockHolder.StartNewSessionTx;
-                    this.longMessage = msg;
-                    this.pgn = this.longMessage.PGN;
-
-                    // Set the mode
-                    switch (this.longMessage.LongMessageSendMode)
+                    lock (sessionLock)
                     {
-                        case J1939Message.HowToSend.BAM:
-                            this.sessionMode = SessionRunMode.Broadcast;
-                            break;
-                        case J1939Message.HowToSend.TPCM:
-                            this.sessionMode = this.longMessage.DestinationAddress == 0xFF ? SessionRunMode.Broadcast : SessionRunMode.P2P;
-                            break;
-                    }
+                        this.lockHolder = LockHolder.StartNewSessionTx;
+                        this.longMessage = msg;
+                        this.pgn = this.longMessage.PGN;
 
-                    this.totalMessageSize = (UInt16)this.longMessage.DataLength;
-                    this.PartnerAddress = this.longMessage.DestinationAddress;
-                    this.sendPriority = this.longMessage.Priority;
-                    this.maxPacketsPerSegment = TP_CM_PACKETS_PER_SEGMENT_LIMIT;
-                    this.bytesSent = 0;
-                    this.nextPacket = 1;
-                    this.sendAuthorised = false;
-                    this.efficientSendMode = efficientSendMode;
-                    this.attr = attr;
-                    this.reposted = false;
+                        // Set the mode
+                        switch (this.longMessage.LongMessageSendMode)
+                        {
+                            case J1939Message.HowToSend.BAM:
+                                this.sessionMode = SessionRunMode.Broadcast;
+                                break;
+                            case J1939Message.HowToSend.TPCM:
+                                this.sessionMode = this.longMessage.DestinationAddress == 0xFF ? SessionRunMode.Broadcast : SessionRunMode.P2P;
+                                break;
+                        }
 
-                    // Calculate number of packets required, the number above may not be evenly divisible by 7
-                    this.totalMessagePackets = (byte)(this.totalMessageSize / TP_DT_DATA_BYTES_PER_PACKET);
-                    if (this.totalMessageSize % TP_DT_DATA_BYTES_PER_PACKET > 0)
-                    {
-                        this.totalMessagePackets++;
-                    }
+                        this.totalMessageSize = (UInt16)this.longMessage.DataLength;
+                        this.PartnerAddress = this.longMessage.DestinationAddress;
+                        this.sendPriority = this.longMessage.Priority;
+                        this.maxPacketsPerSegment = TP_CM_PACKETS_PER_SEGMENT_LIMIT;
+                        this.bytesSent = 0;
+                        this.nextPacket = 1;
+                        this.sendAuthorised = false;
+                        this.efficientSendMode = efficientSendMode;
+                        this.attr = attr;
+                        this.reposted = false;
 
-                    // Issue an RTS
-                    if (this.sessionMode == SessionRunMode.P2P)
-                    {
-                        SendRTS();
-                        this.timerMode = PacketiserTimerMode.WaitForRTS;
-                        this.timer.Arm(TP_TIMEOUT_T3_ms);
-                    }
-                    else if (this.sessionMode == SessionRunMode.Broadcast)
-                    {
-                        this.SendBAM();
-                    }
+                        // Calculate number of packets required, the number above may not be evenly divisible by 7
+                        this.totalMessagePackets = (byte)(this.totalMessageSize / TP_DT_DATA_BYTES_PER_PACKET);
+                        if (this.totalMessageSize % TP_DT_DATA_BYTES_PER_PACKET > 0)
+                        {
+                            this.totalMessagePackets++;
+                        }
 
-                    this.sessionInProgress = true;
-                    this.lockHolder = LockHolder.None;
+                        // Issue an RTS
+                        if (this.sessionMode == SessionRunMode.P2P)
+                        {
+                            SendRTS();
+                            this.timerMode = PacketiserTimerMode.WaitForRTS;
+                            this.timer.Arm(TP_TIMEOUT_T3_ms);
+                        }
+                        else if (this.sessionMode == SessionRunMode.Broadcast)
+                        {
+                            this.SendBAM();
+                        }
+
+                        this.sessionInProgress = true;
+                        this.lockHolder = LockHolder.None;
+                    }
                     break;
             }
         }
@@ -513,40 +523,43 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         /// </summary>
         public void ProcessCTS(J1939Message msg)
         {
-            lockHolder = LockHolder.ProcessCTS;
-            if ((pgn == PGNFromConnectionManagementMsg(ref msg)) && (this.PartnerAddress == msg.SourceAddress))
+            lock (sessionLock)
             {
-
-                if (timerMode == PacketiserTimerMode.WaitForRTS)
+                lockHolder = LockHolder.ProcessCTS;
+                if ((pgn == PGNFromConnectionManagementMsg(ref msg)) && (this.PartnerAddress == msg.SourceAddress))
                 {
-                    timer.Disarm();
-                }
 
-                maxPacketsPerSegment = Math.Min(msg.Data[1], totalMessagePackets);
-
-                // Next packet optimisation, if we need to adjust the nextPacket back, then redo the bytes sent count
-                // so that the virtual send can performs correctly.
-                if (nextPacket != msg.Data[2])
-                {
-                    nextPacket = msg.Data[2];
-                    bytesSent = (nextPacket - 1) * TP_DT_DATA_BYTES_PER_PACKET;
-                }
-                packetAuthEnd = (byte)(nextPacket + maxPacketsPerSegment - 1);
-
-                if ((nextPacket >= 1) && (nextPacket <= totalMessagePackets))      // If this is not true, then the CTS is wrong
-                {
-                    // A CTS for 0 packets holds the connection open until the next CTS (T4)
-                    sendAuthorised = maxPacketsPerSegment > 0;
-                    if (!sendAuthorised)
+                    if (timerMode == PacketiserTimerMode.WaitForRTS)
                     {
-                        timerMode = PacketiserTimerMode.WaitForRTS;
-                        timer.Arm(TP_TIMEOUT_T4_ms);
+                        timer.Disarm();
                     }
-                }
 
-                control.Set();
+                    maxPacketsPerSegment = Math.Min(msg.Data[1], totalMessagePackets);
+
+                    // Next packet optimisation, if we need to adjust the nextPacket back, then redo the bytes sent count
+                    // so that the virtual send can performs correctly.
+                    if (nextPacket != msg.Data[2])
+                    {
+                        nextPacket = msg.Data[2];
+                        bytesSent = (nextPacket - 1) * TP_DT_DATA_BYTES_PER_PACKET;
+                    }
+                    packetAuthEnd = (byte)(nextPacket + maxPacketsPerSegment - 1);
+
+                    if ((nextPacket >= 1) && (nextPacket <= totalMessagePackets))      // If this is not true, then the CTS is wrong
+                    {
+                        // A CTS for 0 packets holds the connection open until the next CTS (T4)
+                        sendAuthorised = maxPacketsPerSegment > 0;
+                        if (!sendAuthorised)
+                        {
+                            timerMode = PacketiserTimerMode.WaitForRTS;
+                            timer.Arm(TP_TIMEOUT_T4_ms);
+                        }
+                    }
+
+                    control.Set();
+                }
+                lockHolder = LockHolder.None;
             }
-            lockHolder = LockHolder.None;
         }
 
         /// <summary>
@@ -558,25 +571,28 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
             {
                 try
                 {
-                    lockHolder = LockHolder.ProcessEOMA;
-                    J1939Message resendMessage = null; ;
+                    lock (sessionLock)
+                    {
+                        lockHolder = LockHolder.ProcessEOMA;
+                        J1939Message resendMessage = null; ;
 
-                    if (!reposted)
-                    {
-                        resendMessage = new J1939Message(this.longMessage);
-                        this.reposted = true;
-                    }
-                    if ((pgn == PGNFromConnectionManagementMsg(ref msg)) && (this.PartnerAddress == msg.SourceAddress))
-                    {
-                        // If this is the right EOMA (everything went OK
-                        this.ParkHandler();
-                        if (resendMessage != null)
+                        if (!reposted)
                         {
-                            this.RepostMessage(resendMessage, attr);
+                            resendMessage = new J1939Message(this.longMessage);
+                            this.reposted = true;
                         }
-                        this.control.Set();
+                        if ((pgn == PGNFromConnectionManagementMsg(ref msg)) && (this.PartnerAddress == msg.SourceAddress))
+                        {
+                            // If this is the right EOMA (everything went OK
+                            this.ParkHandler();
+                            if (resendMessage != null)
+                            {
+                                this.RepostMessage(resendMessage, attr);
+                            }
+                            this.control.Set();
+                        }
+                        lockHolder = LockHolder.None;
                     }
-                    lockHolder = LockHolder.None;
                 }
                 catch
                 {
@@ -587,10 +603,13 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
 
         public void ProcessAbort(J1939Message msg)
         {
-            lockHolder = LockHolder.ProcessAbort;
-            this.QueueForDeletion();
-            this.control.Set();
-            lockHolder = LockHolder.None;
+            lock (sessionLock)
+            {
+                lockHolder = LockHolder.ProcessAbort;
+                this.QueueForDeletion();
+                this.control.Set();
+                lockHolder = LockHolder.None;
+            }
         }
 
         /// <summary>
@@ -598,56 +617,75 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
         /// </summary>
         public void AcceptData(J1939Message msg)
         {
-            lockHolder = LockHolder.AcceptData;
-            // Filtered on source address only, so don't need to refilter here, destination has already been verified
-            if (this.longMessage != null)
-                if (this.sessionInProgress)
-                    if (msg.SourceAddress == this.PartnerAddress)
-                        if ((msg.Data != null) && (msg.Data.Count > 0))
-                        if (!this.zombie)
-                        {
-                            // All OK so far
-                            byte packetNumber = msg.Data[0];
-
-                            if ((timerMode == PacketiserTimerMode.Data) ||
-                                ((timerMode == PacketiserTimerMode.CTS) && waitingForNextPacketAfterCTS))
+            lock (sessionLock)
+            {
+                lockHolder = LockHolder.AcceptData;
+                // Filtered on source address only, so don't need to refilter here, destination has already been verified
+                if (this.longMessage != null)
+                    if (this.sessionInProgress)
+                        if (msg.SourceAddress == this.PartnerAddress)
+                            if ((msg.Data != null) && (msg.Data.Count > 0))
+                            if (!this.zombie)
                             {
-                                timer.Disarm();
-                                waitingForNextPacketAfterCTS = false;
-                            }
+                                // All OK so far
+                                byte packetNumber = msg.Data[0];
 
-                            // receive
-                            if (packetNumber == nextPacket)
-                            {
-                                dataRetriesRemaining = TP_MAX_DATA_RETRIES;
-
-                                int remainingBytes = Math.Max(0, totalMessageSize - bytesReceived);
-                                Byte DataToAdd = (Byte)Math.Min(Math.Min(TP_DT_DATA_BYTES_PER_PACKET, msg.Data.Count - 1), remainingBytes);
-                                this.longMessage.Data.AddRange(msg.Data.GetRange(1, DataToAdd));
-                                bytesReceived += DataToAdd;
-                                nextPacket++;
-
-                                if (packetNumber == totalMessagePackets)
+                                if ((timerMode == PacketiserTimerMode.Data) ||
+                                    ((timerMode == PacketiserTimerMode.CTS) && waitingForNextPacketAfterCTS))
                                 {
-                                    this.timer.Disarm();
-                                    // issue EOMA/Delivered
+                                    timer.Disarm();
+                                    waitingForNextPacketAfterCTS = false;
+                                }
+
+                                // receive
+                                if (packetNumber == nextPacket)
+                                {
+                                    dataRetriesRemaining = TP_MAX_DATA_RETRIES;
+
+                                    int remainingBytes = Math.Max(0, totalMessageSize - bytesReceived);
+                                    Byte DataToAdd = (Byte)Math.Min(Math.Min(TP_DT_DATA_BYTES_PER_PACKET, msg.Data.Count - 1), remainingBytes);
+                                    this.longMessage.Data.AddRange(msg.Data.GetRange(1, DataToAdd));
+                                    bytesReceived += DataToAdd;
+                                    nextPacket++;
+
+                                    if (packetNumber == totalMessagePackets)
+                                    {
+                                        this.timer.Disarm();
+                                        // issue EOMA/Delivered
+                                        if (this.sessionMode == SessionRunMode.P2P)
+                                        {
+                                            // Send EOMA
+                                            SendEOMA();
+                                        }
+                                        // Message successfully reconstructed, now give to client
+                                        // Get the target ECU side channel
+                                        reconstructedMessageHandler(longMessage, GetTargetBus());
+
+                                        QueueForDeletion(); // Mark this session as dead at next convenient point in time
+                                    }
+                                    else // not the last packet
+                                    {
+                                        // Examine whether a CTS is required
+                                        if ((nextPacket == nextPacketForCTS) && (this.sessionMode == SessionRunMode.P2P))
+                                        {
+                                            SendCTS(true);
+
+                                            timerMode = PacketiserTimerMode.CTS;
+                                            timer.Arm(TP_TIMEOUT_T2_ms);
+                                            waitingForNextPacketAfterCTS = true; // Wait for the next packet after CTS
+                                        }
+                                        else
+                                        {
+                                            timerMode = PacketiserTimerMode.Data;
+                                            timer.Arm(TP_TIMEOUT_T1_ms);
+                                        }
+                                    }
+                                }
+                                else // CTS handling
+                                {
                                     if (this.sessionMode == SessionRunMode.P2P)
                                     {
-                                        // Send EOMA
-                                        SendEOMA();
-                                    }
-                                    // Message successfully reconstructed, now give to client
-                                    // Get the target ECU side channel
-                                    reconstructedMessageHandler(longMessage, GetTargetBus());
-
-                                    QueueForDeletion(); // Mark this session as dead at next convenient point in time
-                                }
-                                else // not the last packet
-                                {
-                                    // Examine whether a CTS is required
-                                    if ((nextPacket == nextPacketForCTS) && (this.sessionMode == SessionRunMode.P2P))
-                                    {
-                                        SendCTS(true);
+                                        SendCTS(false);
 
                                         timerMode = PacketiserTimerMode.CTS;
                                         timer.Arm(TP_TIMEOUT_T2_ms);
@@ -655,28 +693,12 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                                     }
                                     else
                                     {
-                                        timerMode = PacketiserTimerMode.Data;
-                                        timer.Arm(TP_TIMEOUT_T1_ms);
+                                        QueueForDeletion();
                                     }
                                 }
                             }
-                            else // CTS handling
-                            {
-                                if (this.sessionMode == SessionRunMode.P2P)
-                                {
-                                    SendCTS(false);
-
-                                    timerMode = PacketiserTimerMode.CTS;
-                                    timer.Arm(TP_TIMEOUT_T2_ms);
-                                    waitingForNextPacketAfterCTS = true; // Wait for the next packet after CTS
-                                }
-                                else
-                                {
-                                    QueueForDeletion();
-                                }
-                            }
-                        }
-            lockHolder = LockHolder.None;
+                lockHolder = LockHolder.None;
+            }
         }
 
         /// <summary>
@@ -728,136 +750,142 @@ namespace Seldelio.ZENDAVIK.J1939.Stack
                     control.WaitOne();
                 }
 
-                lockHolder = LockHolder.ServicePacketiser;
-                if (!this.sessionInProgress)
+                lock (sessionLock)
                 {
-                    lockHolder = LockHolder.None;
-                    return;
-                }
-                else if (this.PacketiserMode != PacketiserOpMode.Transmit) // Check this doesn't mean it's a zombie
-                {
-                    lockHolder = LockHolder.None;
-                    return;
-                }
-                else if (this.longMessage == null)
-                {
-                    lockHolder = LockHolder.None;
-                    return;
-                }
-                else if (this.sessionMode == SessionRunMode.P2P)           // We do individual sends of P2P messages versus broadcast ones
-                {
-                    if (sendAuthorised)   // There is an opportunity to send messages. Can't use nextPacket <= packetAuthEnd as that will not be right after CTS movement
+                    lockHolder = LockHolder.ServicePacketiser;
+                    if (!this.sessionInProgress)
                     {
-                        List<J1939Message> virtualSends = new List<J1939Message>();
-
-                        if (packetAuthEnd > 0)
+                        lockHolder = LockHolder.None;
+                        return;
+                    }
+                    else if (this.PacketiserMode != PacketiserOpMode.Transmit) // Check this doesn't mean it's a zombie
+                    {
+                        lockHolder = LockHolder.None;
+                        return;
+                    }
+                    else if (this.longMessage == null)
+                    {
+                        lockHolder = LockHolder.None;
+                        return;
+                    }
+                    else if (this.sessionMode == SessionRunMode.P2P)           // We do individual sends of P2P messages versus broadcast ones
+                    {
+                        if (sendAuthorised)   // There is an opportunity to send messages. Can't use nextPacket <= packetAuthEnd as that will not be right after CTS movement
                         {
+                            List<J1939Message> virtualSends = new List<J1939Message>();
 
-                            do
+                            if (packetAuthEnd > 0)
                             {
-                                // Data Packet Construction
-                                List<byte> packettedData = new List<byte>();
-                                UInt16 dataToSend;
 
-                                dataToSend = (UInt16)((this.nextPacket - 1) * TP_DT_DATA_BYTES_PER_PACKET);
-                                byte bytesToSend = (byte)Math.Min(TP_DT_DATA_BYTES_PER_PACKET, this.totalMessageSize - dataToSend);
-
-                                packettedData.AddRange(this.longMessage.Data.GetRange((int)dataToSend, bytesToSend));
-                                bytesSent += bytesToSend;
-
-                                byte packetNumber = (byte)nextPacket;
-                                nextPacket++;
-
-                                if (this.efficientSendMode)
+                                do
                                 {
-                                    virtualSends.Add(SendDataPacket(packetNumber, packettedData, bytesToSend, true));
+                                    // Data Packet Construction
+                                    List<byte> packettedData = new List<byte>();
+                                    UInt16 dataToSend;
+
+                                    dataToSend = (UInt16)((this.nextPacket - 1) * TP_DT_DATA_BYTES_PER_PACKET);
+                                    byte bytesToSend = (byte)Math.Min(TP_DT_DATA_BYTES_PER_PACKET, this.totalMessageSize - dataToSend);
+
+                                    packettedData.AddRange(this.longMessage.Data.GetRange((int)dataToSend, bytesToSend));
+                                    bytesSent += bytesToSend;
+
+                                    byte packetNumber = (byte)nextPacket;
+                                    nextPacket++;
+
+                                    if (this.efficientSendMode)
+                                    {
+                                        virtualSends.Add(SendDataPacket(packetNumber, packettedData, bytesToSend, true));
+                                    }
+                                    else
+                                    {
+                                        SendDataPacket(packetNumber, packettedData, bytesToSend, false);
+                                    }
+
+                                    // Time to do a EOMA?
+                                    if (nextPacket > totalMessagePackets)
+                                    {
+                                        this.timerMode = PacketiserTimerMode.EOMA;
+                                        timer.Arm(TP_TIMEOUT_T3_ms);
+                                        this.sendAuthorised = false;
+                                        control.Reset();
+                                    }
+                                    else if (nextPacket > packetAuthEnd)
+                                    {
+                                        // The next CTS must come within T3, else the session is parked.
+                                        this.timerMode = PacketiserTimerMode.WaitForRTS;
+                                        timer.Arm(TP_TIMEOUT_T3_ms);
+                                        this.sendAuthorised = false;
+                                        control.Reset();
+                                    }
+
+
+                                    // Do the message send when the virtual messages list gets to a sensible size
+                                    if (this.efficientSendMode && (virtualSends.Count >= 20))
+                                    {
+                                        this.StackSendMessages(virtualSends);
+                                        virtualSends.Clear();
+                                    }
                                 }
-                                else
-                                {
-                                    SendDataPacket(packetNumber, packettedData, bytesToSend, false);
-                                }
+                                while (this.efficientSendMode && sendAuthorised && (nextPacket <= packetAuthEnd));
 
-                                // Time to do a EOMA?
-                                if (nextPacket > totalMessagePackets)
+                                // If there are any messages left to send, send them
+                                if (this.efficientSendMode && (virtualSends.Count > 0))
                                 {
-                                    this.timerMode = PacketiserTimerMode.EOMA;
-                                    timer.Arm(TP_TIMEOUT_T3_ms);
-                                    this.sendAuthorised = false;
-                                    control.Reset();
-                                }
-                                else if (nextPacket > packetAuthEnd)
-                                {
-                                    this.sendAuthorised = false;
-                                    control.Reset();
-                                }
-
-
-                                // Do the message send when the virtual messages list gets to a sensible size
-                                if (this.efficientSendMode && (virtualSends.Count >= 20))
-                                {
+                                    // Send down stack
                                     this.StackSendMessages(virtualSends);
-                                    virtualSends.Clear();
                                 }
-                            }
-                            while (this.efficientSendMode && sendAuthorised && (nextPacket <= packetAuthEnd));
 
-                            // If there are any messages left to send, send them
-                            if (this.efficientSendMode && (virtualSends.Count > 0))
+                            }
+                            else // restart
                             {
-                                // Send down stack
-                                this.StackSendMessages(virtualSends);
+                                this.ParkHandler();
+                            }
+                        }
+                        else // let recipient catch up
+                        {
+                            System.Threading.Thread.Sleep(TP_CTS_EOM_WAIT_TIME_ms);
+                        }
+                    }
+                    else if (this.sessionMode == SessionRunMode.Broadcast)
+                    {
+                        if (nextPacket > this.totalMessagePackets)
+                        {
+                            J1939Message resendMessage = null;
+                            if (!this.reposted)
+                            {
+                                resendMessage = new J1939Message(this.longMessage);
                             }
 
+                            ParkHandler();      // Not parked forever, but for now (we will be deleted out of here)
+                            if (!this.reposted)
+                            {
+                                this.RepostMessage(resendMessage, attr); // Indicate the client may want to send the message again
+                                this.reposted = true;
+                            }
                         }
-                        else // restart
+                        else
                         {
-                            this.ParkHandler();
+                            // Data Packet Construction
+                            List<byte> packettedData = new List<byte>();
+                            UInt16 dataToSend;
+
+                            dataToSend = (UInt16)((this.nextPacket - 1) * TP_DT_DATA_BYTES_PER_PACKET);
+                            byte bytesToSend = (byte)Math.Min(TP_DT_DATA_BYTES_PER_PACKET, this.totalMessageSize - dataToSend);
+
+                            packettedData.AddRange(this.longMessage.Data.GetRange((int)dataToSend, bytesToSend));
+                            bytesSent += bytesToSend;
+
+                            byte packetNumber = (byte)nextPacket;
+                            nextPacket++;
+
+                            SendDataPacket(packetNumber, packettedData, bytesToSend, false);
+
+                            System.Threading.Thread.Sleep(this.bamInterPacketSpace);
                         }
                     }
-                    else // let recipient catch up
-                    {
-                        System.Threading.Thread.Sleep(TP_CTS_EOM_WAIT_TIME_ms);
-                    }
+
+                    lockHolder = LockHolder.None;
                 }
-                else if (this.sessionMode == SessionRunMode.Broadcast)
-                {
-                    if (nextPacket > this.totalMessagePackets)
-                    {
-                        J1939Message resendMessage = null;
-                        if (!this.reposted)
-                        {
-                            resendMessage = new J1939Message(this.longMessage);
-                        }
-
-                        ParkHandler();      // Not parked forever, but for now (we will be deleted out of here)
-                        if (!this.reposted)
-                        {
-                            this.RepostMessage(resendMessage, attr); // Indicate the client may want to send the message again
-                            this.reposted = true;
-                        }
-                    }
-                    else
-                    {
-                        // Data Packet Construction
-                        List<byte> packettedData = new List<byte>();
-                        UInt16 dataToSend;
-
-                        dataToSend = (UInt16)((this.nextPacket - 1) * TP_DT_DATA_BYTES_PER_PACKET);
-                        byte bytesToSend = (byte)Math.Min(TP_DT_DATA_BYTES_PER_PACKET, this.totalMessageSize - dataToSend);
-
-                        packettedData.AddRange(this.longMessage.Data.GetRange((int)dataToSend, bytesToSend));
-                        bytesSent += bytesToSend;
-
-                        byte packetNumber = (byte)nextPacket;
-                        nextPacket++;
-
-                        SendDataPacket(packetNumber, packettedData, bytesToSend, false);
-
-                        System.Threading.Thread.Sleep(this.bamInterPacketSpace);
-                    }
-                }
-
-                lockHolder = LockHolder.None;
                 Thread.Yield();
             }
         }
