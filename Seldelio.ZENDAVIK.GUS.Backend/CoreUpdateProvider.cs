@@ -491,9 +491,8 @@ namespace Seldelio.ZENDAVIK.GUS.Backend
 
                         localPipeFile.Close();
 
-                        // The result depends only on the last pipe state reported; a timeout that
-                        // set subOperationFailed does not change it.
-                        return sequenceAction == SequencerAction.Continue;
+                        // A timeout fails the step whatever pipe state was reported last.
+                        return !subOperationFailed && (sequenceAction == SequencerAction.Continue);
                     }
 
                     return false;

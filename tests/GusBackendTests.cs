@@ -149,6 +149,8 @@ namespace Seldelio.ZENDAVIK.Tests
         private bool lost;
         /// <summary>Return code for a command; null leaves the command unanswered.</summary>
         public Func<string, int?> ReturnCode = c => 0;
+        /// <summary>False leaves a finished pipe unreported.</summary>
+        public bool PipeCloses = true;
         public readonly int Port;
         private readonly TcpListener listener;
         private NetworkStream stream;
@@ -240,7 +242,8 @@ namespace Seldelio.ZENDAVIK.Tests
                     }
                     break;
                 case 9: // watch for completion
-                    Send(17, 8, Int(7));
+                    if (PipeCloses)
+                        Send(17, 8, Int(7));
                     break;
             }
         }
@@ -327,7 +330,7 @@ namespace Seldelio.ZENDAVIK.Tests
                     target.LoseFrame = 48;
                     var variables = new Dictionary<string, object> { { "$configFile", new MemoryStream(config) } };
                     var conditions = new List<string> { "KeepData" };
-                    CoreUpdateProvider.AcquireFileFromPackageDelegate files = name => name == "rootfs.img" ? new MemoryStream(rootfs) : null;
+                    CoreUpdateProvider.AcquireFileFromPackageDelegate files = name => name == "rootfs.img" ? new MemoryStream(rootfs) : name == "small.img" ? new MemoryStream(new byte[1000]) : null;
 
                     Assert.True(Run(cup, new Element { UpdateAction = Element.ActionUpdate.ChangeDirectory, Directory = "/tmp", Timeout = 5000 }, variables, conditions, files), "ChangeDirectory");
                     // The condition property is set, so the alternative command goes out, and its
@@ -344,6 +347,10 @@ namespace Seldelio.ZENDAVIK.Tests
                     Assert.Equal(new[] { "cd /tmp", "flash-core", "sync", "sync", "pipe dd of=/dev/mmcblk0p2" }, target.Commands);
                     Assert.Equal(config, target.Files.Single().Value);
                     Assert.Equal(rootfs, target.Piped);
+
+                    // A pipe the target never reports closed fails its step when the wait runs out.
+                    target.PipeCloses = false;
+                    Assert.False(Run(cup, new Element { UpdateAction = Element.ActionUpdate.PipeFile, LocalFile = "small.img", Command = "dd of=/dev/null" }, variables, conditions, files), "PipeFile");
 
                     // A command the target never answers waits until the step is cancelled.
                     Task<bool> hung = Task.Run(() => cup.PerformInstruction(new Element { UpdateAction = Element.ActionUpdate.Command, Command = "sleep 600" }, files, variables, conditions));
