@@ -435,7 +435,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS.ProtocolHandlers
                 this.keyEstablishedSemaphore.WaitOne(KeyEstablishWaitTime);
             }
 
-            if ((iv.Length == EncryptedContainerIVSize) && ((data.Length % EncryptedContainerBlockSize) == 0) && (this.secretKey != null))
+            if ((iv.Length == EncryptedContainerIVSize) && ((data.Length % EncryptedContainerBlockSize) == 0) && this.sessionEstablished && (this.secretKey != null))
             {
                 lock (secretKeyLock)
                 {

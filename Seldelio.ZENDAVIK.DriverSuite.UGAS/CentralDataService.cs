@@ -1252,8 +1252,7 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
                     if (keepAliveActive && targetConnected && !FileTransfer.IsTransferInProgress())
                     {
                         // After a pause for a transfer, the stale timer restarts from now, so the
-                        // gap during the transfer is not counted. Only this thread's local
-                        // variable controls this, and nothing in this method ever sets it.
+                        // gap during the transfer is not counted.
                         if(kaAbortSet)
                         {
                             lastKeepAliveReceiveTime = globalTime.ElapsedMilliseconds;
@@ -1279,6 +1278,10 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
 
                             }
                         }
+                    }
+                    else if (FileTransfer.IsTransferInProgress())
+                    {
+                        kaAbortSet = true;
                     }
                     Thread.Sleep(200);
                 }
@@ -1902,8 +1905,16 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
             //Invoke the configuration update state machine when the core-file transfer completes.
             if (id == configFileTransferId)
             {
-                NotifyConfigTransferState(ConfigurationTransferState.FileTransferred, "File transferred to target", 40);
-                SystemConfiguration.SignalFileTransferCompleted();                
+                if (success)
+                {
+                    NotifyConfigTransferState(ConfigurationTransferState.FileTransferred, "File transferred to target", 40);
+                    SystemConfiguration.SignalFileTransferCompleted();
+                }
+                else
+                {
+                    NotifyConfigTransferState(ConfigurationTransferState.Failed, "File transfer to target failed", 100);
+                    targetConfigUpdateInProgress = false;
+                }
             }
             //Invoke the external listener(s).
             else
@@ -2606,12 +2617,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.UGAS
 
 
 
-                    // After at most 50 packets the loop falls through to here, but the event is
-                    // still set if data remains, so WaitOne returns at once and draining resumes.
-                    // The Reset comes after WaitOne, so a Set from a producer that lands between
-                    // the drain check and this Reset is cleared. That packet then waits until the
-                    // next enqueue, or until Shutdown sets the event.
-                    processDataSemaphore.WaitOne();
+                    // After at most 50 packets the loop falls through to here. While data remains
+                    // the wait is skipped, because the event was reset before this pass. A Set
+                    // that this Reset clears still has its packet drained on the next pass.
+                    if (bufferEmpty)
+                    {
+                        processDataSemaphore.WaitOne();
+                    }
                     processDataSemaphore.Reset();
                 }
                 ThreadTracker.MarkStopped(id);
