@@ -686,9 +686,11 @@ namespace DriverInterop
 
                                             // The event stays set while frames remain, so the next
                                             // read does not block. It is reset only when the queue
-                                            // is empty.
+                                            // is empty, and set again if a frame arrived meanwhile.
                                             if (obj.J1939MessageQueue.Count == 0)
                                                 obj.J1939ReceiveQueueEvent.Reset();
+                                            if (obj.J1939MessageQueue.Count > 0)
+                                                obj.J1939ReceiveQueueEvent.Set();
 
                                         }//end if
 
@@ -807,6 +809,8 @@ namespace DriverInterop
 
                                             if (obj.CANMessageQueue.Count == 0)
                                                 obj.CANReceiveQueueEvent.Reset();
+                                            if (obj.CANMessageQueue.Count > 0)
+                                                obj.CANReceiveQueueEvent.Set();
 
                                         }//end if
 
@@ -924,6 +928,8 @@ namespace DriverInterop
 
                                             if (obj.J1708MessageQueue.Count == 0)
                                                 obj.J1708ReceiveQueueEvent.Reset();
+                                            if (obj.J1708MessageQueue.Count > 0)
+                                                obj.J1708ReceiveQueueEvent.Set();
                                             
                                         }//end if
 
