@@ -47,7 +47,8 @@ namespace Seldelio.ZENDAVIK.GUS.GUI
             else
             {
                 PMsgBox.Show("Another instance of the Seldelio Vehicle System Gateway Update Tool is already running. You may only run a single instance of the Update Tool.", "Initialisation Failure", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
-                // AutoRun.Result is not touched here, so Main still returns its current value.
+                // Main returns AutoRun.Result, so a caller sees that no update was performed.
+                AutoRun.Result = AutoRun.OperationResult.GeneralFailure;
                 Current.Shutdown(); // This instance of the tool is already running, or something has gone very wrong.
             }
         }

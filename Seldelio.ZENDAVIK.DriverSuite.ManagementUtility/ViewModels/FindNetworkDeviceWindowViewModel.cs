@@ -904,15 +904,22 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.ViewModels
 
         /// <summary>
         /// Each run re-initialises discovery on the current port and replaces the whole list. The
-        /// connect-button lock is released once results are in.
+        /// connect-button lock is released once results are in, or once a failure is shown.
         /// </summary>
         private void StartDiscovery()
         {
             Task.Factory.StartNew(() =>
             {
-                disco.Init(discoveryPort);
-                discoveredClients = disco.Discover(DISCOVERY_NUM_RETRIES, DISCOVERY_TIMEOUT_ms, DISCOVERY_NO_TAKERS_RETRIES);
-                OnPropertyChanged(nameof(AvailableTargets));
+                try
+                {
+                    disco.Init(discoveryPort);
+                    discoveredClients = disco.Discover(DISCOVERY_NUM_RETRIES, DISCOVERY_TIMEOUT_ms, DISCOVERY_NO_TAKERS_RETRIES);
+                    OnPropertyChanged(nameof(AvailableTargets));
+                }
+                catch (Exception ex)
+                {
+                    ShowUIMessage("Network discovery failed: " + ex.Message, "Discovery Failed", PMsgBox.Icon.Stop, PMsgBox.Buttons.OK);
+                }
                 ToggleConnectionInfoLoadingOverlay(false);
             });
         }

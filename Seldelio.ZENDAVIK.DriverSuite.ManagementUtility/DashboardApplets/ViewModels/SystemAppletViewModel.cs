@@ -798,11 +798,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
 
         if (PMsgBox.Show("All eligible modules on CAN " + busNum + " will be updated:\n\n" + sb.ToString() + "\nDuring this time, modules will be unavailable for some period. You should ensure that the system is in a safe state prior to continuing. Are you sure you wish to continue?", "Update Modules", PMsgBox.Icon.Warning, PMsgBox.Buttons.YesNo) == PMsgBox.DialogResult.Yes)
         {
-          PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.", "Update Starting", PMsgBox.Icon.Information, PMsgBox.Buttons.OKCancel);
-          reprogramList.ForEach(x =>
+          if (PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.", "Update Starting", PMsgBox.Icon.Information, PMsgBox.Buttons.OKCancel) == PMsgBox.DialogResult.OK)
           {
-            vsgClient?.RequestModuleReprogram((int)x.Address, x.BusId);
-          });
+            reprogramList.ForEach(x =>
+            {
+              vsgClient?.RequestModuleReprogram((int)x.Address, x.BusId);
+            });
+          }
         }
 
         // The selection is closed whether or not the operator confirmed.
@@ -852,11 +854,13 @@ namespace Seldelio.ZENDAVIK.DriverSuite.ManagementUtility.DashboardApplets.ViewM
 
       if (PMsgBox.Show("All eligible modules will be updated:\n\n" + sb.ToString() + "\nDuring this time, modules will be unavailable for some period. You should ensure that the system is in a safe state prior to continuing. Are you sure you wish to continue?", "Update Modules", PMsgBox.Icon.Warning, PMsgBox.Buttons.YesNo) == PMsgBox.DialogResult.Yes)
       {
-        PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.", "Update Starting", PMsgBox.Icon.Information, PMsgBox.Buttons.OKCancel);
-        reprogramList.ForEach(x =>
+        if (PMsgBox.Show("Module update is about to commence. Please do not turn off the power whilst the update is in progress. Doing so may render the module inoperable.", "Update Starting", PMsgBox.Icon.Information, PMsgBox.Buttons.OKCancel) == PMsgBox.DialogResult.OK)
         {
-          vsgClient?.RequestModuleReprogram((int)x.Address, x.BusId);
-        });
+          reprogramList.ForEach(x =>
+          {
+            vsgClient?.RequestModuleReprogram((int)x.Address, x.BusId);
+          });
+        }
       }
     }
 
